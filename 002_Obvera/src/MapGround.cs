@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace Obvera
+{
+    /// <summary>Маркер земли карты.</summary>
+    public sealed class MapGround : MonoBehaviour { }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+namespace Obvera {
+    public partial class OnlineWorld : MonoBehaviour
+    {
+    }
+}
