@@ -224,7 +224,7 @@ namespace ValraVan
                 if ((response.Content.Headers.ContentLength is { } size && size != ProbeBytes) || response.Content.Headers.ContentEncoding.Count > 0)
                     return null;
 
-                await using var stream = await response.Content.ReadAsStreamAsync(limit.Token);
+                using var stream = await response.Content.ReadAsStreamAsync(limit.Token);
                 var buffer = new byte[ProbeBytes];
                 await stream.ReadExactlyAsync(buffer.AsMemory(0, 1), limit.Token);
                 double first = clock.Elapsed.TotalMilliseconds;
@@ -432,12 +432,12 @@ namespace ValraVan
             // A stated length that differs from the asset size fails before anything is written.
             if (response.Content.Headers.ContentLength is { } size && size != asset.Size) throw new System.IO.IOException("Wrong package length.");
 
-            await using var input = await response.Content.ReadAsStreamAsync(token);
+            using var input = await response.Content.ReadAsStreamAsync(token);
             using var sha = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
             string temporary = destination + ".transfer";
             try
             {
-                await using (var file = new System.IO.FileStream(temporary, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None, 64 * 1024, System.IO.FileOptions.SequentialScan | System.IO.FileOptions.Asynchronous))
+                using (var file = new System.IO.FileStream(temporary, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None, 64 * 1024, System.IO.FileOptions.SequentialScan | System.IO.FileOptions.Asynchronous))
                 {
                     var buffer = new byte[64 * 1024];
                     int lastPercent = -1;

@@ -63,10 +63,10 @@ namespace Obvera
             }
             return style;
         }
-        public void Label(Rect r,string text,int size=18,Color? color=null,bool strong=false,TextAnchor align=TextAnchor.MiddleLeft)
+        public void Label(Rect r,string text,int size=18,Color? color=null,bool bold=false,TextAnchor align=TextAnchor.MiddleLeft)
         {
             if(Event.current.type!=EventType.Repaint)return;
-            var style=Text(size,strong,align);var c=color??LightGold;
+            var style=Text(size,bold,align);var c=color??LightGold;
             // The style is shared through the cache, so the colour is written into every state on
             // each call. Otherwise the last caller's colour would stick.
             style.normal.textColor=style.hover.textColor=style.active.textColor=style.focused.textColor=style.onNormal.textColor=style.onHover.textColor=style.onActive.textColor=style.onFocused.textColor=c;

@@ -28,6 +28,12 @@ namespace Obvera
         /// </summary>
         public double Utc=>Time.realtimeSinceStartupAsDouble+ClockOffset;
         public IEnumerable<PlantVisual> Plants=>plants.Values;
+        /// <summary>
+        /// A plot takes a house while no building stands on it, and one more field while its
+        /// fields number fewer than both the farm's field limit and the plot's six beds.
+        /// </summary>
+        public static bool HasHouseSlot(FarmBuilding[] buildings,string plotId)=>new FarmPlotOffer{id=plotId}.Available(buildings,false,0);
+        public static bool HasFieldSlot(int limit,int count)=>count<Math.Min(limit,FarmPlotOffer.FieldCapacity);
         public sealed class PlantVisual
         {
             public FarmPlant plant;public Vector3 position;public float cellWidth;

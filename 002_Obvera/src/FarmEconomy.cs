@@ -11,6 +11,7 @@ using UnityEngine;
 
 namespace Obvera
 {
+public enum FarmBuildingType { Residential, Livestock, Storage, Factory, Civic, Decoration }
 /// <summary>Настраиваемый шаблон дома: модель, цена, время постройки, производство и жители.</summary>
 [Serializable]
 public sealed class FarmHouseTemplate

@@ -28,9 +28,9 @@ namespace Obvera
 		public Texture2D Icon(FarmRoadSurface surface) => surfaceTextures[(int)surface];
 
 		/// <summary>
-		/// Cells with no stored finish count as Wagon; SetLayout stores only Dirt through City.
+		/// Cells with no stored finish count as Sand, the wagon road; SetLayout stores only Dirt through City.
 		/// </summary>
-		private FarmRoadSurface SurfaceAt(string id) => finishes.TryGetValue(id, out FarmRoadSurface surface) ? surface : FarmRoadSurface.Wagon;
+		private FarmRoadSurface SurfaceAt(string id) => finishes.TryGetValue(id, out FarmRoadSurface surface) ? surface : FarmRoadSurface.Sand;
 		public Color MinimapColor(string id) => SurfaceAt(id) switch
 		{
 			FarmRoadSurface.Dirt => new Color(.57f, .36f, .2f),
@@ -90,12 +90,12 @@ namespace Obvera
 		{
 			built.Clear();
 			List<FarmRoadCell> cells = new List<FarmRoadCell>();
-			// Indices writes col and row through ref; ids it rejects are skipped, and built.Add
+			// Indices writes col and row through out; ids it rejects are skipped, and built.Add
 			// returning false drops duplicates.
 			int col = 0, row = 0;
 			foreach (string id in purchased)
 			{
-				if (FarmRoadCell.Indices(id, ref col, ref row) && built.Add(id))
+				if (FarmRoadCell.Indices(id, out col, out row) && built.Add(id))
 				{
 					cells.Add(grid.Cell(col, row));
 				}
@@ -135,7 +135,7 @@ namespace Obvera
 			Redraw();
 		}
 
-		public void Preview(bool enabled, string cell = null, FarmRoadSurface surface = FarmRoadSurface.Wagon)
+		public void Preview(bool enabled, string cell = null, FarmRoadSurface surface = FarmRoadSurface.Sand)
 		{
 			// Skips the mesh rebuild when called again with unchanged state.
 			if (editing == enabled && hover == cell && previewSurface == surface)

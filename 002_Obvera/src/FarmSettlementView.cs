@@ -8,7 +8,6 @@
  * the shop catalog that supplies their prefabs is stored only there.
  */
 #nullable disable
-using Obvera.Contracts;
 using Obvera.Dedicated;
 using Newtonsoft.Json;
 using System;
@@ -327,7 +326,7 @@ public sealed class FarmSettlementView : MonoBehaviour
         {
             var w = targets[i];
             var obj = walkers[i].gameObject;
-            if (w.activity == FarmWalkerActivity.Hidden)
+            if (w.activity == FarmWalkerActivity.Inside)
             {
                 if (obj.activeSelf) obj.SetActive(false);
                 continue;
@@ -360,7 +359,7 @@ public sealed class FarmSettlementView : MonoBehaviour
         {
             var target = targets[i];
             // Hidden villagers keep their last pose and are not moved.
-            if (target.activity == FarmWalkerActivity.Hidden)
+            if (target.activity == FarmWalkerActivity.Inside)
                 continue;
             walkers[i].position = Vector3.Lerp(walkers[i].position, new Vector3(target.x, .07f, target.z), alpha);
             // The +90 degree yaw offset matches the one used when villagers are placed.

@@ -461,7 +461,7 @@ namespace Obvera
     [Serializable]
     public class QuestRoutePoint { public float x, z; }
 
-    [Serializable] internal class QuestCommand { public string type, questId, target; }
+    [Serializable] internal class QuestCommand { public string type, questId, target, station; }
 
     /// <summary>Client-side classification of a selectable object; Tint gives its selection colour by kind.</summary>
     public sealed class SelectableEntity : MonoBehaviour
@@ -473,10 +473,10 @@ namespace Obvera
         public bool InfiniteHealth, CanTalk, Merchant, CanTake;
         public float Radius = .85f;
         /// <summary>
-        /// Enemies and monsters get red, allies green, and every other kind gold.
+        /// Enemies and monsters get red, players (allies) green, and every other kind gold.
         /// </summary>
         public Color Tint => Kind == TargetKind.Enemy || Kind == TargetKind.Monster ? new Color(1, .25f, .16f)
-            : Kind == TargetKind.Ally ? new Color(.3f, 1, .4f) : new Color(1, .8f, .2f);
+            : Kind == TargetKind.Player ? new Color(.3f, 1, .4f) : new Color(1, .8f, .2f);
     }
 
     [Serializable]

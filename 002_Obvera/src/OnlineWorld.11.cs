@@ -469,9 +469,9 @@ namespace Obvera
         /// Sends a quest command naming the quest and target NPC; without a socket or local id
         /// nothing is sent.
         /// </summary>
-        public void QuestIntent(string type, string quest = null, string npc = null)
+        public void QuestIntent(string type, string quest = null, string npc = null, string station = null)
         {
-            if (LocalId != null && socket != null) socket.Send(JsonUtility.ToJson(new QuestCommand { type = type, questId = quest, target = npc }));
+            if (LocalId != null && socket != null) socket.Send(JsonUtility.ToJson(new QuestCommand { type = type, questId = quest, target = npc, station = station }));
         }
     }
 }

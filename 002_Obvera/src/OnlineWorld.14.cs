@@ -323,7 +323,7 @@ namespace Obvera
             return dialogue == null || id == "dialogue";
         }
 
-        bool PointerOverOtherWindow(string id)
+        bool PointerOverOtherWindow(string id = null)
         {
             Event e = Event.current;
             // Keyboard and other non-pointer events never disable a window's controls.

@@ -235,7 +235,7 @@ namespace Obvera
                 SelectTarget(entity);
                 // Loot whose id starts with "chest_" opens as an inventory chest. Other loot is
                 // picked up through a loot intent.
-                if (interact && entity.Kind == TargetKind.Loot) { if (entity.Id.StartsWith("chest_")) InventorySend("inv_open", entityId: entity.Id); else QuestIntent("loot", null, entity.Id); }
+                if (interact && entity.Kind == TargetKind.Loot) { if (entity.Id.StartsWith("chest_")) InventorySend("inv_open", target: entity.Id); else QuestIntent("loot", null, entity.Id); }
                 else if (interact && (entity.Kind == TargetKind.TrainingDummy || entity.Kind == TargetKind.Enemy || entity.Kind == TargetKind.Monster || entity.Kind == TargetKind.Player && entity.Id != LocalId)) AttackTraining(entity.Id);
                 return true;
             }

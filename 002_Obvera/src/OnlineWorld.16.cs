@@ -15,7 +15,6 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 using Obvera.Dedicated;
-using Obvera.Contracts;
 
 namespace Obvera
 {

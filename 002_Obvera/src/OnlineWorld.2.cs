@@ -64,7 +64,7 @@ namespace Obvera
                 {
                     // Walking the draw order in reverse tests the topmost card first, and the
                     // break ensures that only one overlapping card reacts to a click.
-                    foreach (var cardToDraw in cardsToDraw.Reverse())
+                    foreach (var cardToDraw in Enumerable.Reverse(cardsToDraw))
                     {
                         var card = HeroCarouselCard(area, cardToDraw.offset);
                         if (!card.Contains(cev.mousePosition)) continue;

@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Obvera.Contracts;
 using Obvera.Dedicated;
 using UnityEngine;
 using UnityEngine.SceneManagement;

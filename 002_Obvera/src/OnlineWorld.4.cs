@@ -511,7 +511,7 @@ namespace Obvera
             string confirmLabel, bool canConfirm,
             ref Vector2 scroll, out Rect cancelButton, out Rect confirmButton)
         {
-            var width = Mathf.Min(560f, w - 32f), innerWidth = width - 72f;
+            float width = Mathf.Min(560f, w - 32f), innerWidth = width - 72f;
             var title18 = ui.Text(15, true, TextAnchor.MiddleLeft);
             // A title wider than the bar leaves room for (width minus 151) moves onto the first
             // line of the question, and a generic title replaces it.

@@ -101,7 +101,7 @@ namespace Obvera {
             // guideOfferSlots reflects exactly the buttons drawn this frame.
             if (Event.current.type == EventType.Repaint) guideOfferSlots[offer.id] = slot;
             FarmRoadSurface surface = default;
-            bool road = FarmRoadGrid.TrySurface(offer.id, ref surface);
+            bool road = FarmRoadGrid.TrySurface(offer.id, out surface);
             Texture2D icon = road ? roadView.Icon(surface) : offer.IsField ? shopCatalog.fieldIcon : shopCatalog.houses.Find(house => house.id == offer.id)?.icon ?? shopCatalog.housingIcon;
             bool space = road ? roadView.HasSpace : offer.IsField ? fieldSpace : houseSpace;
             bool guided = GuideAllowsBuilding(offer.id);
@@ -130,7 +130,7 @@ namespace Obvera {
         void UpdateFarmPlacementZones() {
             if (placing == null) return;
             FarmRoadSurface surface = default;
-            if (FarmRoadGrid.TrySurface(placing.id, ref surface)) { roadView.Preview(true, null, surface); return; }
+            if (FarmRoadGrid.TrySurface(placing.id, out surface)) { roadView.Preview(true, null, surface); return; }
             farmAppearance.ShowPlacementPlots(ownedFarmPlots, farmBuildings, placing.IsField);
         }
         /// <summary>
@@ -166,11 +166,11 @@ namespace Obvera {
         FarmPlotOffer PositionFarmPreview(Ray ray) {
             if (!TryPickGround(ray, out Vector3 p)) { HideFarmPlacement(); return null; }
             FarmRoadSurface surface = default;
-            if (FarmRoadGrid.TrySurface(placing.id, ref surface)) {
+            if (FarmRoadGrid.TrySurface(placing.id, out surface)) {
                 FarmRoadCell cell = default;
                 // The first owned plot whose grid has an available cell at this point wins, and
                 // the cell coordinates become the placement position.
-                foreach (var plot in ownedFarmPlots) if (farmGrid.TryPick(plot, p.x, p.z, ref cell) && roadView.Available(cell.Id)) {
+                foreach (var plot in ownedFarmPlots) if (farmGrid.TryPick(plot, p.x, p.z, out cell) && roadView.Available(cell.Id)) {
                     placementX = cell.x; placementZ = cell.z;
                     roadView.Preview(true, cell.Id, surface);
                     return plot;
@@ -204,7 +204,7 @@ namespace Obvera {
         void HideFarmPlacement() {
             settlement.HidePreview(); farmAppearance.ClearPlacementHover();
             FarmRoadSurface surface = default;
-            bool road = FarmRoadGrid.TrySurface(placing.id, ref surface);
+            bool road = FarmRoadGrid.TrySurface(placing.id, out surface);
             roadView.Preview(road, null, surface);
         }
         /// <summary>
@@ -235,7 +235,7 @@ namespace Obvera {
             if (Event.current.type == EventType.Repaint) guideOfferSlots.Clear();
             if (selectedFarmBuilding != null && DrawFarmBuildingActions(w, h, ref tooltip)) return;
             if (seedBed != null) { DrawFarmSeeds(w, h, ref tooltip); return; }
-            if (farmMenu == FarmMenu.Root) {
+            if (farmMenu == FarmMenu.Closed) {
                 bool locked = string.IsNullOrEmpty(guidePlotId);
                 // The shop stays disabled while a guide plot is still to be bought.
                 if (FarmButton(w, h, 0, shopCatalog.shopIcon, locked ? "Магазин" : "Магазин\nСначала купи отмеченный участок", ref tooltip, locked)) farmMenu = FarmMenu.Shop;

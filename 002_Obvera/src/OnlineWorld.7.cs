@@ -94,7 +94,7 @@ namespace Obvera
         private void TargetPartyContext()
         {
             Event e=Event.current;
-            if(!GUI.enabled||ChatModalBlocked||ChatMenuOpen||!selectedTarget||selectedTarget.Kind!=EntityKind.Villager||selectedTarget.Id==LocalId||e.type!=EventType.MouseDown||e.button!=1||!TargetPanel.Contains(e.mousePosition))return;
+            if(!GUI.enabled||ChatModalBlocked||ChatMenuOpen||!selectedTarget||selectedTarget.Kind!=TargetKind.Player||selectedTarget.Id==LocalId||e.type!=EventType.MouseDown||e.button!=1||!TargetPanel.Contains(e.mousePosition))return;
             EndChatInput();
             chatMenuName=selectedTarget.DisplayName;
             chatMenuTargetOnly=true;
@@ -270,7 +270,7 @@ namespace Obvera
             aimingSkill=null;
             // Self skills target the local player, ally skills the selected villager or else the
             // local player, and all other skills the selected entity or null.
-            string target=s.target=="self"?LocalId:s.target=="ally"?(selectedTarget&&selectedTarget.Kind==EntityKind.Villager?selectedTarget.Id:LocalId):(selectedTarget?selectedTarget.Id:null);
+            string target=s.target=="self"?LocalId:s.target=="ally"?(selectedTarget&&selectedTarget.Kind==TargetKind.Player?selectedTarget.Id:LocalId):(selectedTarget?selectedTarget.Id:null);
             HeroSend(new HeroIntent{type="skill_cast",skillId=s.id,target=target});
         }
         private void UpdateHeroInput()

@@ -38,7 +38,7 @@ namespace Obvera
             // id matches LocalId green, everyone else cyan.
             if (MiniActive) foreach (MiniActorView a in mini.actors)
             {
-                Vector2 p = MiniPoint(map, new Vector3(a.x, 0, a.z));
+                Vector2 p = MiniPoint(map, new Vector3((float)a.x, 0, (float)a.z));
                 FantasyGui.Fill(new Rect(p.x - 2, p.y - 2, 4, 4),
                     a.kind == "wolf" ? Color.red : a.id == LocalId ? Color.green : Color.cyan);
             }

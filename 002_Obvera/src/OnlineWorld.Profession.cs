@@ -128,7 +128,7 @@ namespace Obvera
             FantasyGui.Fill(new Rect(0, 0, w, h), new Color(0, 0, 0, .50f));
             Rect panel = DraggableWindow("work-prompt", new Rect(w / 2 - 290, h / 2 - 185, 580, 370), 64, 66);
             Windows.Window(panel, "Лесопилка", Seal.Profession, false);
-            ui.Label(new Rect(panel.x + 45, panel.y + 86, panel.width - 90, 166), "Хотите начать работать?\n\nРубите деревья и приносите связки по " + work.bundleSize + " древесины. За каждую — " + work.bundleGold + " монеты.\nЛесопилка работает только днём.", 19, WowWindowKit.Cream, alignment: TextAnchor.MiddleCenter);
+            ui.Label(new Rect(panel.x + 45, panel.y + 86, panel.width - 90, 166), "Хотите начать работать?\n\nРубите деревья и приносите связки по " + work.bundleSize + " древесины. За каждую — " + work.bundleGold + " монеты.\nЛесопилка работает только днём.", 19, WowWindowKit.Cream, align: TextAnchor.MiddleCenter);
             // The start intent carries the offered station, and the prompt closes right away
             // without waiting for the reply.
             if (Windows.Button(new Rect(panel.x + 51, panel.y + 277, 228, 42), "Начать работу", false, true, 17)) { QuestIntent("profession_start", station: work.offerStation); CloseWorkPrompt(); }
@@ -184,7 +184,7 @@ namespace Obvera
                 // With nothing selected, the stored id is cleared and the page shows the
                 // empty-journal text.
                 selectedProfessionId = null;
-                ui.Label(new Rect(page.x + 38, page.center.y - 66, page.width - 76, 132), "Ты пока не освоил профессии. Начни работу на лесопилке днём, чтобы стать лесорубом.", 20, WowWindowKit.Ink, alignment: TextAnchor.MiddleCenter);
+                ui.Label(new Rect(page.x + 38, page.center.y - 66, page.width - 76, 132), "Ты пока не освоил профессии. Начни работу на лесопилке днём, чтобы стать лесорубом.", 20, WowWindowKit.Ink, align: TextAnchor.MiddleCenter);
             }
             if (Windows.Button(new Rect(panel.center.x - 105, panel.yMax - 58, 210, 37), "Закрыть", false, true, 17) || Windows.Close(panel, true)) SetProfessions(false);
             ConsumeModal();
@@ -194,10 +194,10 @@ namespace Obvera
         {
             float pad = page.x + 42, width = page.width - 84;
             Color ink = WowWindowKit.Ink;
-            ui.Label(new Rect(pad, page.y + 18, width, 62), profession.name, 25, ink, true, alignment: TextAnchor.MiddleCenter);
+            ui.Label(new Rect(pad, page.y + 18, width, 62), profession.name, 25, ink, true, align: TextAnchor.MiddleCenter);
             Windows.Image(new Rect(page.center.x - 100, page.y + 83, 200, 12), "Divider");
             string description = profession.id == "woodcutter" ? "Лесоруб заготавливает древесину. Днём руби деревья и приноси полные связки на лесопилку." : "Сдавай связки, чтобы получать оплату и развивать мастерство.";
-            ui.Label(new Rect(pad, page.y + 110, width, 70), description, 18, ink, alignment: TextAnchor.UpperLeft);
+            ui.Label(new Rect(pad, page.y + 110, width, 70), description, 18, ink, align: TextAnchor.UpperLeft);
             ui.Label(new Rect(pad, page.y + 192, width, 29), "Добыча за удар: " + profession.woodPerHit, 17, ink);
             // The bundle size part of the label is left out when the size is not positive.
             string bundle = profession.bundleSize > 0 ? " из " + profession.bundleSize + " ед." : "";
@@ -209,7 +209,7 @@ namespace Obvera
             bool max = profession.bundlesForNextLevel <= 0;
             Windows.Progress(new Rect(pad, page.y + 317, width, 18), max ? 1 : profession.bundles, max ? 1 : profession.bundlesForNextLevel);
             string remaining = max ? "Максимальный уровень" : "Связок до уровня " + (profession.level + 1) + ": " + Math.Max(0, profession.bundlesForNextLevel - profession.bundles);
-            ui.Label(new Rect(pad, page.y + 345, width, 63), "Сдано связок: " + profession.bundles + "\n" + remaining, 16, ink, alignment: TextAnchor.UpperLeft);
+            ui.Label(new Rect(pad, page.y + 345, width, 63), "Сдано связок: " + profession.bundles + "\n" + remaining, 16, ink, align: TextAnchor.UpperLeft);
         }
 
         /// <summary>

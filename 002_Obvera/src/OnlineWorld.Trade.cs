@@ -10,7 +10,6 @@
 using System.Linq;
 using UnityEngine;
 using Obvera.Dedicated;
-using static WowWindowKit.Seal;
 
 namespace Obvera
 {
@@ -23,7 +22,7 @@ namespace Obvera
             {
                 Rect invite = PlayerTradeInviteRect(w, h);
                 RegisterWindow("trade-invite", invite, 64, 0);
-                Windows.Window(invite, "Обмен с игроком", Trade);
+                Windows.Window(invite, "Обмен с игроком", WowWindowKit.Seal.Trade);
                 ui.Label(new Rect(invite.x + 28, invite.y + 72, 564, TopMenuButtonHeight), playerTrade.outgoing ? "Приглашение на торг: " + playerTrade.partnerName : playerTrade.partnerName + " предлагает обмен", 21, Cream, true);
                 // The countdown rounds up and stops at zero, so 4.2 seconds left shows 5.
                 ui.Label(new Rect(invite.x + 28, invite.y + 114, 564, 26), "Ожидание ответа · " + Mathf.Max(0, Mathf.CeilToInt(tradeInviteExpires - Time.unscaledTime)) + " с", 15, WowWindowKit.Secondary);
@@ -39,7 +38,7 @@ namespace Obvera
             Rect rect = PlayerTradeRect(w, h);
             RegisterWindow("player-trade", rect, 64, 66);
             FantasyGui.Fill(new Rect(0, 0, w, h), new Color(0, 0, 0, .35f));
-            Windows.Window(rect, "Обмен с игроком " + playerTrade.partnerName, Trade);
+            Windows.Window(rect, "Обмен с игроком " + playerTrade.partnerName, WowWindowKit.Seal.Trade);
             // Editing is also blocked while the quantity dialog is open.
             var ev = Event.current; bool editable = PlayerTradeEditable && tradeQuantityId == null;
             Rect inv = new Rect(rect.x + 60, rect.y + 140, 380, 284);
@@ -96,7 +95,7 @@ namespace Obvera
             // server's message, then a hint for the phase.
             string message = playerTradeError; if (string.IsNullOrEmpty(message)) message = playerTrade.message; if (string.IsNullOrEmpty(message)) message = playerTrade.phase == "ready" ? "Проверь вещи и сумму, затем подтверди обмен." : "Любое изменение предложения снимает готовность обоих игроков.";
             // A message starting with "Нет места" is shown in orange.
-            ui.Label(new Rect(rect.x + 60, rect.y + 589, rect.width - 120, 35), message, 18, message.StartsWith("Нет места") ? new Color(1, .56f, .32f) : Cream, alignment: TextAnchor.MiddleCenter);
+            ui.Label(new Rect(rect.x + 60, rect.y + 589, rect.width - 120, 35), message, 18, message.StartsWith("Нет места") ? new Color(1, .56f, .32f) : Cream, align: TextAnchor.MiddleCenter);
             // Cancel, edit and the primary button need no pending request, no open quantity dialog
             // and no save in progress.
             bool idle = !playerTradePending && tradeQuantityId == null && playerTrade.phase != "saving";
@@ -138,11 +137,11 @@ namespace Obvera
             {
                 Rect rect = new Rect(area.x + (index % 5) * ((area.width - 20) / 5 + 5), area.y + (index / 5) * ((area.height - 15) / 4 + 5), (area.width - 20) / 5, (area.height - 15) / 4);
                 // Offer grids fill in array order, while the backpack places each item at the slot
-                // equal to its key. Slots with no matching key stay empty.
-                var item = offered ? (index < items.Length ? items[index] : null) : items.FirstOrDefault(i => i.item.key == index);
+                // equal to its slot. Slots with no matching item stay empty.
+                var item = offered ? (index < items.Length ? items[index] : null) : items.FirstOrDefault(i => i.slot == index);
                 bool isHover = rect.Contains(Event.current.mousePosition);
-                // A backpack cell is marked when an offered stack shares its item reference.
-                long traded = item != null && !offered ? (playerTrade.mine.FirstOrDefault(i => i.item.reference == item.item.reference)?.count ?? 0) : 0;
+                // A backpack cell is marked when an offered stack shares its instance id.
+                long traded = item != null && !offered ? (playerTrade.mine.FirstOrDefault(i => i.instanceId == item.instanceId)?.count ?? 0) : 0;
                 DrawItemCell(rect, item, traded > 0, Windows);
                 if (item != null)
                 {
@@ -175,7 +174,7 @@ namespace Obvera
             if (item == null || !PlayerTradeEditable) { tradeQuantityId = null; return; }
             // The dialog is centered in UI-scaled screen space.
             Rect panel = DraggableWindow("trade-quantity", new Rect(Screen.width / UiScale / 2 - 230, Screen.height / UiScale / 2 - 125, 460, 250), 64, 0), rect = panel;
-            Windows.Window(rect, "Количество", Trade);
+            Windows.Window(rect, "Количество", WowWindowKit.Seal.Trade);
             ui.Label(new Rect(rect.x + 18, rect.y + 72, 424, 46), item.item.name + " · доступно " + TradeNumber(item.count), 19, Cream, true);
             playerTradeQuantity = Windows.Field(new Rect(rect.x + 18, rect.y + 124, 424, 36), playerTradeQuantity, "playerTradeQuantity");
             if (Windows.Button(new Rect(rect.x + 18, rect.y + 178, 204, TopMenuButtonHeight), "Добавить", false, true, 17))

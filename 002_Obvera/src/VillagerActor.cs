@@ -68,7 +68,7 @@ public class VillagerActor : MonoBehaviour {
     public void Initialize(OnlineWorld owner, GameObject model, string name, bool local) {
         world = owner; PlayerName = name; IsLocal = local;
         BindModel(model);
-        if (local) { GameObject ring = OnlineWorld.MakeRing("Selected", 0.72f, new Color(0.5f, 0.95f, 0.26f)); ring.transform.SetParent(transform, false); gameObject.AddComponent<PersonalLight>(); }
+        if (local) { var ring = OnlineWorld.MakeRing("Selected", 0.72f, new Color(0.5f, 0.95f, 0.26f)); ring.transform.SetParent(transform, false); gameObject.AddComponent<PersonalLight>(); }
     }
     public void SetSkin(CharacterSkin skin) {
         activeSkin = skin;

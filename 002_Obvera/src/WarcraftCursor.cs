@@ -223,9 +223,9 @@ namespace Obvera
             // capped at the reel's last frame.
             bool animating = age >= 0f && age < 8 / 15f;
             var kind = animating ? clickKind : aimed;
-            // True for every kind except None, not only for Attack. Outside a click, such kinds
+            // True for every kind except Normal, not only for Attack. Outside a click, such kinds
             // hold their reel's last frame and use the (1, 1) hotspot.
-            bool attacking = kind != WorldCursorKind.None;
+            bool attacking = kind != WorldCursorKind.Normal;
             // Each cursor kind plays its own reel; anything unrecognized falls back on the
             // plain reel, or the idle reel when no click is playing.
             Texture2D[] set;

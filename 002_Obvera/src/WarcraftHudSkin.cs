@@ -45,7 +45,7 @@ namespace Obvera
         /// <summary>
         /// Draws a black copy one unit down and right as a shadow, then the coloured text over it.
         /// </summary>
-        public void Text(Rect r, string text, int size, Color color, TextAnchor alignment = TextAnchor.MiddleCenter) { if (Event.current.type != EventType.Repaint || string.IsNullOrEmpty(text)) return; textStyle.font = font; textStyle.fontSize = size; textStyle.alignment = alignment; textStyle.normal.textColor = Color.black; GUI.Label(new Rect(r.x + 1, r.y + 1, r.width, r.height), text, textStyle); textStyle.normal.textColor = color; GUI.Label(r, text, textStyle); }
+        public void Text(Rect r, string text, int size, Color color, TextAnchor align = TextAnchor.MiddleCenter) { if (Event.current.type != EventType.Repaint || string.IsNullOrEmpty(text)) return; textStyle.font = font; textStyle.fontSize = size; textStyle.alignment = align; textStyle.normal.textColor = Color.black; GUI.Label(new Rect(r.x + 1, r.y + 1, r.width, r.height), text, textStyle); textStyle.normal.textColor = color; GUI.Label(r, text, textStyle); }
         /// <summary>
         /// Missing textures are cached as null too, so a bad name is looked up once and then draws
         /// nothing.

@@ -35,5 +35,5 @@ namespace Obvera.Dedicated
         public float x, z, yaw;
         public FarmWalkerActivity activity;
     }
-    public enum FarmWalkerActivity { Walking, Idle, Inside }
+    public enum FarmWalkerActivity { Walking, Idle, Inside, Work }
 }

@@ -84,9 +84,9 @@ internal static class Program
         var payload = Path.Combine(temp, "Setup.exe");
         try
         {
-            await using (var source = PayloadAssembly.GetManifestResourceStream("VelopackSetup.exe")
+            using (var source = PayloadAssembly.GetManifestResourceStream("VelopackSetup.exe")
                 ?? throw new IOException("Файл установки отсутствует. Скачай установщик заново."))
-            await using (var output = File.Create(payload)) await source.CopyToAsync(output);
+            using (var output = File.Create(payload)) await source.CopyToAsync(output);
 
             var installer = new ProcessStartInfo(payload) { UseShellExecute = false };
             installer.ArgumentList.Add("--silent");

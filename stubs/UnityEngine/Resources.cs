@@ -1,0 +1,199 @@
+// Stand-in for the engine API: Resources (placeholders in Obvera_Data/Resources), AssetBundle and JsonUtility.
+// A Resources file gives a blank object of the asked type; a GameObject placeholder lists its component types,
+// one per line; a TextAsset gives the file's text; a missing file gives null.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+
+namespace UnityEngine {
+
+public static class Resources {
+    static readonly Dictionary<(string, Type), Object> s_cache = new Dictionary<(string, Type), Object>();
+    internal static string Folder => Application.dataPath + "/Resources";
+    static IEnumerable<string> FilesNamed(string path) {
+        path = path.Replace('\\', '/').Trim('/');
+        var full = Path.Combine(Folder, path);
+        var dir = Path.GetDirectoryName(full); var stem = Path.GetFileName(full);
+        if (!Directory.Exists(dir)) return Enumerable.Empty<string>();
+        return Directory.GetFiles(dir).Where(f => !f.EndsWith(".meta") && (Path.GetFileNameWithoutExtension(f) == stem || Path.GetFileName(f) == stem)).OrderBy(f => f, StringComparer.Ordinal);
+    }
+    public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
+    public static Object Load(string path) => Load(path, typeof(Object));
+    public static Object Load(string path, Type systemTypeInstance) {
+        var file = FilesNamed(path).FirstOrDefault();
+        return file == null ? null : FromFile(file, systemTypeInstance);
+    }
+    public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
+    public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
+    public static Object[] LoadAll(string path, Type type) {
+        var dir = Path.Combine(Folder, path.Replace('\\', '/').Trim('/'));
+        var files = Directory.Exists(dir) ? Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith(".meta")).OrderBy(f => f, StringComparer.Ordinal).ToList() : new List<string>();
+        files.AddRange(FilesNamed(path));
+        return files.Distinct().Select(f => FromFile(f, type)).Where(o => o != null).ToArray();
+    }
+    public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
+    public static ResourceRequest LoadAsync(string path, Type type) => AsyncOperation.Done(new ResourceRequest { m_asset = Load(path, type) });
+
+    static Type ByExtension(string file) {
+        switch (Path.GetExtension(file).ToLowerInvariant()) {
+            case ".prefab": return typeof(GameObject);
+            case ".mat": return typeof(Material);
+            case ".shader": return typeof(Shader);
+            case ".png": case ".jpg": case ".tga": case ".psd": return typeof(Texture2D);
+            case ".wav": case ".ogg": case ".mp3": return typeof(AudioClip);
+            case ".anim": return typeof(AnimationClip);
+            case ".ttf": case ".otf": return typeof(Font);
+            default: return typeof(TextAsset);
+        }
+    }
+    static Object FromFile(string file, Type type) {
+        if (type == typeof(Object) || type.IsAbstract && !typeof(ScriptableObject).IsAssignableFrom(type)) { var e = ByExtension(file); if (!type.IsAssignableFrom(e)) return null; type = e; }
+        if (typeof(Component).IsAssignableFrom(type)) { var go = (GameObject)FromFile(file, typeof(GameObject)); return go != null ? go.GetComponent(type) : null; }
+        var key = (Path.GetFullPath(file), type);
+        if (s_cache.TryGetValue(key, out var cached) && !Object.IsNull(cached)) return cached;
+        var name = Path.GetFileNameWithoutExtension(file);
+        Object o;
+        if (type == typeof(TextAsset)) o = new TextAsset(File.ReadAllBytes(file));
+        else if (type == typeof(GameObject)) o = Prefab(name, File.ReadAllLines(file));
+        else if (type == typeof(Texture2D) || type == typeof(Texture)) { var t = new Texture2D(4, 4); t.LoadImage(File.ReadAllBytes(file)); o = t; }
+        else if (type == typeof(Sprite)) { var t = new Texture2D(4, 4) { name = name }; t.LoadImage(File.ReadAllBytes(file)); o = Sprite.Create(t, new Rect(0, 0, t.width, t.height), new Vector2(0.5f, 0.5f)); }
+        else if (type == typeof(Material)) o = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+        else if (type == typeof(Shader)) o = Shader.Find(name);
+        else if (type == typeof(AudioClip)) o = AudioClip.Create(name, 44100, 1, 44100, false);
+        else if (typeof(ScriptableObject).IsAssignableFrom(type)) o = ScriptableObject.CreateInstance(type);
+        else o = (Object)Activator.CreateInstance(type, true);
+        o.name = name;
+        return s_cache[key] = o;
+    }
+    // A prefab asset: not in any scene, so its components stay asleep until it is instantiated.
+    static GameObject Prefab(string name, string[] lines) {
+        var go = GameObject.Asset(name);
+        foreach (var l in lines.Select(x => x.Trim()).Where(x => x.Length > 0 && !x.StartsWith("#"))) {
+            var t = FindType(l);
+            if (t == null || !typeof(Component).IsAssignableFrom(t)) { Debug.LogWarning($"Resources: '{name}' names an unknown component '{l}'"); continue; }
+            go.AddComponent(t);
+        }
+        return go;
+    }
+    internal static Type FindType(string name) {
+        foreach (var a in AppDomain.CurrentDomain.GetAssemblies()) { var t = a.GetType(name, false); if (t != null) return t; }
+        foreach (var a in AppDomain.CurrentDomain.GetAssemblies()) {
+            Type[] ts; try { ts = a.GetTypes(); } catch (ReflectionTypeLoadException e) { ts = e.Types.Where(x => x != null).ToArray(); }
+            var t = ts.FirstOrDefault(x => x.Name == name && typeof(Object).IsAssignableFrom(x)); if (t != null) return t;
+        }
+        return null;
+    }
+}
+
+public class ResourceRequest : AsyncOperation { internal Object m_asset; public Object asset => m_asset; }
+public class AssetBundleCreateRequest : AsyncOperation { internal AssetBundle m_bundle; public AssetBundle assetBundle => m_bundle; }
+public class AssetBundleRequest : ResourceRequest { public Object[] allAssets => m_asset != null ? new[] { m_asset } : new Object[0]; }
+
+/// <summary>A bundle file that exists opens as a bundle with no assets; a missing file gives null.</summary>
+public class AssetBundle : Object {
+    static readonly List<AssetBundle> s_loaded = new List<AssetBundle>();
+    string m_path;
+    public static AssetBundle LoadFromFile(string path) {
+        if (!File.Exists(path)) { Debug.LogError("Unable to open archive file: " + path); return null; }
+        var b = new AssetBundle { m_path = path, name = Path.GetFileName(path) }; s_loaded.Add(b); return b;
+    }
+    public static AssetBundleCreateRequest LoadFromFileAsync(string path) => AsyncOperation.Done(new AssetBundleCreateRequest { m_bundle = LoadFromFile(path) });
+    public bool Contains(string name) => false;
+    public T LoadAsset<T>(string name) where T : Object => null;
+    public Object LoadAsset(string name, Type type) => null;
+    public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => AsyncOperation.Done(new AssetBundleRequest());
+    public AssetBundleRequest LoadAssetAsync(string name, Type type) => AsyncOperation.Done(new AssetBundleRequest());
+    public void Unload(bool unloadAllLoadedObjects) { s_loaded.Remove(this); m_destroyed = true; }
+}
+
+/// <summary>The engine's JSON rules handed to Newtonsoft.Json: public and [SerializeField] fields (not [NonSerialized],
+/// not readonly) of serializable types; no properties, dictionaries, interfaces or delegates; null strings, lists and
+/// nested objects are written as empty values.</summary>
+public static class JsonUtility {
+    sealed class EngineRules : DefaultContractResolver {
+        protected override List<MemberInfo> GetSerializableMembers(Type type) {
+            var list = new List<MemberInfo>();
+            var stack = new List<Type>();
+            for (var t = type; t != null && t != typeof(object) && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(Object) && t != typeof(ValueType); t = t.BaseType) stack.Insert(0, t);
+            foreach (var t in stack)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), true)) && Serializable(f.FieldType, 0)) list.Add(f);
+            return list;
+        }
+        protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization ms) {
+            var p = base.CreateProperty(member, ms);
+            p.Readable = p.Writable = true;
+            var ft = ((FieldInfo)member).FieldType;
+            if (ft == typeof(string) || ft.IsArray || IsList(ft) || ft.IsClass && !typeof(Object).IsAssignableFrom(ft)) p.ValueProvider = new NotNull(p.ValueProvider, ft);
+            return p;
+        }
+        protected override JsonContract CreateContract(Type objectType) {
+            var c = base.CreateContract(objectType);
+            if (c is JsonObjectContract oc && oc.DefaultCreator == null && !objectType.IsAbstract) oc.DefaultCreator = () => System.Runtime.Serialization.FormatterServices.GetUninitializedObject(objectType);
+            return c;
+        }
+    }
+    sealed class NotNull : IValueProvider {
+        readonly IValueProvider inner; readonly Type type;
+        public NotNull(IValueProvider inner, Type type) { this.inner = inner; this.type = type; }
+        public void SetValue(object target, object value) => inner.SetValue(target, value);
+        public object GetValue(object target) {
+            var v = inner.GetValue(target);
+            if (v != null) return v;
+            if (type == typeof(string)) return "";
+            if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
+            try { return Activator.CreateInstance(type, true); } catch (MissingMethodException) { return null; }
+        }
+    }
+    static bool IsList(Type t) => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>);
+    static bool Serializable(Type t, int depth) {
+        if (depth > 1) return false;
+        if (t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal)) return true;
+        if (typeof(Object).IsAssignableFrom(t)) return false;
+        if (t.IsArray) return t.GetArrayRank() == 1 && Serializable(t.GetElementType(), depth + 1);
+        if (IsList(t)) return Serializable(t.GetGenericArguments()[0], depth + 1);
+        if (t.IsGenericType || t.IsInterface || t.IsAbstract || typeof(Delegate).IsAssignableFrom(t) || t == typeof(object)) return false;
+        if (t.Namespace == "UnityEngine" && t.IsValueType) return true;
+        return t.IsDefined(typeof(SerializableAttribute), false);
+    }
+    static readonly JsonSerializerSettings s_settings = new JsonSerializerSettings {
+        ContractResolver = new EngineRules(), ObjectCreationHandling = ObjectCreationHandling.Replace,
+        ReferenceLoopHandling = ReferenceLoopHandling.Ignore, Culture = System.Globalization.CultureInfo.InvariantCulture,
+        FloatFormatHandling = FloatFormatHandling.DefaultValue, MissingMemberHandling = MissingMemberHandling.Ignore,
+    };
+    static readonly JsonSerializerSettings s_pretty = new JsonSerializerSettings {
+        ContractResolver = s_settings.ContractResolver, ObjectCreationHandling = ObjectCreationHandling.Replace,
+        ReferenceLoopHandling = ReferenceLoopHandling.Ignore, Culture = s_settings.Culture, FloatFormatHandling = FloatFormatHandling.DefaultValue,
+        Formatting = Formatting.Indented,
+    };
+    static void CheckTop(Type t) {
+        if (t.IsPrimitive || t == typeof(string) || t.IsArray || t.IsEnum || typeof(System.Collections.IEnumerable).IsAssignableFrom(t) && !typeof(Object).IsAssignableFrom(t) && t != typeof(string))
+            throw new ArgumentException("JSON must represent an object type.");
+    }
+    public static string ToJson(object obj) => ToJson(obj, false);
+    public static string ToJson(object obj, bool prettyPrint) {
+        if (obj == null) return "";
+        var t = obj.GetType();
+        if (t.IsPrimitive || t == typeof(string) || t.IsArray || t.IsEnum || obj is System.Collections.IEnumerable) return "{}";
+        return JsonConvert.SerializeObject(obj, prettyPrint ? s_pretty : s_settings);
+    }
+    public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
+    public static object FromJson(string json, Type type) {
+        if (string.IsNullOrEmpty(json)) return null;
+        if (typeof(Object).IsAssignableFrom(type)) throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + ".'");
+        CheckTop(type);
+        try { return JsonConvert.DeserializeObject(json, type, s_settings); }
+        catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
+    }
+    public static void FromJsonOverwrite(string json, object objectToOverwrite) {
+        if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
+        if (string.IsNullOrEmpty(json)) return;
+        try { JsonConvert.PopulateObject(json, objectToOverwrite, s_settings); }
+        catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
+    }
+}
+}

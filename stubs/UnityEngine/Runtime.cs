@@ -1,0 +1,213 @@
+// Stand-in for the engine API: Time (real clock), Debug (to standard error), Application (paths beside Obvera.exe,
+// version from the build), PlayerPrefs (kept in a file), Screen, SystemInfo, Cursor and the player-wide settings.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Newtonsoft.Json;
+
+namespace UnityEngine {
+
+public static class Time {
+    static readonly Stopwatch s_clock = Stopwatch.StartNew();
+    static double s_lastFrame = -1;
+    public static float timeScale { get; set; } = 1f;
+    public static float time { get; private set; }
+    public static float unscaledTime { get; private set; }
+    public static float deltaTime { get; private set; }
+    public static float unscaledDeltaTime { get; private set; }
+    public static float smoothDeltaTime { get; private set; }
+    public static float fixedDeltaTime { get; set; } = 0.02f;
+    public static float maximumDeltaTime { get; set; } = 0.3333333f;
+    public static int frameCount { get; private set; }
+    public static int captureFramerate { get; set; }
+    public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
+    public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
+    public static double timeAsDouble => time;
+    static float s_levelLoad;
+    internal static void LevelLoaded() => s_levelLoad = time;
+    internal static void BeginFrame() {
+        var now = s_clock.Elapsed.TotalSeconds;
+        var dt = s_lastFrame < 0 ? fixedDeltaTime : (float)(now - s_lastFrame);
+        s_lastFrame = now;
+        if (captureFramerate > 0) dt = 1f / captureFramerate;
+        unscaledDeltaTime = dt;
+        unscaledTime += dt;
+        deltaTime = Math.Min(dt, maximumDeltaTime) * timeScale;
+        time += deltaTime;
+        smoothDeltaTime = frameCount == 0 ? deltaTime : smoothDeltaTime + (deltaTime - smoothDeltaTime) * 0.2f;
+        frameCount++;
+    }
+}
+
+public enum LogType { Error, Assert, Warning, Log, Exception }
+
+public static class Debug {
+    static void Write(LogType type, string text) {
+        var line = type == LogType.Log ? text : type + ": " + text;
+        try { Console.Error.WriteLine(line); } catch (IOException) { }
+        Application.RaiseLog(text, type == LogType.Exception || type == LogType.Error ? new StackTrace(2, false).ToString() : "", type);
+    }
+    static string S(object m) => m == null ? "Null" : m is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : m.ToString();
+    public static void Log(object message) => Write(LogType.Log, S(message));
+    public static void Log(object message, Object context) => Write(LogType.Log, S(message));
+    public static void LogWarning(object message) => Write(LogType.Warning, S(message));
+    public static void LogWarning(object message, Object context) => Write(LogType.Warning, S(message));
+    public static void LogError(object message) => Write(LogType.Error, S(message));
+    public static void LogError(object message, Object context) => Write(LogType.Error, S(message));
+    public static void LogException(Exception exception) => Write(LogType.Exception, exception.ToString());
+    public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception.ToString());
+    public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
+    public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, S(message)); }
+    public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f, bool depthTest = true) { }
+    public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f, bool depthTest = true) { }
+}
+
+
+public static class Application {
+    static string s_root;
+    /// <summary>The player's folder: where Obvera.exe is (the entry assembly), else the app domain's base folder.</summary>
+    internal static string Root {
+        get {
+            if (s_root != null) return s_root;
+            var entry = Assembly.GetEntryAssembly();
+            var dir = entry != null && !string.IsNullOrEmpty(entry.Location) ? Path.GetDirectoryName(entry.Location) : AppDomain.CurrentDomain.BaseDirectory;
+            return s_root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar);
+        }
+    }
+    static string ExeName { get { var e = Assembly.GetEntryAssembly(); return e != null && !string.IsNullOrEmpty(e.Location) ? Path.GetFileNameWithoutExtension(e.Location) : "Obvera"; } }
+    public static string dataPath => Path.Combine(Root, ExeName + "_Data").Replace('\\', '/');
+    public static string streamingAssetsPath => dataPath + "/StreamingAssets";
+    public static string persistentDataPath { get { var p = dataPath + "/Persistent"; Directory.CreateDirectory(p); return p; } }
+    public static string version {
+        get {
+            var a = Assembly.GetEntryAssembly() ?? Assembly.GetCallingAssembly();
+            var info = a.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+            if (!string.IsNullOrEmpty(info)) { var plus = info.IndexOf('+'); return plus >= 0 ? info.Substring(0, plus) : info; }
+            var v = a.GetName().Version; return v == null ? "1.0.0" : $"{v.Major}.{v.Minor}.{v.Build}";
+        }
+    }
+    public static bool isPlaying => true;
+    public static bool isFocused { get; internal set; } = true;
+    public static bool runInBackground { get; set; }
+    public static int targetFrameRate { get; set; } = -1;
+    public static event Action quitting;
+    public static event Func<bool> wantsToQuit;
+    public delegate void LogCallback(string condition, string stackTrace, LogType type);
+    public static event LogCallback logMessageReceived;
+    public static event LogCallback logMessageReceivedThreaded;
+    internal static void RaiseLog(string c, string s, LogType t) { logMessageReceived?.Invoke(c, s, t); logMessageReceivedThreaded?.Invoke(c, s, t); }
+    internal static void RaiseQuitting() => quitting?.Invoke();
+    public static void Quit() => Quit(0);
+    public static void Quit(int exitCode) {
+        if (wantsToQuit != null && wantsToQuit.GetInvocationList().Cast<Func<bool>>().Any(f => !f())) return;
+        Environment.ExitCode = exitCode;
+        EngineLoop.QuitRequested = true;
+    }
+    public static void OpenURL(string url) { Debug.Log("OpenURL: " + url); }
+}
+
+public static class PlayerPrefs {
+    static Dictionary<string, object> s_values;
+    static string FilePath => Path.Combine(Application.persistentDataPath, "PlayerPrefs.json");
+    static Dictionary<string, object> Values {
+        get {
+            if (s_values != null) return s_values;
+            s_values = new Dictionary<string, object>();
+            try {
+                if (File.Exists(FilePath))
+                    foreach (var kv in JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(FilePath)) ?? new Dictionary<string, object>())
+                        s_values[kv.Key] = kv.Value is long l ? (object)(int)l : kv.Value is double d ? (object)(float)d : kv.Value;
+            } catch (Exception e) { Debug.LogWarning("PlayerPrefs: " + e.Message); }
+            return s_values;
+        }
+    }
+    static bool s_dirty;
+    static void Set(string key, object v) { Values[key] = v; s_dirty = true; Save(); }
+    public static void SetInt(string key, int value) => Set(key, value);
+    public static void SetFloat(string key, float value) => Set(key, value);
+    public static void SetString(string key, string value) => Set(key, value ?? "");
+    public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
+    public static float GetFloat(string key, float defaultValue = 0f) => Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
+    public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
+    public static void Save() {
+        if (!s_dirty || s_values == null) return;
+        var tmp = FilePath + ".tmp";
+        File.WriteAllText(tmp, JsonConvert.SerializeObject(s_values, Formatting.Indented));
+        if (File.Exists(FilePath)) File.Delete(FilePath);
+        File.Move(tmp, FilePath);
+        s_dirty = false;
+    }
+}
+
+public struct Resolution {
+    public int width { get; set; }
+    public int height { get; set; }
+    public int refreshRate { get; set; }
+    public override string ToString() => $"{width} x {height} @ {refreshRate}Hz";
+}
+public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
+
+public static class Screen {
+    public static int width { get; internal set; } = 1920;
+    public static int height { get; internal set; } = 1080;
+    public static bool fullScreen { get; set; }
+    public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
+    public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
+    public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
+    public static Resolution[] resolutions => new[] { currentResolution };
+    public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
+    public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; fullScreen = mode != FullScreenMode.Windowed; }
+    /// <summary>Sets the screen size the headless player reports (the player program sets it at start).</summary>
+    public static void SetSize(int w, int h) { width = w; height = h; }
+}
+
+public enum CursorLockMode { None, Locked, Confined }
+public enum CursorMode { Auto, ForceSoftware }
+public static class Cursor {
+    public static bool visible { get; set; } = true;
+    public static CursorLockMode lockState { get; set; }
+    public static Texture2D current { get; private set; }
+    public static Vector2 hotspot { get; private set; }
+    public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { current = texture; Cursor.hotspot = hotspot; }
+}
+
+public static class SystemInfo {
+    public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType => UnityEngine.Rendering.GraphicsDeviceType.Null;
+}
+
+public static class QualitySettings {
+    static int s_level;
+    public static string[] names => new[] { "Low", "Medium", "High" };
+    public static ColorSpace activeColorSpace => ColorSpace.Linear;
+    public static int antiAliasing { get; set; }
+    public static float shadowDistance { get; set; } = 150f;
+    public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
+    public static ShadowResolution shadowResolution { get; set; } = ShadowResolution.Medium;
+    public static UnityEngine.Rendering.RenderPipelineAsset renderPipeline { get; set; }
+}
+public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+public enum ShadowQuality { Disable, HardOnly, All }
+public enum ShadowResolution { Low, Medium, High, VeryHigh }
+
+public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
+public static class RenderSettings {
+    public static bool fog { get; set; }
+    public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
+    public static Color fogColor { get; set; } = Color.gray;
+    public static float fogDensity { get; set; } = 0.01f;
+    public static Color ambientLight { get; set; } = Color.gray;
+    public static Color ambientSkyColor { get => ambientLight; set => ambientLight = value; }
+    public static Color ambientEquatorColor { get; set; } = Color.gray;
+    public static Color ambientGroundColor { get; set; } = Color.gray;
+    public static UnityEngine.Rendering.AmbientMode ambientMode { get; set; }
+    public static Material skybox { get; set; }
+    public static Light sun { get; set; }
+    public static UnityEngine.Rendering.SphericalHarmonicsL2 ambientProbe { get; set; }
+    public static float reflectionIntensity { get; set; } = 1f;
+}
+}
