@@ -1,10 +1,10 @@
 /*
  * The window kit every client window draws with, built around one FantasyGui and called from
  * OnGUI. It adds no look of its own: windows, panels, buttons, tabs, fields and bars are
- * FantasyGui's, rows and the close box are WarcraftWidgets', slots and named images come from a
- * WarcraftHudSkin, and a missing parchment falls back to QuestBookSkin's generated paper. Other
- * art loaded by name stays optional and draws nothing when missing. Captions are labels over an
- * invisible GUI.Button, so clicks and drawing follow the same rects.
+ * FantasyGui's, rows and the close box are WarcraftWidgets', slots come from a WarcraftHudSkin,
+ * named images from UI/WowWindows, and a missing parchment falls back to QuestBookSkin's generated
+ * paper. Other art loaded by name stays optional and draws nothing when missing. Captions are
+ * labels over an invisible GUI.Button, so clicks and drawing follow the same rects.
  */
 using Obvera;
 using UnityEngine;
@@ -21,6 +21,7 @@ public sealed class WowWindowKit
     static readonly int SliderHint = "WowWindowKitSlider".GetHashCode();
     readonly FantasyGui ui;
     readonly WarcraftHudSkin hud = new WarcraftHudSkin();
+    readonly System.Collections.Generic.Dictionary<string, Texture2D> textures = new System.Collections.Generic.Dictionary<string, Texture2D>();
     public WowWindowKit(FantasyGui ui) { this.ui = ui; }
 
     /// <summary>
@@ -52,11 +53,16 @@ public sealed class WowWindowKit
     public void Panel(Rect r, bool highlight = false) => ui.Frame(r, new Color(.07f, .085f, .11f, .97f), highlight ? FantasyGui.LightGold : FantasyGui.Gold);
     public void Slot(Rect r, bool selected = false) { if (selected) ui.Frame(r, new Color(.11f, .17f, .22f), FantasyGui.LightGold); else hud.ActionFrame(r, ui); }
     public void Progress(Rect r, int value, int max) => ui.Bar(r, value, max, FantasyGui.Gold, "");
+    /// <summary>
+    /// The kit's art is under UI/WowWindows, where the farm also takes its "Close" icon; a missing
+    /// texture is cached as null, as WarcraftHudSkin does.
+    /// </summary>
     public void Image(Rect r, string textureName)
     {
         if (Event.current.type != EventType.Repaint) return;
-        if (textureName == "Parchment" && !hud.Texture(textureName)) GUI.DrawTexture(r, QuestBookSkin.Paper());
-        else hud.Image(r, textureName);
+        if (!textures.TryGetValue(textureName, out var texture)) textures.Add(textureName, texture = Resources.Load<Texture2D>("UI/WowWindows/" + textureName));
+        if (texture) GUI.DrawTexture(r, texture);
+        else if (textureName == "Parchment") GUI.DrawTexture(r, QuestBookSkin.Paper());
     }
     public bool Row(Rect r, bool selected)
     {
