@@ -65,7 +65,7 @@ namespace Obvera.Tests
             window.closeEnabled = enabled;
             Assert.True(OnScreen("label", "Обмен"));
             Run("click \"×\"");
-            Assert.Equal(!enabled, !window.open);
+            Assert.Equal(enabled, !window.open);
             Assert.Equal(!enabled, OnScreen("label", "Обмен"));
         }
 
