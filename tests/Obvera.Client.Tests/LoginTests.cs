@@ -11,6 +11,7 @@ namespace Obvera.Client.Tests
             var screen = run.Login();
             Assert.Contains("label \"Hero\"", screen);
             Assert.DoesNotContain("Войти в мир", screen);
+            Assert.Matches("label \"\\d+ мс\"", screen);
             run.Type("click 900 500");
             run.WaitForLog("\"type\":\"move_target\"");
             run.Type("key x");

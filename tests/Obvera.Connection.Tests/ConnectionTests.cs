@@ -110,7 +110,7 @@ namespace Obvera.Tests
             public LoopbackServer(string kind)
             {
                 listener.Start();
-                Url = new Uri("ws://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/ws");
+                Url = new Uri("ws://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/ws");
                 if (kind == "closed") listener.Stop();
                 else _ = AcceptAsync(kind);
             }
