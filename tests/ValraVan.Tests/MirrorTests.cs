@@ -1,7 +1,7 @@
 /*
  * MirrorSource through an HttpClient against release feeds served on loopback: with one mirror
  * the feed is read and a package downloads; with the two built-in mirrors (their hosts routed to
- * loopback) a failing mirror moves to the other once, a prioritised region keeps the preferred
+ * loopback) a failing or stalled mirror moves to the other once, a prioritised region keeps the preferred
  * mirror, and the mirror used is remembered.
  */
 using System;
@@ -22,14 +22,15 @@ public sealed class MirrorTests : IDisposable
 {
     /// <summary>
     /// One mirror on loopback: it serves its files by name, counts the requests for each and
-    /// answers 500 for packages while FailPackages is set.
+    /// answers 500 for packages while FailPackages is set; while StallPackages is set it sends a
+    /// package's first bytes and the rest only well after the stall limit.
     /// </summary>
     private sealed class Mirror : IDisposable
     {
         private readonly HttpListener listener = new();
         internal readonly Dictionary<string, byte[]> Files = new();
         internal readonly List<string> Requests = new();
-        internal bool FailPackages;
+        internal bool FailPackages, StallPackages;
         internal readonly Uri Root;
 
         internal Mirror()
@@ -57,7 +58,15 @@ public sealed class MirrorTests : IDisposable
                 else
                 {
                     context.Response.ContentLength64 = body.Length;
-                    try { await context.Response.OutputStream.WriteAsync(body, 0, body.Length); } catch (Exception) { }
+                    var sent = StallPackages && name.EndsWith(".nupkg") ? 1000 : body.Length;
+                    try
+                    {
+                        await context.Response.OutputStream.WriteAsync(body, 0, sent);
+                        await context.Response.OutputStream.FlushAsync();
+                        if (sent < body.Length) await Task.Delay(MirrorSource.NoProgressMs * 2);
+                        await context.Response.OutputStream.WriteAsync(body, sent, body.Length - sent);
+                    }
+                    catch (Exception) { }
                 }
                 context.Response.Close();
             }
@@ -131,9 +140,10 @@ public sealed class MirrorTests : IDisposable
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task AFailingMirrorMovesToTheOtherOnce(bool bothFail)
+    [InlineData(false, false)]
+    [InlineData(true, false)]
+    [InlineData(false, true)]
+    public async Task AFailingOrStalledMirrorMovesToTheOtherOnce(bool bothFail, bool stall)
     {
         ru.Publish(UpdateEndpoints.ProductionId, "1.0.1", package);
         fun.Publish(UpdateEndpoints.ProductionId, "1.0.1", package);
@@ -143,7 +153,8 @@ public sealed class MirrorTests : IDisposable
         var source = new MirrorSource(endpoints, client, "UNKNOWN", null, CancellationToken.None);
         var feed = await source.GetReleaseFeed(null, UpdateEndpoints.ProductionId, "stable", null, null);
         var (first, other) = source.Selected == UpdateEndpoints.Ru ? (ru, fun) : (fun, ru);
-        first.FailPackages = true;
+        first.FailPackages = !stall;
+        first.StallPackages = stall;
         other.FailPackages = bothFail;
 
         var download = source.DownloadReleaseEntry(null, feed.Assets.Single(), Path.Combine(folder, "package.nupkg"), _ => { }, CancellationToken.None);
