@@ -73,7 +73,7 @@ namespace Obvera
             station.AddComponent<WorkStation>();
         }
 
-        static void BuildExplorer()
+        internal static void BuildExplorer()
         {
             Camera camera = MainCamera("Map Camera");
             var explorer = camera.gameObject.AddComponent<StrahnbradExplorer>();
