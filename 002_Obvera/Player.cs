@@ -69,7 +69,7 @@ namespace Obvera
             crop.AddComponent<BoxCollider>();
             crop.AddComponent<QuestCrop>().nodeId = "crop_1";
             var station = new GameObject("Sawmill");
-            station.transform.position = new Vector3(20, 0, -10);
+            station.transform.position = new Vector3(-10, 0, -6);
             station.AddComponent<WorkStation>();
         }
 
