@@ -64,10 +64,14 @@ namespace Obvera
             tree.transform.position = new Vector3(12, 0, 4);
             tree.AddComponent<CapsuleCollider>();
             tree.AddComponent<HarvestTree>().nodeId = "tree_1";
-            var crop = new GameObject("Quest Crop");
+            // A quest crop is picked by the trigger it fits to its renderer, lit with its harvest material.
+            var crop = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            crop.name = "Quest Crop";
             crop.transform.position = new Vector3(-8, 0, 6);
-            crop.AddComponent<BoxCollider>();
-            crop.AddComponent<QuestCrop>().nodeId = "crop_1";
+            UnityEngine.Object.DestroyImmediate(crop.GetComponent<BoxCollider>());
+            var node = crop.AddComponent<QuestCrop>();
+            node.nodeId = "crop_1";
+            node.harvestMaterial = new Material(Shader.Find("Standard"));
             var station = new GameObject("Sawmill");
             station.transform.position = new Vector3(20, 0, -10);
             station.AddComponent<WorkStation>();

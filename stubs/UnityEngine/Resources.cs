@@ -1,6 +1,8 @@
 // Stand-in for the engine API: Resources (placeholders in Obvera_Data/Resources), AssetBundle and JsonUtility.
 // A Resources file gives a blank object of the asked type; a GameObject placeholder lists its component types,
-// one per line; a TextAsset gives the file's text; a missing file gives null.
+// one per line, or a primitive's name (Capsule, Cube...) for its mesh and renderer; a ScriptableObject placeholder
+// may hold its fields as JSON, naming a referred asset by its Resources path; a TextAsset gives the file's text;
+// a missing file gives null.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -64,7 +66,7 @@ public static class Resources {
         else if (type == typeof(Material)) o = new Material(Shader.Find("Universal Render Pipeline/Lit"));
         else if (type == typeof(Shader)) o = Shader.Find(name);
         else if (type == typeof(AudioClip)) o = AudioClip.Create(name, 44100, 1, 44100, false);
-        else if (typeof(ScriptableObject).IsAssignableFrom(type)) o = ScriptableObject.CreateInstance(type);
+        else if (typeof(ScriptableObject).IsAssignableFrom(type)) { o = ScriptableObject.CreateInstance(type); var json = File.ReadAllText(file); if (json.TrimStart().StartsWith("{")) JsonConvert.PopulateObject(json, o, new JsonSerializerSettings { Converters = { new AssetPath() } }); }
         else o = (Object)Activator.CreateInstance(type, true);
         o.name = name;
         return s_cache[key] = o;
@@ -73,11 +75,17 @@ public static class Resources {
     static GameObject Prefab(string name, string[] lines) {
         var go = GameObject.Asset(name);
         foreach (var l in lines.Select(x => x.Trim()).Where(x => x.Length > 0 && !x.StartsWith("#"))) {
+            if (Enum.TryParse(l, out PrimitiveType shape)) { go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(shape); go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")); continue; }
             var t = FindType(l);
             if (t == null || !typeof(Component).IsAssignableFrom(t)) { Debug.LogWarning($"Resources: '{name}' names an unknown component '{l}'"); continue; }
             go.AddComponent(t);
         }
         return go;
+    }
+    sealed class AssetPath : JsonConverter {
+        public override bool CanConvert(Type t) => typeof(Object).IsAssignableFrom(t);
+        public override object ReadJson(JsonReader reader, Type t, object existing, JsonSerializer s) => reader.Value is string path ? Load(path, t) : null;
+        public override void WriteJson(JsonWriter writer, object value, JsonSerializer s) => throw new NotSupportedException();
     }
     internal static Type FindType(string name) {
         foreach (var a in AppDomain.CurrentDomain.GetAssemblies()) { var t = a.GetType(name, false); if (t != null) return t; }
