@@ -2,7 +2,7 @@
  * Hero class, attributes, skills, targets and combat, played through Obvera.exe against the server
  * stand-in. Scripts are written with ' for " . The local hero stands at (0,0); the camera shows it
  * centred, a training dummy at (5,0) at pixel 1123,578, loot at (0,5) at 1123,342 and another player
- * at (0,-5) at 797,550.
+ * at (0,-5) at 797,550; a scripted wolf at (5,5) is at 1286,450.
  */
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -12,7 +12,7 @@ namespace Obvera.Client.Tests
 {
     public class HeroCombatTests
     {
-        const string Settled = "label \"Hero\" 860,371", Dummy = "1123 578", Loot = "1123 342", Other = "797 550";
+        const string Settled = "label \"Hero\" 860,371", Dummy = "1123 578", Loot = "1123 342", Other = "797 550", Mob = "1286 450";
         const string Catalog = "'catalog':{'categories':[{'id':'warrior','name':'Воин','damageAttribute':'strength'},{'id':'caster','name':'Маг','damageAttribute':'intellect'}],"
             + "'classes':[{'id':'knight','name':'Рыцарь','description':'Боец.','category':'warrior','skin':'citizen','icon':'knight','skills':['strike','fortitude']},"
             + "{'id':'mage','name':'Чародей','description':'Маг.','category':'caster','skin':'citizen','icon':'mage','skills':['fireball','heal']}],"
@@ -159,19 +159,25 @@ namespace Obvera.Client.Tests
         [Fact]
         public void RightClicksAttackAndCombatEventsShowTheHitsUntilXStops()
         {
-            using var run = new ClientRun(script: World() + Line("{'wait':'attack'}") + Line("{'type':'attack_target','id':'dummy1','name':'Чучело'}")
+            using var run = new ClientRun(script: World(visible: "'p_other','dummy1','loot1','wolf1'", more: ",'mobs':[{'id':'wolf1','kind':'wolf','name':'Волк','x':5,'z':5,'health':60,'maxHealth':80}]")
+                + Line("{'wait':'attack'}") + Line("{'type':'attack_target','id':'dummy1','name':'Чучело'}")
                 + string.Concat(Enumerable.Range(1, 20).Select(tick => Line("{'wait':'ping'}") + Line("{'type':'combat_events','combat':[{'attacker':'p_hero','target':'dummy1','damage':37,'tick':" + tick
-                    + "},{'attacker':'p_hero','target':'p_other','damage':45,'tick':" + tick + "},{'attacker':'p_other','target':'p_hero','damage':0,'impactKind':'miss','tick':" + tick + "}]}"))));
+                    + "},{'attacker':'p_hero','target':'p_other','damage':45,'tick':" + tick + "},{'attacker':'p_hero','target':'wolf1','damage':52,'tick':" + tick + "},{'attacker':'p_other','target':'p_hero','damage':0,'impactKind':'miss','tick':" + tick + "}]}"))));
             run.Login();
             run.WaitFor(Settled);
+            run.Type("click " + Mob);
+            Assert.Contains("60 / 80", run.WaitFor("label \"Противник\""));
             run.Type("rclick " + Dummy);
             run.WaitFor("Атака: Чучело. X — остановиться.");
             // The hits come again with each ping, as numbers fade within 1.1 s.
             run.WaitFor("label \"37\"");
             run.WaitFor("label \"45\"");
             run.WaitFor("label \"Промах\"");
+            run.WaitFor("label \"52\"");
             run.Type("rclick " + Other);
             run.WaitForLog("{\"type\":\"attack\",\"target\":\"p_other\"}");
+            run.Type("rclick " + Mob);
+            run.WaitForLog("{\"type\":\"attack\",\"target\":\"wolf1\"}");
             run.Type("key x");
             var log = run.WaitForLog("\"type\":\"stopped\"");
             Assert.Contains("{\"type\":\"attack\",\"target\":\"dummy1\"}", log);
