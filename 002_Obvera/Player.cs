@@ -1,6 +1,6 @@
 // Stand-in for the engine's player program: Obvera.exe does what a built player does with the game's
 // scripts and no more. Scene files are not written, so it builds the main scene's objects in code
-// (or, with any argument, the map-explorer scene), runs the [RuntimeInitializeOnLoadMethod] hooks in
+// (or, with an argument that is not an engine option, the map-explorer scene), runs the [RuntimeInitializeOnLoadMethod] hooks in
 // the engine's order around the scene load, then runs the stand-in engine's frame loop until `quit`
 // or the end of the commands typed on standard input (stubs/UnityEngine/InputCommands.cs).
 using System;
@@ -13,7 +13,11 @@ namespace Obvera
         static int Main(string[] args)
         {
             InputCommands.Start();
-            if (args.Length > 0) EngineLoop.Boot(typeof(Player).Assembly, "StrahnbradExplorer", BuildExplorer);
+            // The engine's own options start with "-"; -screen-width N and -screen-height N size the screen, as in a player.
+            for (int i = 0; i + 1 < args.Length; i++)
+                if (args[i] == "-screen-width" || args[i] == "-screen-height")
+                    Screen.SetSize(args[i] == "-screen-width" ? int.Parse(args[i + 1]) : Screen.width, args[i] == "-screen-height" ? int.Parse(args[i + 1]) : Screen.height);
+            if (args.Length > 0 && !args[0].StartsWith("-")) EngineLoop.Boot(typeof(Player).Assembly, "StrahnbradExplorer", BuildExplorer);
             else EngineLoop.Boot(typeof(Player).Assembly, "Main", BuildMain);
             while (!EngineLoop.QuitRequested) { EngineLoop.RunFrame(); EngineLoop.WaitForNextFrame(); }
             EngineLoop.Shutdown();

@@ -8,6 +8,7 @@
 //                              in the last Repaint (else the first whose text contains it)
 //   move X Y                   move the pointer
 //   drag X1 Y1 X2 Y2           left press at X1 Y1, move over 4 frames, release at X2 Y2
+//   mdrag X1 Y1 X2 Y2          the same with the middle button
 //   key NAME | key shift+NAME  press, then release in the next frame (NAME: F10, Escape, Return,
 //                              KeypadEnter, Space, Backspace, Tab, a..z, 0..9, Up, Left...;
 //                              modifiers shift+, alt+, ctrl+); a printable key also types its character
@@ -106,10 +107,14 @@ namespace UnityEngine
                     MoveTo(new Vector2(Number(args[0]), Number(args[1])), null);
                     return true;
                 case "drag":
+                case "mdrag":
                     Vector2 from = new Vector2(Number(args[0]), Number(args[1])), to = new Vector2(Number(args[2]), Number(args[3]));
-                    Press(from, 0);
-                    for (int i = 1; i <= 4; i++) { var p = Vector2.Lerp(from, to, i / 4f); steps.Enqueue(() => MoveTo(p, 0)); }
-                    steps.Enqueue(() => Release(to, 0));
+                    int dragged = verb == "mdrag" ? 2 : 0;
+                    Press(from, dragged);
+                    // A hand brings the pointer to X1 Y1 before pressing, so the jump there is no part of the drag.
+                    Mouse.current.delta.value = Vector2.zero;
+                    for (int i = 1; i <= 4; i++) { var p = Vector2.Lerp(from, to, i / 4f); steps.Enqueue(() => MoveTo(p, dragged)); }
+                    steps.Enqueue(() => Release(to, dragged));
                     return true;
                 case "key":
                     var keys = rest.Split('+').Select(Parse).ToList();

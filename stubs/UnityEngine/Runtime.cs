@@ -158,8 +158,9 @@ public static class Screen {
     public static bool fullScreen { get; set; }
     public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
     public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-    public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-    public static Resolution[] resolutions => new[] { currentResolution };
+    /// <summary>The desktop's mode, as in a windowed player: a headless player reports one 1920x1080 monitor, offering three modes.</summary>
+    public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRate = 60 };
+    public static Resolution[] resolutions => new[] { new Resolution { width = 1280, height = 720, refreshRate = 60 }, new Resolution { width = 1600, height = 900, refreshRate = 60 }, currentResolution };
     public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
     public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; fullScreen = mode != FullScreenMode.Windowed; }
     /// <summary>Sets the screen size the headless player reports (the player program sets it at start).</summary>

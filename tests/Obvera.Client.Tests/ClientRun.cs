@@ -24,8 +24,9 @@ namespace Obvera.Client.Tests
         }
 
         /// <summary>Starts the server stand-in (with one account hero/secret1 named Hero and the script's
-        /// lines) unless <paramref name="withServer"/> is false, then the client with its arguments.</summary>
-        public ClientRun(string script = "", bool withServer = true, string arguments = "", string serverArguments = "")
+        /// lines) unless <paramref name="withServer"/> is false, then the client with its arguments (and the saved
+        /// PlayerPrefs file's text, when given).</summary>
+        public ClientRun(string script = "", bool withServer = true, string arguments = "", string serverArguments = "", string playerPrefs = null)
         {
             Folder = Path.Combine(Path.GetTempPath(), "obvera-" + Guid.NewGuid().ToString("N"));
             var game = Path.Combine(Folder, "game");
@@ -45,6 +46,7 @@ namespace Obvera.Client.Tests
                 var port = listening.Substring(listening.LastIndexOf(':') + 1).TrimEnd('/');
                 File.WriteAllText(Path.Combine(game, "server-url.txt"), "ws://localhost:" + port + "/ws\n");
             }
+            if (playerPrefs != null) File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(game, "Obvera_Data", "Persistent")).FullName, "PlayerPrefs.json"), playerPrefs);
             client = Mono(Path.Combine(game, "Obvera.exe"), arguments, game);
             client.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
             client.BeginOutputReadLine();
