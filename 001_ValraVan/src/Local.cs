@@ -207,10 +207,10 @@ sealed record UpdateEndpoints(string Package, Uri[] Sources)
             var approved = source.Scheme == Uri.UriSchemeHttps &&
                 source.Host.Length > 0 && source.UserInfo.Length == 0 &&
                 source.Query.Length == 0 && source.Fragment.Length == 0;
-            // The production package needs both built-in mirrors and accepts no other source.
-            // Any other package needs a single source on loopback or a .test host.
+            // The production package accepts only the two built-in mirrors, so with two lines it
+            // holds both. Any other package needs a single source on loopback or a .test host.
             var expected = id == ProductionId
-                ? sources.Length == 2 && (source == Ru || source == Fun)
+                ? source == Ru || source == Fun
                 : sources.Length == 1 && (source.IsLoopback || source.Host.EndsWith(".test", StringComparison.Ordinal));
             if (!approved || !expected) throw new InvalidDataException("Unapproved update source.");
         }

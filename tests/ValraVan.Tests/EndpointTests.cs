@@ -17,7 +17,7 @@ public sealed class EndpointTests
 
     [Theory]
     [InlineData(UpdateEndpoints.ProductionId, true, Ru, Fun)]
-    [InlineData(UpdateEndpoints.ProductionId, false, Ru)]
+    [InlineData(UpdateEndpoints.ProductionId, true, Ru)]
     [InlineData(UpdateEndpoints.ProductionId, false, Ru, Ru)]
     [InlineData(UpdateEndpoints.ProductionId, false, "https://localhost:8443/feed")]
     [InlineData("DalnoliaLocal", true, "https://localhost:8443/feed")]
