@@ -12,7 +12,8 @@
  * A wrong password or a taken name gets {"type":"error","message":…}. move gets move_target
  * (echoing moveId) and walks the player there; stop gets stopped.
  *
- * Script file (read again at each login, run for each session after its first snapshot): one JSON
+ * Script file (read again at each login, run for each session after its first snapshot; a missing
+ * file is an empty script): one JSON
  * value a line; blank lines and lines starting with # are skipped.
  *   {"wait":"talk"}   waits until this client sends a message of type talk (after the wait is
  *                     reached; the server still answers that message as usual);
@@ -143,7 +144,7 @@ namespace GameServer
                 {
                     s.Login = known[0]; s.Id = "p_" + known[0].ToLowerInvariant(); s.Name = known.Length > 2 && known[2].Length > 0 ? known[2] : known[0];
                     s.SplitState = (bool?)msg["splitState"] ?? false;
-                    s.Script = scriptPath == null ? new List<string>() : File.ReadAllLines(scriptPath).Where(l => l.Trim().Length > 0 && !l.TrimStart().StartsWith("#")).ToList();
+                    s.Script = scriptPath == null || !File.Exists(scriptPath) ? new List<string>() : File.ReadAllLines(scriptPath).Where(l => l.Trim().Length > 0 && !l.TrimStart().StartsWith("#")).ToList();
                 }
             }
             if (error != null) { Send(s, new JObject { ["type"] = "error", ["message"] = error }); return; }
