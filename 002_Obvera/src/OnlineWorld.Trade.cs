@@ -137,7 +137,7 @@ namespace Obvera
             {
                 Rect rect = new Rect(area.x + (index % 5) * ((area.width - 20) / 5 + 5), area.y + (index / 5) * ((area.height - 15) / 4 + 5), (area.width - 20) / 5, (area.height - 15) / 4);
                 // Offer grids fill in array order, while the backpack places each item at the slot
-                // equal to its slot. Slots with no matching item stay empty.
+                // it names. Slots with no matching item stay empty.
                 var item = offered ? (index < items.Length ? items[index] : null) : items.FirstOrDefault(i => i.slot == index);
                 bool isHover = rect.Contains(Event.current.mousePosition);
                 // A backpack cell is marked when an offered stack shares its instance id.

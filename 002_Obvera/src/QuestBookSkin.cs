@@ -13,7 +13,7 @@ namespace Obvera
     public static class QuestBookSkin
     {
         static Texture2D parchment;
-        internal static Texture2D Paper()
+        static Texture2D Paper()
         {
             // Unity's null check also catches a destroyed texture; HideAndDontSave keeps the
             // texture out of the scene and stops it from being unloaded with the scene.

@@ -65,11 +65,6 @@ static class WindowsHandshake
                 if (!accepted) throw new WebSocketException("The server's upgrade answer does not match the request.");
                 return WebSocket.CreateClientWebSocket(stream, null, BufferSize, BufferSize, TimeSpan.FromSeconds(30), false, WebSocket.CreateClientBuffer(BufferSize, BufferSize));
             }
-            catch (Exception) when (token.IsCancellationRequested)
-            {
-                tcp.Close();
-                throw new OperationCanceledException(token);
-            }
             catch (Exception)
             {
                 tcp.Close();

@@ -5,8 +5,8 @@
  * message first. Update drains the queue on the main thread into Message, so every callback
  * reaches the game there. A connection that cannot be made, is refused or closes becomes one
  * {"type":"error","message":…} before the welcome, or {"type":"offline","message":…} after it,
- * unless the server already ended the session with its own error or offline message. After the
- * welcome a ping goes out every PingSeconds; its pong gives PingMilliseconds, and a pong marked
+ * unless Close came first; the game closes on the server's own error or offline message. After
+ * the welcome a ping goes out every PingSeconds; its pong gives PingMilliseconds, and a pong marked
  * report, or a probe that chose a connection that is not normal, calls SlowConnection once.
  */
 using System;
@@ -137,14 +137,8 @@ sealed class WorldSocket : MonoBehaviour
     {
         while (inbox.TryDequeue(out string text))
         {
-            if (text == ClosedMark) { ReportClosed(); continue; }
-            // A server's own error or offline message ends the session; the close after it adds
-            // nothing.
-            if (!ended && (text.Contains("\"error\"") || text.Contains("\"offline\"")))
-            {
-                try { string type = JsonUtility.FromJson<Ending>(text).type; ended = type == "error" || type == "offline"; } catch (Exception) { }
-            }
-            Message?.Invoke(text);
+            if (text == ClosedMark) ReportClosed();
+            else Message?.Invoke(text);
         }
         if (welcomed && !ended && clock.ElapsedMilliseconds >= nextPing) Ping();
     }

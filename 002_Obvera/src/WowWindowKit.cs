@@ -2,9 +2,8 @@
  * The window kit every client window draws with, built around one FantasyGui and called from
  * OnGUI. It adds no look of its own: windows, panels, buttons, tabs, fields and bars are
  * FantasyGui's, rows and the close box are WarcraftWidgets', slots come from a WarcraftHudSkin,
- * named images from UI/WowWindows, and a missing parchment falls back to QuestBookSkin's generated
- * paper. Other art loaded by name stays optional and draws nothing when missing. Captions are
- * labels over an invisible GUI.Button, so clicks and drawing follow the same rects.
+ * and named images from UI/WowWindows, which stay optional and draw nothing when missing. Captions
+ * are labels over an invisible GUI.Button, so clicks and drawing follow the same rects.
  */
 using Obvera;
 using UnityEngine;
@@ -62,7 +61,6 @@ public sealed class WowWindowKit
         if (Event.current.type != EventType.Repaint) return;
         if (!textures.TryGetValue(textureName, out var texture)) textures.Add(textureName, texture = Resources.Load<Texture2D>("UI/WowWindows/" + textureName));
         if (texture) GUI.DrawTexture(r, texture);
-        else if (textureName == "Parchment") GUI.DrawTexture(r, QuestBookSkin.Paper());
     }
     public bool Row(Rect r, bool selected)
     {
