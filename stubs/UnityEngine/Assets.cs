@@ -6,11 +6,10 @@ using System.Linq;
 
 namespace UnityEngine {
 
-public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBAHalf = 17, RGBAFloat = 20, BC7 = 25, R8 = 63 }
-public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-public enum FilterMode { Point, Bilinear, Trilinear }
-public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, RHalf = 15, R8 = 16, ARGBFloat = 11 }
-public enum RenderTextureReadWrite { Default, Linear, sRGB }
+public enum TextureFormat { RGBA32 = 4 }
+public enum TextureWrapMode { Repeat, Clamp }
+public enum FilterMode { Point, Bilinear }
+public enum RenderTextureFormat { ARGB32 = 0 }
 
 public class Texture : Object {
     internal int m_width, m_height;
@@ -18,39 +17,28 @@ public class Texture : Object {
     public virtual int height { get => m_height; set => m_height = value; }
     public TextureWrapMode wrapMode { get; set; }
     public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-    public virtual int mipmapCount => 1;
-    public virtual bool isReadable => true;
 }
 
 public sealed class Texture2D : Texture {
     Color[] m_pixels;
     public TextureFormat format { get; private set; } = TextureFormat.RGBA32;
-    public override int mipmapCount => m_mip ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(m_width, m_height)), 2)) : 1;
-    readonly bool m_mip = true;
     public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
-    public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) { m_width = width; m_height = height; format = textureFormat; m_mip = mipChain; m_pixels = Blank(width, height); }
-    public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear) : this(width, height, textureFormat, mipCount != 1, linear) { }
+    public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) { m_width = width; m_height = height; format = textureFormat; m_pixels = Blank(width, height); }
     static Color[] Blank(int w, int h) { var p = new Color[Math.Max(0, w) * Math.Max(0, h)]; for (int i = 0; i < p.Length; i++) p[i] = new Color(0.804f, 0.804f, 0.804f, 0.804f); return p; }
-    static Texture2D s_white, s_black, s_gray, s_red;
+    static Texture2D s_white;
     static Texture2D Solid(string n, Color c) { var t = new Texture2D(4, 4) { name = n }; t.SetPixels(Enumerable.Repeat(c, 16).ToArray()); return t; }
     public static Texture2D whiteTexture => s_white ?? (s_white = Solid("White", Color.white));
     public Color GetPixel(int x, int y) => m_pixels.Length == 0 ? Color.clear : m_pixels[Mathf.Clamp(y, 0, m_height - 1) * m_width + Mathf.Clamp(x, 0, m_width - 1)];
     public Color GetPixelBilinear(float u, float v) => GetPixel(Mathf.FloorToInt(u * m_width), Mathf.FloorToInt(v * m_height));
     public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < m_width && y < m_height) m_pixels[y * m_width + x] = c; }
     public Color[] GetPixels() => (Color[])m_pixels.Clone();
-    public Color[] GetPixels(int x, int y, int w, int h) { var r = new Color[w * h]; for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) r[j * w + i] = GetPixel(x + i, y + j); return r; }
     public void SetPixels(Color[] colors) { if (colors.Length != m_pixels.Length) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data to fill"); m_pixels = (Color[])colors.Clone(); }
-    public void SetPixels(int x, int y, int w, int h, Color[] colors) { for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, colors[j * w + i]); }
     public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
     public void Apply() { }
     public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
     public bool Reinitialize(int width, int height) { m_width = width; m_height = height; m_pixels = Blank(width, height); return true; }
-    public bool Reinitialize(int width, int height, TextureFormat fmt, bool hasMipMap) { format = fmt; return Reinitialize(width, height); }
-    public bool Resize(int width, int height) => Reinitialize(width, height);
-    public bool Resize(int width, int height, TextureFormat fmt, bool hasMipMap) => Reinitialize(width, height, fmt, hasMipMap);
-    public bool LoadImage(byte[] data) => LoadImage(data, false);
-    public bool LoadImage(byte[] data, bool markNonReadable) {
+    public bool LoadImage(byte[] data) {
         // PNG: width and height from the IHDR chunk; pixels stay blank (no decoder in the headless player).
         if (data != null && data.Length >= 24 && data[0] == 0x89 && data[1] == (byte)'P') {
             int w = data[16] << 24 | data[17] << 16 | data[18] << 8 | data[19], h = data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23];
@@ -62,29 +50,22 @@ public sealed class Texture2D : Texture {
 }
 
 public class RenderTexture : Texture {
-    public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
     public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { m_width = width; m_height = height; this.depth = depth; this.format = format; }
-    public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
     public int depth { get; set; }
     public RenderTextureFormat format { get; set; }
     public int antiAliasing { get; set; } = 1;
     public bool isCreated { get; private set; }
-    public static RenderTexture active { get; set; }
     public bool Create() { isCreated = true; return true; }
     public void Release() { isCreated = false; }
     public bool IsCreated() => isCreated;
 }
-
-public enum SpriteMeshType { FullRect, Tight }
 public sealed class Sprite : Object {
     public Texture2D texture { get; private set; }
     public Rect rect { get; private set; }
     public Vector2 pivot { get; private set; }
     public float pixelsPerUnit { get; private set; } = 100f;
-    public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit);
 }
 
 public sealed class Shader : Object {
@@ -100,9 +81,6 @@ public sealed class Shader : Object {
     }
     public int renderQueue => 2000;
     public static int PropertyToID(string name) { lock (s_ids) { if (!s_ids.TryGetValue(name, out var id)) s_ids[name] = id = s_ids.Count + 1; return id; } }
-    public static void EnableKeyword(string keyword) => s_globals[PropertyToID("#" + keyword)] = true;
-    public static void DisableKeyword(string keyword) => s_globals.Remove(PropertyToID("#" + keyword));
-    public static bool IsKeywordEnabled(string keyword) => s_globals.ContainsKey(PropertyToID("#" + keyword));
     public static void SetGlobalFloat(string name, float v) => SetGlobalFloat(PropertyToID(name), v);
     public static void SetGlobalFloat(int id, float v) => s_globals[id] = v;
     public static void SetGlobalColor(string name, Color v) => SetGlobalColor(PropertyToID(name), v);
@@ -110,10 +88,7 @@ public sealed class Shader : Object {
     public static void SetGlobalVector(string name, Vector4 v) => SetGlobalVector(PropertyToID(name), v);
     public static void SetGlobalVector(int id, Vector4 v) => s_globals[id] = v;
     public static void SetGlobalVectorArray(string name, Vector4[] v) => s_globals[PropertyToID(name)] = (Vector4[])v.Clone();
-    public static void SetGlobalVectorArray(int id, Vector4[] v) => s_globals[id] = (Vector4[])v.Clone();
-    public static void SetGlobalVectorArray(string name, List<Vector4> v) => s_globals[PropertyToID(name)] = v.ToArray();
     public static void SetGlobalTexture(string name, Texture v) => s_globals[PropertyToID(name)] = v;
-    public static void SetGlobalTexture(int id, Texture v) => s_globals[id] = v;
     public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
     public static float GetGlobalFloat(int id) => s_globals.TryGetValue(id, out var v) && v is float f ? f : 0f;
     public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
@@ -130,8 +105,6 @@ internal sealed class PropertySheet {
 
 public class Material : Object {
     internal PropertySheet m_props = new PropertySheet();
-    readonly HashSet<string> m_keywords = new HashSet<string>();
-    readonly Dictionary<string, string> m_tags = new Dictionary<string, string>();
     int m_queue = -1;
     public Material(Shader shader) { this.shader = shader; name = ""; }
     public Material(Material source) { shader = source.shader; name = source.name; CopyPropertiesFromMaterial(source); }
@@ -141,32 +114,16 @@ public class Material : Object {
     public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
     public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
     public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-    public void CopyPropertiesFromMaterial(Material m) { m_props = m.m_props.Clone(); m_keywords.Clear(); m_keywords.UnionWith(m.m_keywords); m_queue = m.m_queue; }
+    public void CopyPropertiesFromMaterial(Material m) { m_props = m.m_props.Clone(); m_queue = m.m_queue; }
     public bool HasProperty(string name) => true;
-    public bool HasProperty(int id) => true;
-    public bool HasFloat(string name) => m_props.values.TryGetValue(Shader.PropertyToID(name), out var v) && v is float;
-    public bool HasColor(string name) => m_props.values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Vector4;
-    public void EnableKeyword(string k) => m_keywords.Add(k);
-    public void DisableKeyword(string k) => m_keywords.Remove(k);
-    public bool IsKeywordEnabled(string k) => m_keywords.Contains(k);
     public void SetFloat(string name, float v) => SetFloat(Shader.PropertyToID(name), v);
     public void SetFloat(int id, float v) => m_props.values[id] = v;
     public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
     public float GetFloat(int id) => m_props.Get(id, 0f);
-    public void SetInt(string name, int v) => SetFloat(name, v);
-    public void SetInt(int id, int v) => SetFloat(id, v);
-    public int GetInt(string name) => (int)GetFloat(name);
-    public void SetInteger(string name, int v) => SetFloat(name, v);
-    public int GetInteger(string name) => (int)GetFloat(name);
     public void SetColor(string name, Color v) => SetColor(Shader.PropertyToID(name), v);
     public void SetColor(int id, Color v) => m_props.values[id] = (Vector4)v;
     public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
     public Color GetColor(int id) => m_props.Get(id, (Vector4)Color.white);
-    public void SetVector(string name, Vector4 v) => SetVector(Shader.PropertyToID(name), v);
-    public void SetVector(int id, Vector4 v) => m_props.values[id] = v;
-    public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-    public Vector4 GetVector(int id) => m_props.Get(id, Vector4.zero);
-    public void SetMatrix(string name, Matrix4x4 v) => m_props.values[Shader.PropertyToID(name)] = v;
     public void SetTexture(string name, Texture v) => SetTexture(Shader.PropertyToID(name), v);
     public void SetTexture(int id, Texture v) => m_props.values[id] = v;
     public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
@@ -175,48 +132,24 @@ public class Material : Object {
     public Vector2 GetTextureScale(string name) => m_props.scales.TryGetValue(Shader.PropertyToID(name), out var v) ? v : Vector2.one;
     public void SetTextureOffset(string name, Vector2 v) => m_props.offsets[Shader.PropertyToID(name)] = v;
     public Vector2 GetTextureOffset(string name) => m_props.offsets.TryGetValue(Shader.PropertyToID(name), out var v) ? v : Vector2.zero;
-    public void SetFloatArray(string name, float[] v) => m_props.values[Shader.PropertyToID(name)] = (float[])v.Clone();
-    public void SetVectorArray(string name, Vector4[] v) => m_props.values[Shader.PropertyToID(name)] = (Vector4[])v.Clone();
-    public void Lerp(Material a, Material b, float t) { CopyPropertiesFromMaterial(t < 0.5f ? a : b); }
     internal override Object CloneAsset() { var m = (Material)base.CloneAsset(); m.m_props = m_props.Clone(); return m; }
 }
-[Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
 
 public sealed class MaterialPropertyBlock {
     internal PropertySheet m_props = new PropertySheet();
     public bool isEmpty => m_props.values.Count == 0;
     public void Clear() => m_props.values.Clear();
     public void SetFloat(string name, float v) => m_props.values[Shader.PropertyToID(name)] = v;
-    public void SetFloat(int id, float v) => m_props.values[id] = v;
-    public void SetInt(string name, int v) => SetFloat(name, v);
     public void SetColor(string name, Color v) => m_props.values[Shader.PropertyToID(name)] = (Vector4)v;
-    public void SetColor(int id, Color v) => m_props.values[id] = (Vector4)v;
     public void SetVector(string name, Vector4 v) => m_props.values[Shader.PropertyToID(name)] = v;
-    public void SetVector(int id, Vector4 v) => m_props.values[id] = v;
     public void SetTexture(string name, Texture v) => m_props.values[Shader.PropertyToID(name)] = v;
-    public void SetTexture(int id, Texture v) => m_props.values[id] = v;
-    public void SetMatrix(string name, Matrix4x4 v) => m_props.values[Shader.PropertyToID(name)] = v;
-    public void SetFloatArray(string name, float[] v) => m_props.values[Shader.PropertyToID(name)] = (float[])v.Clone();
-    public void SetVectorArray(string name, Vector4[] v) => m_props.values[Shader.PropertyToID(name)] = (Vector4[])v.Clone();
-    public float GetFloat(string name) => m_props.Get(Shader.PropertyToID(name), 0f);
-    public float GetFloat(int id) => m_props.Get(id, 0f);
-    public Color GetColor(string name) => m_props.Get(Shader.PropertyToID(name), Vector4.zero);
-    public Color GetColor(int id) => m_props.Get(id, Vector4.zero);
-    public Vector4 GetVector(string name) => m_props.Get(Shader.PropertyToID(name), Vector4.zero);
-    public Texture GetTexture(string name) => m_props.Get<Texture>(Shader.PropertyToID(name), null);
-    public bool HasProperty(string name) => m_props.values.ContainsKey(Shader.PropertyToID(name));
-    public bool HasFloat(string name) => m_props.values.TryGetValue(Shader.PropertyToID(name), out var v) && v is float;
-    public bool HasColor(string name) => m_props.values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Vector4;
     internal void CopyFrom(MaterialPropertyBlock o) { m_props = o.m_props.Clone(); }
 }
 
 public class TextAsset : Object {
-    readonly string m_text; readonly byte[] m_bytes;
-    public TextAsset() : this("") { }
-    public TextAsset(string text) { m_text = text ?? ""; m_bytes = System.Text.Encoding.UTF8.GetBytes(m_text); }
-    internal TextAsset(byte[] bytes) { m_bytes = bytes; m_text = System.Text.Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF'); }
+    readonly string m_text;
+    internal TextAsset(byte[] bytes) { m_text = System.Text.Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF'); }
     public string text => m_text;
-    public byte[] bytes => m_bytes;
     public override string ToString() => m_text;
 }
 
@@ -225,7 +158,6 @@ public static class Gizmos {
     public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
     public static void DrawLine(Vector3 from, Vector3 to) { }
     public static void DrawRay(Vector3 from, Vector3 direction) { }
-    public static void DrawRay(Ray r) { }
     public static void DrawWireSphere(Vector3 center, float radius) { }
     public static void DrawWireCube(Vector3 center, Vector3 size) { }
 }

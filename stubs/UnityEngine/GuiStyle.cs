@@ -6,10 +6,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5 }
     public enum TextClipping { Overflow, Clip }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum FontStyle { Normal, Bold }
+    public enum ScaleMode { StretchToFill, ScaleToFit = 2 }
     public enum FocusType { Keyboard = 1, Passive = 2 }
 
     public class Font : Object { }
@@ -33,7 +33,6 @@ namespace UnityEngine
     {
         public static GUIContent none => new GUIContent("");
         public string text;
-        public GUIContent() { text = ""; }
         public GUIContent(string text) { this.text = text ?? ""; }
     }
 
@@ -113,9 +112,7 @@ namespace UnityEngine
     public sealed class GUISkin
     {
         public GUIStyle label = new GUIStyle { wordWrap = true, normal = { textColor = Color.white } };
-        public GUIStyle box = new GUIStyle { alignment = TextAnchor.UpperCenter, padding = new RectOffset(4, 4, 4, 4), normal = { textColor = Color.white } };
         public GUIStyle button = new GUIStyle { alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3), normal = { textColor = Color.white } };
-        public GUIStyle textField = new GUIStyle { padding = new RectOffset(3, 3, 3, 3), clipping = TextClipping.Clip, normal = { textColor = Color.white } };
         public GUIStyle verticalScrollbar = new GUIStyle { fixedWidth = 15, margin = new RectOffset(1, 4, 4, 4) };
         public GUISettings settings { get; } = new GUISettings();
     }

@@ -7,49 +7,35 @@ namespace UnityEngine {
 public static class Mathf {
     public const float PI = (float)Math.PI;
     public const float Infinity = float.PositiveInfinity;
-    public const float NegativeInfinity = float.NegativeInfinity;
     public const float Deg2Rad = PI / 180f;
     public const float Rad2Deg = 180f / PI;
     public static readonly float Epsilon = float.Epsilon;
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
     public static float Tan(float f) => (float)Math.Tan(f);
-    public static float Asin(float f) => (float)Math.Asin(f);
-    public static float Acos(float f) => (float)Math.Acos(f);
-    public static float Atan(float f) => (float)Math.Atan(f);
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Abs(float f) => Math.Abs(f);
     public static int Abs(int v) => Math.Abs(v);
     public static float Min(float a, float b) => a < b ? a : b;
-    public static float Min(params float[] v) { if (v.Length == 0) return 0; var m = v[0]; foreach (var x in v) if (x < m) m = x; return m; }
     public static int Min(int a, int b) => a < b ? a : b;
-    public static int Min(params int[] v) { if (v.Length == 0) return 0; var m = v[0]; foreach (var x in v) if (x < m) m = x; return m; }
     public static float Max(float a, float b) => a > b ? a : b;
     public static float Max(params float[] v) { if (v.Length == 0) return 0; var m = v[0]; foreach (var x in v) if (x > m) m = x; return m; }
     public static int Max(int a, int b) => a > b ? a : b;
-    public static int Max(params int[] v) { if (v.Length == 0) return 0; var m = v[0]; foreach (var x in v) if (x > m) m = x; return m; }
     public static float Pow(float f, float p) => (float)Math.Pow(f, p);
     public static float Exp(float p) => (float)Math.Exp(p);
-    public static float Log(float f, float p) => (float)Math.Log(f, p);
-    public static float Log(float f) => (float)Math.Log(f);
-    public static float Log10(float f) => (float)Math.Log10(f);
     public static float Ceil(float f) => (float)Math.Ceiling(f);
-    public static float Floor(float f) => (float)Math.Floor(f);
     public static float Round(float f) => (float)Math.Round(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int RoundToInt(float f) => (int)Math.Round(f);
-    public static float Sign(float f) => f >= 0f ? 1f : -1f;
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-    public static float MoveTowards(float c, float t, float d) => Math.Abs(t - c) <= d ? t : c + Sign(t - c) * d;
     public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
     public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
-    public static float SmoothDamp(float c, float t, ref float vel, float smoothTime, float maxSpeed = Infinity) => SmoothDamp(c, t, ref vel, smoothTime, maxSpeed, Time.deltaTime);
     public static float SmoothDamp(float c, float t, ref float vel, float smoothTime, float maxSpeed, float dt) {
         smoothTime = Math.Max(0.0001f, smoothTime);
         float omega = 2f / smoothTime, x = omega * dt, exp = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
@@ -62,12 +48,8 @@ public static class Mathf {
         if (orig - c > 0f == o > orig) { o = orig; vel = (o - orig) / Math.Max(dt, 1e-6f); }
         return o;
     }
-    public static float SmoothDampAngle(float c, float t, ref float vel, float smoothTime, float maxSpeed = Infinity) => SmoothDampAngle(c, t, ref vel, smoothTime, maxSpeed, Time.deltaTime);
-    public static float SmoothDampAngle(float c, float t, ref float vel, float smoothTime, float maxSpeed, float dt) => SmoothDamp(c, c + DeltaAngle(c, t), ref vel, smoothTime, maxSpeed, dt);
     public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
-    public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
     public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
-    public static float DeltaAngle(float c, float t) { var d = Repeat(t - c, 360f); if (d > 180f) d -= 360f; return d; }
 
     static readonly int[] perm = MakePerm();
     static int[] MakePerm() { var r = new System.Random(0); var p = new int[512]; var b = new int[256]; for (int i = 0; i < 256; i++) b[i] = i; for (int i = 255; i > 0; i--) { var j = r.Next(i + 1); var t = b[i]; b[i] = b[j]; b[j] = t; } for (int i = 0; i < 512; i++) p[i] = b[i & 255]; return p; }
@@ -86,9 +68,7 @@ public struct Quaternion : IEquatable<Quaternion> {
     public float x, y, z, w;
     public const float kEpsilon = 1E-06f;
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public float this[int i] { get => i == 0 ? x : i == 1 ? y : i == 2 ? z : i == 3 ? w : throw new IndexOutOfRangeException(); set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else if (i == 3) w = value; else throw new IndexOutOfRangeException(); } }
     public static Quaternion identity => new Quaternion(0, 0, 0, 1);
-    public void Set(float nx, float ny, float nz, float nw) { x = nx; y = ny; z = nz; w = nw; }
     public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
         a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
         a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
@@ -103,10 +83,8 @@ public struct Quaternion : IEquatable<Quaternion> {
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - kEpsilon;
     public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-    public static float Angle(Quaternion a, Quaternion b) { var d = Math.Min(Math.Abs(Dot(a, b)), 1f); return d > 1f - kEpsilon ? 0f : (float)Math.Acos(d) * 2f * Mathf.Rad2Deg; }
     public static Quaternion Normalize(Quaternion q) { var m = (float)Math.Sqrt(Dot(q, q)); return m < Mathf.Epsilon ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m); }
     public Quaternion normalized => Normalize(this);
-    public void Normalize() { this = Normalize(this); }
     public static Quaternion Inverse(Quaternion q) { var n = Dot(q, q); return n < Mathf.Epsilon ? identity : new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n); }
     public static Quaternion AngleAxis(float angle, Vector3 axis) {
         axis = axis.normalized; if (axis.sqrMagnitude < 1e-12f) return identity;
@@ -151,8 +129,6 @@ public struct Quaternion : IEquatable<Quaternion> {
         if (d < -1f + 1e-6f) { var ax = Vector3.Cross(Vector3.right, a); if (ax.sqrMagnitude < 1e-6f) ax = Vector3.Cross(Vector3.up, a); return AngleAxis(180f, ax); }
         return AngleAxis((float)Math.Acos(d) * Mathf.Rad2Deg, Vector3.Cross(a, b));
     }
-    public void SetLookRotation(Vector3 view, Vector3 up) { this = LookRotation(view, up); }
-    public void SetLookRotation(Vector3 view) { this = LookRotation(view); }
     public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t) {
         var d = Dot(a, b);
@@ -162,12 +138,10 @@ public struct Quaternion : IEquatable<Quaternion> {
         float wa = (float)Math.Sin((1 - t) * th) / s, wb = (float)Math.Sin(t * th) / s;
         return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb).normalized;
     }
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t) {
         if (Dot(a, b) < 0) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
         return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
     }
-    public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDeg) { var ang = Angle(from, to); return ang == 0f ? to : SlerpUnclamped(from, to, Math.Min(1f, maxDeg / ang)); }
     public bool Equals(Quaternion o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
     public override bool Equals(object o) => o is Quaternion q && Equals(q);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
@@ -176,10 +150,6 @@ public struct Quaternion : IEquatable<Quaternion> {
 
 public struct Matrix4x4 : IEquatable<Matrix4x4> {
     public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
-    public Matrix4x4(Vector4 c0, Vector4 c1, Vector4 c2, Vector4 c3) {
-        m00 = c0.x; m10 = c0.y; m20 = c0.z; m30 = c0.w; m01 = c1.x; m11 = c1.y; m21 = c1.z; m31 = c1.w;
-        m02 = c2.x; m12 = c2.y; m22 = c2.z; m32 = c2.w; m03 = c3.x; m13 = c3.y; m23 = c3.z; m33 = c3.w;
-    }
     public float this[int row, int col] { get => this[row + col * 4]; set => this[row + col * 4] = value; }
     public float this[int i] {
         get { switch (i) { case 0: return m00; case 1: return m10; case 2: return m20; case 3: return m30; case 4: return m01; case 5: return m11; case 6: return m21; case 7: return m31; case 8: return m02; case 9: return m12; case 10: return m22; case 11: return m32; case 12: return m03; case 13: return m13; case 14: return m23; case 15: return m33; default: throw new IndexOutOfRangeException(); } }
@@ -189,7 +159,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4> {
     public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
     public Vector4 GetColumn(int c) => new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]);
     public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
-    public Vector3 GetPosition() => new Vector3(m03, m13, m23);
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) {
         var r = new Matrix4x4();
         for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) { float s = 0; for (int k = 0; k < 4; k++) s += a[i, k] * b[k, j]; r[i, j] = s; }
@@ -215,9 +184,7 @@ public struct Matrix4x4 : IEquatable<Matrix4x4> {
     }
     public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => Translate(pos) * Rotate(q) * Scale(s);
     public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
-    public Quaternion rotation => Quaternion.LookRotation((Vector3)GetColumn(2), (Vector3)GetColumn(1));
     public Matrix4x4 transpose { get { var r = new Matrix4x4(); for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i]; return r; } }
-    public static Matrix4x4 Inverse(Matrix4x4 m) => m.inverse;
     public Matrix4x4 inverse {
         get {
             var a = new double[4, 8];
@@ -241,9 +208,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4> {
         var cot = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad / 2f); var m = new Matrix4x4();
         m.m00 = cot / aspect; m.m11 = cot; m.m22 = -(f + n) / (f - n); m.m23 = -2f * f * n / (f - n); m.m32 = -1f; return m;
     }
-    public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up) {
-        var q = Quaternion.LookRotation(to - from, up); return TRS(from, q, Vector3.one);
-    }
     public bool Equals(Matrix4x4 o) { for (int i = 0; i < 16; i++) if (!this[i].Equals(o[i])) return false; return true; }
     public override bool Equals(object o) => o is Matrix4x4 m && Equals(m);
     public override int GetHashCode() => GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
@@ -262,9 +226,7 @@ public struct Bounds : IEquatable<Bounds> {
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
     public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
     public void Expand(float amount) { m_extents += new Vector3(amount, amount, amount) * 0.5f; }
-    public void Expand(Vector3 amount) { m_extents += amount * 0.5f; }
     public bool Contains(Vector3 p) { var a = min; var b = max; return p.x >= a.x && p.y >= a.y && p.z >= a.z && p.x <= b.x && p.y <= b.y && p.z <= b.z; }
-    public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
     public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
     public bool IntersectRay(Ray ray, out float distance) {
         float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity; var a = min; var b = max; distance = 0;
@@ -277,8 +239,6 @@ public struct Bounds : IEquatable<Bounds> {
         if (tmax < 0) return false;
         distance = tmin < 0 ? 0 : tmin; return true;
     }
-    public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
-    public static bool operator !=(Bounds a, Bounds b) => !(a == b);
     public bool Equals(Bounds o) => m_center.Equals(o.m_center) && m_extents.Equals(o.m_extents);
     public override bool Equals(object o) => o is Bounds b && Equals(b);
     public override int GetHashCode() => m_center.GetHashCode() ^ (m_extents.GetHashCode() << 2);
@@ -297,11 +257,6 @@ public struct Ray {
 public struct Plane {
     Vector3 m_normal; float m_distance;
     public Plane(Vector3 inNormal, Vector3 inPoint) { m_normal = inNormal.normalized; m_distance = -Vector3.Dot(m_normal, inPoint); }
-    public Plane(Vector3 inNormal, float d) { m_normal = inNormal.normalized; m_distance = d; }
-    public Plane(Vector3 a, Vector3 b, Vector3 c) { m_normal = Vector3.Cross(b - a, c - a).normalized; m_distance = -Vector3.Dot(m_normal, a); }
-    public Vector3 normal { get => m_normal; set => m_normal = value; }
-    public float distance { get => m_distance; set => m_distance = value; }
-    public Plane flipped => new Plane(-m_normal, -m_distance);
     public bool Raycast(Ray ray, out float enter) {
         var vdot = Vector3.Dot(ray.direction, m_normal); var ndot = -Vector3.Dot(ray.origin, m_normal) - m_distance;
         if (Mathf.Approximately(vdot, 0f)) { enter = 0f; return false; }
@@ -311,7 +266,6 @@ public struct Plane {
 
 public struct LayerMask {
     int m_Mask;
-    public int value { get => m_Mask; set => m_Mask = value; }
     public static implicit operator int(LayerMask m) => m.m_Mask;
     public static implicit operator LayerMask(int i) => new LayerMask { m_Mask = i };
     static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
@@ -325,12 +279,5 @@ public static class Random {
     public static float Range(float min, float max) => min + (max - min) * (float)rng.NextDouble();
     public static int Range(int min, int max) => min >= max ? min : rng.Next(min, max);
     public static Vector2 insideUnitCircle { get { var a = Range(0f, Mathf.PI * 2); var r = Mathf.Sqrt(value); return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r); } }
-    public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
-    public static Color ColorHSV() => ColorHSV(0, 1, 0, 1, 0, 1, 1, 1);
-    public static Color ColorHSV(float hMin, float hMax, float sMin, float sMax, float vMin, float vMax) => ColorHSV(hMin, hMax, sMin, sMax, vMin, vMax, 1, 1);
-    public static Color ColorHSV(float hMin, float hMax, float sMin, float sMax, float vMin, float vMax, float aMin, float aMax) {
-        var c = Color.HSVToRGB(Mathf.Lerp(hMin, hMax, value), Mathf.Lerp(sMin, sMax, value), Mathf.Lerp(vMin, vMax, value), true);
-        c.a = Mathf.Lerp(aMin, aMax, value); return c;
-    }
 }
 }

@@ -7,21 +7,18 @@ using System.Linq;
 
 namespace UnityEngine {
 
-public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
+public enum AudioRolloffMode { Logarithmic, Linear }
+public enum AudioDataLoadState { Unloaded, Loaded = 2 }
 
 public sealed class AudioClip : Object {
-    float[] m_data;
     public int samples { get; private set; }
     public int channels { get; private set; } = 1;
     public int frequency { get; private set; } = 44100;
     public float length => frequency > 0 ? (float)samples / frequency : 0f;
-    public AudioClipLoadType loadType => AudioClipLoadType.DecompressOnLoad;
     public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
     public bool LoadAudioData() => true;
     public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-        new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_data = new float[lengthSamples * channels] };
+        new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
 }
 
 public class AudioSource : Behaviour {
@@ -30,10 +27,8 @@ public class AudioSource : Behaviour {
     public float volume { get; set; } = 1f;
     public float pitch { get; set; } = 1f;
     public bool loop { get; set; }
-    public bool mute { get; set; }
     public bool playOnAwake { get; set; } = true;
     public float spatialBlend { get; set; }
-    public float spread { get; set; }
     public float dopplerLevel { get; set; } = 1f;
     public int priority { get; set; } = 128;
     public float minDistance { get; set; } = 1f;
@@ -42,13 +37,10 @@ public class AudioSource : Behaviour {
     public bool isPlaying => m_startedAt >= 0 && m_pausedAt < 0 && clip != null && (loop || time < clip.length);
     public float time { get => m_startedAt < 0 ? 0f : ((m_pausedAt >= 0 ? m_pausedAt : Time.unscaledTime) - m_startedAt) * Math.Abs(pitch); set => m_startedAt = Time.unscaledTime - value; }
     public void Play() { m_startedAt = Time.unscaledTime; m_pausedAt = -1; }
-    public void Play(ulong delay) => Play();
     public void PlayDelayed(float delay) { m_startedAt = Time.unscaledTime + delay; m_pausedAt = -1; }
     public void PlayOneShot(AudioClip clip) { }
     public void PlayOneShot(AudioClip clip, float volumeScale) { }
     public void Stop() { m_startedAt = -1; m_pausedAt = -1; }
-    public void Pause() { if (m_startedAt >= 0 && m_pausedAt < 0) m_pausedAt = Time.unscaledTime; }
-    public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
     public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) {
         if (clip == null) return;
         var go = new GameObject("One shot audio"); go.transform.position = position;
@@ -58,37 +50,24 @@ public class AudioSource : Behaviour {
 }
 public class AudioListener : Behaviour {
     public static float volume { get; set; } = 1f;
-    public static bool pause { get; set; }
 }
 
-public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
+public enum WrapMode { Once = 1, Loop = 2, Default = 0, ClampForever = 8 }
 public enum PlayMode { StopSameLayer = 0, StopAll = 4 }
 public enum AnimationCullingType { AlwaysAnimate = 0, BasedOnRenderers = 1 }
 
 public struct Keyframe {
-    public float time, value, inTangent, outTangent;
-    public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = outTangent = 0; }
-    public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
+    public float time, value;
+    public Keyframe(float time, float value) { this.time = time; this.value = value; }
 }
 [Serializable]
 public class AnimationCurve {
     List<Keyframe> m_keys = new List<Keyframe>();
-    public AnimationCurve() { }
     public AnimationCurve(params Keyframe[] keys) { m_keys = keys.OrderBy(k => k.time).ToList(); }
-    public Keyframe[] keys { get => m_keys.ToArray(); set => m_keys = value.OrderBy(k => k.time).ToList(); }
-    public int length => m_keys.Count;
-    public Keyframe this[int index] => m_keys[index];
-    public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
-    public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
-    public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-    public int AddKey(Keyframe key) { m_keys.Add(key); m_keys = m_keys.OrderBy(k => k.time).ToList(); return m_keys.IndexOf(key); }
     public float Evaluate(float t) {
         if (m_keys.Count == 0) return 0f;
         if (m_keys.Count == 1) return m_keys[0].value;
         var first = m_keys[0]; var last = m_keys[m_keys.Count - 1];
-        var span = last.time - first.time;
-        if (span > 0 && (t > last.time && postWrapMode == WrapMode.Loop || t < first.time && preWrapMode == WrapMode.Loop)) t = first.time + Mathf.Repeat(t - first.time, span);
-        if (span > 0 && (t > last.time && postWrapMode == WrapMode.PingPong || t < first.time && preWrapMode == WrapMode.PingPong)) t = first.time + Mathf.PingPong(t - first.time, span);
         if (t <= first.time) return first.value;
         if (t >= last.time) return last.value;
         for (int i = 0; i < m_keys.Count - 1; i++) {
@@ -96,33 +75,23 @@ public class AnimationCurve {
             if (t > b.time) continue;
             var dt = b.time - a.time; if (dt <= 0) return b.value;
             var s = (t - a.time) / dt;
-            if (float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent)) return a.value;
             float s2 = s * s, s3 = s2 * s;
-            return (2 * s3 - 3 * s2 + 1) * a.value + (s3 - 2 * s2 + s) * a.outTangent * dt + (-2 * s3 + 3 * s2) * b.value + (s3 - s2) * b.inTangent * dt;
+            return (2 * s3 - 3 * s2 + 1) * a.value + (-2 * s3 + 3 * s2) * b.value;
         }
         return last.value;
     }
-    public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) {
-        var tan = timeEnd == timeStart ? 0 : (valueEnd - valueStart) / (timeEnd - timeStart);
-        return new AnimationCurve(new Keyframe(timeStart, valueStart, 0, tan), new Keyframe(timeEnd, valueEnd, tan, 0));
-    }
-    public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
 }
 
 
 
 public sealed class AnimationClip : Object {
     public float length { get; set; } = 1f;
-    public bool legacy { get; set; } = true;
     public WrapMode wrapMode { get; set; }
     public bool isLooping => wrapMode == WrapMode.Loop;
-    public bool empty => false;
-    public Bounds localBounds { get; set; }
     public void SampleAnimation(GameObject go, float time) { }
 }
 
 public class AnimationState {
-    internal Animation m_owner; internal float m_startedAt = -1;
     float m_time;
     public string name { get; set; }
     public AnimationClip clip { get; internal set; }
@@ -134,58 +103,27 @@ public class AnimationState {
     public float length => clip != null ? clip.length : 0f;
     public float time { get => m_time; set => m_time = value; }
     public float normalizedTime { get => length > 0 ? m_time / length : 0f; set => m_time = value * length; }
-    internal void Advance(float dt) {
-        if (!enabled) return;
-        m_time += dt * speed;
-        var mode = wrapMode == WrapMode.Default ? (m_owner != null ? m_owner.wrapMode : WrapMode.Once) : wrapMode;
-        if (mode == WrapMode.Once && length > 0 && m_time >= length) { m_time = 0; enabled = false; weight = 0; }
-    }
 }
 
 public class Animation : Behaviour, IEnumerable {
     readonly List<AnimationState> m_states = new List<AnimationState>();
-    int m_lastFrame = -1;
     public AnimationClip clip { get; set; }
     public bool playAutomatically { get; set; } = true;
     public WrapMode wrapMode { get; set; }
     public AnimationCullingType cullingType { get; set; }
-    public Bounds localBounds { get; set; }
-    // States advance on the game clock each time they are looked at.
-    void Tick() {
-        if (m_lastFrame == Time.frameCount) return;
-        m_lastFrame = Time.frameCount;
-        foreach (var s in m_states) s.Advance(Time.deltaTime);
-    }
     AnimationState State(string name) => m_states.FirstOrDefault(s => s.name == name);
-    public AnimationState this[string name] { get { Tick(); return State(name); } }
-    public bool isPlaying { get { Tick(); return m_states.Any(s => s.enabled); } }
-    public bool IsPlaying(string name) { Tick(); var s = State(name); return s != null && s.enabled; }
+    public AnimationState this[string name] => State(name);
+    public bool isPlaying => m_states.Any(s => s.enabled);
+    public bool IsPlaying(string name) { var s = State(name); return s != null && s.enabled; }
     public AnimationClip GetClip(string name) => State(name)?.clip;
-    public void AddClip(AnimationClip clip, string newName) {
-        if (clip == null) return;
-        var s = State(newName);
-        if (s == null) m_states.Add(new AnimationState { m_owner = this, name = newName, clip = clip, wrapMode = clip.wrapMode });
-        else s.clip = clip;
-    }
-    public void AddClip(AnimationClip clip, string newName, int firstFrame, int lastFrame, bool addLoopFrame = false) => AddClip(clip, newName);
-    public void RemoveClip(string clipName) => m_states.RemoveAll(s => s.name == clipName);
-    public void RemoveClip(AnimationClip clip) => m_states.RemoveAll(s => s.clip == clip);
-    public bool Play() => clip != null ? Play(State(clip.name) != null ? clip.name : AddDefault()) : m_states.Count > 0 && Play(m_states[0].name);
-    string AddDefault() { AddClip(clip, clip.name); return clip.name; }
-    public bool Play(PlayMode mode) => Play();
     public bool Play(string animation, PlayMode mode = PlayMode.StopSameLayer) {
-        Tick();
         var s = State(animation); if (s == null) return false;
         foreach (var o in m_states) if (o != s && (mode == PlayMode.StopAll || o.layer == s.layer)) { o.enabled = false; o.weight = 0; o.time = 0; }
         s.enabled = true; s.weight = 1; s.time = 0;
         return true;
     }
     public void CrossFade(string animation, float fadeLength = 0.3f, PlayMode mode = PlayMode.StopSameLayer) => Play(animation, mode);
-    public void Blend(string animation, float targetWeight = 1f, float fadeLength = 0.3f) { var s = State(animation); if (s != null) { s.enabled = true; s.weight = targetWeight; } }
     public void Stop() { foreach (var s in m_states) { s.enabled = false; s.time = 0; s.weight = 0; } }
-    public void Stop(string name) { var s = State(name); if (s != null) { s.enabled = false; s.time = 0; } }
-    public void Rewind() { foreach (var s in m_states) s.time = 0; }
-    public void Rewind(string name) { var s = State(name); if (s != null) s.time = 0; }
     public void Sample() { }
     public IEnumerator GetEnumerator() => m_states.ToArray().GetEnumerator();
 }
@@ -215,7 +153,6 @@ public struct TreeInstance {
     public int prototypeIndex;
 }
 public sealed class TreePrototype {
-    public TreePrototype() { }
     public TreePrototype(TreePrototype other) { prefab = other.prefab; bendFactor = other.bendFactor; navMeshLod = other.navMeshLod; }
     public GameObject prefab { get; set; }
     public float bendFactor { get; set; }
@@ -226,7 +163,6 @@ public sealed class TerrainData : Object {
     TreeInstance[] m_trees = new TreeInstance[0];
     public Vector3 size { get => m_size; set => m_size = value; }
     public int heightmapResolution { get => m_res; set { m_res = Mathf.Clamp(value, 33, 4097); m_heights = new float[m_res, m_res]; } }
-    public Bounds bounds => new Bounds(m_size * 0.5f, m_size);
     public TreePrototype[] treePrototypes { get; set; } = new TreePrototype[0];
     public TreeInstance[] treeInstances { get => (TreeInstance[])m_trees.Clone(); set => m_trees = (TreeInstance[])(value ?? new TreeInstance[0]).Clone(); }
     public void SetTreeInstances(TreeInstance[] instances, bool snapToHeightmap) { treeInstances = instances; if (snapToHeightmap) for (int i = 0; i < m_trees.Length; i++) m_trees[i].position.y = GetInterpolatedHeight(m_trees[i].position.x, m_trees[i].position.z) / Math.Max(m_size.y, 1e-6f); }
@@ -245,7 +181,6 @@ public sealed class TerrainData : Object {
 public class Terrain : Behaviour {
     public TerrainData terrainData { get; set; }
     public Material materialTemplate { get; set; }
-    public UnityEngine.Rendering.ShadowCastingMode shadowCastingMode { get; set; } = UnityEngine.Rendering.ShadowCastingMode.TwoSided;
     public Vector3 GetPosition() => transform.position;
     MaterialPropertyBlock m_splat;
     public void SetSplatMaterialPropertyBlock(MaterialPropertyBlock properties) { if (properties == null) m_splat = null; else { m_splat = new MaterialPropertyBlock(); m_splat.CopyFrom(properties); } }
@@ -255,6 +190,5 @@ public class Terrain : Behaviour {
         var o = transform.position; var s = terrainData.size;
         return terrainData.GetInterpolatedHeight((worldPosition.x - o.x) / s.x, (worldPosition.z - o.z) / s.z);
     }
-    public void Flush() { }
 }
 }

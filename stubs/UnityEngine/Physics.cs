@@ -14,7 +14,6 @@ public struct RaycastHit {
     public Vector3 normal { get; set; }
     public float distance { get; set; }
     public Collider collider => m_Collider;
-    public Transform transform => m_Collider != null ? m_Collider.transform : null;
 }
 
 
@@ -42,8 +41,6 @@ public class Collider : Component {
         return true;
     }
     internal virtual bool Cast(Ray ray, float max, out RaycastHit hit) => RaycastBox(ray, LocalBounds, max, out hit);
-    public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return enabled && gameObject.activeInHierarchy && Cast(ray, maxDistance, out hitInfo); }
-    public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
 }
 
 public class BoxCollider : Collider {
@@ -178,12 +175,7 @@ public static class Physics {
     public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) {
         var h = Hits(ray, maxDistance, layerMask, queryTriggerInteraction); hitInfo = h.FirstOrDefault(); return h.Count > 0;
     }
-    public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(ray, out _, maxDistance, layerMask, queryTriggerInteraction);
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-    public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(new Ray(origin, direction), out _, maxDistance, layerMask, queryTriggerInteraction);
     public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Hits(ray, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-    public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => RaycastAll(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction);
-    public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, q);
-    public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Linecast(start, end, out _, layerMask, q);
 }
 }

@@ -6,12 +6,12 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null = 4, Direct3D11 = 2, OpenGLCore = 17, Vulkan = 21 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
+    public enum GraphicsDeviceType { Null = 4 }
+    public enum ShadowCastingMode { Off, On }
+    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3 }
+    public enum RenderQueue { GeometryLast = 2500 }
     public enum IndexFormat { UInt16, UInt32 }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum BlendMode { Zero, One, SrcAlpha = 5 }
 
     public struct SphericalHarmonicsL2
     {
@@ -52,7 +52,6 @@ namespace UnityEngine.Rendering
 
     public abstract class VolumeComponent : ScriptableObject
     {
-        public bool active = true;
     }
 
     public sealed class VolumeProfile : ScriptableObject
@@ -95,10 +94,10 @@ namespace UnityEngine.Rendering.Universal
         public int additionalLightsShadowResolutionTier { get; set; } = AdditionalLightsShadowResolutionTierHigh;
     }
 
-    public enum CameraRenderType { Base, Overlay }
+    public enum CameraRenderType { Base }
     public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing }
     public enum AntialiasingQuality { Low, Medium, High }
-    public enum CameraOverrideOption { Off, On, UsePipelineSettings }
+    public enum CameraOverrideOption { Off, UsePipelineSettings = 2 }
 
     public sealed class UniversalAdditionalCameraData : MonoBehaviour
     {

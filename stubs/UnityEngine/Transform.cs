@@ -1,13 +1,12 @@
 // Stand-in for the engine API: Transform, a real hierarchy with local and world position, rotation and scale.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine {
 
 public enum Space { World, Self }
 
-public class Transform : Component, IEnumerable {
+public class Transform : Component {
     internal Vector3 m_localPosition;
     internal Quaternion m_localRotation = Quaternion.identity;
     internal Vector3 m_localScale = Vector3.one;
@@ -18,7 +17,6 @@ public class Transform : Component, IEnumerable {
 
     public Transform parent { get => m_parent; set => SetParent(value, true); }
     public Transform root { get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
-    public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
     public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays) {
         if (p == m_parent) return;
@@ -38,16 +36,6 @@ public class Transform : Component, IEnumerable {
     static float Div(float a, float b) => b == 0 ? a : a / b;
     internal void AttachTo(Transform p) { m_parent = p; p.m_children.Add(this); }
     internal void DetachFromParent() { if (m_parent != null) { m_parent.m_children.Remove(this); m_parent = null; } }
-    public Transform Find(string n) {
-        var t = this;
-        foreach (var part in n.Split('/')) {
-            if (part.Length == 0) continue;
-            Transform next = null;
-            foreach (var c in t.m_children) if (c.name == part) { next = c; break; }
-            if (next == null) return null; t = next;
-        }
-        return t;
-    }
 
     public Vector3 localPosition { get => m_localPosition; set { m_localPosition = value; hasChanged = true; } }
     public Quaternion localRotation { get => m_localRotation; set { m_localRotation = value.normalized; hasChanged = true; } }
@@ -70,29 +58,12 @@ public class Transform : Component, IEnumerable {
     public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
     public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-    public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
     public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-    public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
-
-    public void Translate(Vector3 t) => Translate(t, Space.Self);
-    public void Translate(Vector3 t, Space relativeTo) => position += relativeTo == Space.World ? t : TransformDirection(t);
-    public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
-    public void Translate(Vector3 t, Transform relativeTo) => position += relativeTo != null ? relativeTo.TransformDirection(t) : t;
-    public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-    public void Rotate(Vector3 eulers, Space relativeTo) {
-        var q = Quaternion.Euler(eulers);
-        if (relativeTo == Space.Self) localRotation = m_localRotation * q;
-        else rotation = q * rotation;
-    }
-    public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
     public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) {
         if (relativeTo == Space.Self) localRotation = m_localRotation * Quaternion.AngleAxis(angle, axis);
         else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
     }
-    public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-    public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
     public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
     public void LookAt(Vector3 worldPosition, Vector3 worldUp) { var d = worldPosition - position; if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp); }
 }

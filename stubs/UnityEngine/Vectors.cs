@@ -7,43 +7,20 @@ namespace UnityEngine {
 public struct Vector2 : IEquatable<Vector2> {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
-    public float this[int i] { get => i == 0 ? x : i == 1 ? y : throw new IndexOutOfRangeException(); set { if (i == 0) x = value; else if (i == 1) y = value; else throw new IndexOutOfRangeException(); } }
     public static Vector2 zero => new Vector2(0, 0);
     public static Vector2 one => new Vector2(1, 1);
     public static Vector2 up => new Vector2(0, 1);
-    public static Vector2 down => new Vector2(0, -1);
-    public static Vector2 left => new Vector2(-1, 0);
     public static Vector2 right => new Vector2(1, 0);
     public float magnitude => (float)Math.Sqrt(x * x + y * y);
     public float sqrMagnitude => x * x + y * y;
     public Vector2 normalized { get { var m = magnitude; return m > 1e-5f ? this / m : zero; } }
-    public void Normalize() { this = normalized; }
-    public void Set(float nx, float ny) { x = nx; y = ny; }
     public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
     public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
     public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
-    public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
-    public static Vector2 MoveTowards(Vector2 c, Vector2 t, float d) { var v = t - c; var m = v.magnitude; return m <= d || m == 0 ? t : c + v / m * d; }
-    public static Vector2 ClampMagnitude(Vector2 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
-    public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-    public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
-    public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
-    public static float Angle(Vector2 a, Vector2 b) { var d = (float)Math.Sqrt(a.sqrMagnitude * b.sqrMagnitude); return d < 1e-15f ? 0 : (float)Math.Acos(Mathf.Clamp(Dot(a, b) / d, -1, 1)) * Mathf.Rad2Deg; }
-    public static float SignedAngle(Vector2 a, Vector2 b) => Angle(a, b) * Math.Sign(a.x * b.y - a.y * b.x);
-    public static Vector2 SmoothDamp(Vector2 c, Vector2 t, ref Vector2 vel, float smoothTime, float maxSpeed = float.PositiveInfinity) => SmoothDamp(c, t, ref vel, smoothTime, maxSpeed, Time.deltaTime);
-    public static Vector2 SmoothDamp(Vector2 c, Vector2 t, ref Vector2 vel, float smoothTime, float maxSpeed, float dt) {
-        float vx = vel.x, vy = vel.y;
-        var r = new Vector2(Mathf.SmoothDamp(c.x, t.x, ref vx, smoothTime, maxSpeed, dt), Mathf.SmoothDamp(c.y, t.y, ref vy, smoothTime, maxSpeed, dt));
-        vel = new Vector2(vx, vy); return r;
-    }
     public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
     public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-    public static Vector2 operator /(Vector2 a, Vector2 b) => new Vector2(a.x / b.x, a.y / b.y);
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
     public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
@@ -72,59 +49,20 @@ public struct Vector3 : IEquatable<Vector3> {
     public float sqrMagnitude => x * x + y * y + z * z;
     public Vector3 normalized => Normalize(this);
     public void Normalize() { this = Normalize(this); }
-    public void Set(float nx, float ny, float nz) { x = nx; y = ny; z = nz; }
     public static Vector3 Normalize(Vector3 v) { var m = v.magnitude; return m > 1e-5f ? v / m : zero; }
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-    public static Vector3 MoveTowards(Vector3 c, Vector3 t, float d) { var v = t - c; var m = v.magnitude; return m <= d || m == 0 ? t : c + v / m * d; }
-    public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
     public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-    public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
     public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-    public static Vector3 Project(Vector3 v, Vector3 n) { var s = Dot(n, n); return s < Mathf.Epsilon ? zero : n * (Dot(v, n) / s); }
     public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) { var s = Dot(n, n); return s < Mathf.Epsilon ? v : v - n * (Dot(v, n) / s); }
-    public static float Angle(Vector3 a, Vector3 b) { var d = (float)Math.Sqrt(a.sqrMagnitude * b.sqrMagnitude); return d < 1e-15f ? 0 : (float)Math.Acos(Mathf.Clamp(Dot(a, b) / d, -1, 1)) * Mathf.Rad2Deg; }
-    public static float SignedAngle(Vector3 a, Vector3 b, Vector3 axis) { var s = Dot(axis, Cross(a, b)); return Angle(a, b) * (s < 0 ? -1 : 1); }
-    public static Vector3 Slerp(Vector3 a, Vector3 b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Vector3 SlerpUnclamped(Vector3 a, Vector3 b, float t) {
-        float ma = a.magnitude, mb = b.magnitude;
-        if (ma < 1e-6f || mb < 1e-6f) return LerpUnclamped(a, b, t);
-        var na = a / ma; var nb = b / mb;
-        var dot = Mathf.Clamp(Dot(na, nb), -1, 1);
-        var theta = (float)Math.Acos(dot) * t;
-        var rel = nb - na * dot;
-        if (rel.sqrMagnitude < 1e-12f) rel = Cross(na, Math.Abs(na.x) < 0.9f ? right : up);
-        rel.Normalize();
-        return (na * (float)Math.Cos(theta) + rel * (float)Math.Sin(theta)) * Mathf.LerpUnclamped(ma, mb, t);
-    }
-    public static Vector3 RotateTowards(Vector3 c, Vector3 t, float maxRad, float maxMag) {
-        var ang = Angle(c, t) * Mathf.Deg2Rad;
-        var frac = ang < 1e-6f ? 1 : Math.Min(1, maxRad / ang);
-        var dir = SlerpUnclamped(c.normalized, t.normalized, frac).normalized;
-        return dir * Mathf.MoveTowards(c.magnitude, t.magnitude, maxMag);
-    }
-    public static Vector3 SmoothDamp(Vector3 c, Vector3 t, ref Vector3 vel, float smoothTime, float maxSpeed = float.PositiveInfinity) => SmoothDamp(c, t, ref vel, smoothTime, maxSpeed, Time.deltaTime);
-    public static Vector3 SmoothDamp(Vector3 c, Vector3 t, ref Vector3 vel, float smoothTime, float maxSpeed, float dt) {
-        smoothTime = Math.Max(0.0001f, smoothTime);
-        float omega = 2f / smoothTime, x = omega * dt, exp = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
-        var change = c - t; var orig = t;
-        change = ClampMagnitude(change, maxSpeed * smoothTime);
-        t = c - change;
-        var temp = (vel + omega * change) * dt;
-        vel = (vel - omega * temp) * exp;
-        var o = t + (change + temp) * exp;
-        if (Dot(orig - c, o - orig) > 0) { o = orig; vel = (o - orig) / Math.Max(dt, 1e-6f); }
-        return o;
-    }
     public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
     public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -138,25 +76,13 @@ public struct Vector3 : IEquatable<Vector3> {
 public struct Vector4 : IEquatable<Vector4> {
     public float x, y, z, w;
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public Vector4(float x, float y, float z) : this(x, y, z, 0) { }
-    public float this[int i] { get => i == 0 ? x : i == 1 ? y : i == 2 ? z : i == 3 ? w : throw new IndexOutOfRangeException(); set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else if (i == 3) w = value; else throw new IndexOutOfRangeException(); } }
     public static Vector4 zero => new Vector4(0, 0, 0, 0);
-    public static Vector4 one => new Vector4(1, 1, 1, 1);
-    public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z + w * w);
     public float sqrMagnitude => x * x + y * y + z * z + w * w;
-    public static float Dot(Vector4 a, Vector4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-    public static Vector4 Lerp(Vector4 a, Vector4 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-    public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
     public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-    public static Vector4 operator -(Vector4 a) => new Vector4(-a.x, -a.y, -a.z, -a.w);
-    public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
-    public static Vector4 operator *(float d, Vector4 a) => a * d;
-    public static Vector4 operator /(Vector4 a, float d) => new Vector4(a.x / d, a.y / d, a.z / d, a.w / d);
     public static bool operator ==(Vector4 a, Vector4 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
     public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
     public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0);
     public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-    public static implicit operator Vector4(Vector2 v) => new Vector4(v.x, v.y, 0, 0);
     public static implicit operator Vector2(Vector4 v) => new Vector2(v.x, v.y);
     public bool Equals(Vector4 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
     public override bool Equals(object o) => o is Vector4 v && Equals(v);
@@ -167,71 +93,25 @@ public struct Vector4 : IEquatable<Vector4> {
 public struct Vector2Int : IEquatable<Vector2Int> {
     public int x, y;
     public Vector2Int(int x, int y) { this.x = x; this.y = y; }
-    public int this[int i] { get => i == 0 ? x : i == 1 ? y : throw new IndexOutOfRangeException(); set { if (i == 0) x = value; else if (i == 1) y = value; else throw new IndexOutOfRangeException(); } }
-    public static Vector2Int zero => new Vector2Int(0, 0);
     public static Vector2Int one => new Vector2Int(1, 1);
     public static Vector2Int up => new Vector2Int(0, 1);
-    public static Vector2Int down => new Vector2Int(0, -1);
-    public static Vector2Int left => new Vector2Int(-1, 0);
     public static Vector2Int right => new Vector2Int(1, 0);
-    public float magnitude => (float)Math.Sqrt(x * x + y * y);
-    public int sqrMagnitude => x * x + y * y;
-    public void Set(int nx, int ny) { x = nx; y = ny; }
-    public static float Distance(Vector2Int a, Vector2Int b) => (a - b).magnitude;
     public static Vector2Int Min(Vector2Int a, Vector2Int b) => new Vector2Int(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
     public static Vector2Int Max(Vector2Int a, Vector2Int b) => new Vector2Int(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
-    public static Vector2Int RoundToInt(Vector2 v) => new Vector2Int(Mathf.RoundToInt(v.x), Mathf.RoundToInt(v.y));
-    public static Vector2Int FloorToInt(Vector2 v) => new Vector2Int(Mathf.FloorToInt(v.x), Mathf.FloorToInt(v.y));
-    public static Vector2Int CeilToInt(Vector2 v) => new Vector2Int(Mathf.CeilToInt(v.x), Mathf.CeilToInt(v.y));
     public static Vector2Int operator +(Vector2Int a, Vector2Int b) => new Vector2Int(a.x + b.x, a.y + b.y);
     public static Vector2Int operator -(Vector2Int a, Vector2Int b) => new Vector2Int(a.x - b.x, a.y - b.y);
-    public static Vector2Int operator -(Vector2Int a) => new Vector2Int(-a.x, -a.y);
-    public static Vector2Int operator *(Vector2Int a, int d) => new Vector2Int(a.x * d, a.y * d);
-    public static Vector2Int operator *(int d, Vector2Int a) => new Vector2Int(a.x * d, a.y * d);
-    public static Vector2Int operator /(Vector2Int a, int d) => new Vector2Int(a.x / d, a.y / d);
     public static bool operator ==(Vector2Int a, Vector2Int b) => a.x == b.x && a.y == b.y;
     public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
-    public static implicit operator Vector2(Vector2Int v) => new Vector2(v.x, v.y);
-    public static explicit operator Vector3Int(Vector2Int v) => new Vector3Int(v.x, v.y, 0);
     public bool Equals(Vector2Int o) => x == o.x && y == o.y;
     public override bool Equals(object o) => o is Vector2Int v && Equals(v);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
     public override string ToString() => $"({x}, {y})";
 }
 
-public struct Vector3Int : IEquatable<Vector3Int> {
-    public int x, y, z;
-    public Vector3Int(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3Int(int x, int y) : this(x, y, 0) { }
-    public static Vector3Int zero => new Vector3Int(0, 0, 0);
-    public static Vector3Int one => new Vector3Int(1, 1, 1);
-    public static Vector3Int up => new Vector3Int(0, 1, 0);
-    public static Vector3Int down => new Vector3Int(0, -1, 0);
-    public static Vector3Int left => new Vector3Int(-1, 0, 0);
-    public static Vector3Int right => new Vector3Int(1, 0, 0);
-    public static Vector3Int forward => new Vector3Int(0, 0, 1);
-    public static Vector3Int back => new Vector3Int(0, 0, -1);
-    public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
-    public int sqrMagnitude => x * x + y * y + z * z;
-    public static Vector3Int RoundToInt(Vector3 v) => new Vector3Int(Mathf.RoundToInt(v.x), Mathf.RoundToInt(v.y), Mathf.RoundToInt(v.z));
-    public static Vector3Int FloorToInt(Vector3 v) => new Vector3Int(Mathf.FloorToInt(v.x), Mathf.FloorToInt(v.y), Mathf.FloorToInt(v.z));
-    public static Vector3Int operator +(Vector3Int a, Vector3Int b) => new Vector3Int(a.x + b.x, a.y + b.y, a.z + b.z);
-    public static Vector3Int operator -(Vector3Int a, Vector3Int b) => new Vector3Int(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3Int operator *(Vector3Int a, int d) => new Vector3Int(a.x * d, a.y * d, a.z * d);
-    public static bool operator ==(Vector3Int a, Vector3Int b) => a.x == b.x && a.y == b.y && a.z == b.z;
-    public static bool operator !=(Vector3Int a, Vector3Int b) => !(a == b);
-    public static implicit operator Vector3(Vector3Int v) => new Vector3(v.x, v.y, v.z);
-    public bool Equals(Vector3Int o) => x == o.x && y == o.y && z == o.z;
-    public override bool Equals(object o) => o is Vector3Int v && Equals(v);
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 4) ^ (z.GetHashCode() >> 4);
-    public override string ToString() => $"({x}, {y}, {z})";
-}
-
 public struct Color : IEquatable<Color> {
     public float r, g, b, a;
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
-    public float this[int i] { get => i == 0 ? r : i == 1 ? g : i == 2 ? b : i == 3 ? a : throw new IndexOutOfRangeException(); set { if (i == 0) r = value; else if (i == 1) g = value; else if (i == 2) b = value; else if (i == 3) a = value; else throw new IndexOutOfRangeException(); } }
     public static Color red => new Color(1, 0, 0, 1);
     public static Color green => new Color(0, 1, 0, 1);
     public static Color blue => new Color(0, 0, 1, 1);
@@ -243,25 +123,11 @@ public struct Color : IEquatable<Color> {
     public static Color clear => new Color(0, 0, 0, 0);
     public Color linear => new Color(ToLinear(r), ToLinear(g), ToLinear(b), a);
     static float ToLinear(float c) => c <= 0.04045f ? c / 12.92f : (float)Math.Pow((c + 0.055f) / 1.055f, 2.4f);
-    static float ToGamma(float c) => c <= 0.0031308f ? c * 12.92f : 1.055f * (float)Math.Pow(c, 1 / 2.4f) - 0.055f;
     public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Color LerpUnclamped(Color a, Color b, float t) => new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-    public static Color HSVToRGB(float h, float s, float v) => HSVToRGB(h, s, v, true);
-    public static Color HSVToRGB(float h, float s, float v, bool hdr) {
-        if (s == 0) return new Color(v, v, v, 1);
-        h = (h - (float)Math.Floor(h)) * 6f; int i = (int)Math.Floor(h); float f = h - i;
-        float p = v * (1 - s), q = v * (1 - s * f), t = v * (1 - s * (1 - f));
-        switch (i % 6) {
-            case 0: return new Color(v, t, p); case 1: return new Color(q, v, p); case 2: return new Color(p, v, t);
-            case 3: return new Color(p, q, v); case 4: return new Color(t, p, v); default: return new Color(v, p, q);
-        }
-    }
     public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-    public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
     public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
     public static Color operator *(Color a, float d) => new Color(a.r * d, a.g * d, a.b * d, a.a * d);
-    public static Color operator *(float d, Color a) => a * d;
-    public static Color operator /(Color a, float d) => new Color(a.r / d, a.g / d, a.b / d, a.a / d);
     public static bool operator ==(Color a, Color b) => (Vector4)a == (Vector4)b;
     public static bool operator !=(Color a, Color b) => !(a == b);
     public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
@@ -278,7 +144,6 @@ public struct Color32 : IEquatable<Color32> {
     public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     public static implicit operator Color32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
     static byte B(float v) => (byte)Math.Round(Mathf.Clamp01(v) * 255f);
-    public static Color32 Lerp(Color32 a, Color32 b, float t) { t = Mathf.Clamp01(t); return new Color32((byte)(a.r + (b.r - a.r) * t), (byte)(a.g + (b.g - a.g) * t), (byte)(a.b + (b.b - a.b) * t), (byte)(a.a + (b.a - a.a) * t)); }
     public bool Equals(Color32 o) => r == o.r && g == o.g && b == o.b && a == o.a;
     public override bool Equals(object o) => o is Color32 c && Equals(c);
     public override int GetHashCode() => (r << 24) | (g << 16) | (b << 8) | a;
@@ -288,35 +153,19 @@ public struct Color32 : IEquatable<Color32> {
 public struct Rect : IEquatable<Rect> {
     float m_x, m_y, m_w, m_h;
     public Rect(float x, float y, float width, float height) { m_x = x; m_y = y; m_w = width; m_h = height; }
-    public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-    public Rect(Rect r) : this(r.m_x, r.m_y, r.m_w, r.m_h) { }
-    public static Rect zero => new Rect(0, 0, 0, 0);
     public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
     public float x { get => m_x; set => m_x = value; }
     public float y { get => m_y; set => m_y = value; }
     public float width { get => m_w; set => m_w = value; }
     public float height { get => m_h; set => m_h = value; }
     public Vector2 position { get => new Vector2(m_x, m_y); set { m_x = value.x; m_y = value.y; } }
-    public Vector2 size { get => new Vector2(m_w, m_h); set { m_w = value.x; m_h = value.y; } }
     public Vector2 center { get => new Vector2(m_x + m_w / 2f, m_y + m_h / 2f); set { m_x = value.x - m_w / 2f; m_y = value.y - m_h / 2f; } }
-    public Vector2 min { get => new Vector2(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
-    public Vector2 max { get => new Vector2(xMax, yMax); set { xMax = value.x; yMax = value.y; } }
     public float xMin { get => m_x; set { var old = xMax; m_x = value; m_w = old - m_x; } }
     public float yMin { get => m_y; set { var old = yMax; m_y = value; m_h = old - m_y; } }
     public float xMax { get => m_x + m_w; set => m_w = value - m_x; }
     public float yMax { get => m_y + m_h; set => m_h = value - m_y; }
-    public void Set(float x, float y, float width, float height) { m_x = x; m_y = y; m_w = width; m_h = height; }
     public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-    public bool Contains(Vector3 p) => Contains((Vector2)p);
-    public bool Contains(Vector3 p, bool allowInverse) {
-        if (!allowInverse) return Contains(p);
-        bool xOk = m_w < 0 ? p.x <= xMin && p.x > xMax : p.x >= xMin && p.x < xMax;
-        bool yOk = m_h < 0 ? p.y <= yMin && p.y > yMax : p.y >= yMin && p.y < yMax;
-        return xOk && yOk;
-    }
-    static Rect Ordered(Rect r) { if (r.xMin > r.xMax) { var t = r.xMin; r.xMin = r.xMax; r.xMax = t; } if (r.yMin > r.yMax) { var t = r.yMin; r.yMin = r.yMax; r.yMax = t; } return r; }
     public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
-    public bool Overlaps(Rect o, bool allowInverse) { var a = this; if (allowInverse) { a = Ordered(a); o = Ordered(o); } return a.Overlaps(o); }
     public static bool operator ==(Rect a, Rect b) => a.m_x == b.m_x && a.m_y == b.m_y && a.m_w == b.m_w && a.m_h == b.m_h;
     public static bool operator !=(Rect a, Rect b) => !(a == b);
     public bool Equals(Rect o) => this == o;
@@ -328,18 +177,6 @@ public struct Rect : IEquatable<Rect> {
 public struct RectInt : IEquatable<RectInt> {
     public int x, y, width, height;
     public RectInt(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public RectInt(Vector2Int position, Vector2Int size) : this(position.x, position.y, size.x, size.y) { }
-    public int xMin { get => Math.Min(x, x + width); set { var old = xMax; x = value; width = old - x; } }
-    public int yMin { get => Math.Min(y, y + height); set { var old = yMax; y = value; height = old - y; } }
-    public int xMax { get => Math.Max(x, x + width); set => width = value - x; }
-    public int yMax { get => Math.Max(y, y + height); set => height = value - y; }
-    public Vector2Int position { get => new Vector2Int(x, y); set { x = value.x; y = value.y; } }
-    public Vector2Int size { get => new Vector2Int(width, height); set { width = value.x; height = value.y; } }
-    public Vector2Int min => new Vector2Int(xMin, yMin);
-    public Vector2Int max => new Vector2Int(xMax, yMax);
-    public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
-    public bool Contains(Vector2Int p) => p.x >= xMin && p.y >= yMin && p.x < xMax && p.y < yMax;
-    public bool Overlaps(RectInt o) => o.xMin < xMax && o.xMax > xMin && o.yMin < yMax && o.yMax > yMin;
     public bool Equals(RectInt o) => x == o.x && y == o.y && width == o.width && height == o.height;
     public override bool Equals(object o) => o is RectInt r && Equals(r);
     public override int GetHashCode() => x ^ (y << 8) ^ (width << 16) ^ (height << 24);
