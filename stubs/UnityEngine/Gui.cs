@@ -27,7 +27,7 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get => GuiClip.matrix; set => GuiClip.matrix = value; }
         public static Color color { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
-        public static GUISkin skin { get; set; } = GuiPass.DefaultSkin;
+        public static GUISkin skin { get; } = new GUISkin();
 
         public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, new GUIContent(text), style);
@@ -141,7 +141,7 @@ namespace UnityEngine
         public static void FocusControl(string name) => GUIUtility.keyboardControl = name != null && GUIUtility.namedIds.TryGetValue(name, out var id) ? id : 0;
 
         static readonly int ButtonHint = "Button".GetHashCode(), FieldHint = "TextField".GetHashCode(), ScrollHint = "ScrollView".GetHashCode();
-        internal static void ResetForCall() { matrix = Matrix4x4.identity; color = Color.white; enabled = true; skin = GuiPass.DefaultSkin; openScrolls.Clear(); }
+        internal static void ResetForCall() { matrix = Matrix4x4.identity; color = Color.white; enabled = true; openScrolls.Clear(); }
     }
 
     public static class GUIUtility
@@ -245,7 +245,6 @@ namespace UnityEngine
             static string F(float v) => Mathf.RoundToInt(v).ToString(CultureInfo.InvariantCulture);
         }
 
-        internal static readonly GUISkin DefaultSkin = new GUISkin();
         static List<Item> recording;
         /// <summary>What the last Repaint drew, in drawing order.</summary>
         public static IReadOnlyList<Item> LastScreen { get; private set; } = new List<Item>();

@@ -28,7 +28,6 @@ namespace UnityEngine
         {
             get => !GUI.enabled && rawType is EventType.MouseDown or EventType.MouseUp or EventType.MouseDrag or EventType.MouseMove
                 or EventType.KeyDown or EventType.KeyUp or EventType.ScrollWheel ? EventType.Ignore : rawType;
-            set => rawType = value;
         }
         public Vector2 mousePosition => GuiClip.ToLocal(screenPosition);
         public Vector2 delta { get; internal set; }
@@ -37,8 +36,6 @@ namespace UnityEngine
         public char character { get; internal set; }
         public EventModifiers modifiers { get; internal set; }
         public bool alt => (modifiers & EventModifiers.Alt) != 0;
-        public bool shift => (modifiers & EventModifiers.Shift) != 0;
-        public bool control => (modifiers & EventModifiers.Control) != 0;
         public bool isMouse => type is EventType.MouseDown or EventType.MouseUp or EventType.MouseDrag or EventType.MouseMove;
         public bool isKey => type is EventType.KeyDown or EventType.KeyUp;
 

@@ -36,26 +36,22 @@ namespace UnityEngine
         public static int Frame { get; private set; }
         /// <summary>Set by `quit` or once the input has ended and every command has run.</summary>
         public static bool QuitRequested { get; private set; }
-        public static TextWriter Output { get; set; } = Console.Out;
         /// <summary>Pointer position in screen pixels, top-left origin.</summary>
         public static Vector2 MouseScreen { get; private set; }
 
         static readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
-        static volatile bool ended, started;
+        static volatile bool ended;
         static readonly Queue<Action> steps = new Queue<Action>();
         static readonly List<Event> events = new List<Event>();
         static readonly HashSet<Key> held = new HashSet<Key>();
         static int wait;
 
-        /// <summary>Starts reading commands from the reader (standard input when null) on a background thread.</summary>
-        public static void Start(TextReader input = null)
+        /// <summary>Starts reading commands from standard input on a background thread.</summary>
+        public static void Start()
         {
-            if (started) return;
-            started = true;
-            input ??= Console.In;
             new Thread(() =>
             {
-                try { for (string line; (line = input.ReadLine()) != null;) lines.Enqueue(line); }
+                try { for (string line; (line = Console.In.ReadLine()) != null;) lines.Enqueue(line); }
                 catch (IOException) { }
                 ended = true;
             }) { IsBackground = true, Name = "Input commands" }.Start();
@@ -209,10 +205,10 @@ namespace UnityEngine
         static void PrintScreen()
         {
             var items = GuiPass.LastScreen;
-            Output.WriteLine("screen " + Screen.width + "x" + Screen.height + " items=" + items.Count);
-            foreach (var item in items) Output.WriteLine(item);
-            Output.WriteLine("end screen");
-            Output.Flush();
+            Console.WriteLine("screen " + Screen.width + "x" + Screen.height + " items=" + items.Count);
+            foreach (var item in items) Console.WriteLine(item);
+            Console.WriteLine("end screen");
+            Console.Out.Flush();
         }
 
         struct Named { public Key key; public KeyCode code; public char character; }

@@ -22,7 +22,7 @@ namespace UnityEngine.InputSystem
     {
         public static Keyboard current { get; } = new Keyboard();
         readonly Dictionary<Key, KeyControl> keys = new Dictionary<Key, KeyControl>();
-        public KeyControl this[Key key] { get { if (!keys.TryGetValue(key, out var k)) keys[key] = k = new KeyControl(key); return k; } }
+        public KeyControl this[Key key] { get { if (!keys.TryGetValue(key, out var k)) keys[key] = k = new KeyControl(); return k; } }
         /// <summary>Either shift key, as the engine's synthetic shift control.</summary>
         public ButtonControl shiftKey => rightShiftKey.isPressed ? rightShiftKey : leftShiftKey;
         public KeyControl leftShiftKey => this[Key.LeftShift];
@@ -78,23 +78,18 @@ namespace UnityEngine.InputSystem.Controls
 {
     public class ButtonControl
     {
-        int pressedFrame = -1, releasedFrame = -1;
+        int pressedFrame = -1;
         public bool isPressed { get; private set; }
         public bool wasPressedThisFrame => pressedFrame == InputCommands.Frame;
-        public bool wasReleasedThisFrame => releasedFrame == InputCommands.Frame;
         internal void Set(bool down)
         {
             if (down == isPressed) return;
             isPressed = down;
-            if (down) pressedFrame = InputCommands.Frame; else releasedFrame = InputCommands.Frame;
+            if (down) pressedFrame = InputCommands.Frame;
         }
     }
 
-    public sealed class KeyControl : ButtonControl
-    {
-        public Key keyCode { get; }
-        internal KeyControl(Key key) { keyCode = key; }
-    }
+    public sealed class KeyControl : ButtonControl { }
 
     public sealed class Vector2Control
     {

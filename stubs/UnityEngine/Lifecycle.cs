@@ -15,33 +15,23 @@ internal static class Lifecycle {
     const BindingFlags All = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
     static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
 
-    internal static MethodInfo Find(Type type, string name, bool anyParams = false) {
-        if (s_methods.TryGetValue((type, name + anyParams), out var m)) return m;
+    internal static MethodInfo Find(Type type, string name) {
+        if (s_methods.TryGetValue((type, name), out var m)) return m;
         for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(object); t = t.BaseType) {
-            m = anyParams ? t.GetMethods(All).FirstOrDefault(x => x.Name == name && x.GetParameters().Length <= 1) : t.GetMethod(name, All, null, Type.EmptyTypes, null);
+            m = t.GetMethod(name, All, null, Type.EmptyTypes, null);
             if (m != null) break;
         }
-        return s_methods[(type, name + anyParams)] = m;
+        return s_methods[(type, name)] = m;
     }
     static readonly Dictionary<Type, int> s_order = new Dictionary<Type, int>();
     internal static int Order(Type t) { if (!s_order.TryGetValue(t, out var o)) s_order[t] = o = ((DefaultExecutionOrder)Attribute.GetCustomAttribute(t, typeof(DefaultExecutionOrder), true))?.order ?? 0; return o; }
     // Live behaviours in [DefaultExecutionOrder] order, then creation order.
     internal static MonoBehaviour[] Ordered() => s_behaviours.OrderBy(mb => Order(mb.GetType())).ToArray();
-    internal static object Call(Object target, MethodInfo m, object[] args = null) {
-        if (m == null) return null;
-        try {
-            var r = m.Invoke(target, args);
-            if (r is IEnumerator e && target is MonoBehaviour mb && m.Name != "StartCoroutine") return mb.StartCoroutine(e);
-            return r;
-        } catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex, target); return null; }
+    internal static void Call(Object target, MethodInfo m) {
+        if (m == null) return;
+        try { m.Invoke(target, null); } catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex, target); }
     }
-    internal static object CallMessage(Object target, string name) => Call(target, Find(target.GetType(), name));
-    internal static object CallByName(MonoBehaviour mb, string name, object value) {
-        var m = Find(mb.GetType(), name, true);
-        if (m == null) return null;
-        try { return m.Invoke(mb, m.GetParameters().Length == 1 ? new[] { value } : null); }
-        catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex, mb); return null; }
-    }
+    internal static void CallMessage(Object target, string name) => Call(target, Find(target.GetType(), name));
 
     internal static Component AddComponent(GameObject go, Type type) {
         if (Object.IsNull(go)) throw new MissingReferenceException("The object of type 'GameObject' has been destroyed but you are still trying to access it.");
@@ -130,7 +120,7 @@ internal static class Lifecycle {
         GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
         if (srcGo == null) {
             var copy = original.CloneAsset(); copy.name = original.name + "(Clone)";
-            if (copy is ScriptableObject so) { CopySerialized(original, copy, new Dictionary<Object, Object>(), false); ScriptableObject.s_live.Add(so); }
+            if (copy is ScriptableObject) CopySerialized(original, copy, new Dictionary<Object, Object>(), false);
             return copy;
         }
         var map = new Dictionary<Object, Object>();
@@ -146,7 +136,7 @@ internal static class Lifecycle {
         return map[original];
     }
     static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map) {
-        var go = new GameObject(src.name) { layer = src.layer, tag = src.tag, isStatic = src.isStatic };
+        var go = new GameObject(src.name) { layer = src.layer, tag = src.tag };
         go.m_activeSelf = src.m_activeSelf;
         map[src] = go; map[src.transform] = go.transform;
         var st = src.transform; var t = go.transform;
@@ -202,6 +192,4 @@ internal static class Lifecycle {
 }
 
 public class MissingReferenceException : Exception { public MissingReferenceException(string message) : base(message) { } }
-public class UnassignedReferenceException : Exception { public UnassignedReferenceException(string message) : base(message) { } }
-public class MissingComponentException : Exception { public MissingComponentException(string message) : base(message) { } }
 }

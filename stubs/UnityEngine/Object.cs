@@ -11,9 +11,7 @@ namespace UnityEngine {
 
 public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 public enum FindObjectsSortMode { None, InstanceID }
-public enum FindObjectsInactive { Exclude, Include }
 public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
 public class Object {
     static int s_nextId;
@@ -22,7 +20,6 @@ public class Object {
     internal bool m_destroyed, m_pendingDestroy;
     public HideFlags hideFlags { get; set; }
     public virtual string name { get => m_name ?? ""; set => m_name = value; }
-    public int GetInstanceID() => m_id;
     public override int GetHashCode() => m_id;
     public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
     public override string ToString() => IsNull(this) ? "null" : $"{name} ({GetType().FullName})";
@@ -38,16 +35,10 @@ public class Object {
         if (t > 0f) EngineLoop.ScheduleDestroy(obj, Time.time + t);
         else if (!obj.m_pendingDestroy) { obj.m_pendingDestroy = true; EngineLoop.ScheduleDestroy(obj, -1f); }
     }
-    public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-    public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) {
+    public static void DestroyImmediate(Object obj) {
         if (IsNull(obj)) return;
         if (obj is Transform) { Debug.LogError("Can't destroy Transform component of '" + obj.name + "'."); return; }
         Lifecycle.DestroyNow(obj);
-    }
-    public static void DontDestroyOnLoad(Object target) {
-        var go = target as GameObject ?? (target as Component)?.gameObject;
-        if (IsNull(go)) return;
-        go.transform.root.gameObject.m_scene = SceneManager.DontDestroyScene;
     }
     internal virtual void OnDestroyed() { }
     internal virtual Object CloneAsset() { var c = (Object)MemberwiseClone(); c.SetNewId(); return c; }
@@ -58,39 +49,16 @@ public class Object {
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Lifecycle.Instantiate(original, parent, worldPositionStays, null, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Lifecycle.Instantiate(original, null, true, position, rotation);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Lifecycle.Instantiate(original, parent, true, position, rotation);
-    public static Object Instantiate(Object original) => Lifecycle.Instantiate(original, null, false, null, null);
-    public static Object Instantiate(Object original, Transform parent) => Lifecycle.Instantiate(original, parent, false, null, null);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Lifecycle.Instantiate(original, null, true, position, rotation);
 
-    static IEnumerable<Object> Live(Type type, bool includeInactive) {
-        if (typeof(GameObject).IsAssignableFrom(type)) {
-            foreach (var go in GameObject.s_all.ToArray()) if (!IsNull(go) && (includeInactive || go.activeInHierarchy)) yield return go;
-            yield break;
+    static IEnumerable<Object> Live(Type type) {
+        foreach (var go in GameObject.s_all.ToArray()) {
+            if (IsNull(go) || !go.activeInHierarchy) continue;
+            foreach (var c in go.m_components.ToArray()) if (!IsNull(c) && type.IsInstanceOfType(c)) yield return c;
         }
-        if (typeof(Component).IsAssignableFrom(type) || type.IsInterface || type == typeof(Object)) {
-            foreach (var go in GameObject.s_all.ToArray()) {
-                if (IsNull(go) || !includeInactive && !go.activeInHierarchy) continue;
-                foreach (var c in go.m_components.ToArray()) if (!IsNull(c) && type.IsInstanceOfType(c)) yield return c;
-            }
-        }
-        if (!typeof(Component).IsAssignableFrom(type))
-            foreach (var so in ScriptableObject.s_live.ToArray()) if (!IsNull(so) && type.IsInstanceOfType(so)) yield return so;
     }
-    public static T FindObjectOfType<T>() where T : Object => (T)Live(typeof(T), false).FirstOrDefault();
-    public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)Live(typeof(T), includeInactive).FirstOrDefault();
-    public static Object FindObjectOfType(Type type) => Live(type, false).FirstOrDefault();
-    public static T[] FindObjectsOfType<T>() where T : Object => Live(typeof(T), false).Cast<T>().ToArray();
-    public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Live(typeof(T), includeInactive).Cast<T>().ToArray();
-    public static Object[] FindObjectsOfType(Type type) => Live(type, false).ToArray();
-    public static T[] FindObjectsByType<T>() where T : Object => Live(typeof(T), false).Cast<T>().ToArray();
-    public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Sort(Live(typeof(T), false).Cast<T>(), sortMode);
-    public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => Sort(Live(typeof(T), inactive == FindObjectsInactive.Include).Cast<T>(), sortMode);
-    public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => Sort(Live(type, false), sortMode);
-    static T[] Sort<T>(IEnumerable<T> s, FindObjectsSortMode m) where T : Object => m == FindObjectsSortMode.InstanceID ? s.OrderBy(o => o.GetInstanceID()).ToArray() : s.ToArray();
-    public static T FindAnyObjectByType<T>() where T : Object => (T)Live(typeof(T), false).FirstOrDefault();
-    public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => (T)Live(typeof(T), inactive == FindObjectsInactive.Include).FirstOrDefault();
-    public static T FindFirstObjectByType<T>() where T : Object => (T)Live(typeof(T), false).OrderBy(o => o.GetInstanceID()).FirstOrDefault();
-    public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => (T)Live(typeof(T), inactive == FindObjectsInactive.Include).OrderBy(o => o.GetInstanceID()).FirstOrDefault();
+    public static T[] FindObjectsByType<T>() where T : Object => Live(typeof(T)).Cast<T>().ToArray();
+    public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>();
+    public static T FindAnyObjectByType<T>() where T : Object => (T)Live(typeof(T)).FirstOrDefault();
 }
 
 public sealed class GameObject : Object {
@@ -100,15 +68,11 @@ public sealed class GameObject : Object {
     internal int m_scene = SceneManager.ActiveHandle;
     Transform m_transform;
     string m_tag = "Untagged";
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) { this.name = name; m_transform = new Transform(); m_transform.m_gameObject = this; m_components.Add(m_transform); s_all.Add(this); }
-    public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
     // A prefab asset: in no scene, never active in a hierarchy, found by no Find.
     internal static GameObject Asset(string name) { var go = new GameObject(name) { m_asset = true, m_scene = 0 }; s_all.Remove(go); return go; }
     public Transform transform => m_transform;
-    public GameObject gameObject => this;
     public int layer { get; set; }
-    public bool isStatic { get; set; }
     public string tag { get => m_tag; set => m_tag = string.IsNullOrEmpty(value) ? "Untagged" : value; }
     public bool CompareTag(string t) => m_tag == t;
     public Scene scene => new Scene(m_scene);
@@ -123,12 +87,8 @@ public sealed class GameObject : Object {
     public Component AddComponent(Type type) => Lifecycle.AddComponent(this, type);
     public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
     public Component GetComponent(Type type) { foreach (var c in m_components) if (type.IsInstanceOfType(c) && !IsNull(c)) return c; return null; }
-    public Component GetComponent(string type) { foreach (var c in m_components) if (c.GetType().Name == type && !IsNull(c)) return c; return null; }
     public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-    public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
     public T[] GetComponents<T>() => m_components.Where(c => c is T && !IsNull(c)).Cast<T>().ToArray();
-    public Component[] GetComponents(Type type) => m_components.Where(c => type.IsInstanceOfType(c) && !IsNull(c)).ToArray();
-    public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
     internal IEnumerable<GameObject> Subtree(bool includeInactive) {
         if (!includeInactive && !activeInHierarchy) yield break;
         yield return this;
@@ -140,35 +100,9 @@ public sealed class GameObject : Object {
     public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => Subtree(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
     public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-    public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-    public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Subtree(includeInactive).SelectMany(g => g.GetComponents(type)).ToArray();
-    public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
     public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
     public Component GetComponentInParent(Type type, bool includeInactive = false) {
         for (var t = m_transform; t != null; t = t.m_parent) { if (!includeInactive && !t.m_gameObject.activeInHierarchy) continue; var c = t.m_gameObject.GetComponent(type); if (c != null) return c; }
-        return null;
-    }
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) {
-        var r = new List<T>(); for (var t = m_transform; t != null; t = t.m_parent) if (includeInactive || t.m_gameObject.activeInHierarchy) r.AddRange(t.m_gameObject.GetComponents<T>());
-        return r.ToArray();
-    }
-    public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-    public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-    public void SendMessage(string methodName, object value, SendMessageOptions options) {
-        foreach (var c in m_components.OfType<MonoBehaviour>().ToArray()) Lifecycle.CallByName(c, methodName, value);
-    }
-    public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) {
-        foreach (var g in Subtree(false).ToArray()) g.SendMessage(methodName, parameter, options);
-    }
-    public static GameObject Find(string name) {
-        if (string.IsNullOrEmpty(name)) return null;
-        var parts = name.TrimStart('/').Split('/');
-        foreach (var go in s_all.ToArray()) {
-            if (IsNull(go) || !go.activeInHierarchy || go.name != parts[parts.Length - 1]) continue;
-            var t = go.transform; bool ok = true;
-            for (int i = parts.Length - 2; i >= 0 && ok; i--) { t = t.m_parent; ok = t != null && t.name == parts[i]; }
-            if (ok && (!name.StartsWith("/") || t.m_parent == null)) return go;
-        }
         return null;
     }
     public static GameObject CreatePrimitive(PrimitiveType type) {
@@ -191,22 +125,12 @@ public class Component : Object {
     public GameObject gameObject => m_gameObject;
     public Transform transform => m_gameObject?.transform;
     public override string name { get => m_gameObject != null ? m_gameObject.name : base.name; set { if (m_gameObject != null) m_gameObject.name = value; else base.name = value; } }
-    public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
     public bool CompareTag(string t) => m_gameObject.CompareTag(t);
     public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
     public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
-    public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-    public void GetComponents<T>(List<T> results) => m_gameObject.GetComponents(results);
     public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInChildren(includeInactive, results);
-    public void GetComponentsInChildren<T>(List<T> results) => m_gameObject.GetComponentsInChildren(false, results);
-    public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => m_gameObject.GetComponentsInChildren(type, includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentInParent<T>(includeInactive);
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
-    public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_gameObject.SendMessage(methodName, value, options);
-    public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_gameObject.BroadcastMessage(methodName, parameter, options);
 }
 
 public class Behaviour : Component {
@@ -224,28 +148,16 @@ public class Behaviour : Component {
 
 public class MonoBehaviour : Behaviour {
     internal bool m_awoken, m_started, m_onEnabled, m_deferred;
-    public static void print(object message) => Debug.Log(message);
     public Coroutine StartCoroutine(IEnumerator routine) {
         if (routine == null) throw new NullReferenceException("routine is null");
         if (m_gameObject == null || !m_gameObject.activeInHierarchy) { Debug.LogError($"Coroutine couldn't be started because the the game object '{name}' is inactive!"); return null; }
         return EngineLoop.StartCoroutine(this, routine);
     }
-    public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-    public Coroutine StartCoroutine(string methodName, object value) => Lifecycle.CallByName(this, methodName, value) is IEnumerator e ? StartCoroutine(e) : null;
-    public void StopCoroutine(Coroutine routine) => EngineLoop.StopCoroutine(this, routine);
-    public void StopCoroutine(IEnumerator routine) => EngineLoop.StopCoroutine(this, routine);
-    public void StopCoroutine(string methodName) => EngineLoop.StopCoroutine(this, methodName);
-    public void StopAllCoroutines() => EngineLoop.StopAllCoroutines(this);
-    public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time, -1f);
-    public void CancelInvoke() => EngineLoop.CancelInvoke(this, null);
+    public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time);
     public void CancelInvoke(string methodName) => EngineLoop.CancelInvoke(this, methodName);
-    public bool IsInvoking() => EngineLoop.IsInvoking(this, null);
-    public bool IsInvoking(string methodName) => EngineLoop.IsInvoking(this, methodName);
 }
 
 public class ScriptableObject : Object {
-    internal static readonly List<ScriptableObject> s_live = new List<ScriptableObject>();
-    public ScriptableObject() { s_live.Add(this); }
     public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
     public static ScriptableObject CreateInstance(Type type) {
         var so = (ScriptableObject)Activator.CreateInstance(type, true);
@@ -253,11 +165,6 @@ public class ScriptableObject : Object {
         Lifecycle.CallMessage(so, "Awake"); Lifecycle.CallMessage(so, "OnEnable");
         return so;
     }
-    public static ScriptableObject CreateInstance(string className) {
-        var t = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(className, false)).FirstOrDefault(x => x != null)
-             ?? AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(x => x != null); } }).FirstOrDefault(x => x.Name == className && typeof(ScriptableObject).IsAssignableFrom(x));
-        return t == null ? null : CreateInstance(t);
-    }
-    internal override void OnDestroyed() { Lifecycle.CallMessage(this, "OnDisable"); Lifecycle.CallMessage(this, "OnDestroy"); s_live.Remove(this); }
+    internal override void OnDestroyed() { Lifecycle.CallMessage(this, "OnDisable"); Lifecycle.CallMessage(this, "OnDestroy"); }
 }
 }

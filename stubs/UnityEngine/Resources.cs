@@ -24,21 +24,17 @@ public static class Resources {
         return Directory.GetFiles(dir).Where(f => !f.EndsWith(".meta") && (Path.GetFileNameWithoutExtension(f) == stem || Path.GetFileName(f) == stem)).OrderBy(f => f, StringComparer.Ordinal);
     }
     public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-    public static Object Load(string path) => Load(path, typeof(Object));
     public static Object Load(string path, Type systemTypeInstance) {
         var file = FilesNamed(path).FirstOrDefault();
         return file == null ? null : FromFile(file, systemTypeInstance);
     }
     public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
-    public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
     public static Object[] LoadAll(string path, Type type) {
         var dir = Path.Combine(Folder, path.Replace('\\', '/').Trim('/'));
         var files = Directory.Exists(dir) ? Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith(".meta")).OrderBy(f => f, StringComparer.Ordinal).ToList() : new List<string>();
         files.AddRange(FilesNamed(path));
         return files.Distinct().Select(f => FromFile(f, type)).Where(o => o != null).ToArray();
     }
-    public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
-    public static ResourceRequest LoadAsync(string path, Type type) => AsyncOperation.Done(new ResourceRequest { m_asset = Load(path, type) });
 
     static Type ByExtension(string file) {
         switch (Path.GetExtension(file).ToLowerInvariant()) {
@@ -97,25 +93,18 @@ public static class Resources {
     }
 }
 
-public class ResourceRequest : AsyncOperation { internal Object m_asset; public Object asset => m_asset; }
 public class AssetBundleCreateRequest : AsyncOperation { internal AssetBundle m_bundle; public AssetBundle assetBundle => m_bundle; }
-public class AssetBundleRequest : ResourceRequest { public Object[] allAssets => m_asset != null ? new[] { m_asset } : new Object[0]; }
+public class AssetBundleRequest : AsyncOperation { public Object asset => null; }
 
 /// <summary>A bundle file that exists opens as a bundle with no assets; a missing file gives null.</summary>
 public class AssetBundle : Object {
-    static readonly List<AssetBundle> s_loaded = new List<AssetBundle>();
-    string m_path;
     public static AssetBundle LoadFromFile(string path) {
         if (!File.Exists(path)) { Debug.LogError("Unable to open archive file: " + path); return null; }
-        var b = new AssetBundle { m_path = path, name = Path.GetFileName(path) }; s_loaded.Add(b); return b;
+        return new AssetBundle { name = Path.GetFileName(path) };
     }
-    public static AssetBundleCreateRequest LoadFromFileAsync(string path) => AsyncOperation.Done(new AssetBundleCreateRequest { m_bundle = LoadFromFile(path) });
-    public bool Contains(string name) => false;
-    public T LoadAsset<T>(string name) where T : Object => null;
-    public Object LoadAsset(string name, Type type) => null;
-    public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => AsyncOperation.Done(new AssetBundleRequest());
-    public AssetBundleRequest LoadAssetAsync(string name, Type type) => AsyncOperation.Done(new AssetBundleRequest());
-    public void Unload(bool unloadAllLoadedObjects) { s_loaded.Remove(this); m_destroyed = true; }
+    public static AssetBundleCreateRequest LoadFromFileAsync(string path) => new AssetBundleCreateRequest { m_bundle = LoadFromFile(path) };
+    public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => new AssetBundleRequest();
+    public void Unload(bool unloadAllLoadedObjects) { m_destroyed = true; }
 }
 
 /// <summary>The engine's JSON rules handed to Newtonsoft.Json: public and [SerializeField] fields (not [NonSerialized],
@@ -173,21 +162,15 @@ public static class JsonUtility {
         ReferenceLoopHandling = ReferenceLoopHandling.Ignore, Culture = System.Globalization.CultureInfo.InvariantCulture,
         FloatFormatHandling = FloatFormatHandling.DefaultValue, MissingMemberHandling = MissingMemberHandling.Ignore,
     };
-    static readonly JsonSerializerSettings s_pretty = new JsonSerializerSettings {
-        ContractResolver = s_settings.ContractResolver, ObjectCreationHandling = ObjectCreationHandling.Replace,
-        ReferenceLoopHandling = ReferenceLoopHandling.Ignore, Culture = s_settings.Culture, FloatFormatHandling = FloatFormatHandling.DefaultValue,
-        Formatting = Formatting.Indented,
-    };
     static void CheckTop(Type t) {
         if (t.IsPrimitive || t == typeof(string) || t.IsArray || t.IsEnum || typeof(System.Collections.IEnumerable).IsAssignableFrom(t) && !typeof(Object).IsAssignableFrom(t) && t != typeof(string))
             throw new ArgumentException("JSON must represent an object type.");
     }
-    public static string ToJson(object obj) => ToJson(obj, false);
-    public static string ToJson(object obj, bool prettyPrint) {
+    public static string ToJson(object obj) {
         if (obj == null) return "";
         var t = obj.GetType();
         if (t.IsPrimitive || t == typeof(string) || t.IsArray || t.IsEnum || obj is System.Collections.IEnumerable) return "{}";
-        return JsonConvert.SerializeObject(obj, prettyPrint ? s_pretty : s_settings);
+        return JsonConvert.SerializeObject(obj, s_settings);
     }
     public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
     public static object FromJson(string json, Type type) {

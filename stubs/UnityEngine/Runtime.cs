@@ -14,56 +14,39 @@ namespace UnityEngine {
 public static class Time {
     static readonly Stopwatch s_clock = Stopwatch.StartNew();
     static double s_lastFrame = -1;
-    public static float timeScale { get; set; } = 1f;
+    public static float timeScale => 1f;
     public static float time { get; private set; }
     public static float unscaledTime { get; private set; }
     public static float deltaTime { get; private set; }
     public static float unscaledDeltaTime { get; private set; }
-    public static float smoothDeltaTime { get; private set; }
-    public static float fixedDeltaTime { get; set; } = 0.02f;
-    public static float maximumDeltaTime { get; set; } = 0.3333333f;
+    const float fixedDeltaTime = 0.02f, maximumDeltaTime = 0.3333333f;
     public static int frameCount { get; private set; }
-    public static int captureFramerate { get; set; }
     public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
     public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
     public static double timeAsDouble => time;
-    static float s_levelLoad;
-    internal static void LevelLoaded() => s_levelLoad = time;
     internal static void BeginFrame() {
         var now = s_clock.Elapsed.TotalSeconds;
         var dt = s_lastFrame < 0 ? fixedDeltaTime : (float)(now - s_lastFrame);
         s_lastFrame = now;
-        if (captureFramerate > 0) dt = 1f / captureFramerate;
         unscaledDeltaTime = dt;
         unscaledTime += dt;
-        deltaTime = Math.Min(dt, maximumDeltaTime) * timeScale;
+        deltaTime = Math.Min(dt, maximumDeltaTime);
         time += deltaTime;
-        smoothDeltaTime = frameCount == 0 ? deltaTime : smoothDeltaTime + (deltaTime - smoothDeltaTime) * 0.2f;
         frameCount++;
     }
 }
 
-public enum LogType { Error, Assert, Warning, Log, Exception }
+public enum LogType { Error, Warning, Exception }
 
 public static class Debug {
     static void Write(LogType type, string text) {
-        var line = type == LogType.Log ? text : type + ": " + text;
-        try { Console.Error.WriteLine(line); } catch (IOException) { }
-        Application.RaiseLog(text, type == LogType.Exception || type == LogType.Error ? new StackTrace(2, false).ToString() : "", type);
+        try { Console.Error.WriteLine(type + ": " + text); } catch (IOException) { }
     }
     static string S(object m) => m == null ? "Null" : m is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : m.ToString();
-    public static void Log(object message) => Write(LogType.Log, S(message));
-    public static void Log(object message, Object context) => Write(LogType.Log, S(message));
     public static void LogWarning(object message) => Write(LogType.Warning, S(message));
-    public static void LogWarning(object message, Object context) => Write(LogType.Warning, S(message));
     public static void LogError(object message) => Write(LogType.Error, S(message));
-    public static void LogError(object message, Object context) => Write(LogType.Error, S(message));
     public static void LogException(Exception exception) => Write(LogType.Exception, exception.ToString());
     public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception.ToString());
-    public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-    public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, S(message)); }
-    public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f, bool depthTest = true) { }
-    public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f, bool depthTest = true) { }
 }
 
 
@@ -91,23 +74,11 @@ public static class Application {
         }
     }
     public static bool isPlaying => true;
-    public static bool isFocused { get; internal set; } = true;
+    public static bool isFocused => true;
     public static bool runInBackground { get; set; }
-    public static int targetFrameRate { get; set; } = -1;
     public static event Action quitting;
-    public static event Func<bool> wantsToQuit;
-    public delegate void LogCallback(string condition, string stackTrace, LogType type);
-    public static event LogCallback logMessageReceived;
-    public static event LogCallback logMessageReceivedThreaded;
-    internal static void RaiseLog(string c, string s, LogType t) { logMessageReceived?.Invoke(c, s, t); logMessageReceivedThreaded?.Invoke(c, s, t); }
     internal static void RaiseQuitting() => quitting?.Invoke();
-    public static void Quit() => Quit(0);
-    public static void Quit(int exitCode) {
-        if (wantsToQuit != null && wantsToQuit.GetInvocationList().Cast<Func<bool>>().Any(f => !f())) return;
-        Environment.ExitCode = exitCode;
-        EngineLoop.QuitRequested = true;
-    }
-    public static void OpenURL(string url) { Debug.Log("OpenURL: " + url); }
+    public static void Quit() => EngineLoop.QuitRequested = true;
 }
 
 public static class PlayerPrefs {
@@ -120,7 +91,7 @@ public static class PlayerPrefs {
             try {
                 if (File.Exists(FilePath))
                     foreach (var kv in JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(FilePath)) ?? new Dictionary<string, object>())
-                        s_values[kv.Key] = kv.Value is long l ? (object)(int)l : kv.Value is double d ? (object)(float)d : kv.Value;
+                        s_values[kv.Key] = kv.Value is long l ? (object)(int)l : kv.Value;
             } catch (Exception e) { Debug.LogWarning("PlayerPrefs: " + e.Message); }
             return s_values;
         }
@@ -128,10 +99,8 @@ public static class PlayerPrefs {
     static bool s_dirty;
     static void Set(string key, object v) { Values[key] = v; s_dirty = true; Save(); }
     public static void SetInt(string key, int value) => Set(key, value);
-    public static void SetFloat(string key, float value) => Set(key, value);
     public static void SetString(string key, string value) => Set(key, value ?? "");
     public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
-    public static float GetFloat(string key, float defaultValue = 0f) => Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
     public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
     public static void Save() {
         if (!s_dirty || s_values == null) return;
@@ -150,19 +119,15 @@ public struct Resolution {
     public override string ToString() => $"{width} x {height} @ {refreshRate}Hz";
 }
 public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
 
 public static class Screen {
     public static int width { get; internal set; } = 1920;
     public static int height { get; internal set; } = 1080;
-    public static bool fullScreen { get; set; }
-    public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-    public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
+    public static bool fullScreen { get; private set; }
     /// <summary>The desktop's mode, as in a windowed player: a headless player reports one 1920x1080 monitor, offering three modes.</summary>
     public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRate = 60 };
     public static Resolution[] resolutions => new[] { new Resolution { width = 1280, height = 720, refreshRate = 60 }, new Resolution { width = 1600, height = 900, refreshRate = 60 }, currentResolution };
-    public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
-    public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; fullScreen = mode != FullScreenMode.Windowed; }
+    public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreen = mode != FullScreenMode.Windowed; }
     /// <summary>Sets the screen size the headless player reports (the player program sets it at start).</summary>
     public static void SetSize(int w, int h) { width = w; height = h; }
 }
@@ -170,11 +135,8 @@ public static class Screen {
 public enum CursorLockMode { None, Locked, Confined }
 public enum CursorMode { Auto, ForceSoftware }
 public static class Cursor {
-    public static bool visible { get; set; } = true;
     public static CursorLockMode lockState { get; set; }
-    public static Texture2D current { get; private set; }
-    public static Vector2 hotspot { get; private set; }
-    public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { current = texture; Cursor.hotspot = hotspot; }
+    public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
 }
 
 public static class SystemInfo {
@@ -182,18 +144,10 @@ public static class SystemInfo {
 }
 
 public static class QualitySettings {
-    static int s_level;
-    public static string[] names => new[] { "Low", "Medium", "High" };
     public static ColorSpace activeColorSpace => ColorSpace.Linear;
-    public static int antiAliasing { get; set; }
-    public static float shadowDistance { get; set; } = 150f;
-    public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
-    public static ShadowResolution shadowResolution { get; set; } = ShadowResolution.Medium;
     public static UnityEngine.Rendering.RenderPipelineAsset renderPipeline { get; set; }
 }
 public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
-public enum ShadowQuality { Disable, HardOnly, All }
-public enum ShadowResolution { Low, Medium, High, VeryHigh }
 
 public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
 public static class RenderSettings {
@@ -206,7 +160,6 @@ public static class RenderSettings {
     public static Color ambientEquatorColor { get; set; } = Color.gray;
     public static Color ambientGroundColor { get; set; } = Color.gray;
     public static UnityEngine.Rendering.AmbientMode ambientMode { get; set; }
-    public static Material skybox { get; set; }
     public static Light sun { get; set; }
     public static UnityEngine.Rendering.SphericalHarmonicsL2 ambientProbe { get; set; }
     public static float reflectionIntensity { get; set; } = 1f;
