@@ -36,12 +36,15 @@ public static class EngineLoop {
             }
     }
 
-    /// <summary>The engine's start-up order for the hooks the client has: SubsystemRegistration, BeforeSceneLoad hooks,
-    /// then the scene is built (Awake/OnEnable of its objects after all are created) and sceneLoaded is raised.</summary>
+    /// <summary>The engine's start-up order: SubsystemRegistration, AfterAssembliesLoaded, BeforeSplashScreen, BeforeSceneLoad hooks,
+    /// then the scene is built (Awake/OnEnable of its objects after all are created), sceneLoaded, then AfterSceneLoad hooks.</summary>
     public static void Boot(Assembly game, string sceneName, Action buildScene) {
         RunInitializeHooks(game, RuntimeInitializeLoadType.SubsystemRegistration);
+        RunInitializeHooks(game, RuntimeInitializeLoadType.AfterAssembliesLoaded);
+        RunInitializeHooks(game, RuntimeInitializeLoadType.BeforeSplashScreen);
         RunInitializeHooks(game, RuntimeInitializeLoadType.BeforeSceneLoad);
         BuildScene(sceneName, buildScene);
+        RunInitializeHooks(game, RuntimeInitializeLoadType.AfterSceneLoad);
     }
 
     /// <summary>Builds a scene in code like a scene load: components added inside <paramref name="build"/> get Awake/OnEnable
