@@ -1,6 +1,4 @@
-using System;
 using System.Linq;
-using System.Threading;
 using Xunit;
 
 namespace Obvera.Client.Tests
@@ -15,14 +13,6 @@ namespace Obvera.Client.Tests
         static string Party(string leader, params string[] names) =>
             Chat("'kind':'party','leaderId':'" + leader + "','members':[" + string.Join(",", names.Select(n => "{'id':'p_" + n.ToLowerInvariant() + "','name':'" + n + "'}")) + "]");
 
-        /// <summary>The screen line of the button drawn under the label with this caption.</summary>
-        static string ButtonUnder(string screen, string caption)
-        {
-            var lines = screen.Split('\n');
-            int at = Array.FindLastIndex(lines, l => l.StartsWith("label \"" + caption + "\""));
-            return lines.Skip(at).First(l => l.StartsWith("button "));
-        }
-
         [Fact]
         public void ChannelLinesShowAndMessagesGoToTheChosenChannel()
         {
@@ -35,15 +25,15 @@ namespace Obvera.Client.Tests
             Assert.Matches("label \"\\d\\d:\\d\\d \\[Общий\\] Bob: привет всем\"", screen);
             Assert.Contains("label \"Сервер перезапустится\"", screen);
             Assert.Contains("label \"[Общий] Босс проснулся\"", screen);
-            Assert.EndsWith("disabled", ButtonUnder(screen, "Отправить").TrimEnd());
+            Assert.True(ClientRun.Disabled(screen, "Отправить"));
             run.Type("key Return", "type привет", "key Return");
             run.WaitForLog("\"type\":\"chat_send\",\"channel\":\"general\",\"text\":\"привет\"");
             run.Type(ChannelArrow);
             run.WaitFor("Подземелье");
             run.Type("click \"Группа\"", MessageField, "type \"   \"");
-            Assert.EndsWith("disabled", ButtonUnder(run.WaitFor("field \"   \" 22,740"), "Отправить").TrimEnd());
+            Assert.True(ClientRun.Disabled(run.WaitFor("field \"   \" 22,740"), "Отправить"));
             run.Type("type для своих");
-            Assert.DoesNotContain("disabled", ButtonUnder(run.WaitFor("field \"   для своих\""), "Отправить"));
+            Assert.False(ClientRun.Disabled(run.WaitFor("field \"   для своих\""), "Отправить"));
             run.Type("click \"Отправить\"");
             run.WaitForLog("\"channel\":\"party\",\"text\":\"для своих\"");
         }
@@ -105,9 +95,8 @@ namespace Obvera.Client.Tests
                 "{\"wait\":\"ping\"}\n" + Chat("'kind':'invite_closed','invitationId':'inv9'"));
             run.Login();
             // A right click on the name itself: "[Общий] " takes 8 characters of 8.8 px before it.
-            var line = run.WaitFor("[Общий] Bob: привет всем").Split('\n').First(l => l.Contains("[Общий] Bob:")).Split(' ');
-            var at = line[line.Length - 2].Split(',').Select(int.Parse).ToArray();
-            run.Type("rclick " + (at[0] + 80) + " " + (at[1] + 10));
+            var at = ClientRun.LabelAt(run.WaitFor("[Общий] Bob: привет всем"), "[Общий] Bob: привет всем");
+            run.Type("rclick " + (at.x + 80) + " " + (at.y + 10));
             run.WaitFor("Пригласить в группу");
             run.Type("click \"Пригласить в группу\"");
             run.WaitForLog("\"type\":\"party_invite\",\"channel\":\"\",\"text\":\"\",\"target\":\"Bob\"");
@@ -127,9 +116,7 @@ namespace Obvera.Client.Tests
             run.Type("click \"Отклонить\"");
             run.WaitForLog("\"type\":\"party_decline\",\"channel\":\"\",\"text\":\"\",\"target\":\"\",\"invitationId\":\"inv8\"");
             run.WaitFor("Olga приглашает в группу");
-            var until = DateTime.UtcNow.AddSeconds(20);
-            while (run.Screen().Contains("Olga приглашает") && DateTime.UtcNow < until) Thread.Sleep(100);
-            Assert.DoesNotContain("приглашает в группу", run.Screen());
+            run.WaitGone("приглашает в группу");
         }
 
         [Fact]
@@ -139,18 +126,18 @@ namespace Obvera.Client.Tests
                 "{\"wait\":\"party_invite\"}\n" + Party("p_bob", "Hero", "Bob") +
                 "{\"wait\":\"party_leave\"}\n" + Party("p_hero", "Hero", "Bob", "Cid", "Dan", "Eva", "Fox"));
             run.Login();
-            Assert.EndsWith("disabled", ButtonUnder(run.WaitFor("★ Hero (ты)"), "Пригласить").TrimEnd());
+            Assert.True(ClientRun.Disabled(run.WaitFor("★ Hero (ты)"), "Пригласить"));
             run.Type("click 150 254", "type Hero");
-            Assert.EndsWith("disabled", ButtonUnder(run.WaitFor("field \"Hero\""), "Пригласить").TrimEnd());
+            Assert.True(ClientRun.Disabled(run.WaitFor("field \"Hero\""), "Пригласить"));
             run.Type("key Backspace", "key Backspace", "key Backspace", "key Backspace", "type Bob");
-            Assert.EndsWith("disabled", ButtonUnder(run.WaitFor("field \"Bob\""), "Пригласить").TrimEnd());
+            Assert.True(ClientRun.Disabled(run.WaitFor("field \"Bob\""), "Пригласить"));
             run.Type("key Backspace", "key Backspace", "key Backspace", "type Ann");
-            Assert.DoesNotContain("disabled", ButtonUnder(run.WaitFor("field \"Ann\""), "Пригласить"));
+            Assert.False(ClientRun.Disabled(run.WaitFor("field \"Ann\""), "Пригласить"));
             run.Type("click \"Пригласить\"");
             run.WaitForLog("\"type\":\"party_invite\",\"channel\":\"\",\"text\":\"\",\"target\":\"Ann\"");
-            Assert.EndsWith("disabled", ButtonUnder(run.WaitFor("★ Bob"), "Пригласить").TrimEnd());
+            Assert.True(ClientRun.Disabled(run.WaitFor("★ Bob"), "Пригласить"));
             run.Type("click \"Выйти из группы\"");
-            Assert.EndsWith("disabled", ButtonUnder(run.WaitFor("Группа · 6 / 6"), "Пригласить").TrimEnd());
+            Assert.True(ClientRun.Disabled(run.WaitFor("Группа · 6 / 6"), "Пригласить"));
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace Obvera.Client.Tests
@@ -104,11 +105,37 @@ namespace Obvera.Client.Tests
             throw new Xunit.Sdk.XunitException("«" + text + "» not on the screen:\n" + screen);
         }
 
+        /// <summary>Reads the screen until the text has left it.</summary>
+        public void WaitGone(string text, int seconds = 20)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (Screen().Contains(text)) { if (DateTime.UtcNow > until) throw new Xunit.Sdk.XunitException("«" + text + "» stays on the screen"); Type("frames 5"); }
+        }
+
+        /// <summary>The top-left corner of the first label on the screen whose text ends with this text, or (-1, -1).</summary>
+        public static (int x, int y) LabelAt(string screen, string text)
+        {
+            var match = Regex.Match(screen, "label \"[^\n]*?" + Regex.Escape(text) + "\" (-?\\d+),(-?\\d+) ");
+            return match.Success ? (int.Parse(match.Groups[1].Value), int.Parse(match.Groups[2].Value)) : (-1, -1);
+        }
+
+        /// <summary>Whether the invisible button drawn after the first label with this caption is disabled.</summary>
+        public static bool Disabled(string screen, string caption)
+        {
+            var lines = screen.Split('\n');
+            int at = Array.FindIndex(lines, l => l.StartsWith("label \"" + caption + "\" "));
+            if (at < 0) throw new Xunit.Sdk.XunitException("«" + caption + "» not on the screen:\n" + screen);
+            return lines.Skip(at).First(l => l.StartsWith("button ")).TrimEnd().EndsWith(" disabled");
+        }
+
         /// <summary>The server's log of frames, both ways, one JSON line each.</summary>
         public string ServerLog
         {
             get { try { using var reader = new StreamReader(new FileStream(Path.Combine(Folder, "frames.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)); return reader.ReadToEnd(); } catch (IOException) { return ""; } }
         }
+
+        /// <summary>The server log's lines of the frames of this type that the client has sent.</summary>
+        public string[] Sent(string type) => ServerLog.Split('\n').Where(l => l.Contains("\"dir\":\"in\"") && l.Contains("\"type\":\"" + type + "\"")).ToArray();
 
         /// <summary>Waits until the server log holds the text.</summary>
         public string WaitForLog(string text, int seconds = 20)
@@ -118,12 +145,12 @@ namespace Obvera.Client.Tests
             throw new Xunit.Sdk.XunitException("«" + text + "» not in the server log:\n" + ServerLog);
         }
 
-        /// <summary>Types the login and password into the login form and enters the world.</summary>
-        public string Login(string login = "hero", string password = "secret1")
+        /// <summary>Types the login and password into the login form and waits for the text (the world's HUD).</summary>
+        public string Login(string password = "secret1", string until = "Меню")
         {
             WaitFor("Войти в мир");
-            Type("type " + login, "click 342 596", "type " + password, "click \"Войти в мир\"");
-            return WaitFor("Меню");
+            Type("type hero", "click 342 596", "type " + password, "click \"Войти в мир\"");
+            return WaitFor(until);
         }
 
         /// <summary>Types quit and returns the exit code.</summary>

@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Obvera.Client.Tests
@@ -21,15 +20,6 @@ namespace Obvera.Client.Tests
             return run;
         }
 
-        /// <summary>A button's caption is a label over an invisible GUI.Button, which carries the disabled mark.</summary>
-        static bool Disabled(string screen, string caption)
-        {
-            var rect = Regex.Match(screen, "label \"" + caption + "\" (\\S+ \\S+)").Groups[1].Value;
-            return screen.Contains("button \"\" " + rect + " disabled");
-        }
-
-        static int Count(string log, string type) => Regex.Matches(log, "\"dir\":\"in\".*\"type\":\"" + type + "\"").Count;
-
         [Fact]
         public void EventsWindowAsksForInfoAndShowsArenaAndGames()
         {
@@ -42,8 +32,8 @@ namespace Obvera.Client.Tests
             Assert.Contains("Группа: 1 / 2", arena);
             // The window asks for pvp_info again every five seconds while it is open.
             var until = System.DateTime.UtcNow.AddSeconds(20);
-            while (Count(run.ServerLog, "pvp_info") < 2 && System.DateTime.UtcNow < until) System.Threading.Thread.Sleep(100);
-            Assert.True(Count(run.ServerLog, "pvp_info") >= 2);
+            while (run.Sent("pvp_info").Length < 2 && System.DateTime.UtcNow < until) System.Threading.Thread.Sleep(100);
+            Assert.True(run.Sent("pvp_info").Length >= 2);
             run.Type("click \"← Назад\"", "frames 3", "click \"← Назад\"", "frames 3", "click \"К списку игр\"");
             Assert.Contains("До 4 игроков", run.WaitFor("Ледяная гонка"));
         }
@@ -63,7 +53,7 @@ namespace Obvera.Client.Tests
             run.WaitFor("Режимы PvP");
             run.Type("click 299 970", "frames 3", "click \"×\"", "frames 3", "click 299 970");
             var log = run.WaitForLog("\"type\":\"pvp_toggle\"");
-            Assert.Equal(1, Count(log, "pvp_toggle"));
+            Assert.Single(run.Sent("pvp_toggle"));
             Assert.Contains("\"type\":\"pvp_toggle\",\"queueId\":\"\",\"matchId\":\"\",\"bracket\":0,\"enabled\":true", log);
         }
 
@@ -100,7 +90,7 @@ namespace Obvera.Client.Tests
             run.Type("click \"OK · Вернуться\"");
             var log = run.WaitForLog("\"type\":\"pvp_result_ok\"");
             Assert.Contains("\"type\":\"pvp_result_ok\",\"queueId\":\"\",\"matchId\":\"m1\"", log);
-            Assert.Equal(0, Count(log, "pvp_queue"));
+            Assert.Empty(run.Sent("pvp_queue"));
         }
 
         [Theory]
@@ -113,7 +103,7 @@ namespace Obvera.Client.Tests
             using var run = Open(party + "\n" + @"{""type"":""pvp"",""pvp"":{""phase"":""idle"",""now"":1000," + fields + "}}\n" + Dungeon);
             run.Type("click \"Режимы PvP\"", "click \"Открыть арену\"");
             var screen = run.WaitFor(hint);
-            Assert.True(Disabled(screen, "Начать поиск 1 × 1"));
+            Assert.True(ClientRun.Disabled(screen, "Начать поиск 1 × 1"));
         }
 
         [Fact]
@@ -142,7 +132,7 @@ namespace Obvera.Client.Tests
             Assert.Contains("Hero · Bob (готов)", prompt);
             run.Type("click \"Отказаться\"");
             run.WaitForLog("\"type\":\"dungeon_consent\",\"queueId\":\"d1\",\"matchId\":\"\",\"role\":\"\",\"target\":\"\",\"enabled\":false");
-            Assert.Equal(0, Count(run.ServerLog, "dungeon_queue"));
+            Assert.Empty(run.Sent("dungeon_queue"));
         }
 
         [Theory]
@@ -154,7 +144,7 @@ namespace Obvera.Client.Tests
             using var run = Open(Pvp + @"{""type"":""dungeon"",""dungeon"":{" + fields + "}}\n");
             run.Type("click \"Режимы PvE\"", "frames 3", "click \"Подземелья\"");
             var screen = run.WaitFor(refusal);
-            Assert.True(Disabled(screen, "Очередь"));
+            Assert.True(ClientRun.Disabled(screen, "Очередь"));
         }
 
         [Fact]
@@ -204,7 +194,7 @@ namespace Obvera.Client.Tests
         {
             using var run = Open(Pvp + Catalog + @"{""type"":""mini"",""mini"":{""phase"":""idle"",""eligible"":" + (eligible ? "true" : "false") + @",""leader"":" + (leader ? "true" : "false") + "}}\n");
             run.Type("click \"К списку игр\"");
-            Assert.True(Disabled(run.WaitFor("Ледяная гонка"), "Поиск игры"));
+            Assert.True(ClientRun.Disabled(run.WaitFor("Ледяная гонка"), "Поиск игры"));
         }
 
         [Fact]
@@ -219,7 +209,7 @@ namespace Obvera.Client.Tests
             Assert.Contains("Пакет карты не открылся.", run.WaitFor("Ферма"));
             run.Type("click \"Отмена\"");
             run.WaitFor("Режимы PvP");
-            Assert.Equal(0, Count(run.ServerLog, "farm_enter"));
+            Assert.Empty(run.Sent("farm_enter"));
         }
 
         [Theory]
@@ -230,9 +220,7 @@ namespace Obvera.Client.Tests
         public void RequiredMapDialogRetriesAndLeavesTheWorld(string state, string title)
         {
             using var run = new ClientRun(@"{""type"":""state""," + state + "}\n");
-            run.WaitFor("Войти в мир");
-            run.Type("type hero", "click 342 596", "type secret1", "click \"Войти в мир\"");
-            Assert.Contains("label \"" + title + "\"", run.WaitFor("Выйти из мира"));
+            Assert.Contains("label \"" + title + "\"", run.Login(until: "Выйти из мира"));
             run.Type("click \"Повторить\"", "frames 3");
             run.WaitFor("Пакет карты не открылся.");
             run.Type("click \"Выйти из мира\"");
@@ -246,9 +234,7 @@ namespace Obvera.Client.Tests
             var script = @"{""type"":""state"",""farmVisit"":""visit1""}" + "\n";
             for (int i = 0; i < 300; i++) script += @"{""type"":""visibility"",""visibleIds"":[""p_hero""]}" + "\n";
             using var run = new ClientRun(script);
-            run.WaitFor("Войти в мир");
-            run.Type("type hero", "click 342 596", "type secret1", "click \"Войти в мир\"");
-            var screen = run.WaitFor("За время загрузки карты накопилось слишком много обновлений. Войди в мир снова.");
+            var screen = run.Login(until: "За время загрузки карты накопилось слишком много обновлений. Войди в мир снова.");
             Assert.Contains("Войти в мир", screen);
             run.WaitForLog("\"dir\":\"in\",\"control\":\"close\"");
         }

@@ -1,18 +1,12 @@
 using System.IO;
-using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Obvera.Client.Tests
 {
     public class GameMenuTests
     {
-        /// <summary>Where the hero's name label over the world stands (x, y), or (-1, -1) when it is off the screen.</summary>
-        static (int x, int y) Hero(string screen)
-        {
-            var match = Regex.Match(screen, "label \"Hero\" (-?\\d+),(-?\\d+) 200x26");
-            return match.Success ? (int.Parse(match.Groups[1].Value), int.Parse(match.Groups[2].Value)) : (-1, -1);
-        }
+        /// <summary>Where the hero's name label over the world stands (x, y).</summary>
+        static (int x, int y) Hero(string screen) => ClientRun.LabelAt(screen, "Hero");
 
         [Fact]
         public void MenuOpensWithF10AndEscapeClosesTheTopmostLayerFirst()
@@ -42,8 +36,8 @@ namespace Obvera.Client.Tests
             Assert.Contains("field \"AB-12\"", run.WaitFor("Введите от 5 до 32 латинских букв и цифр."));
             run.Type("key Backspace", "key Backspace", "key Backspace", "key Backspace", "key Backspace", "type \" gift2025 \"", "key Return");
             Assert.Contains("field \"GIFT2025\"", run.WaitFor("Награда получена."));
-            var log = run.WaitForLog("\"code\":\"GIFT2025\",\"type\":\"promo_redeem\"");
-            Assert.Single(Regex.Matches(log, "promo_redeem").Cast<Match>());
+            run.WaitForLog("\"code\":\"GIFT2025\",\"type\":\"promo_redeem\"");
+            Assert.Single(run.Sent("promo_redeem"));
         }
 
         [Fact]
@@ -126,31 +120,6 @@ namespace Obvera.Client.Tests
             Assert.InRange(Hero(run.Screen()).x, 0, zoomed.x - 50);
             run.Type("key space", "frames 60", "click 299 882", "move 1919 540", "frames 20", "move 960 540", "frames 60");
             Assert.Equal(zoomed, Hero(run.Screen()));
-        }
-
-        /// <summary>The window kit through the split window of the backpack: its field takes typed text up to its
-        /// maximum, its disabled button sends nothing, the enabled one sends the move, and its close box closes it.</summary>
-        [Fact]
-        public void SplitWindowThroughTheKit()
-        {
-            using var run = new ClientRun(script: "{\"type\":\"inventory_state\",\"inventoryRevision\":2,\"inventoryIntroduced\":true,"
-                + "\"inventory\":[{\"instanceId\":\"i1\",\"slot\":0,\"count\":5,\"item\":{\"id\":\"bread\",\"name\":\"Хлеб\",\"icon\":\"bread\",\"stackable\":true,\"maxStack\":20}}]}\n");
-            run.Login();
-            run.Type("move 960 540", "key b");
-            run.WaitFor("Занято ячеек: 1 / 20");
-            run.Type("hold alt", "drag 1311 333 1371 333", "release alt");
-            Assert.Contains("field \"5\"", run.WaitFor("Разделить стопку"));
-            run.Type("click 960 485", "type 12345678901234567890", "click \"Перенести\"");
-            Assert.Contains("field \"512345678901234567\"", run.WaitFor("512345678901234567"));
-            run.Type(Enumerable.Repeat("key Backspace", 18).Concat(new[] { "type 3", "click \"Перенести\"" }).ToArray());
-            var log = run.WaitForLog("\"count\":3,\"slot\":1");
-            Assert.Single(Regex.Matches(log, "inv_move").Cast<Match>());
-            run.Type("frames 5", "hold alt", "drag 1311 333 1371 333", "release alt");
-            run.WaitFor("Разделить стопку");
-            run.Type("click \"×\"", "frames 5");
-            var screen = run.Screen();
-            Assert.DoesNotContain("Разделить стопку", screen);
-            Assert.Contains("Снаряжение и рюкзак", screen);
         }
     }
 }

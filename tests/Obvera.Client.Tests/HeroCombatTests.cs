@@ -5,7 +5,6 @@
  * at (0,-5) at 797,550; a scripted wolf at (5,5) is at 1286,450.
  */
 using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Obvera.Client.Tests
@@ -36,17 +35,6 @@ namespace Obvera.Client.Tests
 
         static string Line(string json) => Q(json) + "\n";
 
-        /// <summary>True when the button under the first label with this text is drawn disabled.</summary>
-        static bool Disabled(string screen, string text)
-        {
-            var lines = screen.Split('\n');
-            int at = System.Array.FindIndex(lines, l => l.StartsWith("label \"" + text + "\""));
-            Assert.True(at >= 0, "«" + text + "» not on the screen:\n" + screen);
-            return lines[at + 1].StartsWith("button") && lines[at + 1].TrimEnd().EndsWith(" disabled");
-        }
-
-        static int Count(string log, string text) => Regex.Matches(log, Regex.Escape(text)).Count;
-
         [Fact]
         public void TheClassGuideBlocksTheWorldUntilTheListIsOpenedAndAClassIsChosen()
         {
@@ -55,13 +43,13 @@ namespace Obvera.Client.Tests
             run.WaitFor("Открыты классы персонажа");
             run.Type("click 900 300", "click \"Персонаж\"");
             run.WaitForLog("\"type\":\"hero_class_list_open\"");
-            Assert.False(Disabled(run.WaitFor("Выбрать класс"), "Выбрать класс"));
+            Assert.False(ClientRun.Disabled(run.WaitFor("Выбрать класс"), "Выбрать класс"));
             run.Type("click \"Выбрать класс\"");
             run.WaitFor("Подтвердить выбор");
             run.Type("click \"Подтвердить выбор\"");
             run.WaitForLog("\"type\":\"hero_choose\",\"classId\":\"knight\"");
             var screen = run.WaitFor("Смена класса через 30 дн.");
-            Assert.True(Disabled(screen, "Изменить выбор"));
+            Assert.True(ClientRun.Disabled(screen, "Изменить выбор"));
             Assert.DoesNotContain("\"type\":\"move\"", run.ServerLog);
         }
 
@@ -74,7 +62,7 @@ namespace Obvera.Client.Tests
             run.WaitFor("Изменить выбор");
             run.Type("click \"Характеристики\"");
             var screen = run.WaitFor("Вложено: 0");
-            Assert.True(Disabled(screen, "+5"));
+            Assert.True(ClientRun.Disabled(screen, "+5"));
             run.Type("click 1386 515");
             run.WaitForLog("\"type\":\"hero_allocate\",\"classId\":\"\",\"skillId\":\"\",\"attribute\":\"intellect\",\"target\":\"\",\"rank\":0,\"amount\":1,\"buildRevision\":8");
         }
@@ -87,7 +75,7 @@ namespace Obvera.Client.Tests
             run.Type("click \"Персонаж\"");
             run.WaitFor("Изменить выбор");
             run.Type("click \"Умения\"");
-            Assert.False(Disabled(run.WaitFor("Изучить · 20 зол."), "Изучить · 20 зол."));
+            Assert.False(ClientRun.Disabled(run.WaitFor("Изучить · 20 зол."), "Изучить · 20 зол."));
             run.Type("click \"Изучить · 20 зол.\"");
             run.WaitForLog("\"type\":\"hero_learn\",\"classId\":\"\",\"skillId\":\"fireball\",\"attribute\":\"\",\"target\":\"\",\"rank\":1");
         }
@@ -107,7 +95,7 @@ namespace Obvera.Client.Tests
             run.WaitFor(classId == "" ? "Выбрать класс" : "Изменить выбор");
             if (inCombat) run.WaitFor("Ты в бою. Изменение развития недоступно.");
             run.Type("click \"" + tab + "\"");
-            Assert.True(Disabled(run.WaitFor(button), button));
+            Assert.True(ClientRun.Disabled(run.WaitFor(button), button));
         }
 
         [Fact]
@@ -134,7 +122,7 @@ namespace Obvera.Client.Tests
             Assert.DoesNotContain("Укажи противника", run.Screen());
             run.Type("key 4", "frames 3", "click " + Dummy);
             var log = run.WaitForLog("\"skillId\":\"strike\",\"attribute\":\"\",\"target\":\"dummy1\"");
-            Assert.Equal(1, Count(log, "\"type\":\"skill_cast\""));
+            Assert.Single(run.Sent("skill_cast"));
             Assert.DoesNotContain("\"type\":\"attack\"", log);
         }
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Obvera.Client.Tests
@@ -22,10 +21,6 @@ namespace Obvera.Client.Tests
             string.Join(",", Enumerable.Range(0, 18).Select(i => i == 2 ? "\"" + bar + "\"" : "\"\"")) + "]}\n";
         static readonly string[] Rings = { Item("ringA", 6, "Кольцо А", type: "ring"), Item("ringB", 7, "Кольцо Б", type: "ring") };
 
-        /// <summary>The intent lines the client sent of one type.</summary>
-        static string[] Sent(ClientRun run, string type) =>
-            run.ServerLog.Split('\n').Where(l => l.Contains("\"dir\":\"in\"") && l.Contains("\"type\":\"" + type + "\"")).ToArray();
-
         [Fact]
         public void BackpackEquipsRemovesMovesSortsAndSendsTheLatestRevision()
         {
@@ -37,14 +32,14 @@ namespace Obvera.Client.Tests
             run.WaitFor("Занято ячеек: 3 / 20");
             run.Type("rclick " + Bag(0));
             run.WaitForLog("\"type\":\"inv_equip\",\"instanceId\":\"helm1\"");
-            Assert.EndsWith("\"slot\":0}}", Assert.Single(Sent(run, "inv_equip")));
+            Assert.EndsWith("\"slot\":0}}", Assert.Single(run.Sent("inv_equip")));
             run.Type("rclick " + Worn(6));
             run.WaitForLog("\"type\":\"inv_remove\",\"instanceId\":\"ringA\"");
             run.Type("drag " + Bag(2) + " " + Bag(7), "frames 3", "drag " + Bag(1) + " " + Worn(7), "frames 3", "drag " + Worn(7) + " " + Bag(9), "frames 3", "click \"Сортировка\"");
             run.WaitForLog("\"type\":\"inv_sort\"");
-            Assert.Contains("\"count\":5,\"slot\":7}", Assert.Single(Sent(run, "inv_move")));
-            Assert.Contains(Sent(run, "inv_equip"), l => l.Contains("ring1") && l.EndsWith("\"slot\":7}}"));
-            Assert.EndsWith("\"slot\":9}}", Sent(run, "inv_remove").Last());
+            Assert.Contains("\"count\":5,\"slot\":7}", Assert.Single(run.Sent("inv_move")));
+            Assert.Contains(run.Sent("inv_equip"), l => l.Contains("ring1") && l.EndsWith("\"slot\":7}}"));
+            Assert.EndsWith("\"slot\":9}}", run.Sent("inv_remove").Last());
             run.WaitForLog("\"type\":\"inventory_revision\"");
             run.Type("frames 10", "click " + Bag(1));
             run.WaitFor("Надеть · Палец I");
@@ -69,9 +64,11 @@ namespace Obvera.Client.Tests
             run.WaitFor("Для снятия нужна свободная ячейка.");
             run.Type("click \"Сортировка\"");
             run.WaitForLog("\"type\":\"inv_sort\"");
-            Assert.Empty(Sent(run, "inv_equip").Concat(Sent(run, "inv_remove")));
+            Assert.Empty(run.Sent("inv_equip").Concat(run.Sent("inv_remove")));
         }
 
+        /// <summary>Also the window kit's test, through the split window: its field takes typed text up to its maximum,
+        /// its disabled button sends nothing, the enabled one sends the move, and its close box closes it.</summary>
         [Fact]
         public void AltDragOntoAnEmptyCellSplitsOnlyAWholeAmountFromOneToTheCount()
         {
@@ -79,17 +76,23 @@ namespace Obvera.Client.Tests
             run.Login();
             run.Type("key b", "frames 5", "hold alt", "drag " + Bag(0) + " " + Bag(1), "release alt");
             Assert.Contains("field \"5\"", run.WaitFor("Разделить стопку"));
-            run.Type("click 960 485", "key Backspace");
+            run.Type("click 960 485", "type 12345678901234567890");
+            run.WaitFor("field \"512345678901234567\"");
+            run.Type(Enumerable.Repeat("key Backspace", 18).ToArray());
             foreach (var amount in new[] { "6", "0", "3a" })
             {
                 run.Type("key Backspace", "key Backspace", "type " + amount);
-                var screen = run.WaitFor("field \"" + amount + "\"");
-                Assert.Matches("label \"Перенести\" [^\n]*\nbutton \"\" [^\n]* disabled", screen);
+                Assert.True(ClientRun.Disabled(run.WaitFor("field \"" + amount + "\""), "Перенести"));
                 run.Type("click \"Перенести\"");
             }
             run.Type("key Backspace", "key Backspace", "type 3", "frames 3", "click \"Перенести\"");
             Assert.Contains("\"instanceId\":\"pot1\"", run.WaitForLog("\"count\":3,\"slot\":1}"));
-            Assert.Single(Sent(run, "inv_move"));
+            Assert.Single(run.Sent("inv_move"));
+            run.Type("frames 5", "hold alt", "drag " + Bag(0) + " " + Bag(2), "release alt");
+            run.WaitFor("Разделить стопку");
+            run.Type("click \"×\"");
+            run.WaitGone("Разделить стопку");
+            Assert.Contains("Снаряжение и рюкзак", run.Screen());
         }
 
         [Fact]
@@ -107,9 +110,11 @@ namespace Obvera.Client.Tests
             // Each release holds world input back for a frame, so the next press waits a few frames.
             run.Type("drag " + Action(2) + " " + Action(5), "frames 3", "hold alt", "drag " + Action(2) + " " + Action(7), "frames 3", "drag " + Action(2) + " 900 500");
             run.WaitForLog("\"type\":\"inv_clear\"");
-            Assert.EndsWith("\"slot\":7}}", Assert.Single(Sent(run, "inv_bind"), l => l.Contains("\"target\":\"action\"")));
-            Assert.EndsWith("\"slot\":2}}", Assert.Single(Sent(run, "inv_clear")));
-            run.Type("key b", "frames 5", "drag " + Bag(0) + " 1800 500", "release alt");
+            Assert.EndsWith("\"slot\":7}}", Assert.Single(run.Sent("inv_bind"), l => l.Contains("\"target\":\"action\"")));
+            Assert.EndsWith("\"slot\":2}}", Assert.Single(run.Sent("inv_clear")));
+            run.Type("key b");
+            run.WaitFor("Снаряжение и рюкзак");
+            run.Type("drag " + Bag(0) + " 1800 500", "release alt");
             run.WaitForLog("\"type\":\"inv_drop\",\"instanceId\":\"pot1\"");
         }
 
@@ -124,18 +129,18 @@ namespace Obvera.Client.Tests
             run.Login();
             run.WaitFor("Сундук стража");
             run.Type("frames 40");
-            var label = Regex.Match(run.Screen(), "label \"Сундук стража\" (\\d+),(\\d+) 170x22");
-            string chest = (int.Parse(label.Groups[1].Value) + 85) + " " + (int.Parse(label.Groups[2].Value) + 29);
+            var label = ClientRun.LabelAt(run.Screen(), "Сундук стража");
+            string chest = (label.x + 85) + " " + (label.y + 29);
             run.Type("rclick " + chest);
             var refused = run.WaitFor("Сундук заперт.");
-            Assert.Matches("label \"Забрать\" [^\n]*\nbutton \"\" [^\n]* disabled", refused);
-            Assert.Matches("label \"Забрать всё\" [^\n]*\nbutton \"\" [^\n]* disabled", refused);
+            Assert.True(ClientRun.Disabled(refused, "Забрать"));
+            Assert.True(ClientRun.Disabled(refused, "Забрать всё"));
             run.Type("click \"Забрать всё\"", "click \"Забрать\"", "frames 3", "key Escape", "frames 3", "rclick " + chest);
             run.WaitFor("Самоцвет × 3");
             run.Type("click \"Забрать\"");
             run.WaitForLog("\"type\":\"chest_closed\"");
-            Assert.Contains("\"instanceId\":\"gem1\",\"target\":\"chest_1\"", Assert.Single(Sent(run, "inv_take")));
-            Assert.Equal(2, Sent(run, "inv_open").Count(l => l.Contains("\"target\":\"chest_1\"")));
+            Assert.Contains("\"instanceId\":\"gem1\",\"target\":\"chest_1\"", Assert.Single(run.Sent("inv_take")));
+            Assert.Equal(2, run.Sent("inv_open").Count(l => l.Contains("\"target\":\"chest_1\"")));
             run.Type("frames 10");
             Assert.DoesNotContain("Самоцвет", run.Screen());
         }

@@ -1,7 +1,4 @@
-using System;
 using System.Linq;
-using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 namespace Obvera.Client.Tests
@@ -23,16 +20,10 @@ namespace Obvera.Client.Tests
         {
             run.WaitFor("label \"" + name + "\"");
             // The camera settles on the hero after entering: the label is read once it stays put.
-            Match label = null, last;
-            do { last = label; run.Type("frames 10"); label = Regex.Match(run.Screen(), "label \"" + name + "\" (-?\\d+),(-?\\d+) "); }
-            while (last == null || last.Value != label.Value);
-            run.Type("rclick " + (int.Parse(label.Groups[1].Value) + 100) + " " + (int.Parse(label.Groups[2].Value) + 60));
-        }
-
-        static void WaitGone(ClientRun run, string text)
-        {
-            var until = DateTime.UtcNow.AddSeconds(20);
-            while (run.Screen().Contains(text)) { if (DateTime.UtcNow > until) throw new Xunit.Sdk.XunitException("«" + text + "» stays on the screen"); run.Type("frames 5"); }
+            (int x, int y) label = (-1, -1), last;
+            do { last = label; run.Type("frames 10"); label = ClientRun.LabelAt(run.Screen(), name); }
+            while (last != label || label == (-1, -1));
+            run.Type("rclick " + (label.x + 100) + " " + (label.y + 60));
         }
 
         [Fact]
@@ -45,7 +36,7 @@ namespace Obvera.Client.Tests
             Assert.Contains("Пусть твой путь будет спокойным.", run.WaitFor("Здравствуй, путник."));
             run.Type("click \"До встречи\"");
             run.WaitForLog("\"type\":\"dialogue_close\"");
-            WaitGone(run, "Здравствуй, путник.");
+            run.WaitGone("Здравствуй, путник.");
         }
 
         [Fact]
@@ -70,7 +61,7 @@ namespace Obvera.Client.Tests
             run.WaitFor("Получить награду");
             run.Type("click \"Получить награду\"");
             run.WaitForLog("{\"type\":\"quest_complete\",\"questId\":\"q_first\",\"target\":\"npc_elder\"");
-            WaitGone(run, "Первое поручение");
+            run.WaitGone("Первое поручение");
         }
 
         [Fact]
@@ -89,7 +80,7 @@ namespace Obvera.Client.Tests
             run.WaitForLog("{\"type\":\"quest_track\",\"questId\":\"q_walk\"");
             Assert.Contains("Журнал заданий", run.WaitFor("Иди по стрелке к площади"));
             run.Type("click 1419 254");
-            WaitGone(run, "Журнал заданий");
+            run.WaitGone("Журнал заданий");
             Assert.Contains("Дойти до старосты: 0 / 1", run.Screen());
             run.Type("click \"Задания\"");
             Assert.Contains("Не отслеживать", run.WaitFor("Журнал заданий"));
@@ -112,10 +103,10 @@ namespace Obvera.Client.Tests
             run.Type("frames 20", "rclick 895 128");
             run.WaitForLog("{\"type\":\"quest_gather\",\"questId\":\"\",\"target\":\"crop_1\"");
             run.WaitFor("Вернись к жителю за наградой");
-            var label = Regex.Match(run.Screen(), "label \"35 золота\" (\\d+),(\\d+) ");
-            run.Type("rclick " + (int.Parse(label.Groups[1].Value) + 85) + " " + (int.Parse(label.Groups[2].Value) + 20));
+            var label = ClientRun.LabelAt(run.Screen(), "35 золота");
+            run.Type("rclick " + (label.x + 85) + " " + (label.y + 20));
             run.WaitForLog("{\"type\":\"loot\",\"questId\":\"\",\"target\":\"gold_1\"");
-            WaitGone(run, "35 золота");
+            run.WaitGone("35 золота");
         }
 
         [Fact]
@@ -140,7 +131,7 @@ namespace Obvera.Client.Tests
             run.WaitForLog("{\"type\":\"trade_sell\",\"target\":\"npc_trader\",\"tradeId\":\"t1\",\"quote\":\"q2\",\"itemId\":\"pelt\",\"instanceId\":\"i2\"");
             Assert.Contains("Лавка Марты", run.WaitFor("Торговец не берёт этот товар."));
             run.Type("click \"Закрыть\"");
-            WaitGone(run, "Лавка Марты");
+            run.WaitGone("Лавка Марты");
         }
 
         [Fact]
@@ -168,7 +159,7 @@ namespace Obvera.Client.Tests
             Assert.Contains("label \"Купить · 5\" 505,805 270x42 disabled", screen);
             run.WaitFor("Торговец отправился домой. Вернись утром.");
             run.WaitForLog("\"type\":\"trade_close\"");
-            Assert.Single(Regex.Matches(run.ServerLog, "\"type\":\"trade_buy\"").Cast<Match>());
+            Assert.Single(run.Sent("trade_buy"));
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Obvera.Client.Tests
@@ -14,7 +13,6 @@ namespace Obvera.Client.Tests
         const string Shield = "{\"instanceId\":\"m1\",\"count\":1,\"item\":{\"id\":\"shield\",\"icon\":\"shield\",\"name\":\"Щит\"}}";
         // Screen points in the trade window: the first two backpack cells, the first offer cell, the gold field, the quantity field.
         const string SwordCell = "396 343", HerbCell = "473 343", FirstOffer = "806 343", GoldField = "887 673", QuantityField = "960 557";
-        const string ReadyOff = "button \"\" 1180,808 380x44 disabled";
 
         static string Trade(string id, int revision, string phase, string more = "") =>
             "{\"type\":\"player_trade\",\"playerTrade\":{\"id\":\"" + id + "\",\"phase\":\"" + phase + "\",\"partnerId\":\"p_mira\",\"partnerName\":\"Mira\",\"revision\":" + revision + more + "}}\n";
@@ -35,8 +33,8 @@ namespace Obvera.Client.Tests
                 "{\"wait\":\"player_trade_confirm\"}\n" + Closed("t1", "Обмен с Mira завершён.", true));
             run.Login();
             // A right click on the name in the chat line, wherever notices above have pushed the line.
-            var line = Regex.Match(run.WaitFor("[Общий] Mira: Меняемся?"), "Меняемся\\?\" 22,(\\d+)");
-            run.Type("rclick 100 " + (int.Parse(line.Groups[1].Value) + 13));
+            var line = ClientRun.LabelAt(run.WaitFor("[Общий] Mira: Меняемся?"), "[Общий] Mira: Меняемся?");
+            run.Type("rclick 100 " + (line.y + 13));
             run.WaitFor("Торг");
             run.Type("click \"Торг\"");
             run.WaitForLog("\"type\":\"player_trade_invite\",\"tradeId\":\"\",\"target\":\"Mira\"");
@@ -67,12 +65,12 @@ namespace Obvera.Client.Tests
             run.Login();
             run.WaitFor("Обмен с игроком Mira");
             run.Type("click " + GoldField, "key Backspace", "type 600");
-            Assert.Contains(ReadyOff, run.WaitFor("Примени сумму кнопкой «Указать»."));
+            Assert.True(ClientRun.Disabled(run.WaitFor("Примени сумму кнопкой «Указать»."), "Готов"));
             run.Type("click \"Указать\"");
-            Assert.Contains(ReadyOff, run.WaitFor("Укажи целое количество золота в пределах своего баланса."));
+            Assert.True(ClientRun.Disabled(run.WaitFor("Укажи целое количество золота в пределах своего баланса."), "Готов"));
             run.Type("click " + GoldField, "key Backspace", "key Backspace", "key Backspace", "type 100", "click \"Указать\"");
             run.WaitForLog("\"gold\":100}");
-            Assert.DoesNotContain(ReadyOff, run.WaitFor("Золото в предложении: 100"));
+            Assert.False(ClientRun.Disabled(run.WaitFor("Золото в предложении: 100"), "Готов"));
             run.Type("click " + GoldField, "key Backspace", "key Backspace", "key Backspace", "type -5", "click \"Указать\"");
             run.WaitFor("Укажи целое количество золота в пределах своего баланса.");
 
@@ -84,9 +82,8 @@ namespace Obvera.Client.Tests
             Assert.Contains("\"instanceId\":\"i2\",", run.WaitForLog("\"count\":5,"));
             Assert.DoesNotContain("доступно 12", run.WaitFor("Золото в предложении: 100"));
             // The refused amounts were never sent.
-            var log = run.ServerLog;
-            Assert.Single(Regex.Matches(log, "\"type\":\"player_trade_gold\""));
-            Assert.Single(Regex.Matches(log, "\"type\":\"player_trade_item\""));
+            Assert.Single(run.Sent("player_trade_gold"));
+            Assert.Single(run.Sent("player_trade_item"));
         }
 
         [Fact]
