@@ -112,7 +112,7 @@ namespace Obvera.Client.Tests
             run.WaitForLog("\"type\":\"inv_clear\"");
             Assert.EndsWith("\"slot\":7}}", Assert.Single(run.Sent("inv_bind"), l => l.Contains("\"target\":\"action\"")));
             Assert.EndsWith("\"slot\":2}}", Assert.Single(run.Sent("inv_clear")));
-            run.Type("key b");
+            run.Type("frames 3", "key b");
             run.WaitFor("Снаряжение и рюкзак");
             run.Type("drag " + Bag(0) + " 1800 500", "release alt");
             run.WaitForLog("\"type\":\"inv_drop\",\"instanceId\":\"pot1\"");
