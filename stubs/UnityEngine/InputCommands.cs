@@ -70,6 +70,8 @@ namespace UnityEngine
             // The pointer starts at the centre of the screen, away from the edges that pan the camera.
             if (Frame == 1) mouse.position.value = MouseScreen = new Vector2(Screen.width / 2, Screen.height / 2);
             events.Clear();
+            // Commands wait until the first frame has been drawn, as a player sees the screen before input.
+            if (Frame == 1) return;
             if (steps.Count > 0) { steps.Dequeue()(); return; }
             if (wait > 0) { wait--; return; }
             bool end = ended;
