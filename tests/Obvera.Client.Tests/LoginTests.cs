@@ -11,7 +11,10 @@ namespace Obvera.Client.Tests
             var screen = run.Login();
             Assert.Contains("label \"Hero\"", screen);
             Assert.DoesNotContain("Войти в мир", screen);
-            Assert.Matches("label \"\\d+ мс\"", run.WaitFor(" мс\""));
+            // The ping reads «— мс» until the first pong after the welcome.
+            string ping = run.WaitFor(" мс\"");
+            for (var until = System.DateTime.UtcNow.AddSeconds(20); !System.Text.RegularExpressions.Regex.IsMatch(ping, "label \"\\d+ мс\"") && System.DateTime.UtcNow < until; ping = run.Screen()) run.Type("frames 10");
+            Assert.Matches("label \"\\d+ мс\"", ping);
             run.Type("click 900 500");
             run.WaitForLog("\"type\":\"move_target\"");
             run.Type("key x");
