@@ -3,6 +3,15 @@
 // one per line, or a primitive's name (Capsule, Cube...) for its mesh and renderer; a ScriptableObject placeholder
 // may hold its fields as JSON, naming a referred asset by its Resources path; a TextAsset gives the file's text;
 // a missing file gives null.
+// A GameObject placeholder may instead be one JSON object (a node):
+//   {"layer": 8, "position": {"x":0,"y":0,"z":0}, "rotation": {euler angles}, "scale": {...},
+//    "components": {"TypeName": {"field": value, ...}, "Cube": {}},
+//    "children": {"ChildName": {a node}, ...}}
+// A component's values fill its fields (public or not) and its settable properties. A value of an engine object's
+// type is a path: inside the prefab first ("" the root, "Ground/Edge" a child; the object or its component of that
+// type), else a Resources path; a mesh may be a primitive's name ("Plane"); a JSON object makes a new blank object of
+// that type with those values (for example a Terrain's "terrainData": {"size": {...}}).
+// A bundle file (AssetBundle.LoadFromFile) is text: one asset a line, "assetName ResourcesPath".
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -56,7 +65,7 @@ public static class Resources {
         var name = Path.GetFileNameWithoutExtension(file);
         Object o;
         if (type == typeof(TextAsset)) o = new TextAsset(File.ReadAllBytes(file));
-        else if (type == typeof(GameObject)) o = Prefab(name, File.ReadAllLines(file));
+        else if (type == typeof(GameObject)) { var text = File.ReadAllText(file); o = text.TrimStart().StartsWith("{") ? PrefabTree(name, text) : Prefab(name, File.ReadAllLines(file)); }
         else if (type == typeof(Texture2D) || type == typeof(Texture)) { var t = new Texture2D(4, 4); t.LoadImage(File.ReadAllBytes(file)); o = t; }
         else if (type == typeof(Sprite)) { var t = new Texture2D(4, 4) { name = name }; t.LoadImage(File.ReadAllBytes(file)); o = Sprite.Create(t, new Rect(0, 0, t.width, t.height), new Vector2(0.5f, 0.5f)); }
         else if (type == typeof(Material)) o = new Material(Shader.Find("Universal Render Pipeline/Lit"));
@@ -78,9 +87,64 @@ public static class Resources {
         }
         return go;
     }
+    // A prefab placeholder in its JSON form: the hierarchy and components first, then the values, so that a value
+    // may name any object of the prefab.
+    static GameObject PrefabTree(string name, string json) {
+        var root = GameObject.Asset(name);
+        var values = new List<(Component, Newtonsoft.Json.Linq.JObject)>();
+        void Build(GameObject go, Newtonsoft.Json.Linq.JObject node) {
+            var t = go.transform;
+            go.layer = (int?)node["layer"] ?? 0;
+            if (node["position"] != null) t.m_localPosition = node["position"].ToObject<Vector3>();
+            if (node["rotation"] != null) t.m_localRotation = Quaternion.Euler(node["rotation"].ToObject<Vector3>());
+            if (node["scale"] != null) t.m_localScale = node["scale"].ToObject<Vector3>();
+            foreach (var c in (node["components"] as Newtonsoft.Json.Linq.JObject)?.Properties() ?? Enumerable.Empty<Newtonsoft.Json.Linq.JProperty>()) {
+                if (Enum.TryParse(c.Name, out PrimitiveType shape)) { go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(shape); go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")); continue; }
+                var type = FindType(c.Name);
+                if (type == null || !typeof(Component).IsAssignableFrom(type)) { Debug.LogWarning($"Resources: '{name}' names an unknown component '{c.Name}'"); continue; }
+                var component = go.GetComponent(type) ?? go.AddComponent(type);
+                if (c.Value is Newtonsoft.Json.Linq.JObject v && v.Count > 0) values.Add((component, v));
+            }
+            foreach (var ch in (node["children"] as Newtonsoft.Json.Linq.JObject)?.Properties() ?? Enumerable.Empty<Newtonsoft.Json.Linq.JProperty>()) {
+                var child = GameObject.Asset(ch.Name);
+                child.transform.AttachTo(t);
+                Build(child, (Newtonsoft.Json.Linq.JObject)ch.Value);
+            }
+        }
+        Build(root, Newtonsoft.Json.Linq.JObject.Parse(json));
+        var serializer = JsonSerializer.Create(new JsonSerializerSettings { ContractResolver = new AllFields(), Converters = { new AssetPath { root = root } } });
+        foreach (var (component, v) in values) using (var reader = v.CreateReader()) serializer.Populate(reader, component);
+        return root;
+    }
+    // Every instance field, public or not (the nearest class's first), and every settable public property.
+    sealed class AllFields : DefaultContractResolver {
+        protected override List<MemberInfo> GetSerializableMembers(Type type) {
+            var list = new List<MemberInfo>();
+            for (var t = type; t != null && t != typeof(object); t = t.BaseType)
+                list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly));
+            list.AddRange(type.GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(p => p.CanWrite && p.GetIndexParameters().Length == 0));
+            return list.GroupBy(m => m.Name).Select(g => g.First()).ToList();
+        }
+        protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization ms) { var p = base.CreateProperty(member, ms); p.Writable = true; return p; }
+    }
     sealed class AssetPath : JsonConverter {
+        internal GameObject root;
         public override bool CanConvert(Type t) => typeof(Object).IsAssignableFrom(t);
-        public override object ReadJson(JsonReader reader, Type t, object existing, JsonSerializer s) => reader.Value is string path ? Load(path, t) : null;
+        public override object ReadJson(JsonReader reader, Type t, object existing, JsonSerializer s) {
+            if (reader.TokenType == JsonToken.StartObject) {
+                var o = typeof(ScriptableObject).IsAssignableFrom(t) ? ScriptableObject.CreateInstance(t) : (Object)Activator.CreateInstance(t, true);
+                s.Populate(reader, o);
+                return o;
+            }
+            if (!(reader.Value is string path)) return null;
+            if (root != null && (typeof(Component).IsAssignableFrom(t) || t == typeof(GameObject))) {
+                var node = root.transform;
+                foreach (var part in path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries)) node = node?.m_children.FirstOrDefault(c => c.m_gameObject.name == part);
+                if (node != null) return t == typeof(GameObject) ? (object)node.gameObject : node.gameObject.GetComponent(t);
+            }
+            if (t == typeof(Mesh) && Enum.TryParse(path, out PrimitiveType shape)) return Mesh.Primitive(shape);
+            return Load(path, t);
+        }
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer s) => throw new NotSupportedException();
     }
     internal static Type FindType(string name) {
@@ -94,16 +158,22 @@ public static class Resources {
 }
 
 public class AssetBundleCreateRequest : AsyncOperation { internal AssetBundle m_bundle; public AssetBundle assetBundle => m_bundle; }
-public class AssetBundleRequest : AsyncOperation { public Object asset => null; }
+public class AssetBundleRequest : AsyncOperation { internal Object m_asset; public Object asset => m_asset; }
 
-/// <summary>A bundle file that exists opens as a bundle with no assets; a missing file gives null.</summary>
+/// <summary>A bundle file that exists opens as a bundle of the assets it names; a missing file gives null.</summary>
 public class AssetBundle : Object {
+    readonly Dictionary<string, string> m_assets = new Dictionary<string, string>();
     public static AssetBundle LoadFromFile(string path) {
         if (!File.Exists(path)) { Debug.LogError("Unable to open archive file: " + path); return null; }
-        return new AssetBundle { name = Path.GetFileName(path) };
+        var bundle = new AssetBundle { name = Path.GetFileName(path) };
+        foreach (var l in File.ReadAllLines(path).Select(x => x.Trim()).Where(x => x.Length > 0 && !x.StartsWith("#"))) {
+            var cut = l.IndexOf(' ');
+            if (cut > 0) bundle.m_assets[l.Substring(0, cut)] = l.Substring(cut + 1).Trim();
+        }
+        return bundle;
     }
     public static AssetBundleCreateRequest LoadFromFileAsync(string path) => new AssetBundleCreateRequest { m_bundle = LoadFromFile(path) };
-    public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => new AssetBundleRequest();
+    public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => new AssetBundleRequest { m_asset = m_assets.TryGetValue(name, out var path) ? Resources.Load(path, typeof(T)) : null };
     public void Unload(bool unloadAllLoadedObjects) { m_destroyed = true; }
 }
 
