@@ -3,12 +3,17 @@
  * process image lies in the program's own folder, where Velopack looks for its install. Named
  * NAME, it runs NAME.exe beside it, with NAME.exe.config, on an embedded Mono runtime with the
  * same arguments, and exits with its exit code.
+ * It also stands in for the launcher's session-wide named mutex, which Mono keeps within one
+ * process: while it runs it holds a lock on its folder, so a second start from the same folder
+ * exits 0 at once, as the launcher's own check does on Windows, and other folders run side by side.
  */
+#include <fcntl.h>
 #include <limits.h>
 #include <libgen.h>
 #include <stdio.h>
 #include <string.h>
 #include <unistd.h>
+#include <sys/file.h>
 #include <mono/jit/jit.h>
 #include <mono/metadata/appdomain.h>
 #include <mono/metadata/assembly.h>
@@ -23,6 +28,9 @@ int main(int argc, char *argv[])
     snprintf(config, sizeof config, "%s.config", image);
     strcpy(folder, image);
     dirname(folder);
+    int lock = open(folder, O_RDONLY | O_DIRECTORY | O_CLOEXEC);
+    if (lock < 0) return 1;
+    if (flock(lock, LOCK_EX | LOCK_NB) != 0) return 0;
 
     mono_config_parse(NULL);
     MonoDomain *domain = mono_jit_init(image);

@@ -2,7 +2,8 @@
  * Stand-in for Velopack's native setup program (Setup.exe), which the installer embeds and runs,
  * and for the Update.exe it leaves in the install folder. "--silent --installto DIR" writes
  * DIR/Update.exe (a copy of this program), unpacks the embedded payload into DIR/current and writes
- * DIR/current/sq.version with the package id and version. "apply --package P --waitPid N
+ * DIR/current/sq.version with the package id and version, and registers DIR as the InstallLocation
+ * of HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall\<id>. "apply --package P --waitPid N
  * --rootDir R" waits for process N, puts the package's files and its manifest into R/current and
  * starts the launcher again. The exit code is 0 on success and 1 on any failure.
  */
@@ -14,6 +15,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Xml.Linq;
+using Microsoft.Win32;
 
 namespace VelopackSetup;
 
@@ -67,6 +69,8 @@ static class Program
             new XElement("id", Metadata("PackageId")),
             new XElement("version", Metadata("PackageVersion")),
             new XElement("mainExe", "ValraVan.exe")))).Save(Path.Combine(current, "sq.version"));
+        using (var registration = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Metadata("PackageId")))
+            registration.SetValue("InstallLocation", root);
     }
 
     static void Apply(string[] args)
