@@ -7,6 +7,11 @@ namespace Obvera.Client.Tests
     public class FarmTests
     {
         const string Pvp = @"{""type"":""pvp"",""pvp"":{""phase"":""idle"",""now"":1000,""canFight"":true,""leader"":true}}" + "\n";
+        const string Plot1 = @"{""id"":""plot1"",""number"":1,""requiredLevel"":1,""gold"":120,""x"":7.09,""z"":7.09,""size"":11.18}";
+        const string Plot2 = @"{""id"":""plot2"",""number"":2,""requiredLevel"":1,""gold"":250,""x"":21.27,""z"":7.09,""size"":11.18}";
+
+        /// <summary>A farm state line's fields after farmVisit: a layout update at farm time 1000 with this gold.</summary>
+        static string Farm(long gold, string more) => @",""farmLayoutUpdated"":true,""farmUtc"":1000,""farmLevel"":1,""farmGold"":" + gold + more;
 
         /// <summary>Logs in, enters the farm through the events window and waits for the farm's top strip; the
         /// script's lines run after the farm_enter.</summary>
@@ -35,6 +40,29 @@ namespace Obvera.Client.Tests
             run.WaitForLog("\"type\":\"farm_leave\",\"matchId\":\"visit1\"");
             run.WaitFor("Ивенты");
             run.WaitGone("Ферма · Ур.");
+        }
+
+        [Fact]
+        public void BuyAPlotFromItsPriceAndNotOneBeyondTheGold()
+        {
+            using var run = Enter(Farm(150, @",""farmPlots"":[" + Plot1 + "," + Plot2 + "]"),
+                "{\"wait\":\"farm_buy\"}\n{\"type\":\"state\"" + Farm(30, @",""farmPlots"":[" + Plot2 + @"],""ownedFarmPlots"":[" + Plot1 + "]") + "}\n");
+            run.WaitFor("label \"120\"");
+            run.Type("click \"120\"");
+            Assert.Contains("Цена: 120 золотых монет фермы", run.WaitFor("Покупка участка №1"));
+            run.Type("frames 3", "click \"Да\"");
+            run.WaitForLog("\"type\":\"farm_buy\",\"matchId\":\"visit1\",\"plotId\":\"plot1\"");
+            Assert.Contains("\"x\":0.0,\"z\":0.0", run.Sent("farm_buy")[0]);
+            run.WaitGone("label \"120\"");
+            Assert.Contains("label \"30\"", run.Screen());
+            // The gold left does not cover the next plot: its prompt opens with «Да» disabled.
+            run.Type("click \"250\"");
+            run.WaitFor("Покупка участка №2");
+            run.Type("frames 3");
+            Assert.True(ClientRun.Disabled(run.Screen(), "Да"));
+            run.Type("click \"Нет\"");
+            run.WaitGone("Покупка участка №2");
+            Assert.Single(run.Sent("farm_buy"));
         }
     }
 }
