@@ -10,6 +10,13 @@ namespace Obvera.Client.Tests
         const string Plot1 = @"{""id"":""plot1"",""number"":1,""requiredLevel"":1,""gold"":120,""x"":7.09,""z"":7.09,""size"":11.18}";
         const string Plot2 = @"{""id"":""plot2"",""number"":2,""requiredLevel"":1,""gold"":250,""x"":21.27,""z"":7.09,""size"":11.18}";
 
+        const string Shop = @",""farmFieldLimit"":6,""farmShop"":[{""id"":""field"",""title"":""Поле"",""level"":1,""gold"":40,""fieldNumber"":1},{""id"":""house"",""title"":""Дом"",""level"":1,""gold"":50,""residents"":5},"
+            + @"{""id"":""barn"",""title"":""Амбар"",""level"":1,""gold"":60,""storageCapacity"":20},{""id"":""fountain"",""title"":""Фонтан"",""level"":1,""gold"":30,""decorative"":true},"
+            + @"{""id"":""mill"",""title"":""Мельница"",""level"":1,""gold"":80,""production"":{""inputId"":""wheat"",""outputId"":""flour"",""outputTitle"":""Мука"",""inputCount"":2,""seconds"":60,""sellGold"":9}},{""id"":""sand_road"",""title"":""Песчаная дорога"",""level"":1,""gold"":25}]";
+
+        /// <summary>The point of a farm command button (slot 0 is the shop or «Назад»).</summary>
+        static string Cell(int slot) => (1129 + 74 * slot) + " 895";
+
         /// <summary>A farm state line's fields after farmVisit: a layout update at farm time 1000 with this gold.</summary>
         static string Farm(long gold, string more) => @",""farmLayoutUpdated"":true,""farmUtc"":1000,""farmLevel"":1,""farmGold"":" + gold + more;
 
@@ -63,6 +70,34 @@ namespace Obvera.Client.Tests
             run.Type("click \"Нет\"");
             run.WaitGone("Покупка участка №2");
             Assert.Single(run.Sent("farm_buy"));
+        }
+
+        [Theory]
+        [InlineData(2, 1, "house", 0, 3)]
+        [InlineData(1, 1, "field", 1, 0)]
+        [InlineData(3, 1, "barn", 0, 3)]
+        [InlineData(4, 2, "fountain", 0, 3)]
+        [InlineData(5, 1, "mill", 0, 3)]
+        [InlineData(4, 1, "sand_road", 0, 0)]
+        public void BuildFromTheShopMenusOnlyWhereThePlotHasRoom(int menu, int offer, string template, int field, int turns)
+        {
+            using var run = Enter(Farm(1000, Shop + @",""ownedFarmPlots"":[" + Plot1 + "]"),
+                "{\"wait\":\"farm_build\"}\n{\"type\":\"state\"" + Farm(940, Shop + @",""ownedFarmPlots"":[" + Plot1 + "]") + "}\n");
+            run.Type("click " + Cell(0), "frames 3", "click " + Cell(menu), "frames 3", "click " + Cell(offer));
+            run.WaitFor("ПКМ — отменить");
+            // A wheel notch towards the player turns a rotatable building one quarter back (three turns).
+            if (turns > 0) run.Type("move 1140 320", "frames 2", "wheel 1");
+            // Outside the owned plot and its road ring nothing can be placed: the click asks nothing.
+            run.Type("click 1467 320", "frames 5");
+            Assert.DoesNotContain("Поставить на выбранное место?", run.Screen());
+            // On plot 1 (or the road strip left of it) the prompt asks, and «Да» sends the build.
+            run.Type(template == "sand_road" ? "click 977 320" : "click 1140 320");
+            run.WaitFor("Поставить на выбранное место?");
+            run.Type("frames 3", "click \"Да\"");
+            var build = run.WaitForLog("\"type\":\"farm_build\"");
+            Assert.Contains("\"type\":\"farm_build\",\"matchId\":\"visit1\",\"plotId\":\"plot1\",\"templateId\":\"" + template + "\",\"id\":\"\",\"fieldNumber\":" + field + ",\"bedSlot\":-1,\"amount\":0,\"quarterTurns\":" + turns, build);
+            run.WaitFor("label \"940\"");
+            Assert.Single(run.Sent("farm_build"));
         }
     }
 }
