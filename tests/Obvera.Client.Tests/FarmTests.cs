@@ -99,5 +99,32 @@ namespace Obvera.Client.Tests
             run.WaitFor("label \"940\"");
             Assert.Single(run.Sent("farm_build"));
         }
+
+        [Fact]
+        public void PlantHarvestAndSellACrop()
+        {
+            const string Bed = @",""farmStorageCapacity"":20,""ownedFarmPlots"":[" + Plot1 + @"],""farmBuildings"":[{""plotId"":""plot1"",""templateId"":""field"",""instanceId"":""bed1"",""slot"":4}],""farmSeeds"":[{""id"":""wheat"",""title"":""Пшеница"",""gold"":5,""growthSeconds"":30,""sellGold"":8}]";
+            const string Growing = @"{""id"":""pl1"",""plotId"":""plot1"",""seedId"":""wheat"",""title"":""Пшеница"",""bedSlot"":4,""seedSlot"":0,""readyAt"":1300}";
+            using var run = Enter(Farm(100, Bed + @",""farmPlants"":[" + Growing + "]"),
+                "{\"wait\":\"farm_plant\"}\n{\"type\":\"state\"" + Farm(95, Bed + @",""farmPlants"":[" + Growing + @",{""id"":""pl2"",""plotId"":""plot1"",""seedId"":""wheat"",""title"":""Пшеница"",""bedSlot"":4,""seedSlot"":3,""readyAt"":900}]") + "}\n"
+                + "{\"wait\":\"farm_harvest\"}\n{\"type\":\"state\"" + Farm(95, Bed + @",""farmPlants"":[" + Growing + @"],""farmStock"":[{""seedId"":""wheat"",""title"":""Пшеница"",""count"":5}]") + "}\n"
+                + "{\"wait\":\"farm_sell_crop\"}\n{\"type\":\"state\"" + Farm(103, Bed + @",""farmPlants"":[" + Growing + @"],""farmStock"":[{""seedId"":""wheat"",""title"":""Пшеница"",""count"":4}]") + "}\n");
+            // The bed under the growing plant opens the seeds; the first seed plants one.
+            run.Type("click 1157 255");
+            run.WaitFor("Грядка: 1/4");
+            run.Type("click " + Cell(1));
+            run.WaitForLog("\"type\":\"farm_plant\",\"matchId\":\"visit1\",\"plotId\":\"plot1\",\"templateId\":\"wheat\",\"id\":\"bed1\",\"fieldNumber\":0,\"bedSlot\":4");
+            var ripe = ClientRun.LabelAt(run.WaitFor("Собрать"), "Собрать");
+            run.Type("click " + (ripe.x + 33) + " " + (ripe.y + 17));
+            run.WaitForLog("\"type\":\"farm_harvest\",\"matchId\":\"visit1\",\"plotId\":\"\",\"templateId\":\"\",\"id\":\"pl2\"");
+            run.WaitFor("Склад: 1/20");
+            run.Type("click \"Склад: 1/20\"");
+            run.WaitFor("Склад фермы");
+            run.Type("frames 3", "click \"Продать\"");
+            run.WaitFor("8 за единицу");
+            run.Type("frames 3", "click \"Продать\"");
+            run.WaitForLog("\"type\":\"farm_sell_crop\",\"matchId\":\"visit1\",\"plotId\":\"\",\"templateId\":\"wheat\",\"id\":\"\",\"fieldNumber\":0,\"bedSlot\":-1,\"amount\":1,\"quarterTurns\":0,\"stackIndex\":0");
+            run.WaitFor("label \"103\"");
+        }
     }
 }
