@@ -17,8 +17,8 @@ namespace Obvera.Client.Tests
         /// <summary>The point of a farm command button (slot 0 is the shop or «Назад»).</summary>
         static string Cell(int slot) => (1129 + 74 * slot) + " 895";
 
-        /// <summary>A farm state line's fields after farmVisit: a layout update at farm time 1000 with this gold.</summary>
-        static string Farm(long gold, string more) => @",""farmLayoutUpdated"":true,""farmUtc"":1000,""farmLevel"":1,""farmGold"":" + gold + more;
+        /// <summary>A farm state line's fields after farmVisit: a layout update at farm time 1000 with this gold (and level).</summary>
+        static string Farm(long gold, string more, int level = 1) => @",""farmLayoutUpdated"":true,""farmUtc"":1000,""farmLevel"":" + level + @",""farmGold"":" + gold + more;
 
         /// <summary>Logs in, enters the farm through the events window and waits for the farm's top strip; the
         /// script's lines run after the farm_enter.</summary>
@@ -125,6 +125,35 @@ namespace Obvera.Client.Tests
             run.Type("frames 3", "click \"Продать\"");
             run.WaitForLog("\"type\":\"farm_sell_crop\",\"matchId\":\"visit1\",\"plotId\":\"\",\"templateId\":\"wheat\",\"id\":\"\",\"fieldNumber\":0,\"bedSlot\":-1,\"amount\":1,\"quarterTurns\":0,\"stackIndex\":0");
             run.WaitFor("label \"103\"");
+        }
+
+        [Fact]
+        public void FactoryProducesCollectsUpgradesAndIsDemolished()
+        {
+            string Mill(string fields) => Farm(500, Shop + @",""farmStorageCapacity"":20,""farmStock"":[{""seedId"":""wheat"",""title"":""Пшеница"",""count"":4}],""ownedFarmPlots"":[" + Plot1
+                + @"],""farmBuildings"":[{""plotId"":""plot1"",""templateId"":""mill"",""instanceId"":""m1""" + fields + "}]", 2);
+            using var run = Enter(Mill(""),
+                "{\"wait\":\"farm_produce\"}\n{\"type\":\"state\"" + Mill(@",""outputCount"":1,""outputId"":""flour"",""outputTitle"":""Мука"",""productAt"":900") + "}\n"
+                + "{\"wait\":\"farm_collect\"}\n{\"type\":\"state\"" + Mill("") + "}\n"
+                + "{\"wait\":\"farm_upgrade\"}\n{\"type\":\"state\"" + Mill(@",""rank"":2") + "}\n"
+                + "{\"wait\":\"farm_demolish\"}\n{\"type\":\"state\"" + Farm(500, Shop + @",""farmBuildings"":[]", 2) + "}\n");
+            const string Sent = "\",\"matchId\":\"visit1\",\"plotId\":\"plot1\",\"templateId\":\"\",\"id\":\"m1\"";
+            run.Type("click 1124 320");
+            run.WaitFor("Мельница · ур. 1 · выберите продукцию внизу");
+            run.Type("click " + Cell(1));
+            run.WaitForLog("\"type\":\"farm_produce" + Sent);
+            run.WaitFor("Мельница · ур. 1 · Мука × 1 · Готово к сбору");
+            run.Type("click " + Cell(1));
+            run.WaitForLog("\"type\":\"farm_collect" + Sent);
+            run.WaitFor("Мельница · ур. 1 · выберите продукцию внизу");
+            run.Type("click " + Cell(2));
+            run.WaitForLog("\"type\":\"farm_upgrade" + Sent + ",\"fieldNumber\":0,\"bedSlot\":-1,\"amount\":1");
+            run.WaitFor("Мельница · ур. 2 · выберите продукцию внизу");
+            run.Type("click " + Cell(3));
+            run.WaitFor("Снести «Мельница»?");
+            run.Type("frames 3", "click \"Снести\"");
+            run.WaitForLog("\"type\":\"farm_demolish" + Sent + ",\"fieldNumber\":0,\"bedSlot\":0");
+            run.WaitGone("Мельница · ур. 2");
         }
     }
 }
