@@ -26,8 +26,8 @@ namespace Obvera.Client.Tests
 
         /// <summary>Starts the server stand-in (with one account hero/secret1 named Hero and the script's
         /// lines) unless <paramref name="withServer"/> is false, then the client with its arguments (and the saved
-        /// PlayerPrefs file's text, when given).</summary>
-        public ClientRun(string script = "", bool withServer = true, string arguments = "", string serverArguments = "", string playerPrefs = null)
+        /// PlayerPrefs file's text, when given), from a copy without the named mode-map bundle, when given.</summary>
+        public ClientRun(string script = "", bool withServer = true, string arguments = "", string serverArguments = "", string playerPrefs = null, string withoutMap = null)
         {
             Folder = Path.Combine(Path.GetTempPath(), "obvera-" + Guid.NewGuid().ToString("N"));
             var game = Path.Combine(Folder, "game");
@@ -47,6 +47,7 @@ namespace Obvera.Client.Tests
                 var port = listening.Substring(listening.LastIndexOf(':') + 1).TrimEnd('/');
                 File.WriteAllText(Path.Combine(game, "server-url.txt"), "ws://localhost:" + port + "/ws\n");
             }
+            if (withoutMap != null) File.Delete(Directory.GetFiles(Path.Combine(game, "Obvera_Data", "StreamingAssets", "Modes"), withoutMap, SearchOption.AllDirectories).Single());
             if (playerPrefs != null) File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(game, "Obvera_Data", "Persistent")).FullName, "PlayerPrefs.json"), playerPrefs);
             client = Mono(Path.Combine(game, "Obvera.exe"), arguments, game);
             client.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };

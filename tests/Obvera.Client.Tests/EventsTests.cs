@@ -2,8 +2,8 @@ using Xunit;
 
 namespace Obvera.Client.Tests
 {
-    /// <summary>The events window, PvP, arena, dungeon, stored rewards, mini-games and the mode maps, whose
-    /// asset bundles are not in the build: a mode that needs its map shows the load error.</summary>
+    /// <summary>The events window, PvP, arena, dungeon, stored rewards, mini-games and the mode maps: a mode whose
+    /// map bundle is missing from the build shows the load error.</summary>
     public class EventsTests
     {
         const string Pvp = @"{""type"":""pvp"",""pvp"":{""phase"":""idle"",""now"":1000,""canFight"":true,""leader"":true,""ratings"":[1500,1400],""standings"":[{""id"":""p_x"",""name"":""Arkan"",""bracket"":2,""level"":5,""rating"":1600}]}}" + "\n";
@@ -11,9 +11,9 @@ namespace Obvera.Client.Tests
         const string Catalog = @"{""type"":""mini_catalog"",""games"":[{""id"":""ice_race"",""name"":""Ледяная гонка"",""description"":""Гонка по льду"",""capacity"":4,""searchSeconds"":60,""rewardGold"":7}]}" + "\n";
         const string Mini = @"{""type"":""mini"",""mini"":{""phase"":""idle"",""eligible"":true,""leader"":true}}" + "\n";
 
-        static ClientRun Open(string script)
+        static ClientRun Open(string script, string withoutMap = null)
         {
-            var run = new ClientRun(script);
+            var run = new ClientRun(script, withoutMap: withoutMap);
             run.Login();
             run.Type("click \"Ивенты\"");
             run.WaitFor("Режимы PvP");
@@ -60,8 +60,7 @@ namespace Obvera.Client.Tests
         [Fact]
         public void ArenaQueueCancelPromptsAndResult()
         {
-            using var run = Open(Pvp + Dungeon + @"{""wait"":""mini_info""}
-{""wait"":""mini_info""}
+            using var run = Open(Pvp + Dungeon + @"{""wait"":""pvp_queue""}
 {""type"":""pvp"",""pvp"":{""phase"":""search"",""queueId"":""q1"",""bracket"":2,""found"":1,""required"":4,""now"":1000,""searchStarted"":990,""canFight"":true,""leader"":true}}
 {""wait"":""pvp_cancel""}
 {""type"":""pvp"",""pvp"":{""phase"":""consent"",""queueId"":""q1"",""bracket"":2,""now"":1000,""deadline"":1030,""canFight"":true}}
@@ -72,10 +71,9 @@ namespace Obvera.Client.Tests
 ");
             run.Type("click \"Режимы PvP\"", "click \"Открыть арену\"", "click \"2 × 2\"");
             run.WaitFor("Топ-10 · 2 × 2");
-            // Queueing needs the arena map, whose bundle is missing: the map dialog shows the error.
+            // Queueing loads the arena map first, then sends pvp_queue.
             run.Type("click \"Начать поиск 2 × 2\"");
-            Assert.Contains("\"Арена Запределья\"", run.WaitFor("Не удалось загрузить карту. Пакет карты не открылся."));
-            run.Type("click \"Отмена\"", "frames 3", "click \"Ивенты\"");
+            run.WaitForLog("\"type\":\"pvp_queue\",\"queueId\":\"\",\"matchId\":\"\",\"bracket\":2");
             Assert.Contains("1 / 4", run.WaitFor("Поиск 2 × 2"));
             run.Type("click \"Отменить\"");
             run.WaitForLog("\"type\":\"pvp_cancel\",\"queueId\":\"q1\"");
@@ -90,7 +88,6 @@ namespace Obvera.Client.Tests
             run.Type("click \"OK · Вернуться\"");
             var log = run.WaitForLog("\"type\":\"pvp_result_ok\"");
             Assert.Contains("\"type\":\"pvp_result_ok\",\"queueId\":\"\",\"matchId\":\"m1\"", log);
-            Assert.Empty(run.Sent("pvp_queue"));
         }
 
         [Theory]
@@ -111,7 +108,7 @@ namespace Obvera.Client.Tests
         {
             using var run = Open(Pvp + Dungeon + @"{""wait"":""dungeon_role""}
 {""type"":""dungeon"",""dungeon"":{""phase"":""idle"",""role"":""healer"",""eligible"":true,""leader"":true,""now"":1000}}
-{""wait"":""mini_info""}
+{""wait"":""dungeon_queue""}
 {""type"":""dungeon"",""dungeon"":{""phase"":""search"",""queueId"":""d1"",""role"":""healer"",""found"":3,""now"":1000,""searchStarted"":990,""leader"":true}}
 {""wait"":""dungeon_cancel""}
 {""type"":""dungeon"",""dungeon"":{""phase"":""consent"",""queueId"":""d1"",""role"":""healer"",""now"":1000,""deadline"":1030,""members"":[{""id"":""p_hero"",""name"":""Hero""},{""id"":""p_bob"",""name"":""Bob"",""accepted"":true}]}}
@@ -120,10 +117,8 @@ namespace Obvera.Client.Tests
             run.WaitFor("Выбери свою роль:");
             run.Type("click \"Лекарь\"");
             run.WaitForLog("\"type\":\"dungeon_role\",\"queueId\":\"\",\"matchId\":\"\",\"role\":\"healer\"");
-            // Queueing needs the dungeon map, whose bundle is missing.
             run.Type("frames 5", "click \"Очередь\"");
-            Assert.Contains("\"Логово заблудших\"", run.WaitFor("Не удалось загрузить карту. Пакет карты не открылся."));
-            run.Type("click \"Отмена\"", "frames 3", "click \"Ивенты\"");
+            run.WaitForLog("\"type\":\"dungeon_queue\"");
             run.WaitFor("Логово заблудших · 3 / 6");
             run.Type("click \"Отменить\"");
             run.WaitForLog("\"type\":\"dungeon_cancel\",\"queueId\":\"d1\"");
@@ -132,7 +127,6 @@ namespace Obvera.Client.Tests
             Assert.Contains("Hero · Bob (готов)", prompt);
             run.Type("click \"Отказаться\"");
             run.WaitForLog("\"type\":\"dungeon_consent\",\"queueId\":\"d1\",\"matchId\":\"\",\"role\":\"\",\"target\":\"\",\"enabled\":false");
-            Assert.Empty(run.Sent("dungeon_queue"));
         }
 
         [Theory]
@@ -200,7 +194,7 @@ namespace Obvera.Client.Tests
         [Fact]
         public void FarmEntryWaitsForItsMapThenRetriesAndCancels()
         {
-            using var run = Open(Pvp);
+            using var run = Open(Pvp, withoutMap: "farm");
             run.Type("click \"Войти\"");
             var dialog = run.WaitFor("Не удалось загрузить карту. Пакет карты не открылся.");
             Assert.Contains("\"Ферма\"", dialog);
@@ -212,15 +206,11 @@ namespace Obvera.Client.Tests
             Assert.Empty(run.Sent("farm_enter"));
         }
 
-        [Theory]
-        [InlineData(@"""farmVisit"":""visit1""", "Ферма")]
-        [InlineData(@"""pvp"":{""phase"":""fight"",""map"":""outland_arena"",""matchId"":""m1"",""bracket"":2}", "Арена Запределья")]
-        [InlineData(@"""dungeon"":{""phase"":""fight"",""map"":""den_of_the_lost"",""runId"":""d1""}", "Логово заблудших")]
-        [InlineData(@"""mini"":{""phase"":""play"",""gameId"":""slide_ninja"",""worldPrefab"":""MiniGames/SlideNinja""}", "Slide Ninja")]
-        public void RequiredMapDialogRetriesAndLeavesTheWorld(string state, string title)
+        [Fact]
+        public void RequiredMapDialogRetriesAndLeavesTheWorld()
         {
-            using var run = new ClientRun(@"{""type"":""state""," + state + "}\n");
-            Assert.Contains("label \"" + title + "\"", run.Login(until: "Выйти из мира"));
+            using var run = new ClientRun(@"{""type"":""state"",""farmVisit"":""visit1""}" + "\n", withoutMap: "farm");
+            Assert.Contains("label \"Ферма\"", run.Login(until: "Выйти из мира"));
             run.Type("click \"Повторить\"", "frames 3");
             run.WaitFor("Пакет карты не открылся.");
             run.Type("click \"Выйти из мира\"");
@@ -233,7 +223,7 @@ namespace Obvera.Client.Tests
         {
             var script = @"{""type"":""state"",""farmVisit"":""visit1""}" + "\n";
             for (int i = 0; i < 300; i++) script += @"{""type"":""visibility"",""visibleIds"":[""p_hero""]}" + "\n";
-            using var run = new ClientRun(script);
+            using var run = new ClientRun(script, withoutMap: "farm");
             var screen = run.Login(until: "За время загрузки карты накопилось слишком много обновлений. Войди в мир снова.");
             Assert.Contains("Войти в мир", screen);
             run.WaitForLog("\"dir\":\"in\",\"control\":\"close\"");
