@@ -143,6 +143,8 @@ namespace Obvera.Client.Tests
             run.Login(until: "Подземелье · 2 / 6");
             run.Type("click \"Где босс?\"");
             run.WaitFor("Сшитый пожиратель · сначала победите оставшихся стражей: 3");
+            // The camera goes to the boss arena, whose label shows once it is on the screen.
+            run.WaitFor("label \"Осталось стражей: 3\"");
         }
 
         [Fact]
