@@ -53,17 +53,19 @@ namespace Obvera.Client.Tests
         public void MovingStoppingAndCasts()
         {
             using var run = InWorld(@"""skills"":[{""id"":""leap"",""rank"":1,""canCast"":true},{""id"":""thaw"",""rank"":1,""canCast"":true},{""id"":""roots"",""rank"":1,""canCast"":true}]");
-            run.Type("rclick 1100 400");
+            // The camera settles on the hero over the first frames.
+            run.Type("frames 30", "rclick 1100 400");
             Assert.Matches("\"type\":\"move\",\"moveId\":0,\"x\":[34]\\.\\d+,\"z\":[12]\\.", run.WaitForLog("\"type\":\"move\""));
             run.Type("click 1612 860");
             run.WaitForLog("\"type\":\"stop\"");
             run.Type("key f");
             run.WaitForLog("\"type\":\"mini_cast\",\"queueId\":\"g1\",\"matchId\":\"r1\",\"target\":\"leap\"");
-            run.Type("key t");
+            // A sent intent holds input back for a frame, as after a player's click.
+            run.Type("frames 3", "key t");
             run.WaitFor("Оттепель: укажи лёд.");
             run.Type("click 900 400");
             Assert.Matches("\"target\":\"thaw\",\"shopId\":\"\",\"actorId\":\"\",\"enabled\":false,\"x\":-1\\.\\d+,\"z\":[12]\\.", run.WaitForLog("\"target\":\"thaw\""));
-            run.Type("key e", "move 1191 333", "frames 3", "click 1191 333");
+            run.Type("frames 3", "key e", "move 1191 333", "frames 3", "click 1191 333");
             run.WaitForLog("\"target\":\"roots\",\"shopId\":\"\",\"actorId\":\"m1\",\"enabled\":false,\"x\":6.0,\"z\":4.0");
         }
 
@@ -73,7 +75,7 @@ namespace Obvera.Client.Tests
             using var run = InWorld(@"""points"":1,""skills"":[{""id"":""leap"",""rank"":1},{""id"":""thaw""},{""id"":""roots""},{""id"":""aura"",""canLearn"":true}],""inventory"":[""pman""],""inventoryIds"":[""i7""],""items"":[{""id"":""pman"",""name"":""Зелье маны"",""consumable"":true}]");
             run.Type("click 1538 934", "frames 3", "click 1760 860");
             run.WaitForLog("\"type\":\"mini_learn\",\"queueId\":\"g1\",\"matchId\":\"r1\",\"target\":\"aura\"");
-            run.Type("key 1");
+            run.Type("frames 3", "key 1");
             run.WaitForLog("\"type\":\"mini_use\",\"queueId\":\"g1\",\"matchId\":\"r1\",\"target\":\"i7\"");
         }
 
@@ -85,7 +87,7 @@ namespace Obvera.Client.Tests
             run.WaitFor("Ninja Vendor");
             run.Type("click 1538 860");
             run.WaitForLog("\"type\":\"mini_buy\",\"queueId\":\"g1\",\"matchId\":\"r1\",\"target\":\"I002\",\"shopId\":\"vendor_2\"");
-            run.Type("key F1");
+            run.Type("frames 3", "key F1");
             run.WaitGone("Ninja Vendor");
             run.Type("click 1421 417");
             run.WaitFor("Ninja Vendor");
