@@ -70,13 +70,15 @@ namespace Obvera.Client.Tests
         }
 
         [Fact]
-        public void LearningAndUsingAnItem()
+        public void LearningUsingAnItemAndARefusedCast()
         {
             using var run = InWorld(@"""points"":1,""skills"":[{""id"":""leap"",""rank"":1},{""id"":""thaw""},{""id"":""roots""},{""id"":""aura"",""canLearn"":true}],""inventory"":[""pman""],""inventoryIds"":[""i7""],""items"":[{""id"":""pman"",""name"":""Зелье маны"",""consumable"":true}]");
             run.Type("click 1538 934", "frames 3", "click 1760 860");
             run.WaitForLog("\"type\":\"mini_learn\",\"queueId\":\"g1\",\"matchId\":\"r1\",\"target\":\"aura\"");
-            run.Type("frames 3", "key 1");
+            // The leap the snapshot does not allow is not cast.
+            run.Type("frames 3", "key f", "key 1");
             run.WaitForLog("\"type\":\"mini_use\",\"queueId\":\"g1\",\"matchId\":\"r1\",\"target\":\"i7\"");
+            Assert.Empty(run.Sent("mini_cast"));
         }
 
         [Fact]
