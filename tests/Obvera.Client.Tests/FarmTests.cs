@@ -155,5 +155,24 @@ namespace Obvera.Client.Tests
             run.WaitForLog("\"type\":\"farm_demolish" + Sent + ",\"fieldNumber\":0,\"bedSlot\":0");
             run.WaitGone("Мельница · ур. 2");
         }
+
+        [Fact]
+        public void WalkToTheWagonStopThenDeliverItsOrder()
+        {
+            string Wagon(string fields) => Farm(100, @",""farmStorageCapacity"":20,""farmStock"":[{""seedId"":""wheat"",""title"":""Пшеница"",""count"":3}],""farmActivity"":{""firstDeliveryCompleted"":true,""wagonToken"":""w1"",""wagonArrivesAt"":900,"
+                + @"""order"":{""title"":""Заказ мельника"",""gold"":50,""experience"":16,""goods"":[{""itemId"":""wheat"",""quantity"":2}]}" + fields + "}");
+            // The placeholder's wagon stops at 0.56 of its road, (6.96, -14.18), out of reach of the hero at the origin.
+            using var run = Enter(Wagon(""), "{\"wait\":\"farm_move\"}\n{\"type\":\"state\",\"players\":[{\"id\":\"p_hero\",\"name\":\"Hero\",\"x\":6.96,\"z\":-14.18,\"stats\":{\"health\":100,\"maxHealth\":100}}]}\n"
+                + "{\"wait\":\"farm_wagon_deliver\"}\n{\"type\":\"state\"" + Wagon(@",""wagonLeftAt"":995,""wagonDueAt"":1600") + "}\n");
+            run.Type("click \"Повозка\"");
+            Assert.Contains("Пшеница", run.WaitFor("Заказ мельника"));
+            run.Type("frames 3", "click \"Подойти к повозке\"");
+            run.WaitForLog("\"type\":\"farm_move\"");
+            Assert.Matches("\"type\":\"farm_move\",\"matchId\":\"visit1\".*\"x\":6\\.9[56]\\d*,\"z\":-14\\.18}", run.Sent("farm_move")[0]);
+            run.WaitFor("Передать со склада");
+            run.Type("click \"Передать со склада\"");
+            run.WaitForLog("\"type\":\"farm_wagon_deliver\",\"matchId\":\"visit1\",\"plotId\":\"\",\"templateId\":\"\",\"id\":\"w1\"");
+            Assert.Contains("Следующая повозка через 10:0", run.WaitFor("Заказ доставлен"));
+        }
     }
 }
