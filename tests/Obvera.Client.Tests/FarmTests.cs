@@ -174,5 +174,30 @@ namespace Obvera.Client.Tests
             run.WaitForLog("\"type\":\"farm_wagon_deliver\",\"matchId\":\"visit1\",\"plotId\":\"\",\"templateId\":\"\",\"id\":\"w1\"");
             Assert.Contains("Следующая повозка через 10:0", run.WaitFor("Заказ доставлен"));
         }
+
+        [Fact]
+        public void JournalClaimsADailyTaskAndTheLoginReward()
+        {
+            // Day 9: planting needs 4 (done), harvesting 6; yesterday's claim makes today the streak's third day.
+            string Book(int claimed, int lastLogin, int streak) => Farm(100, @",""farmActivity"":{""day"":9,""planted"":4,""harvested"":2,""claimedTasks"":" + claimed
+                + @",""lastLoginClaim"":" + lastLogin + @",""loginStreak"":" + streak + "}");
+            using var run = Enter(Book(0, 8, 2), "{\"wait\":\"farm_daily_claim\"}\n{\"type\":\"state\"" + Book(1, 8, 2) + "}\n"
+                + "{\"wait\":\"farm_login_reward\"}\n{\"type\":\"state\"" + Book(1, 9, 3) + "}\n");
+            run.Type("click " + Cell(1));
+            run.WaitFor("Журнал фермы");
+            run.Type("click \"Задания\"");
+            var tasks = run.WaitFor("Посадить семена  4 / 4");
+            Assert.Contains("Собрать урожай  2 / 6", tasks);
+            Assert.True(ClientRun.Disabled(tasks.Substring(tasks.IndexOf("Собрать урожай", System.StringComparison.Ordinal)), "Получить"));
+            var claim = ClientRun.LabelAt(tasks, "Получить");
+            run.Type("click " + (claim.x + 20) + " " + (claim.y + 10));
+            run.WaitForLog("\"type\":\"farm_daily_claim\",\"matchId\":\"visit1\",\"plotId\":\"\",\"templateId\":\"plant\",\"id\":\"9\"");
+            run.WaitFor("Получено");
+            run.Type("click \"Ежедневная награда\"");
+            run.WaitFor("Награда за вход · день 3");
+            run.Type("click \"Забрать 75 монет\"");
+            run.WaitForLog("\"type\":\"farm_login_reward\",\"matchId\":\"visit1\",\"plotId\":\"\",\"templateId\":\"\",\"id\":\"9\"");
+            run.WaitFor("Сегодня получено");
+        }
     }
 }
