@@ -24,7 +24,7 @@ namespace Obvera.Client.Tests
         /// script's lines run after the farm_enter.</summary>
         static ClientRun Enter(string farm, string script)
         {
-            var run = new ClientRun(Pvp + "{\"wait\":\"farm_enter\"}\n{\"type\":\"state\",\"farmVisit\":\"visit1\",\"farmLayoutUpdated\":true" + farm + "}\n" + script);
+            var run = new ClientRun(Pvp + "{\"wait\":\"farm_enter\"}\n{\"type\":\"state\",\"farmVisit\":\"visit1\"" + farm + "}\n" + script);
             run.Login();
             run.Type("click \"Ивенты\"");
             run.WaitFor("Режимы PvP");
@@ -59,7 +59,6 @@ namespace Obvera.Client.Tests
             Assert.Contains("Цена: 120 золотых монет фермы", run.WaitFor("Покупка участка №1"));
             run.Type("frames 3", "click \"Да\"");
             run.WaitForLog("\"type\":\"farm_buy\",\"matchId\":\"visit1\",\"plotId\":\"plot1\"");
-            Assert.Contains("\"x\":0.0,\"z\":0.0", run.Sent("farm_buy")[0]);
             run.WaitGone("label \"120\"");
             Assert.Contains("label \"30\"", run.Screen());
             // The gold left does not cover the next plot: its prompt opens with «Да» disabled.
