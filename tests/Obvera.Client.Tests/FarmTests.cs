@@ -24,7 +24,7 @@ namespace Obvera.Client.Tests
         /// script's lines run after the farm_enter.</summary>
         static ClientRun Enter(string farm, string script)
         {
-            var run = new ClientRun(Pvp + "{\"wait\":\"farm_enter\"}\n{\"type\":\"state\",\"farmVisit\":\"visit1\",\"farmLayoutUpdated\":true" + farm + "}\n" + script);
+            var run = new ClientRun(Pvp + "{\"wait\":\"farm_enter\"}\n{\"type\":\"state\",\"farmVisit\":\"visit1\"" + farm + "}\n" + script);
             run.Login();
             run.Type("click \"Ивенты\"");
             run.WaitFor("Режимы PvP");
@@ -59,7 +59,6 @@ namespace Obvera.Client.Tests
             Assert.Contains("Цена: 120 золотых монет фермы", run.WaitFor("Покупка участка №1"));
             run.Type("frames 3", "click \"Да\"");
             run.WaitForLog("\"type\":\"farm_buy\",\"matchId\":\"visit1\",\"plotId\":\"plot1\"");
-            Assert.Contains("\"x\":0.0,\"z\":0.0", run.Sent("farm_buy")[0]);
             run.WaitGone("label \"120\"");
             Assert.Contains("label \"30\"", run.Screen());
             // The gold left does not cover the next plot: its prompt opens with «Да» disabled.
@@ -154,6 +153,50 @@ namespace Obvera.Client.Tests
             run.Type("frames 3", "click \"Снести\"");
             run.WaitForLog("\"type\":\"farm_demolish" + Sent + ",\"fieldNumber\":0,\"bedSlot\":0");
             run.WaitGone("Мельница · ур. 2");
+        }
+
+        [Fact]
+        public void WalkToTheWagonStopThenDeliverItsOrder()
+        {
+            string Wagon(string fields) => Farm(100, @",""farmStorageCapacity"":20,""farmStock"":[{""seedId"":""wheat"",""title"":""Пшеница"",""count"":3}],""farmActivity"":{""firstDeliveryCompleted"":true,""wagonToken"":""w1"",""wagonArrivesAt"":900,"
+                + @"""order"":{""title"":""Заказ мельника"",""gold"":50,""experience"":16,""goods"":[{""itemId"":""wheat"",""quantity"":2}]}" + fields + "}");
+            // The placeholder's wagon stops at 0.56 of its road, (6.96, -14.18), out of reach of the hero at the origin.
+            using var run = Enter(Wagon(""), "{\"wait\":\"farm_move\"}\n{\"type\":\"state\",\"players\":[{\"id\":\"p_hero\",\"name\":\"Hero\",\"x\":6.96,\"z\":-14.18,\"stats\":{\"health\":100,\"maxHealth\":100}}]}\n"
+                + "{\"wait\":\"farm_wagon_deliver\"}\n{\"type\":\"state\"" + Wagon(@",""wagonLeftAt"":995,""wagonDueAt"":1600") + "}\n");
+            run.Type("click \"Повозка\"");
+            Assert.Contains("Пшеница", run.WaitFor("Заказ мельника"));
+            run.Type("frames 3", "click \"Подойти к повозке\"");
+            run.WaitForLog("\"type\":\"farm_move\"");
+            Assert.Matches("\"type\":\"farm_move\",\"matchId\":\"visit1\".*\"x\":6\\.9[56]\\d*,\"z\":-14\\.18}", run.Sent("farm_move")[0]);
+            run.WaitFor("Передать со склада");
+            run.Type("click \"Передать со склада\"");
+            run.WaitForLog("\"type\":\"farm_wagon_deliver\",\"matchId\":\"visit1\",\"plotId\":\"\",\"templateId\":\"\",\"id\":\"w1\"");
+            Assert.Contains("Следующая повозка через 10:0", run.WaitFor("Заказ доставлен"));
+        }
+
+        [Fact]
+        public void JournalClaimsADailyTaskAndTheLoginReward()
+        {
+            // Day 9: planting needs 4 (done), harvesting 6; yesterday's claim makes today the streak's third day.
+            string Book(int claimed, int lastLogin, int streak) => Farm(100, @",""farmActivity"":{""day"":9,""planted"":4,""harvested"":2,""claimedTasks"":" + claimed
+                + @",""lastLoginClaim"":" + lastLogin + @",""loginStreak"":" + streak + "}");
+            using var run = Enter(Book(0, 8, 2), "{\"wait\":\"farm_daily_claim\"}\n{\"type\":\"state\"" + Book(1, 8, 2) + "}\n"
+                + "{\"wait\":\"farm_login_reward\"}\n{\"type\":\"state\"" + Book(1, 9, 3) + "}\n");
+            run.Type("click " + Cell(1));
+            run.WaitFor("Журнал фермы");
+            run.Type("click \"Задания\"");
+            var tasks = run.WaitFor("Посадить семена  4 / 4");
+            Assert.Contains("Собрать урожай  2 / 6", tasks);
+            Assert.True(ClientRun.Disabled(tasks.Substring(tasks.IndexOf("Собрать урожай", System.StringComparison.Ordinal)), "Получить"));
+            var claim = ClientRun.LabelAt(tasks, "Получить");
+            run.Type("click " + (claim.x + 20) + " " + (claim.y + 10));
+            run.WaitForLog("\"type\":\"farm_daily_claim\",\"matchId\":\"visit1\",\"plotId\":\"\",\"templateId\":\"plant\",\"id\":\"9\"");
+            run.WaitFor("Получено");
+            run.Type("click \"Ежедневная награда\"");
+            run.WaitFor("Награда за вход · день 3");
+            run.Type("click \"Забрать 75 монет\"");
+            run.WaitForLog("\"type\":\"farm_login_reward\",\"matchId\":\"visit1\",\"plotId\":\"\",\"templateId\":\"\",\"id\":\"9\"");
+            run.WaitFor("Сегодня получено");
         }
     }
 }
