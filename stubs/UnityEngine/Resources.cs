@@ -18,6 +18,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 
 namespace UnityEngine {
@@ -79,39 +80,38 @@ public static class Resources {
     // A prefab asset: not in any scene, so its components stay asleep until it is instantiated.
     static GameObject Prefab(string name, string[] lines) {
         var go = GameObject.Asset(name);
-        foreach (var l in lines.Select(x => x.Trim()).Where(x => x.Length > 0 && !x.StartsWith("#"))) {
-            if (Enum.TryParse(l, out PrimitiveType shape)) { go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(shape); go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")); continue; }
-            var t = FindType(l);
-            if (t == null || !typeof(Component).IsAssignableFrom(t)) { Debug.LogWarning($"Resources: '{name}' names an unknown component '{l}'"); continue; }
-            go.AddComponent(t);
-        }
+        foreach (var l in lines.Select(x => x.Trim()).Where(x => x.Length > 0 && !x.StartsWith("#"))) AddNamed(go, name, l);
         return go;
+    }
+    // A primitive's name adds its mesh and renderer (and gives null); a component type's name adds it unless it is there.
+    static Component AddNamed(GameObject go, string prefab, string name) {
+        if (Enum.TryParse(name, out PrimitiveType shape)) { go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(shape); go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")); return null; }
+        var t = FindType(name);
+        if (t == null || !typeof(Component).IsAssignableFrom(t)) { Debug.LogWarning($"Resources: '{prefab}' names an unknown component '{name}'"); return null; }
+        return go.GetComponent(t) ?? go.AddComponent(t);
     }
     // A prefab placeholder in its JSON form: the hierarchy and components first, then the values, so that a value
     // may name any object of the prefab.
     static GameObject PrefabTree(string name, string json) {
         var root = GameObject.Asset(name);
-        var values = new List<(Component, Newtonsoft.Json.Linq.JObject)>();
-        void Build(GameObject go, Newtonsoft.Json.Linq.JObject node) {
+        var values = new List<(Component, JObject)>();
+        void Build(GameObject go, JObject node) {
             var t = go.transform;
             go.layer = (int?)node["layer"] ?? 0;
             if (node["position"] != null) t.m_localPosition = node["position"].ToObject<Vector3>();
             if (node["rotation"] != null) t.m_localRotation = Quaternion.Euler(node["rotation"].ToObject<Vector3>());
             if (node["scale"] != null) t.m_localScale = node["scale"].ToObject<Vector3>();
-            foreach (var c in (node["components"] as Newtonsoft.Json.Linq.JObject)?.Properties() ?? Enumerable.Empty<Newtonsoft.Json.Linq.JProperty>()) {
-                if (Enum.TryParse(c.Name, out PrimitiveType shape)) { go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(shape); go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")); continue; }
-                var type = FindType(c.Name);
-                if (type == null || !typeof(Component).IsAssignableFrom(type)) { Debug.LogWarning($"Resources: '{name}' names an unknown component '{c.Name}'"); continue; }
-                var component = go.GetComponent(type) ?? go.AddComponent(type);
-                if (c.Value is Newtonsoft.Json.Linq.JObject v && v.Count > 0) values.Add((component, v));
+            foreach (var c in (node["components"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>()) {
+                var component = AddNamed(go, name, c.Name);
+                if (component != null && c.Value is JObject v && v.Count > 0) values.Add((component, v));
             }
-            foreach (var ch in (node["children"] as Newtonsoft.Json.Linq.JObject)?.Properties() ?? Enumerable.Empty<Newtonsoft.Json.Linq.JProperty>()) {
+            foreach (var ch in (node["children"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>()) {
                 var child = GameObject.Asset(ch.Name);
                 child.transform.AttachTo(t);
-                Build(child, (Newtonsoft.Json.Linq.JObject)ch.Value);
+                Build(child, (JObject)ch.Value);
             }
         }
-        Build(root, Newtonsoft.Json.Linq.JObject.Parse(json));
+        Build(root, JObject.Parse(json));
         var serializer = JsonSerializer.Create(new JsonSerializerSettings { ContractResolver = new AllFields(), Converters = { new AssetPath { root = root } } });
         foreach (var (component, v) in values) using (var reader = v.CreateReader()) serializer.Populate(reader, component);
         return root;
@@ -132,7 +132,7 @@ public static class Resources {
         public override bool CanConvert(Type t) => typeof(Object).IsAssignableFrom(t);
         public override object ReadJson(JsonReader reader, Type t, object existing, JsonSerializer s) {
             if (reader.TokenType == JsonToken.StartObject) {
-                var o = typeof(ScriptableObject).IsAssignableFrom(t) ? ScriptableObject.CreateInstance(t) : (Object)Activator.CreateInstance(t, true);
+                var o = (Object)Activator.CreateInstance(t, true);
                 s.Populate(reader, o);
                 return o;
             }
