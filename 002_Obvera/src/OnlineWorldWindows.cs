@@ -423,6 +423,7 @@ public partial class OnlineWorld : MonoBehaviour {
                     false, true, 20))
                 MiniSend("mini_leave");
         }
+        if (menuOpen) DrawGameMenu(w, h);
     }
 }
 }

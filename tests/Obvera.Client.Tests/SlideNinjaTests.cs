@@ -70,6 +70,19 @@ namespace Obvera.Client.Tests
         }
 
         [Fact]
+        public void EscapeShowsTheGameMenuAndReturningGivesPlayBack()
+        {
+            using var run = InWorld(@"""skills"":[]");
+            run.Type("frames 30", "key Escape");
+            run.WaitFor("Вернуться в мир");
+            run.Type("rclick 1100 400", "frames 3");
+            Assert.Empty(run.Sent("move"));
+            run.Type("click \"Вернуться в мир\"", "frames 3", "rclick 1100 400");
+            run.WaitForLog("\"type\":\"move\"");
+            run.WaitGone("Вернуться в мир");
+        }
+
+        [Fact]
         public void LearningUsingAnItemAndARefusedCast()
         {
             using var run = InWorld(@"""points"":1,""skills"":[{""id"":""leap"",""rank"":1},{""id"":""thaw""},{""id"":""roots""},{""id"":""aura"",""canLearn"":true}],""inventory"":[""pman""],""inventoryIds"":[""i7""],""items"":[{""id"":""pman"",""name"":""Зелье маны"",""consumable"":true}]");
