@@ -163,6 +163,8 @@ namespace ValraVan
         {
             // Only the stable channel of the configured package is served.
             if (channel != "stable" || appId != mirrors.Package) throw new System.IO.InvalidDataException("Unsupported update channel.");
+            // Every check reads the indexes again, so a later check sees newer releases.
+            current = alternate = null;
 
             using var limit = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(shutdown);
             // Both index reads share one 10-second budget, which also ends on shutdown.

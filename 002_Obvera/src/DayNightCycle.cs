@@ -126,8 +126,8 @@ public class DayNightCycle : MonoBehaviour
             lastFocus = focus;
             if (refreshOrder && lanterns != null) System.Array.Sort(lanterns, (a, b) =>
                 {
-                    // Destroyed entries compare as equal to anything.
-                    if (!a || !b) return 0;
+                    // Destroyed entries sort after every live one.
+                    if (!a || !b) return (!a).CompareTo(!b);
                     var ad = (a.transform.position - focus).sqrMagnitude; return ad.CompareTo((b.transform.position - focus).sqrMagnitude);
                 });
         }

@@ -242,10 +242,11 @@ namespace Obvera
 			}
 
 			// Filled before any Quad call, because Quad reads it; a later junction for the same
-			// cell overwrites the side.
+			// cell adds its side.
 			foreach (FarmRoadJunction exit in exitsSource)
 			{
-				exits[exit.cell.Id] = exit.side;
+				exits.TryGetValue(exit.cell.Id, out int sides);
+				exits[exit.cell.Id] = sides | exit.side;
 			}
 			foreach (FarmRoadCell cell in BuiltCells)
 			{

@@ -89,8 +89,10 @@ public sealed class FarmSettlementView : MonoBehaviour
             var bounds = renderers[0].bounds;
             for (int i = 1; i < renderers.Length; i++) bounds.Encapsulate(renderers[i].bounds);
             buildingBounds[key] = bounds;
-            // The anchor sits at the top of the bounds on their far Z face, centred on X.
+            // The anchor sits at the top of the bounds on their far Z face, centred on X. A finished
+            // building hands it to another unfinished building of the plot, if one stands.
             if (!finished) timerAnchors[e.plotId] = new Vector3(bounds.center.x, bounds.max.y, bounds.max.z);
+            else if (Array.Find(confirmed, b => b.plotId == e.plotId && !b.Ready(utc)) is { } busy && buildingBounds.TryGetValue(busy.plotId + "/" + busy.slot, out var site)) timerAnchors[e.plotId] = new Vector3(site.center.x, site.max.y, site.max.z);
             else timerAnchors.Remove(e.plotId);
             buildings[key] = model;
             shown[key] = count;
@@ -345,7 +347,8 @@ public sealed class FarmSettlementView : MonoBehaviour
             // When no suitable clip exists, any running animation is stopped.
             if (clip == null || !anim.GetClip(clip)) { if (anim.isPlaying) anim.Stop(); continue; }
             // Work reuses the Walk clip at 0.6 speed, cross-faded over 0.15 seconds.
-            if (!anim.IsPlaying(clip)) { anim[clip].wrapMode = WrapMode.Loop; anim[clip].speed = w.activity == FarmWalkerActivity.Work ? .6f : 1; anim.CrossFade(clip, .15f); }
+            anim[clip].speed = w.activity == FarmWalkerActivity.Work ? .6f : 1;
+            if (!anim.IsPlaying(clip)) { anim[clip].wrapMode = WrapMode.Loop; anim.CrossFade(clip, .15f); }
         }
     }
 

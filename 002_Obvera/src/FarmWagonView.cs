@@ -41,7 +41,7 @@ namespace Obvera
 
         public bool Pick(Ray ray)
         {
-            if (activity == null || activity.wagonLeftAt > 0 || !cart || !cart.gameObject.activeSelf)
+            if (activity == null || activity.wagonLeftAt > 0 || Time.realtimeSinceStartupAsDouble + clockOffset < activity.wagonArrivesAt || !cart || !cart.gameObject.activeSelf)
                 return false;
             // The test uses renderer bounding boxes, so clicks close to the model can also count.
             foreach (Renderer r in meshes) if (r.bounds.IntersectRay(ray)) return true;

@@ -334,7 +334,7 @@ public sealed class HeroEffectVisual : MonoBehaviour {
             for (int i = 0; i < count; i++) {
                 var orb = Orb(e.kind == "blood" ? 0.055f : 0.035f);
                 orb.transform.position = e.kind != "blood"
-                    ? end + new Vector3(Random.Range(-e.radius, e.radius), Random.Range(3, 7), Random.Range(-e.radius, e.radius))
+                    ? end + new Vector3(Random.Range(-e.radius, e.radius), Random.Range(3f, 7f), Random.Range(-e.radius, e.radius))
                     : end;
                 particles.Add(orb.transform);
                 velocity.Add(e.kind != "blood" ? new Vector3(0, -13, 0)

@@ -16,6 +16,7 @@ namespace Obvera
         {
             if (!Application.isPlaying) return; born = Time.time;
             block = new MaterialPropertyBlock();
+            if (mesh) Destroy(mesh);
             mesh = new Mesh { name = "Размах меча" };
             const int segments = 40; Vector3[] v = new Vector3[(segments + 1) * 2]; Vector2[] u = new Vector2[v.Length];
             Color[] c = new Color[v.Length]; int[] tri = new int[segments * 6];

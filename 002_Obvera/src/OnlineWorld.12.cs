@@ -112,6 +112,7 @@ namespace Obvera
                 status = "Торговец больше недоступен.";
                 noticeUntil = Time.time + 4;
             }
+            if (dialogue != null && !present.Contains(dialogue.npcId)) CloseDialogue();
         }
         /// <summary>
         /// wasTutorial must be read before quests is replaced. That way the journal opens only when

@@ -210,7 +210,7 @@ namespace Obvera
                     StartInventoryDrag(cell,s.id,s.icon,"action",i);
                     // The button is disabled during cooldown or when mana is short; UseSkill
                     // checks the same conditions again.
-                    bool enabled=GUI.enabled;GUI.enabled=enabled&&!InputBlocked&&HeroNow>=entry.readyAt&&localStats.mana>=s.mana[entry.level-1];
+                    bool enabled=GUI.enabled;GUI.enabled=enabled&&!InputBlocked&&HeroNow>=entry.readyAt&&localStats!=null&&localStats.mana>=s.mana[entry.level-1];
                     if(hud.Command(cell,s.icon,aimingSkill==s.id))UseSkill(s);
                     GUI.enabled=enabled;
                     // The overlay counts whole seconds rounded up, so 2.1 s left shows 3.

@@ -1,6 +1,6 @@
 /*
  * Drives a legacy Animation clip by hand so an attack pose follows server timing rather than clip
- * speed. Begin freezes the clip, and LateUpdate scrubs it from zero toward releaseTime over the
+ * speed. Begin freezes the clip and shows the embedded projectile again, and LateUpdate scrubs it from zero toward releaseTime over the
  * server windup. Release snaps it to releaseTime, hides the embedded projectile and returns the
  * muzzle position for spawning. LateUpdate then plays the rest of the clip over the recovery time
  * and calls Cancel. Execution order 900 makes the sampled pose land after default-order scripts
@@ -32,6 +32,7 @@ namespace Obvera
         float releasedAt;
         float windup;
         float recovery;
+        Vector3 projectileScale;
 
         public void Begin(float serverWindup, float interval)
         {
@@ -40,6 +41,8 @@ namespace Obvera
 
             Active = true;
             Released = false;
+            // The embedded arrow hidden by the last release shows again for this windup.
+            if (embeddedProjectile && embeddedProjectile.localScale == Vector3.zero) embeddedProjectile.localScale = projectileScale;
             began = Time.time;
             windup = Mathf.Max(0.001f, serverWindup);
             // Recovery fits both the clip tail and the time left before the next attack, with a
@@ -102,7 +105,11 @@ namespace Obvera
             state.speed = 0;
             state.time = PoseTime;
             animationPlayer.Sample();
-            if (embeddedProjectile && Released) embeddedProjectile.localScale = Vector3.zero;
+            if (embeddedProjectile && Released && embeddedProjectile.localScale != Vector3.zero)
+            {
+                projectileScale = embeddedProjectile.localScale;
+                embeddedProjectile.localScale = Vector3.zero;
+            }
         }
 
         void OnDisable() { Cancel(); }

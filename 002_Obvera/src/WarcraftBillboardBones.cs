@@ -63,6 +63,9 @@ namespace Obvera
             // another while keeping the same length keeps the old snapshot.
             if (originalRotations == null || originalRotations.Length != bones.Length)
             {
+                // The old snapshot is written back first, so dropped bones regain their pose and
+                // kept bones are recorded as authored, not as billboarded.
+                OnDisable();
                 trackedBones = (Transform[])bones.Clone();
                 originalRotations = new Quaternion[bones.Length];
                 for (int b = 0; b < bones.Length; b++)

@@ -110,9 +110,9 @@ sealed partial class WindowsConnection : IDisposable
         {
             first = new WindowsConnection(preferred, preferredSlot, rejection, token, validator);
             Task preferredCheck = first.CheckAsync(probe, ProbeQuality.AddressMs);
-            if (!parallel) await preferredCheck;
+            if (!parallel || other == null) await preferredCheck;
             token.ThrowIfCancellationRequested();
-            if (other != null && !rejection.Task.IsCompleted && (parallel || !first.Usable || !first.Quality.Normal))
+            if (other != null && !rejection.Task.IsCompleted && (parallel || !first.Usable || (probe && !first.Quality.Normal)))
             {
                 // The other address gets the opposite slot number.
                 second = new WindowsConnection(other, preferredSlot == 1 ? 2 : 1, rejection, token, validator);

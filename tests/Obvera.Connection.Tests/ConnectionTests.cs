@@ -44,7 +44,7 @@ namespace Obvera.Tests
         }
 
         /// <summary>
-        /// Slot 0 stands for no usable connection, -1 for a refusal.
+        /// Slot 0 stands for no usable connection, -1 for a refusal; a null other gives no second address.
         /// </summary>
         [Theory]
         [InlineData("normal", "normal", 1)]
@@ -53,10 +53,12 @@ namespace Obvera.Tests
         [InlineData("silent", "closed", 0)]
         [InlineData("deny", "normal", -1)]
         [InlineData("silent", "deny", -1)]
-        public async Task ChooseAsyncKeepsTheBetterUsableAddress(string preferred, string other, int slot)
+        [InlineData("normal", null, 1, true)]
+        [InlineData("normal", "normal", 1, false, false)]
+        public async Task ChooseAsyncKeepsTheBetterUsableAddress(string preferred, string? other, int slot, bool parallel = false, bool probe = true)
         {
-            using LoopbackServer first = new LoopbackServer(preferred), second = new LoopbackServer(other);
-            Task<WindowsConnection> choice = WindowsConnection.ChooseAsync(first.Url, 1, second.Url, false, true, CancellationToken.None);
+            using LoopbackServer first = new LoopbackServer(preferred), second = new LoopbackServer(other ?? "closed");
+            Task<WindowsConnection> choice = WindowsConnection.ChooseAsync(first.Url, 1, other == null ? null : second.Url, parallel, probe, CancellationToken.None);
             if (slot < 0) { await Assert.ThrowsAsync<UnauthorizedAccessException>(() => choice); return; }
             using WindowsConnection winner = await choice;
             Assert.Equal(slot, winner?.Slot ?? 0);

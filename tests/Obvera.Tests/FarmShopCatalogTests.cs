@@ -20,7 +20,7 @@ namespace Obvera.Tests
             production = new FarmProductionRecipe { outputId = output, outputTitle = "Товар", inputId = input, inputCount = inputCount, seconds = 10 },
         };
 
-        static FarmShopCatalog Catalog(int seedLevel, params FarmHouseTemplate[] houses)
+        internal static FarmShopCatalog Catalog(int seedLevel, params FarmHouseTemplate[] houses)
         {
             var shop = ScriptableObject.CreateInstance<FarmShopCatalog>();
             shop.defaultHouse = shop.field = shop.construction = Model();

@@ -1,6 +1,6 @@
 /*
  * MirrorSource through an HttpClient against release feeds served on loopback: with one mirror
- * the feed is read and a package downloads; with the two built-in mirrors (their hosts routed to
+ * the feed is read, a package downloads and a later check reads the feed again; with the two built-in mirrors (their hosts routed to
  * loopback) a failing or stalled mirror moves to the other once, a prioritised region keeps the preferred
  * mirror, and the mirror used is remembered.
  */
@@ -136,7 +136,12 @@ public sealed class MirrorTests : IDisposable
     {
         ru.Publish("DalnoliaLocal", "1.0.1", package);
         var endpoints = new UpdateEndpoints("DalnoliaLocal", [ru.Root]);
-        await Download(new MirrorSource(endpoints, client, "UNKNOWN", null, CancellationToken.None), "DalnoliaLocal");
+        var source = new MirrorSource(endpoints, client, "UNKNOWN", null, CancellationToken.None);
+        await Download(source, "DalnoliaLocal");
+        // A later check on the same source reads the index again and sees the newer release.
+        ru.Publish("DalnoliaLocal", "1.0.2", package);
+        var feed = await source.GetReleaseFeed(null, "DalnoliaLocal", "stable", null, null);
+        Assert.Equal("1.0.2", feed.Assets.Single().Version.ToString());
     }
 
     [Theory]
