@@ -1,10 +1,10 @@
 /*
  * Drives a legacy Animation clip by hand so an attack pose follows server timing rather than clip
- * speed. Begin freezes the clip and shows the embedded projectile again, and LateUpdate scrubs it from zero toward releaseTime over the
+ * speed. Begin freezes the clip, and LateUpdate scrubs it from zero toward releaseTime over the
  * server windup. Release snaps it to releaseTime, hides the embedded projectile and returns the
  * muzzle position for spawning. LateUpdate then plays the rest of the clip over the recovery time
  * and calls Cancel. Execution order 900 makes the sampled pose land after default-order scripts
- * each frame.
+ * each frame. The next Begin shows the embedded projectile again.
  */
 using UnityEngine;
 
