@@ -1,8 +1,8 @@
 /*
  * MirrorSource through an HttpClient against release feeds served on loopback: with one mirror
- * the feed is read, a package downloads and a later check reads the feed again; with the two built-in mirrors (their hosts routed to
+ * the feed is read and a package downloads; with the two built-in mirrors (their hosts routed to
  * loopback) a failing or stalled mirror moves to the other once, a prioritised region keeps the preferred
- * mirror, and the mirror used is remembered.
+ * mirror, and the mirror used is remembered; a later check on one source reads its feed again.
  */
 using System;
 using System.Collections.Generic;
