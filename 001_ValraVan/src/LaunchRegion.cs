@@ -16,7 +16,7 @@ sealed partial class LaunchRegion
 {
     internal async Task<string> GetAsync(HttpClient client, CancellationToken token)
     {
-        var seen = Volatile.Read(ref network);
+        var seen = Volatile.Read(ref addressChanges);
         using var limit = CancellationTokenSource.CreateLinkedTokenSource(token);
         limit.CancelAfter(TimeoutMs);
         try

@@ -40,9 +40,9 @@ static class Program
         // Hashing the upper-cased folder path gives one mutex name per install location regardless
         // of letter case, so a second start from the same folder returns at once while separate
         // installs can run side by side.
-        var account = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+        var folderHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(directory.ToUpperInvariant())));
-        using var mutex = new Mutex(true, @"Local\Dalnolia-" + account, out var first);
+        using var mutex = new Mutex(true, @"Local\Dalnolia-" + folderHash, out var first);
         if (!first) return;
 
         ApplicationConfiguration.Initialize();
@@ -265,7 +265,7 @@ sealed partial class LaunchRegion : IDisposable
     /// Counts address changes; revision holds the count seen at measurement, so any later change
     /// makes Hint null.
     /// </summary>
-    private int network;
+    private int addressChanges;
     private int revision;
     private ulong? measuredAt;
 
@@ -281,7 +281,7 @@ sealed partial class LaunchRegion : IDisposable
 
     private void NetworkChanged(object? sender, EventArgs e) => Invalidate();
 
-    internal void Invalidate() => Interlocked.Increment(ref network);
+    internal void Invalidate() => Interlocked.Increment(ref addressChanges);
 
     internal string? Hint
     {
@@ -289,7 +289,7 @@ sealed partial class LaunchRegion : IDisposable
         {
             // Example: if measured at tick 10000, the hint is offered through tick 309999 and is
             // null from 310000, once 300000 ms have passed.
-            if (measuredAt is not { } measured || revision != Volatile.Read(ref network) ||
+            if (measuredAt is not { } measured || revision != Volatile.Read(ref addressChanges) ||
                 GetTickCount64() - measured >= LifetimeMs) return null;
             // The region, a bar, then the tick count of the measurement.
             return $"{region}|{measured}";
