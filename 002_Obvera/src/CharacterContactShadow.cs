@@ -68,11 +68,11 @@ public sealed class CharacterContactShadow : MonoBehaviour
         // Does nothing before Configure has run, or while SetHidden has hidden the shadow.
         if (!world || !mesh || !shadowRenderer.enabled) return;
         if (appliedOpacity != opacity) { material.SetFloat("_Opacity", opacity); appliedOpacity = opacity; }
-        var transform = this.transform.localToWorldMatrix;
+        var localToWorld = this.transform.localToWorldMatrix;
         // Skips the frame while the timer runs and neither the transform nor the radius has
         // changed; any movement resamples at once.
-        if (Time.unscaledTime < nextGroundSample && sampledTransform == transform && sampledRadius == radius) return;
-        sampledTransform = transform; sampledRadius = radius;
+        if (Time.unscaledTime < nextGroundSample && sampledTransform == localToWorld && sampledRadius == radius) return;
+        sampledTransform = localToWorld; sampledRadius = radius;
         nextGroundSample = Time.unscaledTime + .25f;
         for (var y = 0; y < 5; y++) for (var x = 0; x < 5; x++)
             {

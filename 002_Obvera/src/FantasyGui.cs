@@ -135,11 +135,11 @@ namespace Obvera
                 // the top and 150 px from the bottom. They map onto screen borders of 58 px at the
                 // sides, 76 at the top and 48 at the bottom. The v coordinates are flipped because
                 // texture v grows upward.
-                float[] u={0f,170f/panel.width,1-170f/panel.width,1f},first={0f,180f/panel.height,1-150f/panel.height,1f};
+                float[] u={0f,170f/panel.width,1-170f/panel.width,1f},v={0f,180f/panel.height,1-150f/panel.height,1f};
                 float[] x={r.x,r.x+58,r.xMax-58,r.xMax},y={r.y,r.y+76,r.yMax-48,r.yMax};
                 for(int row=0;row<3;row++)for(int col=0;col<3;col++)
                 {
-                    GUI.DrawTextureWithTexCoords(new Rect(x[col],y[row],x[col+1]-x[col],y[row+1]-y[row]),panel,new Rect(u[col],1-first[row+1],u[col+1]-u[col],first[row+1]-first[row]));
+                    GUI.DrawTextureWithTexCoords(new Rect(x[col],y[row],x[col+1]-x[col],y[row+1]-y[row]),panel,new Rect(u[col],1-v[row+1],u[col+1]-u[col],v[row+1]-v[row]));
                 }
             }
             else Frame(r,new Color(.07f,.085f,.11f,.97f),Gold);

@@ -53,8 +53,8 @@ namespace Obvera
                 // are still marked confirmed, so they are simply retried on the next snapshot.
                 if(plot==null||field==null||!settlement.TryGetBounds(field,out var bounds))continue;
                 float top=bounds.max.y;
-                const float hairWidth=.5f;
-                var view=new PlantVisual{plant=plant,cellWidth=plot.BedWidth*hairWidth,
+                const float seedCellShare=.5f;
+                var view=new PlantVisual{plant=plant,cellWidth=plot.BedWidth*seedCellShare,
                     position=new Vector3(plant.X(plot),top-.035f,plant.Z(plot))
                 };
                 plants.Add(plant.id,view);SetStage(view,plant.Ready(Utc));

@@ -129,13 +129,13 @@ namespace Obvera
             float reach = grid.plotSize * 0.5f + grid.width;
             float best = float.PositiveInfinity;
             Vector2Int nearest = cell;
-            for (int ring = cell.y - 1; ring <= cell.y + 1; ring++)
+            for (int row = cell.y - 1; row <= cell.y + 1; row++)
                 for (int column = cell.x - 1; column <= cell.x + 1; column++)
                 {
-                    var candidate = new Vector2Int(column, ring);
+                    var candidate = new Vector2Int(column, row);
                     if (!authored.Contains(candidate)) continue;
                     float dx = root.x - (grid.originX + (column + 0.5f) * grid.Pitch);
-                    float dz = root.y - (grid.originZ + (ring + 0.5f) * grid.Pitch);
+                    float dz = root.y - (grid.originZ + (row + 0.5f) * grid.Pitch);
                     if (Mathf.Abs(dx) > reach || Mathf.Abs(dz) > reach) continue;
                     float distance = dx * dx + dz * dz;
                     if (distance >= best) continue;
@@ -319,7 +319,7 @@ namespace Obvera
             {
                 // The red channel is a bitmask of free slots, with six for fields and one for a
                 // building. If field slots 0 and 2 are free, the mask is 5.
-                int mask = 0, count = field ? 6 : 1;
+                int mask = 0, count = field ? FarmPlotOffer.FieldCapacity : 1;
                 for (int slot = 0; slot < count; slot++)
                     if (plot.Available(buildings, field, slot))
                         mask |= 1 << slot;
@@ -350,10 +350,10 @@ namespace Obvera
         public void HoverPlacement(FarmPlotOffer plot, bool field, int slot)
         {
             if (!placementVisible) return;
-            float plotSize = plot.size * 0.5f;
+            float half = plot.size * 0.5f;
             var cell = new Vector4(
                 plot.PlacedX(field, slot), plot.PlacedZ(field, slot),
-                field ? plotSize / 3f : plotSize, field ? plotSize / 2f : plotSize);
+                field ? half / FarmPlotOffer.Columns : half, field ? half / FarmPlotOffer.Rows : half);
             SetPlacementCell(cell);
         }
 

@@ -86,7 +86,7 @@ namespace Obvera
 			renderer.shadowCastingMode = ShadowCastingMode.Off;
 		}
 
-		public void SetLayout(string[] purchased, FarmRoadFinish[] materials, FarmPlotOffer[] plots)
+		public void SetLayout(string[] purchased, FarmRoadFinish[] roadFinishes, FarmPlotOffer[] plots)
 		{
 			built.Clear();
 			List<FarmRoadCell> cells = new List<FarmRoadCell>();
@@ -101,9 +101,9 @@ namespace Obvera
 				}
 			}
 			finishes.Clear();
-			if (materials != null)
+			if (roadFinishes != null)
 			{
-				foreach (FarmRoadFinish finish in materials)
+				foreach (FarmRoadFinish finish in roadFinishes)
 				{
 					// Finishes for unbought cells or out-of-range surfaces are ignored; a later
 					// finish for the same cell overwrites an earlier one.

@@ -64,8 +64,8 @@ public sealed class FarmSettlementView : MonoBehaviour
             // Rank counts as 0 until the building is ready. Rank changes under construction
             // therefore keep the scaffold, while finishing or a later rank change forces a
             // rebuild.
-            var count = (e.PlacementId, e.templateId, e.quarterTurns, finished ? e.Rank : 0);
-            if (shown.TryGetValue(key, out var old) && old == count)
+            var incoming = (e.PlacementId, e.templateId, e.quarterTurns, finished ? e.Rank : 0);
+            if (shown.TryGetValue(key, out var old) && old == incoming)
                 continue;
             // If the plot is not among the owned offers, the key has already left removed. Any
             // existing model then stays as it was, and nothing new is cached.
@@ -95,7 +95,7 @@ public sealed class FarmSettlementView : MonoBehaviour
             else if (Array.Find(confirmed, b => b.plotId == e.plotId && !b.Ready(utc)) is { } busy && buildingBounds.TryGetValue(busy.plotId + "/" + busy.slot, out var site)) timerAnchors[e.plotId] = new Vector3(site.center.x, site.max.y, site.max.z);
             else timerAnchors.Remove(e.plotId);
             buildings[key] = model;
-            shown[key] = count;
+            shown[key] = incoming;
         }
         // Keys still in this set were absent from the snapshot, so their models, bounds and cached
         // state are all discarded.
@@ -203,8 +203,8 @@ public sealed class FarmSettlementView : MonoBehaviour
     {
         // A finished warehouse may reach 7.5 units and everything else 5, both capped at 90% of
         // the plot. A plot of 6 gives 5 for a house and 5.4 for a warehouse.
-        float finished = showFinishedModel && templateId == "warehouse" ? 7.5f : 5;
-        float scale = Mathf.Min(finished, plotSize * 0.9f);
+        float maxSize = showFinishedModel && templateId == "warehouse" ? 7.5f : 5;
+        float scale = Mathf.Min(maxSize, plotSize * 0.9f);
         // Fields are stretched instead. A plot of 6 gives 1.84 across and up and 2.76 along Z,
         // since the model was normalized to width 1.
         float field = plotSize * 0.92f / 3, fieldDepth = plotSize * 0.92f / 2;

@@ -59,15 +59,15 @@ public sealed class FarmShopCatalog : ScriptableObject
             return "У моделей дома, поля и стройплощадки должен быть Renderer.";
         if (roadGold < 1 || !dirtRoad || !stoneRoad || !cityRoad)
             return "Настройте цену и текстуры дорог фермы.";
-        // The set starts with "field", so no house can take that id. The model variable only
+        // The set starts with "field", so no house can take that id. The surface variable only
         // receives the out value, and any id that TrySurface recognises as a road surface is
         // rejected.
-        var ids = new HashSet<string> { "field" }; var model = new FarmRoadSurface();
+        var ids = new HashSet<string> { "field" }; var surface = new FarmRoadSurface();
         // Residential and civic entrances must be finite, lie within 0.5 on each axis and sit at
         // least 0.1 from the centre. For example, (0.5, 0) passes, while (0.05, 0.05) has a
         // sqrMagnitude of 0.005 and fails.
         foreach (FarmHouseTemplate h in houses)
-            if (h == null || string.IsNullOrEmpty(h.id) || !ids.Add(h.id) || FarmRoadGrid.TrySurface(h.id, out model) || string.IsNullOrWhiteSpace(h.title) || h.title.Length > 60 || h.level < 1 || h.gold < 0 || !Enum.IsDefined(typeof(FarmBuildingType), h.type) || ((h.ProvidesResidents || h.type == FarmBuildingType.Civic) && (!float.IsFinite(h.entrance.x) || !float.IsFinite(h.entrance.y) || Mathf.Max(Mathf.Abs(h.entrance.x), Mathf.Abs(h.entrance.y)) > 0.5f || h.entrance.sqrMagnitude < 0.01f)) ||
+            if (h == null || string.IsNullOrEmpty(h.id) || !ids.Add(h.id) || FarmRoadGrid.TrySurface(h.id, out surface) || string.IsNullOrWhiteSpace(h.title) || h.title.Length > 60 || h.level < 1 || h.gold < 0 || !Enum.IsDefined(typeof(FarmBuildingType), h.type) || ((h.ProvidesResidents || h.type == FarmBuildingType.Civic) && (!float.IsFinite(h.entrance.x) || !float.IsFinite(h.entrance.y) || Mathf.Max(Mathf.Abs(h.entrance.x), Mathf.Abs(h.entrance.y)) > 0.5f || h.entrance.sqrMagnitude < 0.01f)) ||
                 (h.ProvidesResidents ? h.residents < 1 : (h.requiredPopulation < 0 || (h.type == FarmBuildingType.Storage && h.storageCapacity < 1))) ||
                 h.buildSeconds < 0 || !h.model || !h.model.GetComponentInChildren<Renderer>() || !h.icon) return "Проверьте тип, название, модель, значок, уровень, цену и население каждого здания.";
         string tierError = FieldTiersError(fields); if (tierError != null) return tierError;

@@ -15,7 +15,7 @@ namespace Obvera
     public sealed class FarmWagonView : MonoBehaviour
     {
         FarmRoadPoint[] route; FarmActivityState activity; double clockOffset;
-        float stop, groundY; Transform cart; Renderer[] meshes; Animation horse;
+        float stop, groundY; Transform cart; Renderer[] renderers; Animation horse;
         public Vector3 StopPosition { get; private set; }
         public float Range { get; private set; }
         public Vector3 LabelAnchor { get { return cart.position + Vector3.up * 2.7f; } }
@@ -27,7 +27,7 @@ namespace Obvera
             FarmRoadPoint p = FarmWagonRoute.Sample(route, stop);
             StopPosition = new Vector3(p.x, groundY, p.z); Range = layout.wagonRange;
             cart = UnityEngine.Object.Instantiate(layout.shop.wagonModel, transform, false).transform;
-            meshes = cart.GetComponentsInChildren<Renderer>();
+            renderers = cart.GetComponentsInChildren<Renderer>();
             horse = cart.GetComponentInChildren<Animation>();
             if (horse) horse.wrapMode = WrapMode.Loop;
             cart.gameObject.SetActive(false);
@@ -44,7 +44,7 @@ namespace Obvera
             if (activity == null || activity.wagonLeftAt > 0 || Time.realtimeSinceStartupAsDouble + clockOffset < activity.wagonArrivesAt || !cart || !cart.gameObject.activeSelf)
                 return false;
             // The test uses renderer bounding boxes, so clicks close to the model can also count.
-            foreach (Renderer r in meshes) if (r.bounds.IntersectRay(ray)) return true;
+            foreach (Renderer r in renderers) if (r.bounds.IntersectRay(ray)) return true;
             return false;
         }
 

@@ -73,11 +73,11 @@ public sealed class HeroCardPreview : System.IDisposable {
         // One pass both collects world-space vertex points for framing and swaps every renderer's
         // materials.
         foreach (Renderer child in model.GetComponentsInChildren<Renderer>()) {
-            if (child is SkinnedMeshRenderer skin2) {
+            if (child is SkinnedMeshRenderer skinnedRenderer) {
                 // BakeMesh snapshots the skinned mesh in its sampled pose; its vertices are local
                 // to the renderer, hence TransformPoint, and the temporary mesh is destroyed right
                 // after reading.
-                var mesh = new Mesh(); skin2.BakeMesh(mesh);
+                var mesh = new Mesh(); skinnedRenderer.BakeMesh(mesh);
                 foreach (Vector3 v in mesh.vertices) points.Add(child.transform.TransformPoint(v));
                 Object.Destroy(mesh);
             } else {
@@ -314,9 +314,9 @@ public sealed class HeroEffectVisual : MonoBehaviour {
             if (source && e.kind != "rain" && e.kind != "blood" && e.kind != "charge") source.PlaySkillPose(e.kind, true);
             spellFx.PlaySound();
         } else if (e.kind == "arrow" || e.kind == "holy") {
-            var snap = Resources.Load<GameObject>("HeroEffects/" + e.kind + "/" + e.kind + "-flight");
-            projectile = snap
-                ? Object.Instantiate(snap, transform) : Orb(0.11f);
+            var flightPrefab = Resources.Load<GameObject>("HeroEffects/" + e.kind + "/" + e.kind + "-flight");
+            projectile = flightPrefab
+                ? Object.Instantiate(flightPrefab, transform) : Orb(0.11f);
             projectile.transform.position = start;
             PlayAnimation(projectile);
         } else if (e.kind == "ACcl" || e.kind == "ACcv" || e.kind == "ACps" || e.kind == "ACdc") {
@@ -471,8 +471,8 @@ public sealed class HeroEffectVisual : MonoBehaviour {
     private void DrawFlight(float t) {
         if (projectile) {
             // Стрела летит по дуге высотой 0.25.
-            Vector3 ark = data.kind == "arrow" ? Vector3.up * Mathf.Sin(t * Mathf.PI) * 0.25f : Vector3.zero;
-            projectile.transform.position = Vector3.Lerp(start, end, t) + ark;
+            Vector3 arc = data.kind == "arrow" ? Vector3.up * Mathf.Sin(t * Mathf.PI) * 0.25f : Vector3.zero;
+            projectile.transform.position = Vector3.Lerp(start, end, t) + arc;
             // Снаряд смотрит по касательной к дуге.
             var dir = (end - start) + (data.kind == "arrow"
                 ? Vector3.up * (Mathf.Cos(t * Mathf.PI) * Mathf.PI * 0.25f) : Vector3.zero);
@@ -524,7 +524,7 @@ public sealed class HeroEffectVisual : MonoBehaviour {
     private void OnDrawGizmosSelected() {
         if (data == null) return;
         Gizmos.color = Tint(data.kind);
-        Gizmos.DrawWireSphere(transform.position, Mathf.Max(0.2f, (float)data.radius));
+        Gizmos.DrawWireSphere(transform.position, Mathf.Max(0.2f, data.radius));
     }
 
     private void OnDestroy() {

@@ -118,13 +118,13 @@ namespace Obvera
         {
             if (!previewRanges || catalog?.skills == null)
                 return;
-            foreach (HeroSkill value in catalog.skills)
+            foreach (HeroSkill skill in catalog.skills)
             {
                 // Ground-targeted skills draw orange and all others translucent blue. A skill with
                 // zero or negative radius draws nothing.
-                Gizmos.color = value.target == "ground" ? new Color(1, 0.5f, 0.1f) : new Color(0.3f, 0.7f, 1, 0.4f);
-                if (value.radius > 0)
-                    Gizmos.DrawWireSphere(transform.position, value.radius);
+                Gizmos.color = skill.target == "ground" ? new Color(1, 0.5f, 0.1f) : new Color(0.3f, 0.7f, 1, 0.4f);
+                if (skill.radius > 0)
+                    Gizmos.DrawWireSphere(transform.position, skill.radius);
             }
         }
     }

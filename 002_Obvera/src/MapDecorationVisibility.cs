@@ -89,7 +89,7 @@ namespace Obvera
         {
             // Example key: a cell at local (70, 0, -5) with material M falls into group (parent,
             // 2, -1, M), because 70/32 floors to 2 and -5/32 floors to -1.
-            var groups = new Dictionary<(Transform cell, int x, int z, Material material), List<GameObject>>();
+            var groups = new Dictionary<(Transform parent, int x, int z, Material material), List<GameObject>>();
             var renderers = new List<MeshRenderer>();
             foreach (GameObject root in roots)
             {
@@ -138,7 +138,7 @@ namespace Obvera
                 // Groups of one are left as they are. The shared parent of the cells becomes the
                 // static batch root.
                 if (group.Value.Count > 1)
-                    StaticBatchingUtility.Combine(group.Value.ToArray(), group.Key.cell.gameObject);
+                    StaticBatchingUtility.Combine(group.Value.ToArray(), group.Key.parent.gameObject);
             }
         }
 

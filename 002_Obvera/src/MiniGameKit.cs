@@ -111,13 +111,13 @@ namespace Obvera
                         Vector3 q = Vector3.Cross(t, edgeAb);
                         float v = Vector3.Dot(direction, q) / determinant;
                         if (v < 0f || u + v > 1f) continue;
-                        float local = Vector3.Dot(edgeAc, q) / determinant;
+                        float hitDistance = Vector3.Dot(edgeAc, q) / determinant;
                         // A negative distance lies behind the ray's origin. Because distance
                         // starts at limit, only hits closer than both limit and every earlier hit
                         // are kept.
-                        if (local >= 0f && local < distance)
+                        if (hitDistance >= 0f && hitDistance < distance)
                         {
-                            distance = local;
+                            distance = hitDistance;
                             hit = true;
                         }
                     }

@@ -34,12 +34,12 @@ namespace Obvera
         void Update()
         {
             // Progress fraction with duration floored at 0.05 s to avoid dividing by zero, e.g.
-            // 0.3 s elapsed of 0.6 s gives k = 0.5.
-            float k = (Time.time - started) / Mathf.Max(.05f, duration);
-            if (k >= 1f) { Destroy(gameObject); return; }
+            // 0.3 s elapsed of 0.6 s gives progress = 0.5.
+            float progress = (Time.time - started) / Mathf.Max(.05f, duration);
+            if (progress >= 1f) { Destroy(gameObject); return; }
             // Aims 1.3 units above the target's pivot while origin stays fixed.
             if (target) destination = target.position + Vector3.up * 1.3f;
-            Vector3 p = Vector3.Lerp(origin, destination, k);
+            Vector3 p = Vector3.Lerp(origin, destination, progress);
             Vector3 dir = (destination - origin).normalized;
             transform.position = p;
             if (dir.sqrMagnitude > .001f) transform.rotation = Quaternion.LookRotation(dir);

@@ -18,7 +18,7 @@ namespace Obvera
         /// domain lives.
         /// </summary>
         readonly static HashSet<string> available = new HashSet<string>();
-        readonly static HashSet<QuestCrop> loaded = new HashSet<QuestCrop>();
+        readonly static HashSet<QuestCrop> enabledCrops = new HashSet<QuestCrop>();
         public string nodeId;
         public string resource = "wheat";
         public Material harvestMaterial;
@@ -38,7 +38,7 @@ namespace Obvera
         {
             // Returns the first match in set order; with duplicate ids, which node comes back is
             // not fixed.
-            foreach (QuestCrop crop in loaded) if (crop.nodeId == id) return crop;
+            foreach (QuestCrop crop in enabledCrops) if (crop.nodeId == id) return crop;
             return null;
         }
 
@@ -48,11 +48,9 @@ namespace Obvera
             // Without a renderer, no pick collider is made and Highlight always returns early.
             if (!cropRenderer) return;
             original = cropRenderer.sharedMaterial;
-            // This local name holds the collider's object; the marker field is set only by
-            // CreateMarker.
-            var marker = new GameObject("Выбор ресурса");
-            marker.transform.SetParent(cropRenderer.transform, false);
-            pick = marker.AddComponent<BoxCollider>();
+            var pickObject = new GameObject("Выбор ресурса");
+            pickObject.transform.SetParent(cropRenderer.transform, false);
+            pick = pickObject.AddComponent<BoxCollider>();
             pick.isTrigger = true;
             pick.center = cropRenderer.localBounds.center;
             pick.size = cropRenderer.localBounds.size;
@@ -61,12 +59,12 @@ namespace Obvera
 
         void OnEnable()
         {
-            loaded.Add(this);
+            enabledCrops.Add(this);
             Highlight(available.Contains(nodeId));
         }
         void OnDisable()
         {
-            loaded.Remove(this);
+            enabledCrops.Remove(this);
             Highlight(false);
         }
         void Highlight(bool value)
@@ -110,7 +108,7 @@ namespace Obvera
             available.Clear();
             // A null ids array counts as empty and clears every highlight.
             available.UnionWith(ids ?? System.Array.Empty<string>());
-            foreach (QuestCrop crop in loaded) crop.Highlight(available.Contains(crop.nodeId));
+            foreach (QuestCrop crop in enabledCrops) crop.Highlight(available.Contains(crop.nodeId));
         }
         void OnDrawGizmosSelected()
         {

@@ -120,7 +120,7 @@ namespace Obvera
         }
         public bool PickMoveTarget(Ray ray, LayerMask groundMask, out Vector3 point)
         {
-            return PickTarget(ray, groundMask, false, out string id, out point, out float radius);
+            return PickTarget(ray, groundMask, false, out _, out point, out _);
         }
         /// <summary>
         /// Tests each enabled, active renderer's world bounds against the ray. Only hits closer
@@ -351,29 +351,29 @@ namespace Obvera
             }
             present.Clear();
             UpdateThawedTerrain(view);
-            foreach (MiniEffectView actor in view.effects)
+            foreach (MiniEffectView effectView in view.effects)
             {
-                effects.TryGetValue(actor.id, out Effect effect);
+                effects.TryGetValue(effectView.id, out Effect effect);
                 // A drop whose item kind changed is released here and rebuilt below.
-                if (effect != null && effect.Drop && effect.Item != actor.kind) { Release(effect); effects.Remove(actor.id); effect = null; }
+                if (effect != null && effect.Drop && effect.Item != effectView.kind) { Release(effect); effects.Remove(effectView.id); effect = null; }
                 if (effect == null)
                 {
                     // Thaw effects are drawn only through the terrain mesh.
-                    if (actor.kind == "thaw") continue;
+                    if (effectView.kind == "thaw") continue;
                     // Unknown kinds get no prefab and fall through to the drop branch, or are
                     // skipped if they are not drops.
-                    GameObject prefab = actor.kind == "revive" ? layout.reviveEffect : actor.kind == "leap" ? layout.blinkEffect : actor.kind == "thaw_cast" ? layout.thawEffect : actor.kind == "leap_caster" ? layout.leapCasterEffect : actor.kind == "thaw_end" ? layout.thawEndEffect : null;
+                    GameObject prefab = effectView.kind == "revive" ? layout.reviveEffect : effectView.kind == "leap" ? layout.blinkEffect : effectView.kind == "thaw_cast" ? layout.thawEffect : effectView.kind == "leap_caster" ? layout.leapCasterEffect : effectView.kind == "thaw_end" ? layout.thawEndEffect : null;
                     effect = new Effect();
                     if (prefab)
                     {
-                        effect.Root = Instantiate(prefab, Position(actor.x, actor.z), Quaternion.identity, transform);
-                        if (actor.kind == "revive")
+                        effect.Root = Instantiate(prefab, Position(effectView.x, effectView.z), Quaternion.identity, transform);
+                        if (effectView.kind == "revive")
                         {
                             // Time since the effect started, so the animation and native effect
                             // are seeked and a late joiner sees the effect mid-play.
-                            float time = (float)Math.Max(0, view.now - actor.startsAt);
+                            float time = (float)Math.Max(0, view.now - effectView.startsAt);
                             WarcraftMobMaterials materials = effect.Root.GetComponent<WarcraftMobMaterials>();
-                            Color32 color = playerColors[Mathf.Clamp(actor.playerSlot, 0, playerColors.Length - 1)];
+                            Color32 color = playerColors[Mathf.Clamp(effectView.playerSlot, 0, playerColors.Length - 1)];
                             // Multiplies the color keys of material index 0 by the player color to
                             // tint the effect.
                             foreach (MobMaterialPhase phase in materials.phases)
@@ -387,30 +387,30 @@ namespace Obvera
                             if (time < 0.4f && layout.reviveSound) AudioSource.PlayClipAtPoint(layout.reviveSound, effect.Root.transform.position, ClientSound.Effects);
                         }
                         WarcraftNativeEffect native = effect.Root.GetComponent<WarcraftNativeEffect>();
-                        if (native) native.Seek((float)Math.Max(0, view.now - actor.startsAt));
+                        if (native) native.Seek((float)Math.Max(0, view.now - effectView.startsAt));
                     }
-                    else if (actor.id.StartsWith("drop_", StringComparison.Ordinal) && dropChest)
+                    else if (effectView.id.StartsWith("drop_", StringComparison.Ordinal) && dropChest)
                     {
                         // texp and tkno use the tome model. Tomes are picked only by their skinned
                         // renderers, and chests by all of their renderers.
-                        bool tome = actor.kind == "texp" || actor.kind == "tkno";
-                        effect.Root = Instantiate(tome ? dropTome : dropChest, Position(actor.x, actor.z), Quaternion.identity, transform);
-                        effect.Item = actor.kind; effect.Drop = true;
+                        bool tome = effectView.kind == "texp" || effectView.kind == "tkno";
+                        effect.Root = Instantiate(tome ? dropTome : dropChest, Position(effectView.x, effectView.z), Quaternion.identity, transform);
+                        effect.Item = effectView.kind; effect.Drop = true;
                         effect.TargetRenderers = tome ? effect.Root.GetComponentsInChildren<SkinnedMeshRenderer>() : effect.Root.GetComponentsInChildren<Renderer>();
                         // Loops the first clip whose name starts with Stand.
                         if (tome) { Animation animation = effect.Root.GetComponentInChildren<Animation>(); if (animation) foreach (AnimationState state in animation) if (state.name.StartsWith("Stand", StringComparison.OrdinalIgnoreCase)) { state.wrapMode = WrapMode.Loop; animation.Play(state.name); break; } }
                     }
                     else continue;
-                    effects.Add(actor.id, effect);
+                    effects.Add(effectView.id, effect);
                 }
                 // Marks every listed effect, new or existing, so that the sweep below keeps it.
-                present.Add(actor.id);
+                present.Add(effectView.id);
                 if (effect.Drop)
                 {
                     Vector3 current = effect.Root.transform.position;
                     // Moves a drop only when its x or z changed, which avoids a ground-height
                     // lookup each snapshot.
-                    if (current.x != (float)actor.x || current.z != (float)actor.z) effect.Root.transform.position = Position(actor.x, actor.z);
+                    if (current.x != (float)effectView.x || current.z != (float)effectView.z) effect.Root.transform.position = Position(effectView.x, effectView.z);
                 }
             }
             removed.Clear();
@@ -535,7 +535,7 @@ namespace Obvera
         {
             UpdateShopSelection();
             // A frame-rate-independent smoothing factor, about 0.34 at 60 fps.
-            float snap = 1 - Mathf.Exp(-25 * Time.unscaledDeltaTime);
+            float smoothing = 1 - Mathf.Exp(-25 * Time.unscaledDeltaTime);
             foreach (Visual visual in actors.Values)
             {
                 // Rises from 0 to 1 over RotationInterval after the snapshot arrived, then holds
@@ -544,7 +544,7 @@ namespace Obvera
                 visual.Root.transform.position = Vector3.Lerp(visual.FromPosition, visual.Target, alpha);
                 // Ninjas turn by smoothing from their current rotation; other actors follow the
                 // same timed tween as their position.
-                visual.Root.transform.rotation = visual.Ninja ? Quaternion.Slerp(visual.Root.transform.rotation, visual.Rotation, snap) : Quaternion.Slerp(visual.FromRotation, visual.Rotation, alpha);
+                visual.Root.transform.rotation = visual.Ninja ? Quaternion.Slerp(visual.Root.transform.rotation, visual.Rotation, smoothing) : Quaternion.Slerp(visual.FromRotation, visual.Rotation, alpha);
                 if (visual.GruntShadow) visual.GruntShadow.rotation = groundRotation;
             }
         }

@@ -94,9 +94,9 @@ public class VillagerActor : MonoBehaviour {
     GameObject CreateSkinModel() {
         // Expects activeSkin and its model to be set; every caller reaches this only with such a
         // skin.
-        GameObject skin = UnityEngine.Object.Instantiate(carrying && activeSkin.carryModel ? activeSkin.carryModel : activeSkin.model, transform);
-        skin.transform.localScale = activeSkin.scale; skin.transform.localRotation = Quaternion.Euler(0, activeSkin.yaw, 0);
-        return skin;
+        GameObject model = UnityEngine.Object.Instantiate(carrying && activeSkin.carryModel ? activeSkin.carryModel : activeSkin.model, transform);
+        model.transform.localScale = activeSkin.scale; model.transform.localRotation = Quaternion.Euler(0, activeSkin.yaw, 0);
+        return model;
     }
     /// <summary>
     /// Rebinds all per-model state: the shadow and ghost components are created once and reused,
@@ -309,13 +309,13 @@ public class VillagerActor : MonoBehaviour {
         // Two-bone reach using the law of cosines; degenerate bone lengths abort.
         Vector3 shoulder = gatherUpperArm.position; float upper = Vector3.Distance(shoulder, gatherForearm.position), lower = Vector3.Distance(gatherForearm.position, gatherHand.position); if (upper < .01f || lower < .01f) return;
         Vector3 along = (handTarget - shoulder).normalized; if (along.sqrMagnitude < .01f) return;
-        // Reach is clamped just inside the arm's limits, and along_ is the elbow's distance along
+        // Reach is clamped just inside the arm's limits, and elbowAlong is the elbow's distance along
         // the reach direction; upper 0.3, lower 0.3, reach 0.4 gives 0.2, with the elbow 0.224 off
         // that line.
-        float reachable = Mathf.Clamp(Vector3.Distance(handTarget, shoulder), Mathf.Abs(upper - lower) + .005f, upper + lower - .005f), along_ = (upper*upper-lower*lower+reachable*reachable)/(2*reachable);
+        float reachable = Mathf.Clamp(Vector3.Distance(handTarget, shoulder), Mathf.Abs(upper - lower) + .005f, upper + lower - .005f), elbowAlong = (upper*upper-lower*lower+reachable*reachable)/(2*reachable);
         // The bend plane leans toward the actor's right and downward.
         Vector3 side = Vector3.ProjectOnPlane(transform.right + Vector3.down * .7f, along).normalized;
-        Vector3 elbow = shoulder + along*along_ + side * Mathf.Sqrt(Mathf.Max(0, upper*upper-along_*along_));
+        Vector3 elbow = shoulder + along*elbowAlong + side * Mathf.Sqrt(Mathf.Max(0, upper*upper-elbowAlong*elbowAlong));
         gatherUpperArm.rotation = TurnBone(gatherUpperArm.rotation, gatherForearm.position - shoulder, elbow - shoulder, blend);
         gatherForearm.rotation = TurnBone(gatherForearm.rotation, gatherHand.position - gatherForearm.position, shoulder + along * reachable - gatherForearm.position, blend);
     }

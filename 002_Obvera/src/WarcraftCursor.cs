@@ -184,7 +184,7 @@ namespace Obvera
             if (frames == null || frames.Length == 0) return;
             var mouse = Mouse.current;
             // Without a world or a mouse, aimed stays at the zero value of the enum.
-            WorldCursorKind aimed = world && mouse != null ? (WorldCursorKind)world.HoverCursorAt(mouse.position.ReadValue()) : 0;
+            WorldCursorKind aimed = world && mouse != null ? world.HoverCursorAt(mouse.position.ReadValue()) : 0;
             // A harvest target's icon is purely hover feedback - never armed as a click
             // feedback, which is what drove the hand cursor's wind-up.
             if (aimed == WorldCursorKind.Loot || aimed == WorldCursorKind.FarmSickle)
@@ -200,7 +200,7 @@ namespace Obvera
             if (aimed == WorldCursorKind.Interact)
             {
                 clickStarted = -10f;
-                if (shown != interact) { shown = interact; Cursor.SetCursor(shown, new Vector2(16, 16), CursorMode.Auto); }
+                if (shown != interact) { shown = interact; Cursor.SetCursor(shown, new Vector2(GearCenter, GearCenter), CursorMode.Auto); }
                 return;
             }
             // Reticles are hover-only and never play a click animation.
@@ -223,9 +223,9 @@ namespace Obvera
             // capped at the reel's last frame.
             bool animating = age >= 0f && age < 8 / 15f;
             var kind = animating ? clickKind : aimed;
-            // True for every kind except Normal, not only for Attack. Outside a click, such kinds
+            // True for every kind except Normal. Outside a click, such kinds
             // hold their reel's last frame and use the (1, 1) hotspot.
-            bool attacking = kind != WorldCursorKind.Normal;
+            bool specialKind = kind != WorldCursorKind.Normal;
             // Each cursor kind plays its own reel; anything unrecognized falls back on the
             // plain reel, or the idle reel when no click is playing.
             Texture2D[] set;
@@ -238,11 +238,11 @@ namespace Obvera
             }
             // Falls back to the base reel when a kind's resources failed to load.
             if (set == null || set.Length == 0) set = frames;
-            int index = animating ? Mathf.Min((int)(age * 15f), set.Length - 1) : attacking ? set.Length - 1 : 0;
+            int index = animating ? Mathf.Min((int)(age * 15f), set.Length - 1) : specialKind ? set.Length - 1 : 0;
             var cursor = set[index];
             if (cursor == shown) return;
             shown = cursor;
-            Cursor.SetCursor(cursor, attacking ? new Vector2(1, 1) : new Vector2(2, 2), CursorMode.Auto);
+            Cursor.SetCursor(cursor, specialKind ? new Vector2(1, 1) : new Vector2(2, 2), CursorMode.Auto);
         }
 
         void OnDisable()

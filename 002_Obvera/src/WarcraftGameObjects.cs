@@ -127,7 +127,7 @@ public sealed class WarcraftMobParticles : MonoBehaviour
             }
             // The emission module is a view onto the particle system, so assigning through this
             // local copy changes the system itself.
-            var startPhase = track.particles.emission; startPhase.rateOverTime = track.rate * Mathf.Clamp01(emission);
+            var emissionModule = track.particles.emission; emissionModule.rateOverTime = track.rate * Mathf.Clamp01(emission);
         }
     }
 }
@@ -326,15 +326,15 @@ public static class WarcraftWidgets
         // A UV size of r.width/256 by r.height/256 maps one copy of the cloth onto each 256 screen
         // pixels, inset 8 pixels from the edge; GUI.color is restored afterwards.
         if (background) { Color old = GUI.color; GUI.color *= new Color(.32f,.34f,.39f,1); GUI.DrawTextureWithTexCoords(new Rect(r.x+8,r.y+8,r.width-16,r.height-16), background, new Rect(0,0,r.width/256,r.height/256)); GUI.color = old; }
-        // Corner size e is at most 22 and shrinks to 38% of the height on short panels, and edge
-        // thickness f keeps the ratio 8/22. Example: height 40 gives e 15.2 and f about 5.5.
-        float e = Mathf.Min(22, r.height*.38f), f = e*8/22;
+        // The corner size is at most 22 and shrinks to 38% of the height on short panels, and edge
+        // thickness keeps the ratio 8/22. Example: height 40 gives corner 15.2 and edge about 5.5.
+        float corner = Mathf.Min(22, r.height*.38f), edge = corner*8/22;
         // Edges are stretched between the corners, and the corners are drawn last so they cover
         // the ends of the edges.
-        Crop(new Rect(r.x,r.y+e,f,r.height-2*e),new Rect(0,0,24,64)); Crop(new Rect(r.xMax-f,r.y+e,f,r.height-2*e),new Rect(104,0,24,64));
-        Crop(new Rect(r.x+e,r.y,r.width-2*e,f),new Rect(288,0,32,24)); Crop(new Rect(r.x+e,r.yMax-f,r.width-2*e,f),new Rect(416,40,32,24));
-        Crop(new Rect(r.x,r.y,e,e),new Rect(256,0,64,64)); Crop(new Rect(r.xMax-e,r.y,e,e),new Rect(320,0,64,64));
-        Crop(new Rect(r.x,r.yMax-e,e,e),new Rect(384,0,64,64)); Crop(new Rect(r.xMax-e,r.yMax-e,e,e),new Rect(448,0,64,64));
+        Crop(new Rect(r.x,r.y+corner,edge,r.height-2*corner),new Rect(0,0,24,64)); Crop(new Rect(r.xMax-edge,r.y+corner,edge,r.height-2*corner),new Rect(104,0,24,64));
+        Crop(new Rect(r.x+corner,r.y,r.width-2*corner,edge),new Rect(288,0,32,24)); Crop(new Rect(r.x+corner,r.yMax-edge,r.width-2*corner,edge),new Rect(416,40,32,24));
+        Crop(new Rect(r.x,r.y,corner,corner),new Rect(256,0,64,64)); Crop(new Rect(r.xMax-corner,r.y,corner,corner),new Rect(320,0,64,64));
+        Crop(new Rect(r.x,r.yMax-corner,corner,corner),new Rect(384,0,64,64)); Crop(new Rect(r.xMax-corner,r.yMax-corner,corner,corner),new Rect(448,0,64,64));
     }
     public static void Row(Rect r, bool selected, bool hover)
     {

@@ -196,8 +196,8 @@ namespace Obvera
             // The clock camera runs only while the HUD shows and either the phase differs from the
             // last drawn one or the texture has lost its contents, so a steady clock costs no
             // rendering.
-            bool updatePortrait=showHud&&(renderedPhase!=clockPhase||!Clock.IsCreated());
-            if(clockCamera.enabled!=updatePortrait)clockCamera.enabled=updatePortrait;
+            bool renderClock=showHud&&(renderedPhase!=clockPhase||!Clock.IsCreated());
+            if(clockCamera.enabled!=renderClock)clockCamera.enabled=renderClock;
             if (!showHud) return;
             // Unscaled time keeps talking timed even when the game's time scale changes.
             string wanted = Time.unscaledTime < talkUntil ? talkClip : idleClip;
@@ -205,7 +205,7 @@ namespace Obvera
                 portraitAnimation.CrossFade(wanted, 0.18f);
                 portraitClip = wanted;
             }
-            if(updatePortrait&&clockAnimation&&clockOrbit)
+            if(renderClock&&clockAnimation&&clockOrbit)
             {
                 // Maps phase to a sample time of 0 to 60 seconds offset by a quarter: phase 0
                 // gives 15, phase 0.25 gives 30.
