@@ -143,7 +143,7 @@ namespace Obvera
         /// counters and plays no attack, voice or arrow for events that happened before the mob was
         /// seen.
         /// </summary>
-        int sequence = -1;
+        int attackSequence = -1;
         int shotSequence = -1;
         Vector3 destination;
         Quaternion rotation;
@@ -165,7 +165,7 @@ namespace Obvera
         double cleaveHitsAt;
         float cleaveUntil;
         GameObject livingModel;
-        MobArchetype type;
+        MobArchetype archetype;
         AudioSource audioSource;
         /// <summary>
         /// An unscaled-time gate shared by attack voices and selection sounds, so neither can
@@ -174,10 +174,10 @@ namespace Obvera
         float nextVoice;
         float spellUntil;
         string spellPose;
-        public float LabelHeight => type.selectionHeight + 0.2f;
+        public float LabelHeight => archetype.selectionHeight + 0.2f;
 
         /// <summary>
-        /// Must run before Apply or Update, which rely on world and type. Pitch falls back to 1
+        /// Must run before Apply or Update, which rely on world and archetype. Pitch falls back to 1
         /// when the archetype's pitch is not positive. When the model has no Animation component,
         /// the method returns early and animator stays null, so the mob still moves and plays
         /// sounds but never animates.
@@ -185,7 +185,7 @@ namespace Obvera
         public void Initialize(OnlineWorld owner, GameObject model, MobArchetype archetype)
         {
             world = owner;
-            type = archetype;
+            this.archetype = archetype;
             livingModel = model;
             destination = transform.position;
             rotation = transform.rotation;
@@ -203,7 +203,7 @@ namespace Obvera
             animator.playAutomatically = false;
             animator.Stop();
             animator.cullingType = AnimationCullingType.AlwaysAnimate;
-            if (!string.IsNullOrEmpty(type.cleaveAnimation) && animator.GetClip(type.cleaveAnimation) != null) cleavePose = type.cleaveAnimation;
+            if (!string.IsNullOrEmpty(archetype.cleaveAnimation) && animator.GetClip(archetype.cleaveAnimation) != null) cleavePose = archetype.cleaveAnimation;
             // Every clip loops by default. "Stand" is matched ignoring case and "Walk" exactly.
             // The cleave clip plays once and is kept out of the attack list. Other clips starting
             // with "Attack" play once and are collected in order, with the first as the default.
@@ -258,7 +258,7 @@ namespace Obvera
             }
         }
 
-        public string Kind => type.id;
+        public string Kind => archetype.id;
 
         /// <summary>
         /// Times the cleave clip so that its contact frame lands at the warning's activatesAt. For
@@ -274,7 +274,7 @@ namespace Obvera
             AnimationState state = animator[cleavePose];
             // Clamping contact to at least 0.01 keeps the speed positive, and the 0.01 floor on
             // duration below keeps the division away from zero.
-            float contact = Mathf.Clamp(type.cleaveContactTime, .01f, state.length);
+            float contact = Mathf.Clamp(archetype.cleaveContactTime, .01f, state.length);
             if (warning != null)
             {
                 // A repeat of the same warning on a later Apply is ignored, so the clip is not
@@ -313,19 +313,19 @@ namespace Obvera
         public void Apply(MobState state, Obvera.Dedicated.DungeonHazardView cleave = null, double clock = 0)
         {
             if (shotSequence >= 0 && state.shotSequence > shotSequence)
-                world.MobArrow(transform.position + Vector3.up * 1.4f, state, type);
+                world.MobArrow(transform.position + Vector3.up * 1.4f, state, archetype);
             shotSequence = state.shotSequence;
             // The server sends only x and z, so the height comes from the world's terrain.
             destination = new Vector3(state.x, world.Height(state.x, state.z), state.z);
             rotation = Quaternion.Euler(0f, state.yaw, 0f);
             moving = state.moving;
-            if (!dead && state.health <= 0 && sequence >= 0 && type.deathSound != null) audioSource.PlayOneShot(type.deathSound);
-            if (!dead && state.health <= 0 && type.deathModel != null)
+            if (!dead && state.health <= 0 && attackSequence >= 0 && archetype.deathSound != null) audioSource.PlayOneShot(archetype.deathSound);
+            if (!dead && state.health <= 0 && archetype.deathModel != null)
             {
                 // The death model copies the living model's local scale and rotation. The animator
                 // is then taken from the death model, and when it has no "Death" clip, death
                 // becomes null and no death pose plays.
-                GameObject ghost = Instantiate(type.deathModel, transform);
+                GameObject ghost = Instantiate(archetype.deathModel, transform);
                 ghost.transform.localScale = livingModel.transform.localScale;
                 ghost.transform.localRotation = livingModel.transform.localRotation;
                 livingModel.SetActive(false); Destroy(livingModel); livingModel = ghost;
@@ -348,15 +348,15 @@ namespace Obvera
             // Runs after dead is updated, so a mob that has just died drops any cleave in
             // progress.
             SyncCleave(cleave, clock);
-            if (sequence >= 0 && state.attackSequence > sequence && !dead && Time.unscaledTime >= nextVoice && type.attackSounds.Length > 0)
+            if (attackSequence >= 0 && state.attackSequence > attackSequence && !dead && Time.unscaledTime >= nextVoice && archetype.attackSounds.Length > 0)
             {
-                audioSource.PlayOneShot(type.attackSounds[UnityEngine.Random.Range(0, type.attackSounds.Length)]);
+                audioSource.PlayOneShot(archetype.attackSounds[UnityEngine.Random.Range(0, archetype.attackSounds.Length)]);
                 nextVoice = Time.unscaledTime + 4f;
             }
             // Skipped while a cleave warning is active. The clip is picked by counter modulo the
             // clip count, so with two attack clips a counter of 5 gives attacks[1]. A non-null
             // attack means the list holds at least one clip.
-            if (animator != null && attack != null && sequence >= 0 && state.attackSequence > sequence && !dead && cleaveId == null)
+            if (animator != null && attack != null && attackSequence >= 0 && state.attackSequence > attackSequence && !dead && cleaveId == null)
             {
                 cleaveUntil = 0;
                 attack = attacks[state.attackSequence % attacks.Count];
@@ -365,7 +365,7 @@ namespace Obvera
                 current = attack;
                 attackUntil = Time.time + Mathf.Min(1.2f, animator[attack].length);
             }
-            sequence = state.attackSequence;
+            attackSequence = state.attackSequence;
         }
 
         void Update()
@@ -389,9 +389,9 @@ namespace Obvera
         public void Selected()
         {
             // Shares the nextVoice gate with attack voices but sets it only 2 s ahead.
-            if (!dead && type.selectionSounds.Length > 0 && Time.unscaledTime >= nextVoice)
+            if (!dead && archetype.selectionSounds.Length > 0 && Time.unscaledTime >= nextVoice)
             {
-                audioSource.PlayOneShot(type.selectionSounds[UnityEngine.Random.Range(0, type.selectionSounds.Length)]);
+                audioSource.PlayOneShot(archetype.selectionSounds[UnityEngine.Random.Range(0, archetype.selectionSounds.Length)]);
                 nextVoice = Time.unscaledTime + 2f;
             }
         }
@@ -399,7 +399,7 @@ namespace Obvera
         public void Impact()
         {
             // Impact sounds have no cooldown, so every call plays one.
-            if (type.impactSounds.Length > 0) audioSource.PlayOneShot(type.impactSounds[UnityEngine.Random.Range(0, type.impactSounds.Length)], .7f);
+            if (archetype.impactSounds.Length > 0) audioSource.PlayOneShot(archetype.impactSounds[UnityEngine.Random.Range(0, archetype.impactSounds.Length)], .7f);
         }
     }
 

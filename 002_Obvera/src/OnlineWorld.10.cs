@@ -28,9 +28,9 @@ namespace Obvera
             {
                 // FirstOrDefault gives 0 when all 20 cells are taken, so the full-bag check below
                 // must reject that case before the slot is sent.
-                int slot = Enumerable.Range(0, 20).FirstOrDefault(i =>
+                int slot = Enumerable.Range(0, InventoryLayout.Capacity).FirstOrDefault(i =>
                     !inventory.Any(b => b.slot == i));
-                if (inventory.Length == 20)
+                if (inventory.Length == InventoryLayout.Capacity)
                 {
                     status = "Для снятия нужна свободная ячейка.";
                     noticeUntil = Time.time + 4;
@@ -106,8 +106,8 @@ namespace Obvera
             {
                 return;
             }
-            Vector2 g = Event.current.mousePosition;
-            hud.Image(new Rect(g.x + 9, g.y + 9, 46, 46), dragIcon);
+            Vector2 mouse = Event.current.mousePosition;
+            hud.Image(new Rect(mouse.x + 9, mouse.y + 9, 46, 46), dragIcon);
         }
 
         private void UpdateInventoryDrag(float w, float h)
@@ -168,7 +168,7 @@ namespace Obvera
             if (dragFrom == "skill" || dragFrom == "action")
             {
                 Vector2 bottom = BottomHudPoint(m, w, h);
-                for (int slot = 0; slot < 18; slot++)
+                for (int slot = 0; slot < InventoryLayout.ActionSlots; slot++)
                 {
                     if (ActionCell(ConsoleWidth, ConsoleHeight, slot).Contains(bottom))
                     {
@@ -201,7 +201,7 @@ namespace Obvera
                     }
                 }
             }
-            for (int slot = 0; slot < 20; slot++)
+            for (int slot = 0; slot < InventoryLayout.Capacity; slot++)
             {
                 if (!BagCell(slot).Contains(m))
                 {
@@ -237,14 +237,14 @@ namespace Obvera
             {
                 // GUI coordinates are scaled and have y pointing down. With UiScale 2,
                 // Screen.height 1080 and m = (100, 50), the ray starts at screen pixel (200, 980).
-                Ray browse = worldCamera.ScreenPointToRay(new Vector3(
+                Ray ray = worldCamera.ScreenPointToRay(new Vector3(
                     m.x * UiScale, Screen.height - m.y * UiScale));
                 // Dropping needs a ground hit within 600 units on movementMask. No
                 // SelectableEntity collider, triggers included, may lie on the ray up to 1 unit
                 // past that ground, so items never land on a selectable entity.
-                if (Physics.Raycast(browse, out RaycastHit ground, 600, movementMask,
+                if (Physics.Raycast(ray, out RaycastHit ground, 600, movementMask,
                     QueryTriggerInteraction.Ignore) && !Physics.RaycastAll(
-                    browse, ground.distance + 1, ~0, QueryTriggerInteraction.Collide).Any(v =>
+                    ray, ground.distance + 1, ~0, QueryTriggerInteraction.Collide).Any(v =>
                         v.collider.GetComponentInParent<SelectableEntity>()))
                 {
                     InventorySend("inv_drop", id);
@@ -268,7 +268,7 @@ namespace Obvera
             var items = chest.inventory ?? Array.Empty<InventoryItemView>();
             // Rows are 56 apart and the content is at least 272 high: 3 stacks give 272, 10 give
             // 560.
-            chestScroll = GUI.BeginScrollView(new Rect(r.x + TopMenuButtonHeight, r.y + 83, 510, 276), chestScroll,
+            chestScroll = GUI.BeginScrollView(new Rect(r.x + 40f, r.y + 83, 510, 276), chestScroll,
                 new Rect(0, 0, 485, Math.Max(272, items.Length * 56)));
             for (int i = 0; i < items.Length; i++)
             {
@@ -287,7 +287,7 @@ namespace Obvera
             GUI.EndScrollView();
             // On success this line shows the status notice until noticeUntil passes; otherwise it
             // shows the chest's own message.
-            ui.Label(new Rect(r.x + 42, r.y + 364, 500, TopMenuButtonHeight), chest.success ?
+            ui.Label(new Rect(r.x + 42, r.y + 364, 500, 40f), chest.success ?
                 (Time.time < noticeUntil ? status : "") : chest.message, 16, Cream, false,
                 TextAnchor.MiddleLeft);
             if (ui.Button(new Rect(r.x + 150, r.y + 414, 290, 41), "Забрать всё", false, false, chest.success))

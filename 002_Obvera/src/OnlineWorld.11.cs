@@ -214,7 +214,7 @@ namespace Obvera
         /// </summary>
         private bool OverPvp(Vector2 point, float w, float h)
         {
-            Rect button = new Rect(279, h - 126, TopMenuButtonHeight, 84);
+            Rect button = new Rect(279, h - 126, 40f, 84);
             if (button.Contains(BottomHudPoint(point, w, h))) return true;
             return pvp != null && !ArenaActive && pvp.phase != "idle" && QueuePanel(w).Contains(point);
         }
@@ -256,10 +256,10 @@ namespace Obvera
         private void DrawPvpMinimapButtons(float h, ref string tip)
         {
             if (pvp == null) return;
-            Rect safety = new Rect(279, h - 174, TopMenuButtonHeight, TopMenuButtonHeight);
+            Rect safety = new Rect(279, h - 174, 40f, 40f);
             bool safeZone = !string.IsNullOrEmpty(pvp.safeZone);
             hud.Command(safety, safeZone ? "armor-shield" : "attack-melee", safeZone);
-            Rect button = new Rect(279, h - 130, TopMenuButtonHeight, TopMenuButtonHeight);
+            Rect button = new Rect(279, h - 130, 40f, 40f);
             // The toggle always draws, but a click sends only outside arena and dungeon, with no
             // prompt pending and the activities menu closed; it asks for the opposite of the
             // current state.
@@ -401,7 +401,7 @@ namespace Obvera
         /// </summary>
         private bool EventCategory(Rect window, int index, string image, string title, string description, string action)
         {
-            Rect rect = new Rect(window.x + TopMenuButtonHeight, window.y + 93 + index * 135, window.width - 76, 124);
+            Rect rect = new Rect(window.x + 40f, window.y + 93 + index * 135, window.width - 76, 124);
             Windows.Panel(rect);
             Windows.Image(new Rect(rect.x + 14, rect.y + 12, 100, 100), image);
             ui.Label(new Rect(rect.x + 138, rect.y + 16, rect.width - 378, 42), title, 27, WowWindowKit.Gold, true, TextAnchor.MiddleLeft);

@@ -281,20 +281,19 @@ namespace Obvera
             {
                 VillagerActor actorValue = pair.Value;
                 if (!actorValue.gameObject.activeSelf || !CanShowEntityLabel(pair.Key, actorValue.transform.position)) continue;
-                Vector3 p3 = actorValue.transform.position + Vector3.up * actorValue.LabelHeight;
-                Vector3 p = worldCamera.WorldToScreenPoint(p3);
+                Vector3 p = worldCamera.WorldToScreenPoint(actorValue.transform.position + Vector3.up * actorValue.LabelHeight);
                 // A non-positive z means the point is behind the camera, where the screen
                 // coordinates would be meaningless.
                 if (p.z <= 0) continue;
                 // WorldToScreenPoint measures y from the bottom and GUI rects measure from the
                 // top, so y is flipped. The gold name is centred in a 240-wide box above the NPC.
-                WorldLabel(new Rect(p.x - 120, Screen.height - p.y - 22, 240, TopMenuButtonHeight - 14), actorValue.PlayerName, 15,
+                WorldLabel(new Rect(p.x - 120, Screen.height - p.y - 22, 240, 26), actorValue.PlayerName, 15,
                     new Color(1f, 0.84f, 0.2f), false, TextAnchor.MiddleCenter);
                 if (npcQuestMarkers.TryGetValue(pair.Key, out string marks) && !string.IsNullOrEmpty(marks))
                 {
                     // The marks are drawn larger and higher, above the name, in a narrow 30-wide
                     // box centred on the same screen x.
-                    WorldLabel(new Rect(p.x - 15, Screen.height - p.y - 65, 30, TopMenuButtonHeight), marks, 34, Color.yellow, true, TextAnchor.MiddleCenter);
+                    WorldLabel(new Rect(p.x - 15, Screen.height - p.y - 65, 30, 40f), marks, 34, Color.yellow, true, TextAnchor.MiddleCenter);
                 }
             }
         }
@@ -399,7 +398,7 @@ namespace Obvera
                 }
                 GUI.EndScrollView();
 
-                Rect trackRect = new Rect(doc.center.x - 116, doc.yMax - 89, 232, TopMenuButtonHeight);
+                Rect trackRect = new Rect(doc.center.x - 116, doc.yMax - 89, 232, 40f);
                 // The button only sends a quest_track request; the label switches when the server
                 // sends back quests with the new tracked flag.
                 if (Windows.Button(trackRect, current.tracked ? "Не отслеживать" : "Отслеживать"))

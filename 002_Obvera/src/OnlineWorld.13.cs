@@ -33,12 +33,12 @@ public partial class OnlineWorld : MonoBehaviour {
         // Drawn after the portrait so the frame mask overlays it.
         hud.Crop(new Rect(358.5f, h - 225.5f, 179.4f, 222.2f), "portrait-mask", new Rect(0, 95, 130, 161));
         if (GUI.Button(portrait, GUIContent.none, GUIStyle.none)) FocusHero();
-        Rect ic = CharacterInfoRect(w, h);
-        hud.Text(new Rect(ic.x, h - 244, ic.width, 30), miniShop ? "Ninja Vendor" : localName, 26, Color.white);
+        Rect info = CharacterInfoRect(w, h);
+        hud.Text(new Rect(info.x, h - 244, info.width, 30), miniShop ? "Ninja Vendor" : localName, 26, Color.white);
         if (miniShop) {
-            Attribute(new Rect(ic.x + 12, h - 187, ic.width - 24, 49), "armor-shield", "Защита", "Неуязвимый");
-            hud.Text(new Rect(ic.x + 12, h - 117, ic.width - 24, 28), mini.shop ? "Покупатель: " + localName : "Подойди к торговцу", 20, FantasyGui.LightGold);
-            hud.Text(new Rect(ic.x + 12, h - 77, ic.width - 24, 50), "Предмет попадёт в рюкзак", 18, Cream);
+            Attribute(new Rect(info.x + 12, h - 187, info.width - 24, 49), "armor-shield", "Защита", "Неуязвимый");
+            hud.Text(new Rect(info.x + 12, h - 117, info.width - 24, 28), mini.shop ? "Покупатель: " + localName : "Подойди к торговцу", 20, FantasyGui.LightGold);
+            hud.Text(new Rect(info.x + 12, h - 77, info.width - 24, 50), "Предмет попадёт в рюкзак", 18, Cream);
         } else {
             // Only the outcomes "downed" and "dead" show the red death label; any other value,
             // including null, shows green.
@@ -49,17 +49,17 @@ public partial class OnlineWorld : MonoBehaviour {
             // current threshold and index 1 as the next; level 0 clamps both to index 0. With
             // thresholds 0 and 100 and 40 experience at level 1, the bar shows 40 / 100.
             int[] thresholds = miniVisual.GetComponent<MiniGameLayout>().rules.slide.levelThresholds;
-            int currentOld = thresholds[Mathf.Clamp(mini.level - 1, 0, 9)];
-            int nextOld = thresholds[Mathf.Clamp(mini.level, 0, 9)];
+            int currentThreshold = thresholds[Mathf.Clamp(mini.level - 1, 0, 9)];
+            int nextThreshold = thresholds[Mathf.Clamp(mini.level, 0, 9)];
             // From level 10 on, 1 / 1 is passed so the bar draws full.
-            hud.Experience(new Rect(ic.x + 10, h - 215, ic.width - 20, 27), mini.level >= 10 ? 1 : mini.experience - currentOld, mini.level >= 10 ? 1 : nextOld - currentOld);
-            hud.Text(new Rect(ic.x + 10, h - 215, ic.width - 20, 26), "Уровень " + mini.level + ", Ниндзя", 18, Color.white);
-            hud.Text(new Rect(ic.x + 10, h - 187, ic.width - 20, 24), mini.level < 10 ? "Опыт: " + (mini.experience - currentOld) + " / " + (nextOld - currentOld) : "Максимальный уровень", 18, Cream);
-            Attribute(new Rect(ic.x + 12, h - 155, (ic.width - 24) / 2, 49), "mini-leap", "Раунд", mini.round + " / " + mini.rounds);
-            Attribute(new Rect(ic.center.x, h - 155, (ic.width - 24) / 2, 49), "mini-aura", "Навыки", mini.points + " очк.");
+            hud.Experience(new Rect(info.x + 10, h - 215, info.width - 20, 27), mini.level >= 10 ? 1 : mini.experience - currentThreshold, mini.level >= 10 ? 1 : nextThreshold - currentThreshold);
+            hud.Text(new Rect(info.x + 10, h - 215, info.width - 20, 26), "Уровень " + mini.level + ", Ниндзя", 18, Color.white);
+            hud.Text(new Rect(info.x + 10, h - 187, info.width - 20, 24), mini.level < 10 ? "Опыт: " + (mini.experience - currentThreshold) + " / " + (nextThreshold - currentThreshold) : "Максимальный уровень", 18, Cream);
+            Attribute(new Rect(info.x + 12, h - 155, (info.width - 24) / 2, 49), "mini-leap", "Раунд", mini.round + " / " + mini.rounds);
+            Attribute(new Rect(info.center.x, h - 155, (info.width - 24) / 2, 49), "mini-aura", "Навыки", mini.points + " очк.");
             // Speed is shown scaled by 40, so a `moveSpeed` of 0.125 displays as "5".
-            hud.Text(new Rect(ic.x + 12, h - 91, ic.width - 24, 26), "Скорость: " + (mini.moveSpeed * 40).ToString("0") + " · Мана: +" + mini.manaRegen.ToString("0.00") + "/с", 17, Cream);
-            hud.Text(new Rect(ic.x + 12, h - 59, ic.width - 24, 26), "Счёт: " + mini.score + "   ·   ПКМ на льду — поворот", 17, FantasyGui.LightGold);
+            hud.Text(new Rect(info.x + 12, h - 91, info.width - 24, 26), "Скорость: " + (mini.moveSpeed * 40).ToString("0") + " · Мана: +" + mini.manaRegen.ToString("0.00") + "/с", 17, Cream);
+            hud.Text(new Rect(info.x + 12, h - 59, info.width - 24, 26), "Счёт: " + mini.score + "   ·   ПКМ на льду — поворот", 17, FantasyGui.LightGold);
         }
 
         hud.Text(new Rect(WarcraftHudSkin.InventoryLeft(w) + 8, h - 249, 432, 32), "Предметы", 23, new Color(1f, .83f, .07f));
@@ -93,13 +93,13 @@ public partial class OnlineWorld : MonoBehaviour {
                 // `shopStock` and `shopErrors` are flat arrays with one block of `items.Length`
                 // entries per shop. With 5 items, the second shop and item index 2, the index is 1
                 // * 5 + 2 = 7.
-                int stock = stockBase * mini.items.Length + Array.IndexOf(mini.items, item);
-                int quantity = stock < mini.shopStock.Length ? mini.shopStock[stock] : 0;
+                int stockIndex = stockBase * mini.items.Length + Array.IndexOf(mini.items, item);
+                int quantity = stockIndex < mini.shopStock.Length ? mini.shopStock[stockIndex] : 0;
                 // Goods fill four columns, so entry 5 lands in column 1, row 1.
                 Rect cell = WarcraftHudSkin.CommandCell(w, h, i % 4, i / 4);
                 // An empty or null server reason means the item can be bought; an index past
                 // `shopErrors` falls back to the unavailable text.
-                string reason = !nearby ? "Подойди ближе к выбранному торговцу." : stock < mini.shopErrors.Length ? mini.shopErrors[stock] : "Товар недоступен.";
+                string reason = !nearby ? "Подойди ближе к выбранному торговцу." : stockIndex < mini.shopErrors.Length ? mini.shopErrors[stockIndex] : "Товар недоступен.";
                 bool okay = string.IsNullOrEmpty(reason);
                 if (SlideCommand(cell, "mini-" + item.id, item.name + " · " + item.price + " золота\n" + item.description + "\n" + (okay ? "Нажми, чтобы купить." : reason), okay, false)) MiniSend("mini_buy", item.id);
                 SlideBadge(cell, quantity.ToString(), FantasyGui.LightGold);
@@ -153,9 +153,9 @@ public partial class OnlineWorld : MonoBehaviour {
             }
         }
 
-        if (SlideCommand(new Rect(279, h - 262, TopMenuButtonHeight, TopMenuButtonHeight), "mini-hero", "К герою (F1 / Пробел)", true, false)) FocusHero();
+        if (SlideCommand(new Rect(279, h - 262, 40f, 40f), "mini-hero", "К герою (F1 / Пробел)", true, false)) FocusHero();
         // Toggles edge scrolling; the button shows as active while it is on.
-        if (SlideCommand(new Rect(279, h - 218, TopMenuButtonHeight, TopMenuButtonHeight), "move", "Прокрутка камеры у края экрана", true, edgeScrolling)) edgeScrolling = !edgeScrolling;
+        if (SlideCommand(new Rect(279, h - 218, 40f, 40f), "move", "Прокрутка камеры у края экрана", true, edgeScrolling)) edgeScrolling = !edgeScrolling;
     }
     void ApplyTrade(ServerMessage msg) {
         // Ignores updates for a trade the player already closed, so a late server message cannot
@@ -221,7 +221,7 @@ public partial class OnlineWorld : MonoBehaviour {
         kit.Panel(new Rect(r.x + 32, r.y + 80, 480, 467));
         kit.Panel(new Rect(r.x + 527, r.y + 80, 524, 467));
         ui.Label(new Rect(r.x + 50, r.y + 88, 440, 32), "Товары торговца", 22, WowWindowKit.Gold, true, TextAnchor.MiddleLeft);
-        ui.Label(new Rect(r.x + 555, r.y + 88, 450, 32), "Твой рюкзак · " + inventory.Length + " / 20", 22, WowWindowKit.Gold, true, TextAnchor.MiddleLeft);
+        ui.Label(new Rect(r.x + 555, r.y + 88, 450, 32), "Твой рюкзак · " + inventory.Length + " / " + InventoryLayout.Capacity, 22, WowWindowKit.Gold, true, TextAnchor.MiddleLeft);
         InventoryItemView[] stock = trade.shop ?? Array.Empty<InventoryItemView>();
         // Only the vendor "merchant_bob" gets category tabs. Switching a tab clears the selected
         // good and resets the scroll.
@@ -234,8 +234,8 @@ public partial class OnlineWorld : MonoBehaviour {
             stock = stock.Where(o => o.item.equipmentType == ShopTypes[shopTab]).ToArray();
         }
         // The list starts lower when tabs are shown, and its height is 536 minus this offset.
-        float area = trade.npcId == "merchant_bob" ? 202 : 136;
-        Rect list = new Rect(r.x + 47f, r.y + area, 453f, 536f - area);
+        float listTop = trade.npcId == "merchant_bob" ? 202 : 136;
+        Rect list = new Rect(r.x + 47f, r.y + listTop, 453f, 536f - listTop);
         // Rows take 108 px each. The content is never shorter than the view, so a short list does
         // not scroll.
         shopScroll = GUI.BeginScrollView(list, shopScroll, new Rect(0, 0, 430, Mathf.Max(list.height, stock.Length * 108)));
@@ -255,7 +255,7 @@ public partial class OnlineWorld : MonoBehaviour {
         GUI.EndScrollView();
         // There are 20 bag cells in five columns. Items are matched by their `slot` field, not by
         // array position.
-        for (int slot = 0; slot < 20; slot++) {
+        for (int slot = 0; slot < InventoryLayout.Capacity; slot++) {
             Rect cell = new Rect(r.x + 580 + slot % 5 * 82, r.y + 150 + slot / 5 * 78, 72f, 69f);
             InventoryItemView o = (trade.inventory ?? Array.Empty<InventoryItemView>()).FirstOrDefault(i => i.slot == slot);
             DrawItemCell(cell, o, selectedBagItem == o?.instanceId && o != null, Windows);
@@ -271,7 +271,7 @@ public partial class OnlineWorld : MonoBehaviour {
         // Buying needs no pending request, enough gold, and either fewer than 20 local entries or
         // a stackable item with an existing stack below `maxStack`. A `maxStack` of 0 means
         // unlimited.
-        GUI.enabled = enabled && !tradeBusy && buying != null && localGold >= buying.buyPrice && (inventory.Length < 20 || buying.item.stackable && inventory.Any(i => i.item.id == buying.item.id && i.count < (buying.item.maxStack == 0 ? long.MaxValue : buying.item.maxStack)));
+        GUI.enabled = enabled && !tradeBusy && buying != null && localGold >= buying.buyPrice && (inventory.Length < InventoryLayout.Capacity || buying.item.stackable && inventory.Any(i => i.item.id == buying.item.id && i.count < (buying.item.maxStack == 0 ? long.MaxValue : buying.item.maxStack)));
         if (kit.Button(new Rect(r.x + 85, r.y + 625, 270, 42), buying == null ? "Купить" : "Купить · " + buying.buyPrice, false, true, 17)) Trade("trade_buy", buying);
         GUI.enabled = enabled && !tradeBusy && selling != null && selling.sellPrice > 0;
         if (kit.Button(new Rect(r.x + 405, r.y + 625, 270, 42), selling == null ? "Продать" : "Продать · " + selling.sellPrice, false, true, 17)) Trade("trade_sell", selling);
@@ -292,7 +292,7 @@ public partial class OnlineWorld : MonoBehaviour {
     /// melee. If the attacker's weapon impact plays, `t.Hit` receives false for its second
     /// argument.
     /// </summary>
-    void ApplyTrainingHits(TrainingHit[] hits) { if (hits != null) foreach (TrainingHit h in hits) { string key = h.attacker + ":" + h.target; if (h.damage > 0 && (!lastTrainingHit.TryGetValue(key, out long seen) || h.tick > seen) && trainingTargets.TryGetValue(h.target, out TrainingTarget t)) { lastTrainingHit[key] = h.tick; bool melee = h.impactKind != "periodic" && h.impactKind != "spell"; bool motion = melee && actors.TryGetValue(h.attacker, out VillagerActor attacker) && attacker.PlayWeaponImpact(t.transform.position, true); t.Hit(h.damage, melee && !motion); } } }
+    void ApplyTrainingHits(TrainingHit[] hits) { if (hits != null) foreach (TrainingHit h in hits) { string key = h.attacker + ":" + h.target; if (h.damage > 0 && (!lastTrainingHit.TryGetValue(key, out long seen) || h.tick > seen) && trainingTargets.TryGetValue(h.target, out TrainingTarget t)) { lastTrainingHit[key] = h.tick; bool melee = h.impactKind != "periodic" && h.impactKind != "spell"; bool impactPlayed = melee && actors.TryGetValue(h.attacker, out VillagerActor attacker) && attacker.PlayWeaponImpact(t.transform.position, true); t.Hit(h.damage, melee && !impactPlayed); } } }
     /// <summary>
     /// Does nothing while input is blocked or without a local id or connection.
     /// </summary>

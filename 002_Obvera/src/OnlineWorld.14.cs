@@ -129,11 +129,11 @@ namespace Obvera
             FantasyGui.Fill(new Rect(0, 0, w, 3), FantasyGui.Gold);
             // The registration panel is taller (842 vs 620) and starts higher (184 vs 278) to fit
             // three more fields; the left edge is never below 56.
-            float x = Mathf.Max(56, (w - ConsoleWidth) / 2f + 92), y = register ? 184f : 278f, rowH = register ? 842f : 620f;
+            float x = Mathf.Max(56, (w - ConsoleWidth) / 2f + 92), y = register ? 184f : 278f, panelHeight = register ? 842f : 620f;
             ui.Logo(new Rect(x - 35, register ? 26 : 76, 570, 88));
             // Title height 80 with no right inset makes the whole top band a drag handle; x and y
             // are re-read because the user's offset and clamping can move the panel.
-            Rect panel = DraggableWindow("entry", new Rect(x, y, 500, rowH), 80, 0);
+            Rect panel = DraggableWindow("entry", new Rect(x, y, 500, panelHeight), 80, 0);
             x = panel.x; y = panel.y;
             ui.Panel(panel, true);
             ui.Label(new Rect(x + 80, y + 24, 340, 28), "ВРАТА ЛОРДЕРОНА", 14, FantasyGui.LightGold, true, TextAnchor.MiddleCenter);
@@ -166,9 +166,9 @@ namespace Obvera
             if (busy) {
                 // Cancelling tears down the socket and resets the form state so a fresh attempt
                 // can start.
-                if (Windows.Button(new Rect(cx - 95, panel.yMax - 88, 190, TopMenuButtonHeight), "Отмена", false, true)) { CloseConnection(false); busy = false; status = ""; }
+                if (Windows.Button(new Rect(cx - 95, panel.yMax - 88, 190, 40f), "Отмена", false, true)) { CloseConnection(false); busy = false; status = ""; }
             } else {
-                if (Windows.Button(new Rect(cx - 105, panel.yMax - 96, 210, TopMenuButtonHeight), "Настройки игры", false, true)) OpenClientSettings();
+                if (Windows.Button(new Rect(cx - 105, panel.yMax - 96, 210, 40f), "Настройки игры", false, true)) OpenClientSettings();
                 // The chosen address is shown only when the routes offer two connection modes;
                 // connectionMode indexes ConnectionChoices.
                 if (windowsRoutes.Dual) ui.Label(new Rect(cx - 190, panel.yMax - 55, 380, 26), $"Адрес подключения · {ConnectionChoices[preferences.connectionMode]}", 14, WowWindowKit.Secondary, false, TextAnchor.MiddleCenter);
@@ -210,10 +210,10 @@ namespace Obvera
         /// </summary>
         bool WorldLabelFits(Rect rect)
         {
-            Rect protectedBand = worldCamera.pixelRect;
-            float minY = Mathf.Max(Screen.height - protectedBand.yMax, 44f * UiScale + 1f);
-            return rect.yMin >= minY && rect.yMax <= Screen.height - protectedBand.yMin
-                && rect.xMax >= protectedBand.xMin && rect.xMin <= protectedBand.xMax;
+            Rect cameraRect = worldCamera.pixelRect;
+            float minY = Mathf.Max(Screen.height - cameraRect.yMax, 44f * UiScale + 1f);
+            return rect.yMin >= minY && rect.yMax <= Screen.height - cameraRect.yMin
+                && rect.xMax >= cameraRect.xMin && rect.xMin <= cameraRect.xMax;
         }
 
         /// <summary>

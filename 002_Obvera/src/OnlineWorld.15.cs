@@ -47,7 +47,7 @@ namespace Obvera
                 // The handshake needs the server to report exactly 18 action slots. On any other
                 // count the client disconnects gracefully, clears the scene and sets a status
                 // message, instead of entering the world with a mismatched inventory layout.
-                if (msg.type == "welcome" && msg.actionSlotCount != 18)
+                if (msg.type == "welcome" && msg.actionSlotCount != InventoryLayout.ActionSlots)
                 {
                     CloseConnection(true); ClearActors(); busy = false;
                     status = "Версии инвентаря клиента и сервера различаются. Обнови клиент и проверь версию игрового сервера.";
@@ -157,7 +157,7 @@ namespace Obvera
                 // Screen pixels have their origin at the bottom left, while the layout uses the
                 // top left and is scaled by UiScale. With height 1080, UiScale 2 and cursor y
                 // 1000, the layout y is (1080-1000)/2 = 40.
-                Vector2 sp = Mouse.current.position.ReadValue(), mouse = new Vector2(sp.x / UiScale, (Screen.height - sp.y) / UiScale);
+                Vector2 screenPoint = Mouse.current.position.ReadValue(), mouse = new Vector2(screenPoint.x / UiScale, (Screen.height - screenPoint.y) / UiScale);
                 float layoutWidth = Screen.width / UiScale, layoutHeight = Screen.height / UiScale;
                 bool pressed = Mouse.current.leftButton.wasPressedThisFrame || Mouse.current.rightButton.wasPressedThisFrame;
                 // seedBed is captured before the click is handled. Any press inside the window
@@ -178,7 +178,7 @@ namespace Obvera
                 {
                     // A right button press counts as an interact click, a left press as plain
                     // select or move.
-                    MoveFromScreen(sp, Mouse.current.rightButton.wasPressedThisFrame);
+                    MoveFromScreen(screenPoint, Mouse.current.rightButton.wasPressedThisFrame);
                     awaitingMove = false;
                     // The seed menu is cleared only if the click left the same one open, so a new
                     // menu opened by this click is kept.
@@ -327,7 +327,7 @@ namespace Obvera
                     if (state.id == LocalId) cameraFocus = character.transform.position;
                 }
                 else actor.SetSkin(skin);
-                actor.Apply(state); var selected = actor.GetComponent<SelectableEntity>(); selected.Effects = state.effects; selected.DisplayName = state.name; selected.Health = state.stats.health; selected.MaxHealth = state.stats.maxHealth; selected.Mana = state.stats.mana; selected.MaxMana = state.stats.maxMana;
+                actor.Apply(state); var entity = actor.GetComponent<SelectableEntity>(); entity.Effects = state.effects; entity.DisplayName = state.name; entity.Health = state.stats.health; entity.MaxHealth = state.stats.maxHealth; entity.Mana = state.stats.mana; entity.MaxMana = state.stats.maxMana;
                 if (state.id == LocalId)
                 {
                     // The death sound plays only when health goes from above zero to zero or

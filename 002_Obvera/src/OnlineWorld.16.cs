@@ -193,7 +193,7 @@ namespace Obvera
         /// Built once from SceneScales, giving "75 %", "85 %" and "100 %".
         /// </summary>
         static readonly string[] SceneScaleLabels = Array.ConvertAll(SceneScales, percent => percent + " %");
-        static readonly string[] ShadowRanges = { "Обычная", "Ближняя (" + 40 + " м)" };
+        static readonly string[] ShadowRanges = { "Обычная", "Ближняя (" + ClientGraphics.NearShadowDistance + " м)" };
         static readonly string[] ConnectionChoices = { "Авто", ".ru", ".fun" };
         static readonly string[] SlideShopOrder = { "I002", "I001", "I000", "I003", "tkno", "pman", "penr", "bspd", "rwiz", "pspd" };
 
@@ -230,7 +230,7 @@ namespace Obvera
         readonly Dictionary<string, CharacterSkin> skins = new();
         readonly Dictionary<string, long> lastHarvest = new();
         string promoCode = "", promoMessage = "";
-        float zoom = 9.072f;
+        float zoom = DefaultZoom;
 
         [Tooltip("Корни геометрии основного мира, скрываемые во время арены.")]
         public GameObject[] pvpWorldGeometry = Array.Empty<GameObject>();

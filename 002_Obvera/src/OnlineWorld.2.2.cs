@@ -389,19 +389,19 @@ namespace Obvera
             // Левый клик по точке интереса больше не уводит с дороги: работает
             // магазин/устройство как в обычном мире. Переход остаётся доступен только
             // через явный ПКМ или клавишу M и тем же путём через ступени.
-            MiniSpawn interactive = miniVisual.GetComponent<MiniGameLayout>().rules.spawns
+            MiniSpawn nearestShop = miniVisual.GetComponent<MiniGameLayout>().rules.spawns
                 .Where(s => s.kind == "shop").OrderBy(s => Vector2.Distance(
                     screen, worldCamera.WorldToScreenPoint(new Vector3(
                         (float)s.x, Height((float)s.x, (float)s.z) + 2, (float)s.z))))
                 .FirstOrDefault();
-            if (interactive != null)
+            if (nearestShop != null)
             {
-                Vector3 memorialPoint = worldCamera.WorldToScreenPoint(new Vector3(
-                    (float)interactive.x, Height((float)interactive.x, (float)interactive.z) + 2,
-                    (float)interactive.z));
-                if (memorialPoint.z > 0 && Vector2.Distance(screen, memorialPoint) < 70f * UiScale)
+                Vector3 shopScreenPoint = worldCamera.WorldToScreenPoint(new Vector3(
+                    (float)nearestShop.x, Height((float)nearestShop.x, (float)nearestShop.z) + 2,
+                    (float)nearestShop.z));
+                if (shopScreenPoint.z > 0 && Vector2.Distance(screen, shopScreenPoint) < 70f * UiScale)
                 {
-                    SetSlideShop(true, interactive.id);
+                    SetSlideShop(true, nearestShop.id);
                     return true;
                 }
             }
@@ -530,7 +530,7 @@ namespace Obvera
                 Windows.Window(r, mini.phase == "consent" ? "Группа приглашена в мини-игру" :
                     "Матч найден · " + mini.found + " из " + mini.capacity + " игроков",
                     WowWindowKit.Seal.Event);
-                ui.Label(new Rect(r.x + 25, r.y + 112, 530, TopMenuButtonHeight),
+                ui.Label(new Rect(r.x + 25, r.y + 112, 530, 40f),
                     "Подтверди участие: " + Duration(mini.deadline - MiniNow),
                     20, Cream, false, TextAnchor.MiddleCenter);
                 // Both buttons answer the current phase with enabled true or false. Accepting a

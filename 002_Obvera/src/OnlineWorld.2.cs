@@ -28,14 +28,14 @@ namespace Obvera
         /// </summary>
         void DrawClassCarousel(Rect stage)
         {
-            ui.Label(new Rect(stage.x + 14f, stage.y + 12f, stage.width - 28f, TopMenuButtonHeight), "Выбор класса", 23, WowWindowKit.Gold, true);
+            ui.Label(new Rect(stage.x + 14f, stage.y + 12f, stage.width - 28f, 40f), "Выбор класса", 23, WowWindowKit.Gold, true);
             var area = new Rect(stage.x + 12f, stage.y + 63f, stage.width - 24f, 328f);
-            var cev = Event.current;
+            var e = Event.current;
             // The wheel moves the target one card: a positive delta.y goes forward, and any other
             // delta, zero included, goes back. The event is consumed so the same scroll does not
             // reach other controls, and the GUI.enabled check ignores input while a modal has
             // disabled the GUI.
-            if (GUI.enabled && cev.type == EventType.ScrollWheel && area.Contains(cev.mousePosition)) { SelectHeroCard(heroCarouselTarget + (cev.delta.y > 0 ? 1 : -1)); cev.Use(); }
+            if (GUI.enabled && e.type == EventType.ScrollWheel && area.Contains(e.mousePosition)) { SelectHeroCard(heroCarouselTarget + (e.delta.y > 0 ? 1 : -1)); e.Use(); }
             GUI.BeginGroup(area);
             var classCount = heroCatalog.classes.Length;
             // The offset wraps each index around heroCarousel into the range [-count/2, count/2).
@@ -55,24 +55,24 @@ namespace Obvera
                 ui.Label(new Rect(card.x + 4f, picture.yMax, card.width - 8f, 44f), heroClass.name, chosen ? 21 : 16, chosen ? WowWindowKit.Gold : WowWindowKit.Secondary, true);
             }
             // Click the visually frontmost picture frame.
-            if (GUI.enabled && cev.type == EventType.MouseDown && cev.button == 0)
+            if (GUI.enabled && e.type == EventType.MouseDown && e.button == 0)
             {
                 // Inside BeginGroup the mouse position is group-local, so the hit test uses a rect
                 // at the origin rather than area itself.
                 var local = new Rect(0f, 0f, area.width, area.height);
-                if (local.Contains(cev.mousePosition))
+                if (local.Contains(e.mousePosition))
                 {
                     // Walking the draw order in reverse tests the topmost card first, and the
                     // break ensures that only one overlapping card reacts to a click.
                     foreach (var cardToDraw in Enumerable.Reverse(cardsToDraw))
                     {
                         var card = HeroCarouselCard(area, cardToDraw.offset);
-                        if (!card.Contains(cev.mousePosition)) continue;
+                        if (!card.Contains(e.mousePosition)) continue;
                         // The value passed is a carousel position, not an array index. With
                         // heroCarousel 0, card 4 at offset -1 selects -1 rather than 4. Rounding
                         // absorbs a heroCarousel value that may be fractional.
                         SelectHeroCard(Mathf.RoundToInt(heroCarousel + cardToDraw.offset));
-                        cev.Use();
+                        e.Use();
                         break;
                     }
                 }
@@ -84,7 +84,7 @@ namespace Obvera
             if (Windows.Button(new Rect(stage.center.x + 57f, buttonY, 48f, 35f), "›", fontSize: 22)) SelectHeroCard(heroCarouselTarget + 1);
             // The hint text depends only on the level: below level 2 it says that class choice
             // unlocks at level 2.
-            ui.Label(new Rect(stage.x + 20f, buttonY + 49f, stage.width - TopMenuButtonHeight, 54f), localStats.level < 2
+            ui.Label(new Rect(stage.x + 20f, buttonY + 49f, stage.width - 40f, 54f), localStats.level < HeroProgress.ClassUnlockLevel
                 ? "Выбор класса откроется на 2-м уровне."
                 : "Выбери класс мышью или прокрути колесо.", 16, WowWindowKit.Secondary, false);
         }
@@ -128,28 +128,28 @@ namespace Obvera
             // for the vertical scrollbar.
             width -= 20f;
             var descriptionHeight = CharacterTextHeight(cls.description, width, 18);
-            var skillsY = descriptionHeight + 14f;
-            var heightY = skillsY + 48f;
+            var attributeY = descriptionHeight + 14f;
+            var skillsHeaderY = attributeY + 48f;
             // The content height is at least the viewport height. Example: a description 100 px
-            // tall gives skillsY 114 and heightY 162, and three skills then give 162+30+3*58 =
+            // tall gives attributeY 114 and skillsHeaderY 162, and three skills then give 162+30+3*58 =
             // 366.
-            classSheetScroll = GUI.BeginScrollView(viewport, classSheetScroll, new Rect(0f, 0f, width, Mathf.Max(viewport.height, heightY + 30 + cls.skills.Length * 58)));
+            classSheetScroll = GUI.BeginScrollView(viewport, classSheetScroll, new Rect(0f, 0f, width, Mathf.Max(viewport.height, skillsHeaderY + 30 + cls.skills.Length * 58)));
             ui.Label(new Rect(0f, 0f, width, descriptionHeight), cls.description, 18, ink, false, TextAnchor.UpperLeft);
-            ui.Label(new Rect(0f, skillsY, width, 39f), "Основная характеристика: " + PrimaryAttribute(cls), 17, ink, true, TextAnchor.MiddleLeft);
-            ui.Label(new Rect(0f, heightY, width, 27f), "Умения класса", 19, ink, true, TextAnchor.MiddleLeft);
+            ui.Label(new Rect(0f, attributeY, width, 39f), "Основная характеристика: " + PrimaryAttribute(cls), 17, ink, true, TextAnchor.MiddleLeft);
+            ui.Label(new Rect(0f, skillsHeaderY, width, 27f), "Умения класса", 19, ink, true, TextAnchor.MiddleLeft);
             for (var i = 0; i < cls.skills.Length; i++)
             {
                 var skill = HeroSkillDefinition(cls.skills[i]);
                 if (skill == null) continue;
                 // Rows are placed by array position, so a skill id with no definition leaves an
                 // empty 58 px gap instead of closing it up.
-                var rowY = heightY + 34f + i * 58;
+                var rowY = skillsHeaderY + 34f + i * 58;
                 var iconRect = new Rect(0, rowY, 43, 43);
                 DrawCharacterIcon(iconRect, skill.icon);
                 // Ranks apply only to the class the hero currently has. Browsing any other class
                 // shows every skill as not learned.
                 var level = CurrentClass?.id == cls.id ? SkillRank(skill.id) : 0;
-                var state = level > 0 ? $"Ранг {level} / {5}" : "Не изучено";
+                var state = level > 0 ? $"Ранг {level} / {MaxSkillRank}" : "Не изучено";
                 ui.Label(new Rect(55, rowY - 3f, width - 55, 27), skill.name, 17, ink, true, TextAnchor.MiddleLeft);
                 ui.Label(new Rect(55, rowY + 23f, width - 55, 22f), state + (skill.passive ? " · пассивное" : ""), 14, ink, false, TextAnchor.MiddleLeft);
             }
@@ -182,10 +182,10 @@ namespace Obvera
             ui.Label(new Rect(paper.x + 36f, paper.y + 68f, paper.width - 72f, paper.height - 86f), warning, 17, WowWindowKit.Ink);
             // Cancel and the window's close button both clear hotControl, so no control stays
             // captured after the dialog disappears.
-            if (Windows.Button(new Rect(box.x + 45f, box.yMax - 67f, 284f, TopMenuButtonHeight), "Отмена") || Windows.Close(box, true)) { confirmClass = false; GUIUtility.hotControl = 0; }
+            if (Windows.Button(new Rect(box.x + 45f, box.yMax - 67f, 284f, 40f), "Отмена") || Windows.Close(box, true)) { confirmClass = false; GUIUtility.hotControl = 0; }
             // Confirm is enabled only when the server allows a change, no request is busy, and the
             // client throttle heroRequestUntil has passed. Sending also leaves class-change mode.
-            if (Windows.Button(new Rect(box.xMax - 329f, box.yMax - 67f, 284f, TopMenuButtonHeight), "Подтвердить выбор", enabled: heroState.canChange && !heroState.busy && Time.unscaledTime >= heroRequestUntil)) { HeroSend(new HeroIntent { type = "hero_choose", classId = heroClass.id }); confirmClass = changingClass = false; GUIUtility.hotControl = 0; }
+            if (Windows.Button(new Rect(box.xMax - 329f, box.yMax - 67f, 284f, 40f), "Подтвердить выбор", enabled: heroState.canChange && !heroState.busy && Time.unscaledTime >= heroRequestUntil)) { HeroSend(new HeroIntent { type = "hero_choose", classId = heroClass.id }); confirmClass = changingClass = false; GUIUtility.hotControl = 0; }
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace Obvera
                 Windows.Image(new Rect(iconBox.x + 3, iconBox.y + 3, 46f, 46f), AttributeIcons[i]);
                 var textX = iconBox.xMax + 13f;
                 ui.Label(new Rect(textX, row.y + 5, 295, 34), AttributeNames[i] + "   " + current[i], 21, isPrimary ? WowWindowKit.Gold : WowWindowKit.Cream, true, TextAnchor.MiddleLeft);
-                ui.Label(new Rect(textX, row.y + 37f, row.width - 250, TopMenuButtonHeight), AttributeEffects[i] + (isPrimary ? " Увеличивает урон." : ""), 15, WowWindowKit.Secondary, false, TextAnchor.MiddleLeft);
+                ui.Label(new Rect(textX, row.y + 37f, row.width - 250, 40f), AttributeEffects[i] + (isPrimary ? " Увеличивает урон." : ""), 15, WowWindowKit.Secondary, false, TextAnchor.MiddleLeft);
                 ui.Label(new Rect(row.xMax - 303f, row.y + 7, 136, 30), "Вложено: " + values[i], 15, WowWindowKit.Secondary, false, TextAnchor.MiddleRight);
                 if (Windows.Button(new Rect(row.xMax - 153f, row.y + 20, 62, 39), "+1", fontSize: 17, enabled: canSpend)) HeroSend(new HeroIntent { type = "hero_allocate", attribute = AttributeKeys[i], amount = 1 });
                 if (Windows.Button(new Rect(row.xMax - 80f, row.y + 20, 65, 39), "+5", fontSize: 17, enabled: canSpend && heroState.freePoints >= 5)) HeroSend(new HeroIntent { type = "hero_allocate", attribute = AttributeKeys[i], amount = 5 });
@@ -307,7 +307,7 @@ namespace Obvera
                 if (Windows.Row(row, skill.id == inspectedSkillId)) InspectSpell(skill.id);
                 DrawCharacterIcon(new Rect(11, row.y + 16, 53, 53), skill.icon);
                 ui.Label(new Rect(76, row.y + 3, listWidth - 86, 47), skill.name, 18, WowWindowKit.Gold, true, TextAnchor.MiddleLeft);
-                ui.Label(new Rect(76, row.y + 49f, listWidth - 86, 29), (skill.passive ? "Пассивное" : "Активное") + " · " + rank + " / " + 5, 15, WowWindowKit.Secondary, false, TextAnchor.MiddleLeft);
+                ui.Label(new Rect(76, row.y + 49f, listWidth - 86, 29), (skill.passive ? "Пассивное" : "Активное") + " · " + rank + " / " + MaxSkillRank, 15, WowWindowKit.Secondary, false, TextAnchor.MiddleLeft);
             }
             GUI.EndScrollView();
             ui.Label(new Rect(list.x + 17, list.yMax - 75, list.width - 34, 56), "Изученное активное умение можно перетащить на панель команд.", 16, WowWindowKit.Secondary, false, TextAnchor.MiddleLeft);
@@ -324,7 +324,7 @@ namespace Obvera
         {
             Windows.Image(page, "Parchment");
             var rank = SkillRank(skill.id);
-            var maxed = rank >= 5;
+            var maxed = rank >= MaxSkillRank;
             var left = page.x + 42;
             var width = page.width - 84;
             var icon = new Rect(left, page.y + 27, 65, 65);
@@ -333,7 +333,7 @@ namespace Obvera
             if (skill.kind == "range" && !confirmClass && page.Contains(Event.current.mousePosition)) rangeHoverFrame = Time.frameCount + 1;
             var ink = WowWindowKit.Ink;
             ui.Label(new Rect(icon.xMax + 15, page.y + 13f, width - 80, 62), skill.name, 24, ink, true, TextAnchor.MiddleLeft);
-            ui.Label(new Rect(icon.xMax + 15, page.y + 71f, width - 80, 29), (skill.passive ? "Пассивное умение" : "Активное умение") + " · ранг " + rank + " / " + 5, 16, ink, false, TextAnchor.MiddleLeft);
+            ui.Label(new Rect(icon.xMax + 15, page.y + 71f, width - 80, 29), (skill.passive ? "Пассивное умение" : "Активное умение") + " · ранг " + rank + " / " + MaxSkillRank, 16, ink, false, TextAnchor.MiddleLeft);
             Windows.Image(new Rect(page.center.x - 104f, page.y + 109f, 208f, 12f), "Divider");
             // One tracked scroll area keeps descriptions and effects readable.
             var content = new Rect(left, page.y + 140, width, page.height - 279f);
@@ -373,7 +373,7 @@ namespace Obvera
             // past the tables.
             bool can = !maxed && !heroState.inCombat && localStats.level >= heroCatalog.requiredLevels[rank] && localGold >= heroCatalog.prices[rank];
             var label = maxed ? "Максимальный ранг" : (rank == 0 ? "Изучить" : "Улучшить") + " · " + heroCatalog.prices[rank] + " зол.";
-            if (Windows.Button(new Rect(page.center.x - 135f, page.yMax - 69f, 270f, TopMenuButtonHeight), label, enabled: can)) HeroSend(new HeroIntent { type = "hero_learn", skillId = skill.id, rank = rank + 1 });
+            if (Windows.Button(new Rect(page.center.x - 135f, page.yMax - 69f, 270f, 40f), label, enabled: can)) HeroSend(new HeroIntent { type = "hero_learn", skillId = skill.id, rank = rank + 1 });
         }
 
         bool ChatMenuOpen => chatChannelMenu || !string.IsNullOrEmpty(chatMenuName);

@@ -95,8 +95,8 @@ namespace Obvera
         {
             // Reconciles the outline objects with the hazard list, keyed by id. A null dungeon or
             // null hazards means an empty list, so every existing outline is removed.
-            var value = dungeon?.hazards ?? Array.Empty<DungeonHazardView>(); var live = new HashSet<string>();
-            foreach (var hazard in value)
+            var hazards = dungeon?.hazards ?? Array.Empty<DungeonHazardView>(); var live = new HashSet<string>();
+            foreach (var hazard in hazards)
             {
                 live.Add(hazard.id);
                 if (!dungeonHazards.TryGetValue(hazard.id, out var line))
@@ -118,7 +118,7 @@ namespace Obvera
                     // Cleave arc points i = 1 to 33 run from yaw-60 to yaw+60 degrees: i=1 gives
                     // yaw-60, i=17 gives yaw, i=33 gives yaw+60, a 120-degree wedge. Angle 0
                     // points along +z, because x uses sine and z uses cosine.
-                    double angle = (hazard.kind == "cleave" ? hazard.yaw + 60 * (2.0 * (i - 1) / (segments - 3) - 1) : 360.0 * i / segments) * Math.PI / 180;
+                    double angle = (hazard.kind == "cleave" ? hazard.yaw + DungeonHazardView.CleaveHalfAngle * (2.0 * (i - 1) / (segments - 3) - 1) : 360.0 * i / segments) * Math.PI / 180;
                     float x = (float)(hazard.x + (apex ? 0 : Math.Sin(angle) * hazard.radius)), z = (float)(hazard.z + (apex ? 0 : Math.Cos(angle) * hazard.radius));
                     // Each point is placed on the local terrain height plus 0.12 so the line sits
                     // just above the ground.
@@ -177,7 +177,7 @@ namespace Obvera
         {
             var marker = DungeonBossMarker; if (!DungeonActive || !marker) return;
             // Places a 20-pixel icon centred on the boss's minimap position.
-            var point = MiniPoint(map, marker.position); var icon = new Rect(point.x - 10, point.y - 10, 20, 20);
+            var point = MinimapPoint(map, marker.position); var icon = new Rect(point.x - 10, point.y - 10, 20, 20);
             ui.Frame(icon, new Color(.22f, .035f, .025f), FantasyGui.LightGold); hud.Text(icon, "Б", 17, FantasyGui.LightGold, TextAnchor.MiddleCenter);
             // An invisible button over the icon makes the whole icon clickable without drawing a
             // second frame.
@@ -192,8 +192,8 @@ namespace Obvera
             // Unity screen y counts up from the bottom while GUI y counts down from the top, so y
             // is flipped before both are divided by UiScale.
             float x = point.x / UiScale, y = (Screen.height - point.y) / UiScale;
-            hud.Text(new Rect(x - TopMenuButtonWidth, y - TopMenuButtonHeight, 340, 32), "Сшитый пожиратель", 23, FantasyGui.LightGold, TextAnchor.MiddleCenter);
-            hud.Text(new Rect(x - TopMenuButtonWidth, y - 10, 340, 28), dungeon.phase == "result" ? "Босс повержен" : dungeon.requiredRemaining > 0 ? "Осталось стражей: " + dungeon.requiredRemaining : "Босс доступен", 17, Cream, TextAnchor.MiddleCenter);
+            hud.Text(new Rect(x - 170f, y - 40f, 340, 32), "Сшитый пожиратель", 23, FantasyGui.LightGold, TextAnchor.MiddleCenter);
+            hud.Text(new Rect(x - 170f, y - 10, 340, 28), dungeon.phase == "result" ? "Босс повержен" : dungeon.requiredRemaining > 0 ? "Осталось стражей: " + dungeon.requiredRemaining : "Босс доступен", 17, Cream, TextAnchor.MiddleCenter);
         }
         /// <summary>
         /// The team window is 414 high when expanded and 40 when collapsed, which leaves only the
@@ -222,7 +222,7 @@ namespace Obvera
             if (DungeonActive && !eventsOpen && !DungeonPrompt)
             {
                 DrawDungeonBossLocation();
-                var team = DungeonTeamRect(w); RegisterWindow("dungeon-team", team, TopMenuButtonHeight, 42f); ui.Panel(team, false);
+                var team = DungeonTeamRect(w); RegisterWindow("dungeon-team", team, 40f, 42f); ui.Panel(team, false);
                 ui.Label(new Rect(team.x + 12, team.y + 4, 272, 32), "Подземелье · " + dungeon.members.Length + " / 6", 18, FantasyGui.LightGold);
                 if (ui.Button(new Rect(team.xMax - 38, team.y + 5, 30, 28), dungeonTeamExpanded ? "-" : "+", false, false, true, 18)) dungeonTeamExpanded = !dungeonTeamExpanded;
                 if (dungeonTeamExpanded)
@@ -310,8 +310,8 @@ namespace Obvera
                 ui.Label(new Rect(r.x + 30, r.y + 90, 900, 60), "Забрать позже · без срока хранения", 27, WowWindowKit.Gold);
                 for (int i = 0; i < perPage; i++)
                 {
-                    int index = i; if (index >= rewards.Length) break;
-                    var reward = rewards[index]; float y = r.y + TopMenuButtonWidth + i * 57;
+                    if (i >= rewards.Length) break;
+                    var reward = rewards[i]; float y = r.y + 170f + i * 57;
                     ui.Label(new Rect(r.x + 30, y, 650, 47), reward.name + "\n" + reward.source, 17, Cream, false);
                     if (Windows.Button(new Rect(r.x + 760, y + 4, 160, 37), "Забрать", false, true, 17)) DungeonSend("pve_claim", false, reward.id);
                 }
@@ -342,9 +342,9 @@ namespace Obvera
                 {
                     // The name is null if the target is no longer in the member list.
                     string target = dungeon.members.FirstOrDefault(m => m.id == dungeon.voteTarget)?.name;
-                    ui.Label(new Rect(r.x + 30, r.y + 515, 550, TopMenuButtonHeight), "Исключить " + target + "? · " + Duration(dungeon.voteUntil - DungeonNow), 18, Cream, false);
+                    ui.Label(new Rect(r.x + 30, r.y + 515, 550, 40f), "Исключить " + target + "? · " + Duration(dungeon.voteUntil - DungeonNow), 18, Cream, false);
                     // The vote button is disabled after voting and for the player being voted on.
-                    if (Windows.Button(new Rect(r.x + 620, r.y + 515, 300, TopMenuButtonHeight), dungeon.voted ? "Голос учтён" : "Голосовать за", false, !dungeon.voted && dungeon.voteTarget != LocalId, 18)) DungeonSend("dungeon_vote", true, dungeon.voteTarget);
+                    if (Windows.Button(new Rect(r.x + 620, r.y + 515, 300, 40f), dungeon.voted ? "Голос учтён" : "Голосовать за", false, !dungeon.voted && dungeon.voteTarget != LocalId, 18)) DungeonSend("dungeon_vote", true, dungeon.voteTarget);
                 }
                 // Backfill can be turned on once, only by the leader and only during the fight
                 // phase.

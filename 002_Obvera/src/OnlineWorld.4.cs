@@ -158,10 +158,10 @@ namespace Obvera
                 farmOriginalSurface = mapSurface;
                 // Only geometry that is active at entry is hidden and recorded, so leaving
                 // reactivates just those objects and leaves already-inactive ones untouched.
-                foreach (var activeWorldObject in pvpWorldGeometry) {
-                    if (activeWorldObject && activeWorldObject.activeSelf) {
-                        hiddenWorld.Add(activeWorldObject);
-                        activeWorldObject.SetActive(false);
+                foreach (var geometry in pvpWorldGeometry) {
+                    if (geometry && geometry.activeSelf) {
+                        hiddenWorld.Add(geometry);
+                        geometry.SetActive(false);
                     }
                 }
                 farmVisual = Instantiate(farmMap.prefab);
@@ -233,17 +233,17 @@ namespace Obvera
         private void FitFarmCameraToLandscape()
         {
             // Размер ортографической камеры уменьшается так, чтобы кадр не выходил за пределы ландшафта.
-            var transform = worldCamera.transform;
-            var forward = transform.forward;
-            var up = transform.up;
-            var right = transform.right;
+            var cameraTransform = worldCamera.transform;
+            var forward = cameraTransform.forward;
+            var up = cameraTransform.up;
+            var right = cameraTransform.right;
             // Subtracting forward scaled by up.y/forward.y zeroes the y component, giving the
             // ground direction that the screen's vertical edge sweeps along.
             var screenUp = up - forward * (up.y / forward.y);
             // The view ray is followed down to the plane y = min.y, which gives the ground point
             // at the centre of the frame.
-            var center = transform.position + forward *
-                ((farmLandscapeBounds.min.y - transform.position.y) / forward.y);
+            var center = cameraTransform.position + forward *
+                ((farmLandscapeBounds.min.y - cameraTransform.position.y) / forward.y);
             // The margins are the distances from that centre to the nearest x edge and the nearest
             // z edge of the landscape.
             var margin = Mathf.Min(center.x - farmLandscapeBounds.min.x,
@@ -261,15 +261,15 @@ namespace Obvera
             // The size is only ever reduced, never enlarged, by this fit.
             worldCamera.orthographicSize = Mathf.Min(worldCamera.orthographicSize, fitted);
             // centerDistance is the camera height minus the vertical reach of half the frame.
-            // farClip turns the gap up to one unit above the highest terrain into a distance along
+            // nearClipDistance turns the gap up to one unit above the highest terrain into a distance along
             // the view direction, which is positive for a camera looking down.
-            var centerDistance = transform.position.y - worldCamera.orthographicSize *
+            var centerDistance = cameraTransform.position.y - worldCamera.orthographicSize *
                 Mathf.Abs(up.y);
             // Ближняя плоскость отодвигается назад, чтобы высокие части ландшафта не обрезались.
-            var farClip = (farmLandscapeBounds.max.y + 1f - centerDistance) / -forward.y;
+            var nearClipDistance = (farmLandscapeBounds.max.y + 1f - centerDistance) / -forward.y;
             // A negative near plane puts the clip plane behind the camera, by at least
             // cameraNearClipPadding.
-            worldCamera.nearClipPlane = -Mathf.Max(cameraNearClipPadding, farClip);
+            worldCamera.nearClipPlane = -Mathf.Max(cameraNearClipPadding, nearClipDistance);
         }
 
 		private void DrawFarmHud(float w, float h)
@@ -327,7 +327,7 @@ namespace Obvera
             else if (Time.time < noticeUntil) Notice(w, h, status);
             else if (seedBed != null)
                 Notice(w, h, farmSeeds.Length == 0 ? "Нет доступных семян" :
-                    string.Format("Грядка: {0}/{1}", SeedsInSelectedBed(), 4));
+                    string.Format("Грядка: {0}/{1}", SeedsInSelectedBed(), FarmPlant.SlotsPerBed));
             else if (selectedFarmBuilding != null) Notice(w, h, SelectedBuildingSummary());
             else if (awaitingMove) Notice(w, h, "Укажи место назначения на земле");
             // Высота подсказки измеряется по шрифту, а не по числу символов.
@@ -373,17 +373,16 @@ namespace Obvera
             foreach (var junction in roadView.Junctions) {
                 // Each junction is drawn as a strip from the centre of its cell to the junction
                 // point, widened by half a grid cell on each side.
-                var junctionSample = junction;
-                var center = MiniPoint(map,
-                    new Vector3(junctionSample.cell.x, 0, junctionSample.cell.z));
-                var target = MiniPoint(map, new Vector3(junctionSample.x, 0, junctionSample.z));
+                var center = MinimapPoint(map,
+                    new Vector3(junction.cell.x, 0, junction.cell.z));
+                var target = MinimapPoint(map, new Vector3(junction.x, 0, junction.z));
                 // The half-width converts half a grid cell into map pixels. For example, a
                 // 200-pixel map over 400 world units with cell width 4 gives 1 pixel.
                 var halfX = map.width * farmGrid.width / (mapMax.x - mapMin.x) * 0.5f;
                 var halfY = map.height * farmGrid.width / (mapMax.y - mapMin.y) * 0.5f;
                 FantasyGui.Fill(Rect.MinMaxRect(Mathf.Min(center.x, target.x) - halfX,
                     Mathf.Min(center.y, target.y) - halfY, Mathf.Max(center.x, target.x) + halfX,
-                    Mathf.Max(center.y, target.y) + halfY), roadView.MinimapColor(junctionSample.cell.Id));
+                    Mathf.Max(center.y, target.y) + halfY), roadView.MinimapColor(junction.cell.Id));
             }
             foreach (var cell in roadView.BuiltCells) {
                 // The z mapping runs from max to min so that larger z lands higher on the map.
@@ -402,7 +401,7 @@ namespace Obvera
             // Labels are anchored three units above the lowest terrain height and centred in a
             // 90-wide rectangle that starts 20 units above the projected point.
             var centre = FarmGuiPoint(plot.x, farmLandscapeBounds.min.y + 3f, plot.z);
-            return new Rect(centre.x - 45, centre.y - 20, 90, TopMenuButtonHeight);
+            return new Rect(centre.x - 45, centre.y - 20, 90, 40f);
         }
         // При установке постройки участок выбирается по превью; иначе — по ярлыку цены
         // под курсором или по точке земли под лучом.
@@ -497,10 +496,10 @@ namespace Obvera
         // Высота текста с переносом строк для заданной ширины и шрифта.
         private float FarmTextHeight(string text, float width, int size, bool bold = false)
         {
-            var character = ui.Text(size, bold, TextAnchor.MiddleLeft);
+            var style = ui.Text(size, bold, TextAnchor.MiddleLeft);
             // CalcHeight wraps the text at the given width; the result is rounded up and 4 units
             // of spacing are added.
-            return Mathf.Ceil(character.CalcHeight(new GUIContent(text), width)) + 4f;
+            return Mathf.Ceil(style.CalcHeight(new GUIContent(text), width)) + 4f;
         }
 
         /// <summary>
@@ -512,10 +511,10 @@ namespace Obvera
             ref Vector2 scroll, out Rect cancelButton, out Rect confirmButton)
         {
             float width = Mathf.Min(560f, w - 32f), innerWidth = width - 72f;
-            var title18 = ui.Text(15, true, TextAnchor.MiddleLeft);
+            var titleStyle = ui.Text(15, true, TextAnchor.MiddleLeft);
             // A title wider than the bar leaves room for (width minus 151) moves onto the first
             // line of the question, and a generic title replaces it.
-            if (title18.CalcSize(new GUIContent(title)).x > width - 151f) {
+            if (titleStyle.CalcSize(new GUIContent(title)).x > width - 151f) {
                 question = title + "\n" + question;
                 title = "Подтверждение";
             }
@@ -680,7 +679,7 @@ namespace Obvera
             } else if (farmPage == FarmPage.Tasks) {
                 // Progress is clamped to the target, and bit i of claimedTasks marks task i as
                 // claimed. For example, 5 (binary 101) means tasks 0 and 2 are claimed.
-                for (var i = 0; i < 3; i++) {
+                for (var i = 0; i < FarmActivityState.TaskCount; i++) {
                     var target = state.TaskTarget(i);
                     var progress = Math.Min(target, state.TaskProgress(i));
                     var claimed = (state.claimedTasks & 1 << i) != 0;
@@ -694,7 +693,7 @@ namespace Obvera
                     // Claiming needs a completed and unclaimed task. The request carries the task
                     // key and the day as a string.
                     if (Windows.Button(new Rect(left + contentWidth - 158f, top + 18f, 144f,
-                            TopMenuButtonHeight), claimed ? "Получено" : "Получить",
+                            40f), claimed ? "Получено" : "Получить",
                             false, !claimed && progress == target, 17))
                         FarmSend("farm_daily_claim", 0, 0, null, FarmDailyKeys[i], 0, -1,
                             state.day.ToString());
@@ -705,18 +704,17 @@ namespace Obvera
                     WowWindowKit.Secondary, false, TextAnchor.MiddleCenter);
             } else {
                 // The reward counts as taken when the last claim day equals the current day.
-                var today = state.lastLoginClaim == state.day;
+                var claimedToday = state.lastLoginClaim == state.day;
                 ui.Label(new Rect(left, top, contentWidth, 48f),
                     "Награда за вход · день " + state.NextLoginStreak, 25,
                     WowWindowKit.Gold, true, TextAnchor.MiddleCenter);
-                string idle = "Входи каждый день. За семь дней подряд награда вырастает до 175 монет.";
                 ui.Label(new Rect(left + 16f, top + 58f, contentWidth - 32f, 68f),
-                    idle,
+                    "Входи каждый день. За семь дней подряд награда вырастает до 175 монет.",
                     19, WowWindowKit.Cream, false, TextAnchor.MiddleCenter);
-                var claimLabel = today ? "Сегодня получено" : "Забрать " + state.LoginGold + " монет";
+                var claimLabel = claimedToday ? "Сегодня получено" : "Забрать " + state.LoginGold + " монет";
                 if (Windows.Button(new Rect(rect.center.x - 150f, top + 148f, 300f, 49f),
                         claimLabel,
-                        false, !today, 17))
+                        false, !claimedToday, 17))
                     FarmSend("farm_login_reward", 0, 0, null, null, 0, -1, state.day.ToString());
                 ui.Label(new Rect(left, top + 213f, contentWidth, 42f),
                     "Следующий день через " + FormatFarmTime((long)((state.day + 1L) * 86400L - now)),

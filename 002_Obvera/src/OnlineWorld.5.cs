@@ -78,7 +78,7 @@ namespace Obvera
                 // the bed already open in the seed panel (seedBed), so the cue does not jump to
                 // another bed in the middle of sowing.
                 foreach (var building in farmBuildings)
-                    if (building.IsField && building.Ready(crops.Utc) && GuideBedCount(building) < 4)
+                    if (building.IsField && building.Ready(crops.Utc) && GuideBedCount(building) < FarmPlant.SlotsPerBed)
                     {
                         if (emptyBed == null) emptyBed = building;
                         if (seedBed?.plotId == building.plotId && seedBed.slot == building.slot)
@@ -103,7 +103,7 @@ namespace Obvera
             // capacity it is blocked only if the stack for this seed holds a multiple of 20,
             // counting zero or no stack. For example, 40 blocks and 41 does not, so the check
             // treats every 20th item as needing a new slot.
-            if (occupiedStockSlots > storageCapacity || (occupiedStockSlots == storageCapacity && (stock?.count ?? 0) % 20 == 0))
+            if (occupiedStockSlots > storageCapacity || (occupiedStockSlots == storageCapacity && (stock?.count ?? 0) % FarmStoredCrop.StackSize == 0))
                 return new FarmGuideCue("Склад заполнен", "Открой склад и освободи ячейку для урожая.",
                     FarmStockMeter(Screen.width / UiScale), null);
             var action = matching.plant.seedId == seed.id
@@ -166,12 +166,12 @@ namespace Obvera
                 Array.Find(farmBuildings, b => b.IsField);
             if (bed == null)
             {
-                var house = Array.Find(shopOffers, o => o.IsField);
+                var fieldOffer = Array.Find(shopOffers, o => o.IsField);
                 // Without a field, a residential building comes first when population is below the
                 // field offer's requirement or no building has residents. An unfinished
                 // residential building is shown instead of buying another one. The fallback offer
                 // is the one with id "house", or else any residential offer unlocked at farmLevel.
-                if (totalResidents < (house?.requiredPopulation ?? 0) || !Array.Exists(farmBuildings, b => b.residents > 0))
+                if (totalResidents < (fieldOffer?.requiredPopulation ?? 0) || !Array.Exists(farmBuildings, b => b.residents > 0))
                 {
                     var building = Array.Find(farmBuildings, b => b.residents > 0 && !b.Ready(crops.Utc));
                     if (building != null) return selectedFarmPlot == null
@@ -181,7 +181,7 @@ namespace Obvera
                     return GuideBuild(Array.Find(shopOffers, o => o.id == "house") ??
                         Array.Find(shopOffers, o => o.residents > 0 && o.level <= farmLevel));
                 }
-                return GuideBuild(house);
+                return GuideBuild(fieldOffer);
             }
             if (selectedFarmPlot != null) return new FarmGuideCue("Первый заказ", "Закрой подтверждение, чтобы вернуться к грядке.", guideDecline, null);
             if (!bed.Ready(crops.Utc)) return GuideConstruction(bed);
@@ -216,7 +216,7 @@ namespace Obvera
                 {
                     // Projects the world point onto the minimap and targets a 14-pixel square
                     // around it.
-                    var mapPoint = MiniPoint(MapRect(ConsoleWidth, ConsoleHeight), world);
+                    var mapPoint = MinimapPoint(MapRect(ConsoleWidth, ConsoleHeight), world);
                     actionRect = FarmGuideHudRect(new Rect(mapPoint.x - 7, mapPoint.y - 7, 14, 14));
                     text = "Нажми на отмеченную точку миникарты, чтобы увидеть цель.";
                 }
@@ -279,18 +279,18 @@ namespace Obvera
             if (building == null) return "";
             var template = Array.Find(shopOffers, o => o.id == building.templateId);
             if (template == null) return building.templateId;
-            string level = template.title + (template.decorative ? "" : " · ур. " + building.Rank);
-            if (!building.Ready(crops.Utc)) return level + " · строительство";
+            string header = template.title + (template.decorative ? "" : " · ур. " + building.Rank);
+            if (!building.Ready(crops.Utc)) return header + " · строительство";
             if (building.outputCount > 0)
             {
                 double remaining = building.productAt - crops.Utc;
-                return level + " · " + building.outputTitle + " × " + building.outputCount +
+                return header + " · " + building.outputTitle + " × " + building.outputCount +
                     " · " + (remaining > 0 ? FormatFarmTime((long)Math.Ceiling(remaining)) : "Готово к сбору");
             }
-            if (template.IsProducer) return level + " · выберите продукцию внизу";
-            if (template.civicBonus > 0) return level + " · время производства −" + (template.civicBonus * building.Rank) + "%";
-            if (building.storageCapacity > 0) return level + " · " + building.storageCapacity + " ячеек";
-            return level + (building.residents > 0 ? " · " + building.residents + " жителей" : "");
+            if (template.IsProducer) return header + " · выберите продукцию внизу";
+            if (template.civicBonus > 0) return header + " · время производства −" + (template.civicBonus * building.Rank) + "%";
+            if (building.storageCapacity > 0) return header + " · " + building.storageCapacity + " ячеек";
+            return header + (building.residents > 0 ? " · " + building.residents + " жителей" : "");
         }
 
         /// <summary>
@@ -331,7 +331,7 @@ namespace Obvera
             if (template.decorative) return true;
             // Rank is capped at 3. The required farm level is template.level plus current rank, so
             // template level 2 at rank 1 needs farm level 3.
-            bool canUpgrade = building.Rank < 3;
+            bool canUpgrade = building.Rank < FarmBuilding.MaxRank;
             long upgradeGold = template.UpgradeGold(building.Rank);
             long upgradeLevel = template.level + building.Rank;
             // The resident preview adds residents / Rank using integer division, so 12 residents

@@ -193,7 +193,7 @@ namespace Obvera {
                 farmAppearance.HoverPlacement(target, placing.IsField, slot);
             } else farmAppearance.ClearPlacementHover();
             // Without a plot, a fixed fallback size is passed for the preview.
-            settlement.Preview(placing.id, x, z, target?.size ?? 11.18034f, available, placementTurns);
+            settlement.Preview(placing.id, x, z, target?.size ?? PersonalFarmPlot.DefaultSize, available, placementTurns);
             placementX = p.x; placementZ = p.z;
             return available ? target : null;
         }
@@ -218,12 +218,12 @@ namespace Obvera {
             if (placing == null || selectedFarmPlot != null) return;
             var mouse = Mouse.current;
             if (mouse == null || !PointerInside() || InputBlocked) { HideFarmPlacement(); return; }
-            Vector2 f = mouse.position.ReadValue();
+            Vector2 pointer = mouse.position.ReadValue();
             // Converted to scaled GUI space only for the HUD test. The raw position is still used
             // for the ray.
-            Vector2 mp = new Vector2(f.x, Screen.height - f.y) / UiScale;
-            if (OverHud(mp, Screen.width / UiScale, Screen.height / UiScale)) { HideFarmPlacement(); return; }
-            PositionFarmPreview(worldCamera.ScreenPointToRay(f));
+            Vector2 guiPoint = new Vector2(pointer.x, Screen.height - pointer.y) / UiScale;
+            if (OverHud(guiPoint, Screen.width / UiScale, Screen.height / UiScale)) { HideFarmPlacement(); return; }
+            PositionFarmPreview(worldCamera.ScreenPointToRay(pointer));
         }
         /// <summary>
         /// Menu flow: building actions or seed selection take over when active. Otherwise the root
@@ -236,9 +236,9 @@ namespace Obvera {
             if (selectedFarmBuilding != null && DrawFarmBuildingActions(w, h, ref tooltip)) return;
             if (seedBed != null) { DrawFarmSeeds(w, h, ref tooltip); return; }
             if (farmMenu == FarmMenu.Closed) {
-                bool locked = string.IsNullOrEmpty(guidePlotId);
+                bool shopUnlocked = string.IsNullOrEmpty(guidePlotId);
                 // The shop stays disabled while a guide plot is still to be bought.
-                if (FarmButton(w, h, 0, shopCatalog.shopIcon, locked ? "Магазин" : "Магазин\nСначала купи отмеченный участок", ref tooltip, locked)) farmMenu = FarmMenu.Shop;
+                if (FarmButton(w, h, 0, shopCatalog.shopIcon, shopUnlocked ? "Магазин" : "Магазин\nСначала купи отмеченный участок", ref tooltip, shopUnlocked)) farmMenu = FarmMenu.Shop;
                 DrawFarmBookCommand(w, h, ref tooltip);
                 return;
             }
@@ -248,13 +248,13 @@ namespace Obvera {
             if (farmMenu == FarmMenu.Shop) {
                 // While guided purchases are active, only the category holding the guided building
                 // is enabled: fields under Farming, anything else under Housing.
-                bool shopLimited = !FarmPurchasesGuided;
-                if (FarmButton(w, h, 1, shopCatalog.farmingIcon, "Фермерство", ref tooltip, shopLimited || guideBuildingId == "field")) farmMenu = FarmMenu.Farming;
-                if (FarmButton(w, h, 2, shopCatalog.housingIcon, "Жильё", ref tooltip, shopLimited || (!string.IsNullOrEmpty(guideBuildingId) && guideBuildingId != "field"))) farmMenu = FarmMenu.Housing;
-                if (FarmButton(w, h, 3, shopCatalog.storageIcon, "Хранилища", ref tooltip, shopLimited)) farmMenu = FarmMenu.Storage;
-                if (FarmButton(w, h, 4, shopCatalog.decorIcon, "Декор", ref tooltip, shopLimited)) farmMenu = FarmMenu.Decor;
-                if (FarmButton(w, h, 5, CategoryIcon(FarmBuildingType.Factory), "Фабрики", ref tooltip, shopLimited)) farmMenu = FarmMenu.Factories;
-                if (FarmButton(w, h, 6, CategoryIcon(FarmBuildingType.Civic), "Городские здания", ref tooltip, shopLimited)) farmMenu = FarmMenu.Civic;
+                bool allCategoriesOpen = !FarmPurchasesGuided;
+                if (FarmButton(w, h, 1, shopCatalog.farmingIcon, "Фермерство", ref tooltip, allCategoriesOpen || guideBuildingId == "field")) farmMenu = FarmMenu.Farming;
+                if (FarmButton(w, h, 2, shopCatalog.housingIcon, "Жильё", ref tooltip, allCategoriesOpen || (!string.IsNullOrEmpty(guideBuildingId) && guideBuildingId != "field"))) farmMenu = FarmMenu.Housing;
+                if (FarmButton(w, h, 3, shopCatalog.storageIcon, "Хранилища", ref tooltip, allCategoriesOpen)) farmMenu = FarmMenu.Storage;
+                if (FarmButton(w, h, 4, shopCatalog.decorIcon, "Декор", ref tooltip, allCategoriesOpen)) farmMenu = FarmMenu.Decor;
+                if (FarmButton(w, h, 5, CategoryIcon(FarmBuildingType.Factory), "Фабрики", ref tooltip, allCategoriesOpen)) farmMenu = FarmMenu.Factories;
+                if (FarmButton(w, h, 6, CategoryIcon(FarmBuildingType.Civic), "Городские здания", ref tooltip, allCategoriesOpen)) farmMenu = FarmMenu.Civic;
                 return;
             }
             // slot is the first free button index after fixed entries: the field in Farming, or
@@ -283,8 +283,8 @@ namespace Obvera {
                 if (shopCatalog.houses.Find(house => house.id == offer.id)?.type != category) continue;
                 // Index within the current page. For example, with 30 per page on page 1, the 45th
                 // matching offer lands at index 14 and is drawn in slot 15.
-                int page = shownHouses++ - housePage * pageSize;
-                if (page >= 0 && page < pageSize) FarmOfferButton(w, h, page + slot, offer, ref tooltip);
+                int indexOnPage = shownHouses++ - housePage * pageSize;
+                if (indexOnPage >= 0 && indexOnPage < pageSize) FarmOfferButton(w, h, indexOnPage + slot, offer, ref tooltip);
             }
             // Next appears only when matching offers remain beyond the current page.
             if (housePage > 0 && FarmButton(w, h, 31, shopCatalog.backIcon, "Назад по списку", ref tooltip, true)) housePage--;

@@ -34,7 +34,7 @@ namespace Obvera
             // widgets go inert while chat is modal, a chat menu is open or another registered
             // window lies under the pointer.
             bool enabled=GUI.enabled;GUI.enabled=enabled&&!ChatModalBlocked&&!ChatMenuOpen&&!PointerOverOtherWindow("party");
-            Rect r=PartyPanel;RegisterWindow("party",r,TopMenuButtonHeight,TopMenuButtonHeight);WarcraftWidgets.Panel(r);
+            Rect r=PartyPanel;RegisterWindow("party",r,40f,40f);WarcraftWidgets.Panel(r);
             ui.Label(new Rect(r.x+12,r.y+3,r.width-58,38),"Группа · "+partyMembers.Length+" / 6",18,FantasyGui.LightGold,true,TextAnchor.MiddleLeft);
             if(WarcraftWidgets.Dropdown(new Rect(r.xMax-42,r.y+3,38,38),"",partyExpanded,ui)){partyExpanded=!partyExpanded;inputResumeFrame=Time.frameCount+1;}
             if(partyExpanded)
@@ -54,7 +54,7 @@ namespace Obvera
                     // The class is found by matching the actor's skin; with no actor, no catalog
                     // or no match, the generic "villagerman" icon is drawn.
                     HeroClass cls=actor?heroCatalog?.classes.FirstOrDefault(c=>c.skin==actor.SkinId):null;
-                    hud.Image(new Rect(row.x+5,row.y+5,TopMenuButtonHeight,TopMenuButtonHeight),cls?.icon??"villagerman");
+                    hud.Image(new Rect(row.x+5,row.y+5,40f,40f),cls?.icon??"villagerman");
                     string prefix=member.id==partyLeader?"★ ":"";ui.Label(new Rect(row.x+54,row.y+2,row.width-90,23),prefix+member.name+(member.id==LocalId?" (ты)":""),16,member.id==LocalId?FantasyGui.LightGold:Cream,true,TextAnchor.MiddleLeft);
                     if(e){ui.Bar(new Rect(row.x+54,row.y+28,row.width-62,16),e.Health,e.MaxHealth,new Color(.12f,.42f,.13f),e.Health+" / "+e.MaxHealth);}
                     else ui.Label(new Rect(row.x+54,row.y+26,row.width-60,20),"Вне видимости",13,Muted,false,TextAnchor.MiddleLeft);
@@ -63,7 +63,7 @@ namespace Obvera
                     if(partyLeader==LocalId&&member.id!=LocalId&&ui.Button(new Rect(row.xMax-36,row.y+2,32,23),"★",false,false,true,14))ChatSendIntent("party_transfer",null,null,member.name,null);
                     // This invisible row button stops short of the row's right end, where the star
                     // button sits, and selects only members whose entity is visible.
-                    if(GUI.Button(new Rect(row.x,row.y,row.width-TopMenuButtonHeight,row.height),GUIContent.none,GUIStyle.none)&&e){SelectTarget(e);inputResumeFrame=Time.frameCount+1;}
+                    if(GUI.Button(new Rect(row.x,row.y,row.width-40f,row.height),GUIContent.none,GUIStyle.none)&&e){SelectTarget(e);inputResumeFrame=Time.frameCount+1;}
                 }
                 if(partyMembers.Length==0)ui.Label(new Rect(8,8,scrollArea.width-35,36),"Пригласи игрока по имени",15,Muted,false,TextAnchor.MiddleLeft);
                 GUI.EndScrollView();
@@ -197,7 +197,7 @@ namespace Obvera
             heroTooltip=null;
             // Cells 0–11 match the digit row and cells 12–17 match Shift with the first six digit
             // keys in UpdateHeroInput.
-            for(int i=0;i<18;i++)
+            for(int i=0;i<InventoryLayout.ActionSlots;i++)
             {
                 Rect cell=ActionCell(w,h,i);string skillId=i<actionSlots.Length?actionSlots[i]:null;
                 // Empty slots are skipped for input events but still get their frame and key label
@@ -231,7 +231,7 @@ namespace Obvera
             }
             // Progress is 1 − remaining/castSeconds scaled to 0–1000; a 2 s cast with 0.5 s left
             // gives 750. The .01 floor keeps an unknown or zero-length cast from dividing by zero.
-            if(heroState.castEnds>HeroNow){float total=Mathf.Max(.01f,heroCatalog.skills.FirstOrDefault(s=>s.id==heroState.castSkill)?.castSeconds??.01f);ui.Bar(new Rect(w/2-TopMenuButtonWidth,h-HudHeight-45,340,25),(int)(Mathf.Clamp01(1-(float)(heroState.castEnds-HeroNow)/total)*1000),1000,new Color(.85f,.65f,.2f),"Подготовка выстрела…");}
+            if(heroState.castEnds>HeroNow){float total=Mathf.Max(.01f,heroCatalog.skills.FirstOrDefault(s=>s.id==heroState.castSkill)?.castSeconds??.01f);ui.Bar(new Rect(w/2-170f,h-HudHeight-45,340,25),(int)(Mathf.Clamp01(1-(float)(heroState.castEnds-HeroNow)/total)*1000),1000,new Color(.85f,.65f,.2f),"Подготовка выстрела…");}
             if(aimingSkill!=null)Notice(w,h,HeroSkillDefinition(aimingSkill)?.target=="enemy"?"Укажи противника · ЛКМ — применить · ПКМ / Esc — отменить":"Укажи область · ЛКМ — применить · ПКМ / Esc — отменить");
         }
         private static string CreepEffectName(string id)
@@ -249,21 +249,21 @@ namespace Obvera
             int n=0;
             foreach(HeroEffect effect in effects)
             {
-                HeroSkill skill=HeroSkillDefinition(effect.id);string hostile=CreepEffectName(effect.id);if(skill==null&&hostile==null)continue;
+                HeroSkill skill=HeroSkillDefinition(effect.id);string creepName=CreepEffectName(effect.id);if(skill==null&&creepName==null)continue;
                 // Icons run rightward from the horizontal centre of the info panel, 39 px apart.
                 Rect r=new Rect(info.x+12+(info.width-24)/2+(n++)*39,info.yMax-48,34,34);
-                hud.Image(r,hostile!=null?"creep-"+effect.id:skill.icon);
+                hud.Image(r,creepName!=null?"creep-"+effect.id:skill.icon);
                 hud.Text(new Rect(r.x,r.yMax-17,r.width,20),Math.Ceiling(Math.Max(0,effect.expiresAt-HeroNow)).ToString(),14,Color.white,TextAnchor.MiddleCenter);
-                if(r.Contains(Event.current.mousePosition))heroTooltip=hostile??HeroEffectTitle(skill,effect);
+                if(r.Contains(Event.current.mousePosition))heroTooltip=creepName??HeroEffectTitle(skill,effect);
             }
         }
         private void UseSkill(HeroSkill s)
         {
             if(InputBlocked||heroState==null||s.passive)return;
-            LearnedSkill l=heroState.progress.skills.FirstOrDefault(a=>a.id==s.id);
+            LearnedSkill learned=heroState.progress.skills.FirstOrDefault(a=>a.id==s.id);
             // Cooldown and mana are checked against the learned level's cost before anything is
             // sent.
-            if(l==null||HeroNow<l.readyAt||localStats.mana<s.mana[l.level-1])return;
+            if(learned==null||HeroNow<learned.readyAt||localStats.mana<s.mana[learned.level-1])return;
             // Ground and enemy skills only enter aiming mode here; UpdateHeroInput sends the cast
             // once a point or enemy is clicked.
             if(s.target=="ground"||s.target=="enemy"){aimingSkill=s.id;awaitingMove=false;return;}

@@ -132,7 +132,7 @@ public partial class OnlineWorld : MonoBehaviour
     /// <summary>
     /// Top-strip buttons sit at y = 1, spaced by the button width plus an 8 px gap.
     /// </summary>
-    static Rect TopMenuButtonRect(float startX, int index) => new(startX + index * (TopMenuButtonWidth + 8f), 1f, TopMenuButtonWidth, TopMenuButtonHeight);
+    static Rect TopMenuButtonRect(float startX, int index) => new(startX + index * (TopMenuButtonWidth + TopMenuButtonGap), 1f, TopMenuButtonWidth, TopMenuButtonHeight);
     /// <summary>
     /// True while any window, prompt, drag or chat typing is active, while known stats show zero or
     /// less health, or until the frame count passes inputResumeFrame. SetMenuOpen sets that value
@@ -153,7 +153,7 @@ public partial class OnlineWorld : MonoBehaviour
     /// overlay, the work panel when work has an id, the top 52 px, the bottom HUD band, the clock
     /// area, the target panel, and the quest tracker outside arena and dungeon.
     /// </summary>
-    bool OverHud(Vector2 p, float w, float h) { if (FarmActive) return InputBlocked || p.y < 52f || p.y > h - HudHeight || OverFarmMeters(p, w) || OverFarmBookMarkers(p, w) || OverChat(p, w, h) || OverParty(p); return !MiniActive ? InputBlocked || OverMini(p, w, h) || OverDungeon(p, w, h) || OverPvp(p, w, h) || OverPlayerTrade(p, w, h) || OverParty(p) || OverChat(p, w, h) || (work != null && !String.IsNullOrEmpty(work.id) && (WorkPanel(w).Contains(p) || WorkEndButton(w).Contains(p))) || p.y < 52f || p.y > h - HudHeight || new Rect(w / 2 - 85f, 0f, TopMenuButtonWidth, 110f).Contains(p) || (selectedTarget && TargetPanel.Contains(p)) || (!ArenaActive && !DungeonActive && TrackedQuest != null && TrackerRect(w).Contains(p)) : (InputBlocked || OverMini(p, w, h) || p.y < 52f || p.y > h - HudHeight || new Rect(w / 2 - 85f, 0f, TopMenuButtonWidth, 110f).Contains(p)); }
+    bool OverHud(Vector2 p, float w, float h) { if (FarmActive) return InputBlocked || p.y < 52f || p.y > h - HudHeight || OverFarmMeters(p, w) || OverFarmBookMarkers(p, w) || OverChat(p, w, h) || OverParty(p); return !MiniActive ? InputBlocked || OverMini(p, w, h) || OverDungeon(p, w, h) || OverPvp(p, w, h) || OverPlayerTrade(p, w, h) || OverParty(p) || OverChat(p, w, h) || (work != null && !String.IsNullOrEmpty(work.id) && (WorkPanel(w).Contains(p) || WorkEndButton(w).Contains(p))) || p.y < 52f || p.y > h - HudHeight || new Rect(w / 2 - 85f, 0f, 170f, 110f).Contains(p) || (selectedTarget && TargetPanel.Contains(p)) || (!ArenaActive && !DungeonActive && TrackedQuest != null && TrackerRect(w).Contains(p)) : (InputBlocked || OverMini(p, w, h) || p.y < 52f || p.y > h - HudHeight || new Rect(w / 2 - 85f, 0f, 170f, 110f).Contains(p)); }
     /// <summary>
     /// The ru-RU "N0" format groups thousands without decimals. The dollars flag replaces the gold
     /// icon with green "$" text and colours the amount green.
@@ -272,7 +272,7 @@ public partial class OnlineWorld : MonoBehaviour
         // Labels are updated and drawn only during Repaint, so layout and input events skip the
         // string work.
         if (localStats != null && Event.current.type == EventType.Repaint) {
-            var stats = localStats; var cap = stats.level >= stats.maxLevel;
+            var stats = localStats; var atMaxLevel = stats.level >= stats.maxLevel;
             // The role text is the active work's name when the work has an id, otherwise the class
             // name, otherwise a fixed default.
             var role = work != null && !string.IsNullOrEmpty(work.id) ? work.name : CurrentClass?.name ?? "Житель Лордерона";
@@ -282,7 +282,7 @@ public partial class OnlineWorld : MonoBehaviour
             hud.Text(new Rect(382f, h - 53f, 141f, 24f), healthLabel, 23, new Color(.1f, 1f, 0f), TextAnchor.MiddleCenter);
             hud.Text(new Rect(382f, h - 29f, 141f, 24f), manaLabel, 23, new Color(.65f, .82f, 1f), TextAnchor.MiddleCenter);
             // At the level cap the bar gets 1 of 1, so it draws full.
-            hud.Experience(new Rect(panelLeft + 10f, h - 215f, panelWidth - 20f, 27f), cap ? 1 : stats.experienceIntoLevel, cap ? 1 : stats.experienceForNextLevel);
+            hud.Experience(new Rect(panelLeft + 10f, h - 215f, panelWidth - 20f, 27f), atMaxLevel ? 1 : stats.experienceIntoLevel, atMaxLevel ? 1 : stats.experienceForNextLevel);
             hud.Text(new Rect(panelLeft + 10f, h - 215f, panelWidth - 20f, 26f), levelLabel, 18, Color.white, TextAnchor.MiddleCenter);
             // The panel width minus 24 px of margin is split into two equal stat columns.
             var column = (panelWidth - 24f) / 2f;
@@ -307,16 +307,16 @@ public partial class OnlineWorld : MonoBehaviour
         if (FarmActive) { DrawFarmCommands(w, h, ref tooltip); return; }
         var move = WarcraftHudSkin.CommandCell(w, h, 1, 0);
         var stop = WarcraftHudSkin.CommandCell(w, h, 2, 0);
-        var mineral = WarcraftHudSkin.CommandCell(w, h, 3, 0);
+        var heroFocus = WarcraftHudSkin.CommandCell(w, h, 3, 0);
         // The move command only arms itself when input is not blocked. The destination is taken
         // from the next ground click.
         if (hud.Command(move, "move", awaitingMove) && !InputBlocked) awaitingMove = true;
         if (hud.Command(stop, "stop", false)) StopMoving();
         // This cell repeats the camera-focus action of the button above.
-        if (hud.Command(mineral, "villagerman", followPlayer)) FocusHero();
+        if (hud.Command(heroFocus, "villagerman", followPlayer)) FocusHero();
         if (move.Contains(Event.current.mousePosition)) tooltip = "Двигаться\nНажми на свободную землю. ПКМ также отдаёт приказ идти.";
         if (stop.Contains(Event.current.mousePosition)) tooltip = "Остановиться (X)\nПрервать текущий путь персонажа.";
-        if (mineral.Contains(Event.current.mousePosition)) tooltip = "К герою (Пробел)\nВернуть камеру к персонажу и следовать за ним.";
+        if (heroFocus.Contains(Event.current.mousePosition)) tooltip = "К герою (Пробел)\nВернуть камеру к персонажу и следовать за ним.";
         DrawPvpMinimapButtons(h, ref tooltip);
         // Column 0, row 0 opens the equipment and backpack window.
         var bag = WarcraftHudSkin.CommandCell(w, h, 0, 0);
@@ -350,6 +350,6 @@ public partial class OnlineWorld : MonoBehaviour
     /// Z is flipped because GUI y grows downward, and clamping pins off-map positions to the edge;
     /// an x halfway between the bounds lands at the horizontal centre.
     /// </summary>
-    Vector2 MiniPoint(Rect map, Vector3 p) { return new(map.x + Mathf.Clamp01(Mathf.InverseLerp(mapMin.x, mapMax.x, p.x)) * map.width, map.yMax - Mathf.Clamp01(Mathf.InverseLerp(mapMin.y, mapMax.y, p.z)) * map.height); }
+    Vector2 MinimapPoint(Rect map, Vector3 p) { return new(map.x + Mathf.Clamp01(Mathf.InverseLerp(mapMin.x, mapMax.x, p.x)) * map.width, map.yMax - Mathf.Clamp01(Mathf.InverseLerp(mapMin.y, mapMax.y, p.z)) * map.height); }
 }
 }

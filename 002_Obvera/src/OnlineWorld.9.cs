@@ -32,13 +32,13 @@ namespace Obvera
             // Corner order is (0,0), (1,0), (1,1), (0,1), which walks around the viewport, so
             // joining each corner to the next draws a closed quadrilateral.
             for (int i = 0; i < 4; i++) if (ground.Raycast(worldCamera.ViewportPointToRay(new Vector3(i is 1 or 2 ? 1 : 0, i >= 2 ? 1 : 0, 0)),
-                out float distance)) corners[i] = MiniPoint(map, worldCamera.ViewportPointToRay(new Vector3(i is 1 or 2 ? 1 : 0, i >= 2 ? 1 : 0, 0)).GetPoint(distance));
+                out float distance)) corners[i] = MinimapPoint(map, worldCamera.ViewportPointToRay(new Vector3(i is 1 or 2 ? 1 : 0, i >= 2 ? 1 : 0, 0)).GetPoint(distance));
             for (int i = 0; i < 4; i++) WarcraftHudSkin.Line(corners[i], corners[(i + 1) % 4], new Color(.9f, .9f, .85f, .85f));
             // Actors from the mini snapshot are drawn as 4-pixel dots: wolves red, the actor whose
             // id matches LocalId green, everyone else cyan.
             if (MiniActive) foreach (MiniActorView a in mini.actors)
             {
-                Vector2 p = MiniPoint(map, new Vector3((float)a.x, 0, (float)a.z));
+                Vector2 p = MinimapPoint(map, new Vector3((float)a.x, 0, (float)a.z));
                 FantasyGui.Fill(new Rect(p.x - 2, p.y - 2, 4, 4),
                     a.kind == "wolf" ? Color.red : a.id == LocalId ? Color.green : Color.cyan);
             }
@@ -46,7 +46,7 @@ namespace Obvera
             // minus-3 offset.
             foreach (VillagerActor actor in actors.Values)
             {
-                Vector2 p = MiniPoint(map, actor.transform.position);
+                Vector2 p = MinimapPoint(map, actor.transform.position);
                 FantasyGui.Fill(new Rect(p.x - 3, p.y - 3, 6, 6),
                     actor.IsLocal ? new Color(.3f, 1, .2f) : new Color(.2f, .65f, 1));
             }
@@ -56,7 +56,7 @@ namespace Obvera
                 // CanShowEntityLabel allows its label at that position.
                 if (!npcQuestMarkers.TryGetValue(npc.Key, out string marker) || string.IsNullOrEmpty(marker)
                     || !CanShowEntityLabel(npc.Key, npc.Value.transform.position)) continue;
-                Vector2 p = MiniPoint(map, npc.Value.transform.position);
+                Vector2 p = MinimapPoint(map, npc.Value.transform.position);
                 // The 18 by 24 text box is centred horizontally on the NPC and raised 12 pixels.
                 hud.Text(new Rect(p.x - 9, p.y - 12, 18, 24), marker, 24, Color.yellow, TextAnchor.MiddleCenter);
             }
@@ -108,13 +108,13 @@ namespace Obvera
                 16, Cream, false, TextAnchor.MiddleCenter);
             if (hud.MenuButton(new Rect(r.x + 100, r.y + 242, 320, buttonHeight), "Настройки", ui)) OpenClientSettings();
 
-            float menuButton = r.y + 301;
+            float lowerButtonsY = r.y + 301;
             // Keyboard focus is cleared so that no text field keeps focus when the promo screen
             // opens.
-            if (hud.MenuButton(new Rect(r.x + 100, menuButton, 320, buttonHeight), "Промокод", ui)) { promoOpen = true; GUIUtility.keyboardControl = 0; }
-            if (hud.MenuButton(new Rect(r.x + 100, menuButton + buttonStep, 320, buttonHeight), "Вернуться в мир", ui)) SetMenuOpen(false);
+            if (hud.MenuButton(new Rect(r.x + 100, lowerButtonsY, 320, buttonHeight), "Промокод", ui)) { promoOpen = true; GUIUtility.keyboardControl = 0; }
+            if (hud.MenuButton(new Rect(r.x + 100, lowerButtonsY + buttonStep, 320, buttonHeight), "Вернуться в мир", ui)) SetMenuOpen(false);
             // Quitting closes the menu and logs out before Application.Quit is called.
-            if (hud.MenuButton(new Rect(r.x + 100, menuButton + 2 * buttonStep, 320, buttonHeight), "Выйти из игры", ui))
+            if (hud.MenuButton(new Rect(r.x + 100, lowerButtonsY + 2 * buttonStep, 320, buttonHeight), "Выйти из игры", ui))
             { SetMenuOpen(false); Logout(); Application.Quit(); }
             // Keep menu rectangles interactive, but do not let a click, key or
             // scroll leak through and reach the game controls.
@@ -258,12 +258,12 @@ namespace Obvera
             Rect r = gearWindow; bool enabled = GUI.enabled; GUI.enabled = enabled && splitItem == null;
             Windows.Window(r, "Снаряжение и рюкзак", WowWindowKit.Seal.Equipment);
             if (Windows.Close(r)) { SetGearOpen(false); return; }
-            Rect wornPane = new Rect(r.x + 32, r.y + 82, 338, 487), bagPane = new Rect(r.center.x - 288, wornPane.y, 576, wornPane.height), sackPane = new Rect(r.xMax - 370, wornPane.y, 338, wornPane.height);
-            Windows.Panel(wornPane); Windows.Panel(bagPane); Windows.Panel(sackPane);
-            ui.Label(new Rect(sackPane.x + 17, sackPane.y + 9, sackPane.width - 34, 37), "Рюкзак", 22, WowWindowKit.Gold, true, TextAnchor.MiddleLeft);
-            ui.Label(new Rect(sackPane.x + 18, sackPane.y + 45, sackPane.width - 36, 25), $"Занято ячеек: {inventory.Length} / {20}", 15, WowWindowKit.Secondary, false, TextAnchor.MiddleLeft);
-            ui.Label(new Rect(bagPane.x + 16, bagPane.y + 8, bagPane.width - 32, 39), localName, 23, WowWindowKit.Gold, true, TextAnchor.MiddleCenter);
-            Rect stage = new Rect(bagPane.x + 102, r.y + 145, bagPane.width - 204, 388);
+            Rect detailsPane = new Rect(r.x + 32, r.y + 82, 338, 487), heroPane = new Rect(r.center.x - 288, detailsPane.y, 576, detailsPane.height), backpackPane = new Rect(r.xMax - 370, detailsPane.y, 338, detailsPane.height);
+            Windows.Panel(detailsPane); Windows.Panel(heroPane); Windows.Panel(backpackPane);
+            ui.Label(new Rect(backpackPane.x + 17, backpackPane.y + 9, backpackPane.width - 34, 37), "Рюкзак", 22, WowWindowKit.Gold, true, TextAnchor.MiddleLeft);
+            ui.Label(new Rect(backpackPane.x + 18, backpackPane.y + 45, backpackPane.width - 36, 25), $"Занято ячеек: {inventory.Length} / {InventoryLayout.Capacity}", 15, WowWindowKit.Secondary, false, TextAnchor.MiddleLeft);
+            ui.Label(new Rect(heroPane.x + 16, heroPane.y + 8, heroPane.width - 32, 39), localName, 23, WowWindowKit.Gold, true, TextAnchor.MiddleCenter);
+            Rect stage = new Rect(heroPane.x + 102, r.y + 145, heroPane.width - 204, 388);
             Windows.Image(stage, "DressingRoom");
             DrawEquippedHero(stage);
             // Only a bag item that has actually been dragged drives slot highlighting.
@@ -280,15 +280,15 @@ namespace Obvera
             }
             // The bag always shows 20 cells, matching the capacity in the count label; empty slots
             // draw an empty frame.
-            for (int slot = 0; slot < 20; slot++) { var item = inventory.FirstOrDefault(i => i.slot == slot); Rect cell = BagCell(slot);
+            for (int slot = 0; slot < InventoryLayout.Capacity; slot++) { var item = inventory.FirstOrDefault(i => i.slot == slot); Rect cell = BagCell(slot);
                 DrawItemCell(cell, item, item != null && selectedInventory == item.instanceId, Windows); if (item != null && cell.Contains(Event.current.mousePosition)) { hover = item; InventoryCellInput(cell, item, false); } }
-            if (Windows.Button(new Rect(sackPane.x + 22, sackPane.yMax - 106, sackPane.width - 44, 38), "Сортировка")) InventorySend("inv_sort");
-            if (Windows.Button(new Rect(sackPane.x + 22, sackPane.yMax - 57, sackPane.width - 44, 38), "Забрать позже")) { SetGearOpen(false); OpenEvents(); eventsPage = 5; DungeonSend("dungeon_info"); return; }
+            if (Windows.Button(new Rect(backpackPane.x + 22, backpackPane.yMax - 106, backpackPane.width - 44, 38), "Сортировка")) InventorySend("inv_sort");
+            if (Windows.Button(new Rect(backpackPane.x + 22, backpackPane.yMax - 57, backpackPane.width - 44, 38), "Забрать позже")) { SetGearOpen(false); OpenEvents(); eventsPage = 5; DungeonSend("dungeon_info"); return; }
             // The selection is searched in bag and worn gear together, so either can be inspected.
             var selection = inventory.Concat(equipment).FirstOrDefault(i => i.instanceId == selectedInventory);
             // Hover takes priority for display, but the action buttons need the shown item to be
             // the selection.
-            DrawEquipmentDetails(wornPane, hover ?? selection, selection);
+            DrawEquipmentDetails(detailsPane, hover ?? selection, selection);
             // A recent status message replaces the hint line until noticeUntil passes.
             ui.Label(new Rect(r.x + 42, r.yMax - 65, r.width - 84, 46), Time.time < noticeUntil ? status : "Перетащи вещь в слот, чтобы надеть. Alt + перенос — разделить стопку или выбросить на землю.",
                 16, WowWindowKit.Secondary, false, TextAnchor.MiddleCenter);

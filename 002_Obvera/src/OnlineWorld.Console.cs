@@ -31,7 +31,7 @@ public partial class OnlineWorld {
         var arrived = now >= state.wagonArrivesAt;
         // The list stops 131 px above the window bottom, which leaves room for the reward label at
         // yMax-121 and the button at yMax-78.
-        var handoff = new Rect(x, y, inner, r.yMax - 131 - y);
+        var goodsList = new Rect(x, y, inner, r.yMax - 131 - y);
         // The scrollbar width is always subtracted, so row layout stays the same whether or not
         // the bar is shown.
         var rowWidth = inner - GUI.skin.verticalScrollbar.fixedWidth - GUI.skin.verticalScrollbar.margin.horizontal;
@@ -48,7 +48,7 @@ public partial class OnlineWorld {
         // the scroll extent no longer matches what is drawn.
         var contentHeight = FarmTextHeight(order.title, rowWidth, 23, true) + 8;
         foreach (var line in order.goods) contentHeight += RowHeight(ItemName(line.itemId)) + 3;
-        farmOrderScroll = GUI.BeginScrollView(handoff, farmOrderScroll,
+        farmOrderScroll = GUI.BeginScrollView(goodsList, farmOrderScroll,
             new Rect(0, 0, rowWidth, contentHeight), GUIStyle.none, GUI.skin.verticalScrollbar);
         ui.Label(new Rect(0, 0, rowWidth, FarmTextHeight(order.title, rowWidth, 23, true)),
             order.title, 23, WowWindowKit.Gold, bold: true, align: TextAnchor.UpperCenter);
@@ -75,19 +75,19 @@ public partial class OnlineWorld {
             20, WowWindowKit.Gold, bold: true, align: TextAnchor.UpperCenter);
         // True only when the local actor exists and its ground distance to the wagon stop, using x
         // and z with height ignored, is within Range.
-        var farmer = actors.TryGetValue(LocalId, out var localActor)
+        var nearWagon = actors.TryGetValue(LocalId, out var localActor)
             && Vector2.Distance(new Vector2(localActor.transform.position.x, localActor.transform.position.z),
                 new Vector2(farmWagon.StopPosition.x, farmWagon.StopPosition.z)) <= farmWagon.Range;
         // "In transit" takes precedence. After arrival the caption depends on whether the player
         // stands near the wagon.
-        var caption = now < state.wagonArrivesAt ? "Повозка в пути" : farmer ? "Передать со склада" : "Подойти к повозке";
+        var caption = now < state.wagonArrivesAt ? "Повозка в пути" : nearWagon ? "Передать со склада" : "Подойти к повозке";
         // Written on every draw so the guide can point at this exact button and knows whether the
         // player is near.
-        guideNearWagon = farmer; guideWagonAction = new Rect(r.center.x - 139, r.yMax - 78, 278, 45);
+        guideNearWagon = nearWagon; guideWagonAction = new Rect(r.center.x - 139, r.yMax - 78, 278, 45);
         if (Windows.Button(guideWagonAction, caption, false, arrived, 17)) {
             // Near the wagon, the click sends the delivery with the wagon's token. Otherwise it
             // sends a move order to the wagon stop.
-            if (farmer) FarmSend("farm_wagon_deliver", 0, 0, null, null, 0, -1, state.wagonToken);
+            if (nearWagon) FarmSend("farm_wagon_deliver", 0, 0, null, null, 0, -1, state.wagonToken);
             else FarmSend("farm_move", farmWagon.StopPosition.x, farmWagon.StopPosition.z);
         }
     }
@@ -158,7 +158,7 @@ public partial class OnlineWorld {
 
     /// <summary>
     /// Closes the seed menu when the point lies over none of the buttons that DrawFarmSeeds shows:
-    /// back at cell 0, demolition at HousesPerPage, paging at cells 31 and 32 only when drawn, and
+    /// back at cell 0, demolition at SeedMenuDemolitionCell, paging at cells 31 and 32 only when drawn, and
     /// seed cells 1 to page. Nothing closes while a demolition target is pending.
     /// </summary>
     private void DismissSeedMenuOutside(Vector2 hudPoint) {
@@ -166,10 +166,10 @@ public partial class OnlineWorld {
         if (demolitionTarget != null) return;
         // Counts the seeds on the current page. For example, 10 seeds at 8 per page on seedPage 1
         // gives 2.
-        var page = Mathf.Clamp(farmSeeds.Length - seedPage * SeedsPerPage, 0, SeedsPerPage);
-        if (OverSlot(0) || OverSlot(HousesPerPage)
+        var seedsOnPage = Mathf.Clamp(farmSeeds.Length - seedPage * SeedsPerPage, 0, SeedsPerPage);
+        if (OverSlot(0) || OverSlot(SeedMenuDemolitionCell)
             || seedPage > 0 && OverSlot(31) || farmSeeds.Length > (seedPage + 1) * SeedsPerPage && OverSlot(32)) return;
-        for (var c = 1; c <= page; c++) if (OverSlot(c)) return;
+        for (var c = 1; c <= seedsOnPage; c++) if (OverSlot(c)) return;
         seedBed = null;
     }
 
@@ -187,18 +187,18 @@ public partial class OnlineWorld {
             var template = shopCatalog.seeds.Find(t => t.offer.id == seed.id);
             var tip = seed.title + "\nСемя: " + seed.gold + " золотых монет фермы\nРост: " + FormatFarmTime(seed.growthSeconds);
             if (farmLevel < seed.UnlockLevel) tip += "\nОткроется на уровне " + seed.UnlockLevel;
-            else if (occupied == 4) tip += "\nГрядка заполнена";
+            else if (occupied == Obvera.Dedicated.FarmPlant.SlotsPerBed) tip += "\nГрядка заполнена";
             else if (farmGold < seed.gold) tip += "\nНедостаточно монет фермы";
             else tip += "\nПосадить одно семя";
             // Uses the field icon when no catalog template matches the seed or the template has no
             // icon.
             if (FarmButton(w, h, i - seedPage * SeedsPerPage + 1, (template != null ? template.icon : null) ?? shopCatalog.fieldIcon,
-                tip, ref tooltip, farmLevel >= seed.UnlockLevel && occupied < 4 && farmGold >= seed.gold))
+                tip, ref tooltip, farmLevel >= seed.UnlockLevel && occupied < Obvera.Dedicated.FarmPlant.SlotsPerBed && farmGold >= seed.gold))
                 FarmSend("farm_plant", 0, 0, seedBed.plotId, seed.id, 0, seedBed.slot, seedBed.PlacementId);
         }
         if (seedPage > 0 && FarmButton(w, h, 31, shopCatalog.backIcon, "Предыдущие семена", ref tooltip)) seedPage--;
         if (farmSeeds.Length > (seedPage + 1) * SeedsPerPage && FarmButton(w, h, 32, shopCatalog.nextIcon, "Следующие семена", ref tooltip)) seedPage++;
-        FarmDemolitionButton(w, h, HousesPerPage, seedBed, ref tooltip);
+        FarmDemolitionButton(w, h, SeedMenuDemolitionCell, seedBed, ref tooltip);
     }
 
     /// <summary>
@@ -211,7 +211,7 @@ public partial class OnlineWorld {
         foreach (var visual in crops.Plants) {
             var ready = visual.plant.Ready(now);
             if (ready && visual.model) continue;
-            var worldPoint = visual.position; worldPoint = new Vector3(worldPoint.x, worldPoint.y + visual.cellWidth * .5f, worldPoint.z);
+            var worldPoint = new Vector3(visual.position.x, visual.position.y + visual.cellWidth * .5f, visual.position.z);
             var point = FarmGuiPoint(worldPoint.x, worldPoint.y, worldPoint.z);
             if (point.x < 0 || point.x > w || point.y < 53 || point.y > h - HudHeight) continue;
             var caption = ready ? "Собрать" : FormatFarmTime((long)Math.Ceiling(visual.plant.readyAt - now));
@@ -400,44 +400,44 @@ public partial class OnlineWorld {
     /// </summary>
     private OnlineWorld.FarmGuideCue GuideBuild(Obvera.Dedicated.FarmBuildingOffer offer) {
         if (offer == null) return new OnlineWorld.FarmGuideCue("Первые постройки", "Проверь доступные постройки в магазине фермы.", new Rect(), null);
-        bool field = offer.IsField; var type = field ? "Первая грядка" : "Дом для первых жителей";
+        bool field = offer.IsField; var title = field ? "Первая грядка" : "Дом для первых жителей";
         if (selectedFarmPlot != null) {
-            if (field && placing?.id == offer.id && FarmPurchasesGuided) return new OnlineWorld.FarmGuideCue(type, "Нажми «Да», чтобы разбить грядку и получить 2-й уровень фермы.", guideConfirm, null);
+            if (field && placing?.id == offer.id && FarmPurchasesGuided) return new OnlineWorld.FarmGuideCue(title, "Нажми «Да», чтобы разбить грядку и получить 2-й уровень фермы.", guideConfirm, null);
             // A dialog open for anything other than this offer is declined first.
-            if (placing?.id != offer.id) return new OnlineWorld.FarmGuideCue(type, "Нажми «Нет», чтобы вернуться к постройке.", guideDecline, null);
-            return new OnlineWorld.FarmGuideCue(type, "Нажми «Да», чтобы поставить «" + offer.title + "».", guideConfirm, null);
+            if (placing?.id != offer.id) return new OnlineWorld.FarmGuideCue(title, "Нажми «Нет», чтобы вернуться к постройке.", guideDecline, null);
+            return new OnlineWorld.FarmGuideCue(title, "Нажми «Да», чтобы поставить «" + offer.title + "».", guideConfirm, null);
         }
         if (field ? !fieldSpace : !houseSpace) return GuideLand();
-        if (farmGold < offer.gold) return new OnlineWorld.FarmGuideCue(type, string.Format("Для «{0}» нужно {1} монет. Пополни кошелёк продажей со склада или наградой за вход.", offer.title, offer.gold), new Rect(), null);
+        if (farmGold < offer.gold) return new OnlineWorld.FarmGuideCue(title, string.Format("Для «{0}» нужно {1} монет. Пополни кошелёк продажей со склада или наградой за вход.", offer.title, offer.gold), new Rect(), null);
         if (placing?.id == offer.id) {
             foreach (var plot in ownedFarmPlots)
-                for (var slot = 0; slot < (field ? 6 : 1); slot++)
+                for (var slot = 0; slot < (field ? Obvera.Dedicated.FarmPlotOffer.FieldCapacity : 1); slot++)
                     if (plot.Available(farmBuildings, field, slot)) {
-                        var placementX = plot.PlacedX(field, slot);
-                        var placementZ = plot.PlacedZ(field, slot);
-                        return GuideWorld(type, field ? "Нажми на свободную ячейку, чтобы разбить грядку." : "Нажми внутри подсвеченного участка, чтобы поставить дом.", new Vector3(placementX, Height(placementX, placementZ), placementZ));
+                        var slotX = plot.PlacedX(field, slot);
+                        var slotZ = plot.PlacedZ(field, slot);
+                        return GuideWorld(title, field ? "Нажми на свободную ячейку, чтобы разбить грядку." : "Нажми внутри подсвеченного участка, чтобы поставить дом.", new Vector3(slotX, Height(slotX, slotZ), slotZ));
                     }
         }
         // Reached also when placing this offer finds no free slot, and then it points at back.
-        if (placing != null || selectedFarmBuilding != null || seedBed != null) return GuideButton(type, "Нажми «Назад», чтобы вернуться к магазину.", 0);
-        if (farmMenu == FarmMenu.Closed) return GuideButton(type, "Открой магазин в нижней панели.", 0);
-        if (farmMenu == FarmMenu.Shop) return GuideButton(type, field ? "Открой раздел «Фермерство»." : "Открой раздел «Жильё».", field ? 1 : 2);
-        if (farmMenu != (field ? FarmMenu.Farming : FarmMenu.Housing)) return GuideButton(type, "Нажми «Назад», чтобы выбрать нужный раздел.", 0);
+        if (placing != null || selectedFarmBuilding != null || seedBed != null) return GuideButton(title, "Нажми «Назад», чтобы вернуться к магазину.", 0);
+        if (farmMenu == FarmMenu.Closed) return GuideButton(title, "Открой магазин в нижней панели.", 0);
+        if (farmMenu == FarmMenu.Shop) return GuideButton(title, field ? "Открой раздел «Фермерство»." : "Открой раздел «Жильё».", field ? 1 : 2);
+        if (farmMenu != (field ? FarmMenu.Farming : FarmMenu.Housing)) return GuideButton(title, "Нажми «Назад», чтобы выбрать нужный раздел.", 0);
         if (guideOfferSlots.TryGetValue(offer.id, out var slotIndex))
-            return GuideButton(type, string.Format("Выбери «{0}» за {1} монет.", offer.title, offer.gold), slotIndex);
+            return GuideButton(title, string.Format("Выбери «{0}» за {1} монет.", offer.title, offer.gold), slotIndex);
         // When the offer is not on the current page, the guide points at previous if housePage is
         // past the first page, otherwise at next.
-        return GuideButton(type, "Перелистни список построек.", housePage > 0 ? 31 : 32);
+        return GuideButton(title, "Перелистни список построек.", housePage > 0 ? 31 : 32);
     }
 
     private OnlineWorld.FarmGuideCue GuideConstruction(Obvera.Dedicated.FarmBuilding building) {
-        var type = building.IsField ? "Подготовка грядки" : "Строительство дома";
+        var title = building.IsField ? "Подготовка грядки" : "Строительство дома";
         // Remaining time is rounded up and never goes below zero.
         var time = FormatFarmTime((long)Math.Max(0, Math.Ceiling(building.finishesAt - crops.Utc)));
         var text = "До готовности " + time + ". Строительство продолжится, если выйти с фермы.";
         // Without a timer anchor for the plot, the cue has no marker.
         return settlement.TryGetTimerAnchor(building.plotId, out var anchor)
-            ? GuideWorld(type, text, anchor) : new OnlineWorld.FarmGuideCue(type, text, new Rect(), null);
+            ? GuideWorld(title, text, anchor) : new OnlineWorld.FarmGuideCue(title, text, new Rect(), null);
     }
 
     /// <summary>

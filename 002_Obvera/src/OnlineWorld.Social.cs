@@ -117,14 +117,14 @@ namespace Obvera {
                 string command = (split < 0 ? text : text[..split]).ToLowerInvariant();
                 string body = split < 0 ? "" : text[(split + 1)..].Trim();
                 if (command is "/w" or "/ш") {
-                    int split2 = body.IndexOf(' ');
-                    // The body is already trimmed, so split2 can only be -1 here. That happens
+                    int nameEnd = body.IndexOf(' ');
+                    // The body is already trimmed, so nameEnd can only be -1 here. That happens
                     // when a name has no message after it, such as "/w Bob".
-                    if (split2 < 1) { ChatNotice("Личное сообщение: /w Имя текст"); return; }
-                    channel = "whisper"; target = body[..split2];
+                    if (nameEnd < 1) { ChatNotice("Личное сообщение: /w Имя текст"); return; }
+                    channel = "whisper"; target = body[..nameEnd];
                     // Stores the recipient in the recipient field, so it is still filled in there
                     // after this message.
-                    text = body[(split2 + 1)..].Trim(); chatTarget = target;
+                    text = body[(nameEnd + 1)..].Trim(); chatTarget = target;
                 } else if (command is "/p" or "/гр") { channel = "party"; text = body; }
                 else if (command is "/d" or "/д") { channel = "dungeon"; text = body; }
                 else if (command is "/g" or "/о") { channel = "general"; text = body; }
@@ -185,7 +185,7 @@ namespace Obvera {
         /// The three row offsets (36, 76, 116) are shared by HandleChatMenuInput and DrawChatMenu,
         /// so clicks always land on the drawn rows.
         /// </summary>
-        static Rect ChatMenuAction(Rect r) => new(r.x + 7, r.y + 36, r.width - 14, 34);
+        static Rect ChatMenuWhisper(Rect r) => new(r.x + 7, r.y + 36, r.width - 14, 34);
         Rect ChatMenuInvite(Rect r) => new(r.x + 7, r.y + 76, r.width - 14, 34);
         Rect ChatMenuTrade(Rect r) => new(r.x + 7, r.y + 116, r.width - 14, 34);
         void CloseChatMenu() { chatChannelMenu = false; chatMenuName = null; chatMenuTargetOnly = false; inputResumeFrame = Time.frameCount + 1; }
@@ -217,7 +217,7 @@ namespace Obvera {
             }
             if (e.type == EventType.MouseDown) {
                 Rect r = ChatMenuRect(Screen.width / UiScale, Screen.height / UiScale);
-                if (e.button == 0 && ChatMenuAction(r).Contains(e.mousePosition)) {
+                if (e.button == 0 && ChatMenuWhisper(r).Contains(e.mousePosition)) {
                     chatTarget = chatMenuName; chatChannel = "whisper"; chatTyping = focusChat = true; CloseChatMenu();
                 } else if (e.button == 0 && ChatMenuInvite(r).Contains(e.mousePosition) && CanInvitePlayer(chatMenuName)) {
                     ChatSendIntent("party_invite", null, null, chatMenuName); CloseChatMenu();
@@ -238,12 +238,12 @@ namespace Obvera {
         void ChatNameMenu(ChatEventView line, Rect rect, string text, GUIStyle style, Vector2 menuPosition) {
             Event e = Event.current;
             if (ChatModalBlocked || ChatMenuOpen || line.kind != "message" || e.type != EventType.MouseDown || e.button != 1 || !rect.Contains(e.mousePosition)) return;
-            bool whisperToLocal = line.channel == "whisper" && line.senderId == LocalId;
-            string name = whisperToLocal ? line.targetName : line.senderName;
+            bool ownWhisper = line.channel == "whisper" && line.senderId == LocalId;
+            string name = ownWhisper ? line.targetName : line.senderName;
             if (string.IsNullOrEmpty(name)) return;
             // The name starts right after the prefix, plus the "Ты → " marker in own whispers. It
             // is measured on the same text that ChatLine builds.
-            int start = ChatPrefix(line).Length + (whisperToLocal ? "Ты → ".Length : 0);
+            int start = ChatPrefix(line).Length + (ownWhisper ? "Ты → ".Length : 0);
             GUIContent content = new(text);
             for (int i = start; i < start + name.Length; ++i) {
                 Vector2 a = style.GetCursorPixelPosition(rect, content, i);
@@ -280,7 +280,7 @@ namespace Obvera {
             Rect r = ChatMenuRect(w, h);
             WarcraftWidgets.Panel(r);
             ui.Label(new(r.x + 10, r.y + 6, r.width - 20, 25), chatMenuName, 16, FantasyGui.LightGold, true, TextAnchor.MiddleLeft);
-            Rect message = ChatMenuAction(r); WarcraftWidgets.Row(message, false, message.Contains(Event.current.mousePosition)); ui.Label(new(message.x + 10, message.y, message.width - 20, message.height), "Написать в ЛС", 16, Cream, false, TextAnchor.MiddleLeft);
+            Rect message = ChatMenuWhisper(r); WarcraftWidgets.Row(message, false, message.Contains(Event.current.mousePosition)); ui.Label(new(message.x + 10, message.y, message.width - 20, message.height), "Написать в ЛС", 16, Cream, false, TextAnchor.MiddleLeft);
             Rect trade = ChatMenuTrade(r); WarcraftWidgets.Row(trade, false, trade.Contains(Event.current.mousePosition)); ui.Label(new(trade.x + 10, trade.y, trade.width - 20, trade.height), "Торг", 16, Cream, false, TextAnchor.MiddleLeft);
             Rect invite = ChatMenuInvite(r);
             // When CanInvitePlayer is false, the invite row shows no hover and its label is muted.
@@ -424,11 +424,11 @@ namespace Obvera {
             if (Array.Exists(Environment.GetCommandLineArgs(), arg =>
                 arg == "-screen-fullscreen" || arg == "-screen-width" || arg == "-screen-height" || arg == "-window-mode")) return;
             Vector2Int desktop = DesktopSize;
-            Vector2Int saved = new(PlayerPrefs.GetInt("Lorderon.Display.Width", desktop.x), PlayerPrefs.GetInt("Lorderon.Display.Height", desktop.y));
+            Vector2Int saved = new(PlayerPrefs.GetInt(DisplayPrefix + "Width", desktop.x), PlayerPrefs.GetInt(DisplayPrefix + "Height", desktop.y));
             // A saved size that is no longer available falls back to the desktop size. Fullscreen
             // is on when no choice was saved.
             if (!AvailableSizes(new(Screen.width, Screen.height)).Contains(saved)) saved = desktop;
-            SetDisplay(saved, PlayerPrefs.GetInt("Lorderon.Display.Fullscreen", 1) != 0);
+            SetDisplay(saved, PlayerPrefs.GetInt(DisplayPrefix + "Fullscreen", 1) != 0);
         }
         /// <summary>
         /// Fullscreen uses the borderless FullScreenWindow mode, not exclusive fullscreen.
@@ -462,9 +462,9 @@ namespace Obvera {
             Vector2Int selected = displaySizes[displayIndex];
             if (selected == originalSize && fullscreenSelection == originalFullscreen) return;
             SetDisplay(selected, fullscreenSelection);
-            PlayerPrefs.SetInt("Lorderon.Display.Width", selected.x);
-            PlayerPrefs.SetInt("Lorderon.Display.Height", selected.y);
-            PlayerPrefs.SetInt("Lorderon.Display.Fullscreen", fullscreenSelection ? 1 : 0);
+            PlayerPrefs.SetInt(DisplayPrefix + "Width", selected.x);
+            PlayerPrefs.SetInt(DisplayPrefix + "Height", selected.y);
+            PlayerPrefs.SetInt(DisplayPrefix + "Fullscreen", fullscreenSelection ? 1 : 0);
         }
         bool DungeonActive => dungeon?.map == "den_of_the_lost";
         bool DungeonPrompt => dungeon != null && (dungeon.phase == "consent" || dungeon.phase == "ready") && !dungeon.accepted;

@@ -23,7 +23,7 @@ namespace Obvera
                 Rect invite = PlayerTradeInviteRect(w, h);
                 RegisterWindow("trade-invite", invite, 64, 0);
                 Windows.Window(invite, "Обмен с игроком", WowWindowKit.Seal.Trade);
-                ui.Label(new Rect(invite.x + 28, invite.y + 72, 564, TopMenuButtonHeight), playerTrade.outgoing ? "Приглашение на торг: " + playerTrade.partnerName : playerTrade.partnerName + " предлагает обмен", 21, Cream, true);
+                ui.Label(new Rect(invite.x + 28, invite.y + 72, 564, 40f), playerTrade.outgoing ? "Приглашение на торг: " + playerTrade.partnerName : playerTrade.partnerName + " предлагает обмен", 21, Cream, true);
                 // The countdown rounds up and stops at zero, so 4.2 seconds left shows 5.
                 ui.Label(new Rect(invite.x + 28, invite.y + 114, 564, 26), "Ожидание ответа · " + Mathf.Max(0, Mathf.CeilToInt(tradeInviteExpires - Time.unscaledTime)) + " с", 15, WowWindowKit.Secondary);
                 // Only the invited player sees Accept, and both buttons are disabled while a
@@ -47,7 +47,7 @@ namespace Obvera
             Windows.Panel(new Rect(inv.x - 11, rect.y + 82, 402, 500));
             Windows.Panel(new Rect(giveArea.x - 11, rect.y + 82, 402, 500), playerTrade.mineReady);
             Windows.Panel(new Rect(getArea.x - 11, rect.y + 82, 402, 500), playerTrade.theirsReady);
-            ui.Label(new Rect(inv.x, rect.y + 95, inv.width, 34), "Твой рюкзак · " + inventory.Length + " / 20", 23, WowWindowKit.Gold, true);
+            ui.Label(new Rect(inv.x, rect.y + 95, inv.width, 34), "Твой рюкзак · " + inventory.Length + " / " + InventoryLayout.Capacity, 23, WowWindowKit.Gold, true);
             ui.Label(new Rect(giveArea.x, rect.y + 95, giveArea.width, 34), "Ты отдаёшь", 23, WowWindowKit.Gold, true);
             ui.Label(new Rect(getArea.x, rect.y + 95, getArea.width, 34), "Ты получаешь", 23, WowWindowKit.Gold, true);
             InventoryItemView hover = null;
@@ -117,7 +117,7 @@ namespace Obvera
                 // window's left edge and the screen's right edge, and never above y 60.
                 Rect tip = new Rect(Mathf.Clamp(ev.mousePosition.x - 200, rect.x + 10, w - 430), Mathf.Max(60, ev.mousePosition.y - 160), 420, 144);
                 Windows.Panel(tip); ui.Label(new Rect(tip.x + 12, tip.y + 8, 396, 30), hover.item.name, 19, WowWindowKit.Gold, true);
-                ui.Label(new Rect(tip.x + 12, tip.y + TopMenuButtonHeight, 396, 94), hover.item.description + "\n" + ItemStats(hover.item) + (hover.item.stackable ? "\nКоличество: " + TradeNumber(hover.count) : ""), 15, Cream);
+                ui.Label(new Rect(tip.x + 12, tip.y + 40f, 396, 94), hover.item.description + "\n" + ItemStats(hover.item) + (hover.item.stackable ? "\nКоличество: " + TradeNumber(hover.count) : ""), 15, Cream);
             }
             // The drag icon comes from the backpack entry with the dragged instance id, and
             // nothing is drawn if there is none.
@@ -133,7 +133,7 @@ namespace Obvera
         /// </summary>
         void DrawTradeGrid(Rect area, InventoryItemView[] items, bool offered, bool partner, bool editable, ref InventoryItemView hover)
         {
-            for (int index = 0; index < 20; index++)
+            for (int index = 0; index < InventoryLayout.Capacity; index++)
             {
                 Rect rect = new Rect(area.x + (index % 5) * ((area.width - 20) / 5 + 5), area.y + (index / 5) * ((area.height - 15) / 4 + 5), (area.width - 20) / 5, (area.height - 15) / 4);
                 // Offer grids fill in array order, while the backpack places each item at the slot
@@ -173,18 +173,18 @@ namespace Obvera
             // longer be edited.
             if (item == null || !PlayerTradeEditable) { tradeQuantityId = null; return; }
             // The dialog is centered in UI-scaled screen space.
-            Rect panel = DraggableWindow("trade-quantity", new Rect(Screen.width / UiScale / 2 - 230, Screen.height / UiScale / 2 - 125, 460, 250), 64, 0), rect = panel;
+            Rect rect = DraggableWindow("trade-quantity", new Rect(Screen.width / UiScale / 2 - 230, Screen.height / UiScale / 2 - 125, 460, 250), 64, 0);
             Windows.Window(rect, "Количество", WowWindowKit.Seal.Trade);
             ui.Label(new Rect(rect.x + 18, rect.y + 72, 424, 46), item.item.name + " · доступно " + TradeNumber(item.count), 19, Cream, true);
             playerTradeQuantity = Windows.Field(new Rect(rect.x + 18, rect.y + 124, 424, 36), playerTradeQuantity, "playerTradeQuantity");
-            if (Windows.Button(new Rect(rect.x + 18, rect.y + 178, 204, TopMenuButtonHeight), "Добавить", false, true, 17))
+            if (Windows.Button(new Rect(rect.x + 18, rect.y + 178, 204, 40f), "Добавить", false, true, 17))
             {
                 // The amount must be digits only, from 1 to the stack count. With 12 available,
                 // "12" is accepted while "0" or "13" sets the error.
                 if (long.TryParse(playerTradeQuantity, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out long amount) && amount > 0 && amount <= item.count) { SendPlayerTrade("player_trade_item", null, item.instanceId, amount); tradeQuantityId = null; GUIUtility.keyboardControl = 0; }
                 else playerTradeError = "Укажи количество от 1 до " + TradeNumber(item.count) + ".";
             }
-            if (Windows.Button(new Rect(rect.x + 238, rect.y + 178, 204, TopMenuButtonHeight), "Назад", false, true, 17)) { tradeQuantityId = null; GUIUtility.keyboardControl = 0; }
+            if (Windows.Button(new Rect(rect.x + 238, rect.y + 178, 204, 40f), "Назад", false, true, 17)) { tradeQuantityId = null; GUIUtility.keyboardControl = 0; }
         }
     }
 }

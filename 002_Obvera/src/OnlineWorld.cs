@@ -114,7 +114,7 @@ FarmShopCatalog shopCatalog;
 FarmSettlementView settlement;FarmRoadView roadView;long storageCapacity;
 Obvera.Dedicated.FarmBuildingOffer placing;int placementTurns;bool houseSpace,fieldSpace;
 float placementX,placementZ;double farmClockOffset;
-long totalResidents;int fieldLimit;int housePage;const int HousesPerPage=30;const int SeedsPerPage=29;
+long totalResidents;int fieldLimit;int housePage;const int SeedMenuDemolitionCell=30;const int SeedsPerPage=29;
 bool aimHasTarget,aimPreviewDrawn;float damageFlashUntil;
 Texture2D damageVignette;
 Texture2D fogTexture,fogMinimap;Color32[] fogPixels,minimapPixels;bool[] explored;
@@ -451,13 +451,13 @@ float WorldZoom=>miniPresentation is SlideNinjaPresentation?zoom*1.2f:zoom;
 void DrawHeroWindow(float w,float h)
 {
     // A 1160×744 window centred and raised 45 pixels, over a 45% black dim. GUI.enabled is saved
-    // in g and restored on every exit path, since later drawing depends on it.
-    Rect rect=DraggableWindow("hero",new Rect((w-1160f)/2,(h-744f)/2-45f,1160f,744f),64f,66f);FantasyGui.Fill(new Rect(0,0,w,h),new Color(0,0,0,.45f));bool g=GUI.enabled;GUI.enabled=g&&!confirmClass;
+    // in wasEnabled and restored on every exit path, since later drawing depends on it.
+    Rect rect=DraggableWindow("hero",new Rect((w-1160f)/2,(h-744f)/2-45f,1160f,744f),64f,66f);FantasyGui.Fill(new Rect(0,0,w,h),new Color(0,0,0,.45f));bool wasEnabled=GUI.enabled;GUI.enabled=wasEnabled&&!confirmClass;
     Windows.Window(rect,"Персонаж",WowWindowKit.Seal.Character,false);
         if(Windows.Close(rect,true))
         {
             SetHeroOpen(false);
-            GUI.enabled=g;
+            GUI.enabled=wasEnabled;
             return;
         }
     // With three tabs, (1160-76)/3 ≈ 361.3 each plus two 6-pixel gaps fill from x+32 to x+1128,
@@ -469,24 +469,24 @@ void DrawHeroWindow(float w,float h)
         if(localStats==null||heroState?.progress==null||heroCatalog?.classes==null||heroCatalog.classes.Length==0)
         {
             ui.Label(body,"Получаем сведения о персонаже…",21,WowWindowKit.Cream,false,TextAnchor.MiddleCenter);
-            GUI.enabled=g;
+            GUI.enabled=wasEnabled;
             ConsumeModal();
             return;
         }
         Obvera.Dedicated.HeroClass cls=CurrentClass;
         // Also busy for a short local window after a request, before the server reports back.
-        bool busy=heroState.busy||Time.unscaledTime<heroRequestUntil;
+        bool heroBusy=heroState.busy||Time.unscaledTime<heroRequestUntil;
 
-        GUI.enabled=g&&!confirmClass&&!busy;
+        GUI.enabled=wasEnabled&&!confirmClass&&!heroBusy;
 
         // Tab 0 is the class view, tab 1 attributes, and any other index falls to skills.
         if(heroTab==0)DrawCharacterClass(body,cls);
         else if(heroTab==1)DrawHeroAttributes(body,cls);
         else DrawHeroSkills(body,cls);
 
-        GUI.enabled=g;bool inCombat=heroState.inCombat;
-ui.Label(new Rect(rect.x+45,rect.yMax-62,rect.width-90,TopMenuButtonHeight),
-busy?"Сохраняем изменения…":inCombat?"Ты в бою. Изменение развития недоступно.":"Свободных очков: "+heroState.freePoints,
+        GUI.enabled=wasEnabled;bool inCombat=heroState.inCombat;
+ui.Label(new Rect(rect.x+45,rect.yMax-62,rect.width-90,40f),
+heroBusy?"Сохраняем изменения…":inCombat?"Ты в бою. Изменение развития недоступно.":"Свободных очков: "+heroState.freePoints,
 17,inCombat?new Color(1,.65f,.43f):WowWindowKit.Cream,false,TextAnchor.MiddleCenter);
     // Drawn after GUI.enabled is restored, so the confirmation's own buttons stay active.
     if(confirmClass)DrawClassConfirmation(w,h);
@@ -512,7 +512,7 @@ ConsumeModal();
         Rect sheetFrame=Rect.MinMaxRect(stage.xMax+12,body.y,body.xMax,body.yMax);
         Windows.Image(sheetFrame,"Parchment");
         DrawClassSheet(sheetFrame,cls);
-        Rect action=new Rect(sheetFrame.center.x-123f,sheetFrame.yMax-68f,246f,TopMenuButtonHeight);
+        Rect action=new Rect(sheetFrame.center.x-123f,sheetFrame.yMax-68f,246f,40f);
         if(choose)
         {
             // Enabled only while canChange is true. Pressing it sends nothing; it opens the

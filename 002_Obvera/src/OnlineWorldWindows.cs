@@ -155,9 +155,9 @@ public partial class OnlineWorld : MonoBehaviour {
         Rect body = new Rect(rect.x+30, rect.y+127, rect.width-60, 422);
         // The fourth tab is dropped when settingsFromMenu is set or windowsRoutes.Dual is false.
         // In that case tab 3 is never offered.
-        bool duplicateTabs = settingsFromMenu || !windowsRoutes.Dual;
+        bool hideConnectionTab = settingsFromMenu || !windowsRoutes.Dual;
         const float spacing = 6;
-        int tabs = duplicateTabs ? 3 : 4;
+        int tabs = hideConnectionTab ? 3 : 4;
         // Adding one spacing before dividing makes the tabs, each one spacing narrower than
         // tabWidth, end exactly at the body's right edge. With body width 720 and 4 tabs, tabWidth
         // is 726/4 = 181.5, so each tab is 175.5 wide and the last ends at 3×181.5+175.5 = 720.
@@ -302,11 +302,11 @@ public partial class OnlineWorld : MonoBehaviour {
             videoDraft.shadows, "Выкл.", "Низкие", "Средние", "Высокие");
         // Greys out the shadow-range row while shadows are off, then restores whatever GUI.enabled
         // was before.
-        bool soft = GUI.enabled;
-        GUI.enabled = soft && videoDraft.shadows > 0;
+        bool wasEnabled = GUI.enabled;
+        GUI.enabled = wasEnabled && videoDraft.shadows > 0;
         videoDraft.nearShadows = SettingChoice(body, 4, "Дальность теней",
             videoDraft.nearShadows ? 1 : 0, ShadowRanges) == 1;
-        GUI.enabled = soft;
+        GUI.enabled = wasEnabled;
         videoDraft.ao = SettingSwitch(body, 5, "Затенение в углах (SSAO)", videoDraft.ao);
         videoDraft.bloom = SettingSwitch(body, 6, "Свечение", videoDraft.bloom);
         videoDraft.aa = SettingSwitch(body, 7, "Сглаживание", videoDraft.aa);
@@ -419,7 +419,7 @@ public partial class OnlineWorld : MonoBehaviour {
                 ? (mini.rewardGold == 10 ? "Награда: 10 золота" : "Сохраняем победу…")
                 : mini.outcome == "dead" ? "В этом раунде не осталось живых союзников." : "Награды за выход нет.",
                 20, Cream, false, TextAnchor.MiddleCenter);
-            if (Windows.Button(new Rect(panel.x+90,panel.y+TopMenuButtonWidth,400,45), "Вернуться в Лордерон",
+            if (Windows.Button(new Rect(panel.x+90,panel.y+170f,400,45), "Вернуться в Лордерон",
                     false, true, 20))
                 MiniSend("mini_leave");
         }
