@@ -1,6 +1,0 @@
-using UnityEngine;
-namespace Obvera {
-    public partial class OnlineWorld : MonoBehaviour
-    {
-    }
-}
