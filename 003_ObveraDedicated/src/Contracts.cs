@@ -351,8 +351,8 @@ namespace Obvera.Dedicated
 		/// Beds take 92% of a column's width and a row's depth, which leaves a gap between
 		/// neighbouring beds.
 		/// </summary>
-		public float BedWidth => 0.92f * size / 3f;
-		public float BedDepth => 0.92f * size / 2f;
+		public float BedWidth => 0.92f * size / Columns;
+		public float BedDepth => 0.92f * size / Rows;
 
 		/// <summary>
 		/// Non-field buildings always use slot 0. For a field, the point is normalised to the
@@ -785,9 +785,9 @@ namespace Obvera.Dedicated
 				// ties keep the earlier cell.
 				while (best.TryGetValue((col += dc, row += dr, candidate.side), out var next))
 				{
-					bool nextLine = next.cell.col % 3 == 0 && next.cell.row % 3 == 0, mergedLine = merged.cell.col % 3 == 0 && merged.cell.row % 3 == 0;
-					if (nextLine == mergedLine && !(next.distance < merged.distance)) continue;
-					if (!nextLine && mergedLine) continue;
+					bool nextCrossing = next.cell.col % 3 == 0 && next.cell.row % 3 == 0, mergedCrossing = merged.cell.col % 3 == 0 && merged.cell.row % 3 == 0;
+					if (nextCrossing == mergedCrossing && !(next.distance < merged.distance)) continue;
+					if (!nextCrossing && mergedCrossing) continue;
 					merged = next;
 				}
 				result.Add(merged);
