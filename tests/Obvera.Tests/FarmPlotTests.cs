@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Obvera.Tests
 {
+    [Collection("Engine loop")]
     public class FarmPlotTests
     {
         internal static FarmBuilding[] Buildings(string list) => list.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)

@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Obvera.Tests
 {
+    [Collection("Engine loop")]
     public class FarmShopCatalogTests
     {
         static GameObject Model() { var model = new GameObject("model"); model.AddComponent<MeshRenderer>(); return model; }
